@@ -301,7 +301,7 @@ namespace UniversalDisplayLib
                     if (otherSurface == null) continue;
                     var otherAttr = BlockBehaviorDisplaySurfaces.GetDisplayableAttributes(neighbour.Value, otherSurface.DisplayCategory);
                     if (otherAttr?.Size != null && EmbeddedItemsOverlap(bounds,
-                        EmbeddedBounds(other, otherSurface, otherAttr, ItemRotationDeg(neighbour.Key, otherAttr, otherSurface), slots)))
+                        EmbeddedBounds(other, otherSurface, otherAttr, ItemRotationDeg(neighbour.Key, otherAttr, otherSurface), slots, null)))
                     { overlap = true; break; }
                 }
             return !overlap && EmbeddedPlacementFitsCore(loc, attr, rotation, player, loc.Encoded, nudge);

@@ -372,7 +372,7 @@ namespace UniversalDisplayLib
             // The cuboid has no size and marks a point 0.4 from the centre. Rotating it with the
             // block shows where that outward point ends up.
             Cuboidf corners = Rotated(new Cuboidf(0.5f + 0.4f * x, 0.5f + 0.4f * y, 0.5f + 0.4f * z,
-                0.5f + 0.4f * x, 0.5f + 0.4f * y, 0.5f + 0.4f * z));
+                0.5f + 0.4f * x, 0.5f + 0.4f * y, 0.5f + 0.4f * z), null);
             double px = corners.X1 - 0.5, py = corners.Y1 - 0.5, pz = corners.Z1 - 0.5;
             // The largest offset from the centre picks the facing. On a tie, Y beats X and Z, and
             // X beats Z. Example: an unrotated point at z 0.1 gives pz = -0.4 and so NORTH.
@@ -507,7 +507,7 @@ namespace UniversalDisplayLib
                 var other = BlockBehaviorDisplaySurfaces.GetDisplayableAttributes(item.Value, otherSurface.DisplayCategory);
                 if (other?.Size == null) continue;
                 var floats = EmbeddedBounds(otherId, otherSurface, other,
-                    ItemRotationDeg(item.Key, other, otherSurface), slots);
+                    ItemRotationDeg(item.Key, other, otherSurface), slots, null);
                 // Each other item's box is built from its surface, its displayable size and its
                 // rotation, and the search returns at the first overlap.
                 if (EmbeddedItemsOverlap(placed, BlockFrameBox(floats, otherSurface))) return true;

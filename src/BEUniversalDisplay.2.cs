@@ -342,7 +342,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         // lowers by slotSettle. Without tilt, settle and slotSettle are both h/32, so the point
         // lands at 2*slotSettle = h/16, the item's top. For an 8-voxel item that is 0.5 block,
         // with the offset added on top.
-        return PlacedFrame(surface)
+        return PlacedFrame(surface, false)
             .Translate((surfacePos.X + loc.X) / 16f - 0.5f, (surfacePos.Y + nudgeY) / 16f, (surfacePos.Z + loc.Z) / 16f - 0.5f)
             .RotateY(yawDeg * GameMath.DEG2RAD)
             .Translate(nudgeX / 16f, 0, nudgeZ / 16f)

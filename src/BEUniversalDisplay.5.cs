@@ -24,7 +24,6 @@ using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 using UniversalDisplayLib.Reach;
 using UniversalDisplayLib.Materials;
-using UniversalDisplayLib.Collectibles;
 
 namespace UniversalDisplayLib
 {

@@ -241,9 +241,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         (string, string)? fallback = (Block as Block)?.GetBehavior<BlockBehaviorUDAutoBoxes>()?.FallbackFor(pane);
         // The pane's own animation is tried first and the fallback second. SetFallback records the
         // choice so that OpenAnimFor and CloseAnimFor use the same pair later.
-        if (HasRoomToOpen(pane, groups[pane].AnimOpen))
+        if (HasRoomToOpen(pane, groups[pane].AnimOpen, null))
             SetFallback(pane, false);
-        else if (fallback != null && HasRoomToOpen(pane, fallback.Value.Item1))
+        else if (fallback != null && HasRoomToOpen(pane, fallback.Value.Item1, null))
             SetFallback(pane, true);
         else
             return false;
@@ -309,8 +309,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         if (shut.Length == 0) return false;
         int pane = shut[rnd.Next(shut.Length)];
         (string, string)? fallback = (Block as Block)?.GetBehavior<BlockBehaviorUDAutoBoxes>()?.FallbackFor(pane);
-        if (HasRoomToOpen(pane, groups[pane].AnimOpen)) SetFallback(pane, false);
-        else if (fallback != null && HasRoomToOpen(pane, fallback.Value.Item1))
+        if (HasRoomToOpen(pane, groups[pane].AnimOpen, null)) SetFallback(pane, false);
+        else if (fallback != null && HasRoomToOpen(pane, fallback.Value.Item1, null))
             SetFallback(pane, true);
         else return false;   // no room left for even the roomy one
         _haunted = true;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using UniversalDisplayLib.Particles;
 using HarmonyLib;
 using Newtonsoft.Json;
 using Vintagestory.API.Client;
@@ -82,9 +81,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     public const string PartBoxPrefix = "part";
     public const string HiddenPartBoxPrefix = "solidpart";
 
-    (int, float, HashSet<(int, int, int)>) ownCells;
-    (int, float, HashSet<(int, int, int)>) lightCells;
-    ConcurrentDictionary<(int, int, int), (Cuboidf[], Cuboidf[], Cuboidf[])> _cutCells;
+    (int Id, float Angle, HashSet<(int, int, int)> Cells) ownCells;
+    (int Id, float Angle, HashSet<(int, int, int)> Cells) lightCells;
+    ConcurrentDictionary<(int, int, int), (Cuboidf[] Raw, Cuboidf[] Pads, Cuboidf[] Result)> _cutCells;
     [ThreadStatic] static int regenDepth;
 
     public const string GuestBoxPrefix = "guest:";

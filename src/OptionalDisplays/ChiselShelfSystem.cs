@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using UniversalDisplayLib.Chisel;
 using HarmonyLib;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;

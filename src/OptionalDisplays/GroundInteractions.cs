@@ -17,7 +17,6 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 using HarmonyLib;
-using UniversalDisplayLib.Shelving;
 
 namespace UniversalDisplayLib.OptionalDisplays;
 

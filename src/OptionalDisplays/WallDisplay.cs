@@ -8,9 +8,6 @@
  * the highlight.
  */
 using System;
-using UniversalDisplayLib.Levels;
-using UniversalDisplayLib.Placement;
-using UniversalDisplayLib.Storage;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -194,7 +191,7 @@ namespace UniversalDisplayLib.OptionalDisplays
             }
 
             // only an item that supports the auto boxes starts a display
-            if (!Placement.GroundStorageHook.TakesOver(slot, anyDisplayable)) return false;
+            if (!GroundStorageHook.TakesOver(slot, anyDisplayable)) return false;
             // only checked after the existing-pile case, so an existing per-surface pile is filled
             // without CanStart
             if (!CanStart(ba, pile, sel.Position, sel.Face)) return false;

@@ -1,0 +1,15 @@
+// Stand-in for the game's Vintagestory.API.Client.MeshRef: a plain object for an uploaded mesh (no GPU buffer).
+using System;
+
+namespace Vintagestory.API.Client
+{
+    public partial class MeshRef : IDisposable
+    {
+        public readonly MeshData Data;
+        public bool Disposed { get; protected set; }
+
+        public MeshRef(MeshData data) { Data = data; }
+
+        public virtual void Dispose() => Disposed = true;
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for the game's Vintagestory.API.Common.ActiveSlotChangeEventArgs: only what the mod calls.
+namespace Vintagestory.API.Common
+{
+    public partial class ActiveSlotChangeEventArgs
+    {
+        public int FromSlot { get; }
+        public int ToSlot { get; }
+
+        public ActiveSlotChangeEventArgs(int fromSlot, int toSlot)
+        {
+            FromSlot = fromSlot;
+            ToSlot = toSlot;
+        }
+    }
+}

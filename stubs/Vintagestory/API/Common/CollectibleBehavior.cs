@@ -1,0 +1,25 @@
+// Stand-in for the game's Vintagestory.API.Common.CollectibleBehavior: only what the mod calls.
+using System.Text;
+using Vintagestory.API.Client;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.API.Common
+{
+    public abstract partial class CollectibleBehavior
+    {
+        public CollectibleObject collObj;
+
+        protected CollectibleBehavior(CollectibleObject collObj)
+        {
+            this.collObj = collObj;
+        }
+
+        public virtual void Initialize(JsonObject properties) { }
+
+        public virtual void OnLoaded(ICoreAPI api) { }
+
+        public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
+
+        public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
+    }
+}

@@ -1,0 +1,24 @@
+// Stand-in for the game's Vintagestory.API.Common.IAttachableToEntity: only what the mod calls.
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.API.Common
+{
+    public partial interface IAttachableToEntity
+    {
+        // The collectible itself, one of its behaviours, or its "attachableToEntity" attributes.
+        static IAttachableToEntity FromCollectible(CollectibleObject cobj)
+        {
+            if (cobj is IAttachableToEntity own) return own;
+            var viaBehavior = cobj?.GetCollectibleInterface<IAttachableToEntity>();
+            if (viaBehavior != null) return viaBehavior;
+            var attributes = cobj?.Attributes?["attachableToEntity"];
+            return attributes?.Exists == true ? new AttachableFromAttributes(attributes) : null;
+        }
+    }
+
+    public class AttachableFromAttributes : IAttachableToEntity
+    {
+        public readonly JsonObject Attributes;
+        public AttachableFromAttributes(JsonObject attributes) { Attributes = attributes; }
+    }
+}

@@ -1,0 +1,38 @@
+// Stand-in for the game's Vintagestory.GameContent.ModSystemSurvivalHandbook: only what the mod calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+
+namespace Vintagestory.GameContent
+{
+    // Client side: builds one page per collectible (its default stack) when the handbook dialog first needs them.
+    public partial class ModSystemSurvivalHandbook : ModSystem
+    {
+        ICoreClientAPI capi;
+        public GuiDialogHandbook dialog;
+
+        public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Client;
+
+        public override void StartClientSide(ICoreClientAPI api)
+        {
+            capi = api;
+            dialog = new GuiDialogHandbook(api, onCreatePagesAsync);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected List<GuiHandbookPage> onCreatePagesAsync()
+        {
+            var pages = new List<GuiHandbookPage>();
+            foreach (var c in capi.World.Collectibles)
+            {
+                if (c?.Code == null) continue;
+                var stack = c is Block block ? new ItemStack(block) : new ItemStack((Item)c);
+                pages.Add(new GuiHandbookItemStackPage(capi, stack));
+            }
+            return pages;
+        }
+    }
+}

@@ -1,0 +1,83 @@
+// Stand-in for the game: the client side's api (ICoreClientAPI) of the in-process host, with its renderer, tesselator,
+// input, gui, texture atlases and settings.
+using System.Collections.Generic;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+
+namespace Vintagestory.Host
+{
+    public partial class ClientApi : HostApiBase, ICoreClientAPI
+    {
+        public HostRender Render { get; }
+        public HostTesselator Tesselator { get; }
+        public HostInput Input { get; }
+        public HostGui Gui { get; } = new HostGui();
+        public HostTextureAtlas BlockTextureAtlas { get; }
+        public HostTextureAtlas ItemTextureAtlas { get; }
+        public HostSettings Settings { get; } = new HostSettings();
+        int lastTextureId;
+
+        public ClientApi(GameHost game) : base(game, EnumAppSide.Client)
+        {
+            Render = new HostRender(this);
+            Tesselator = new HostTesselator(this);
+            Input = new HostInput(this);
+            BlockTextureAtlas = new HostTextureAtlas(this);
+            ItemTextureAtlas = new HostTextureAtlas(this);
+        }
+
+        IClientWorldAccessor ICoreClientAPI.World => (IClientWorldAccessor)((ICoreAPI)this).World;
+        IClientEventAPI ICoreClientAPI.Event => (IClientEventAPI)((ICoreAPI)this).Event;
+        IClientNetworkAPI ICoreClientAPI.Network => (IClientNetworkAPI)((ICoreAPI)this).Network;
+        IRenderAPI ICoreClientAPI.Render => Render;
+        ITesselatorAPI ICoreClientAPI.Tesselator => Tesselator;
+        ITesselatorManager ICoreClientAPI.TesselatorManager => Tesselator;
+        IInputAPI ICoreClientAPI.Input => Input;
+        IGuiAPI ICoreClientAPI.Gui => Gui;
+        ITextureAtlasAPI ICoreClientAPI.BlockTextureAtlas => BlockTextureAtlas;
+        ITextureAtlasAPI ICoreClientAPI.ItemTextureAtlas => ItemTextureAtlas;
+        ISettings ICoreClientAPI.Settings => Settings;
+
+        public HostEvents ClientEvents => (HostEvents)((ICoreAPI)this).Event;
+        public long ElapsedMilliseconds => ((ICoreAPI)this).World.ElapsedMilliseconds;
+
+        // Recorded on the host (Game.IngameErrors) and logged, as the game would show it over the hotbar.
+        public void TriggerIngameError(object sender, string errorCode, string text)
+        {
+            Game.IngameErrors.Add(new IngameError(sender, errorCode, text));
+            ((ICoreAPI)this).Logger.Notification("[ingame error] {0}: {1}", errorCode, text);
+        }
+
+        internal int NewTextureId() => ++lastTextureId;
+    }
+
+    public partial class HostGui : IGuiAPI
+    {
+        public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();
+        public readonly List<GuiComposer> Composers = new List<GuiComposer>();
+
+        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds)
+        {
+            var composer = new GuiComposer(dialogName, bounds);
+            Composers.Add(composer);
+            return composer;
+        }
+    }
+
+    // The client settings: values by key, a missing key reads as the type's default.
+    public partial class HostSettings : ISettings
+    {
+        public ISettingsClass<float> Float { get; } = new HostSettingsClass<float> { ["wireframethickness"] = 1f };
+    }
+
+    public partial class HostSettingsClass<T> : ISettingsClass<T>
+    {
+        readonly Dictionary<string, T> values = new Dictionary<string, T>();
+
+        public T this[string key]
+        {
+            get => values.TryGetValue(key, out var v) ? v : default;
+            set => values[key] = value;
+        }
+    }
+}

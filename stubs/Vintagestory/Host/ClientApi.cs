@@ -26,9 +26,9 @@ namespace Vintagestory.Host
             ItemTextureAtlas = new HostTextureAtlas(this);
         }
 
-        IClientWorldAccessor ICoreClientAPI.World => (IClientWorldAccessor)((ICoreAPI)this).World;
-        IClientEventAPI ICoreClientAPI.Event => (IClientEventAPI)((ICoreAPI)this).Event;
-        IClientNetworkAPI ICoreClientAPI.Network => (IClientNetworkAPI)((ICoreAPI)this).Network;
+        IClientWorldAccessor ICoreClientAPI.World => World;
+        IClientEventAPI ICoreClientAPI.Event => Event;
+        IClientNetworkAPI ICoreClientAPI.Network => Network;
         IRenderAPI ICoreClientAPI.Render => Render;
         ITesselatorAPI ICoreClientAPI.Tesselator => Tesselator;
         ITesselatorManager ICoreClientAPI.TesselatorManager => Tesselator;
@@ -38,14 +38,14 @@ namespace Vintagestory.Host
         ITextureAtlasAPI ICoreClientAPI.ItemTextureAtlas => ItemTextureAtlas;
         ISettings ICoreClientAPI.Settings => Settings;
 
-        public HostEvents ClientEvents => (HostEvents)((ICoreAPI)this).Event;
-        public long ElapsedMilliseconds => ((ICoreAPI)this).World.ElapsedMilliseconds;
+        public HostEvents ClientEvents => Event;
+        public long ElapsedMilliseconds => Game.ElapsedMilliseconds;
 
         // Recorded on the host (Game.IngameErrors) and logged, as the game would show it over the hotbar.
         public void TriggerIngameError(object sender, string errorCode, string text)
         {
             Game.IngameErrors.Add(new IngameError(sender, errorCode, text));
-            ((ICoreAPI)this).Logger.Notification("[ingame error] {0}: {1}", errorCode, text);
+            Logger.Notification("[ingame error] {0}: {1}", errorCode, text);
         }
 
         internal int NewTextureId() => ++lastTextureId;

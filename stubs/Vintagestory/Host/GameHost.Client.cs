@@ -1,5 +1,6 @@
-// Stand-in for the game: the host's client-side acts (keys, hotkeys, mouse wheel and buttons, render frames) and what
-// the client shows, recorded for a run to read: in-game errors, sounds, open dialogs and their texts.
+// Stand-in for the game: the host's client-side acts (keys, hotkeys, mouse wheel and buttons, render frames), the client's
+// block redraws (tesselation into a recording mesh pool), and what the client shows, recorded for a run to read:
+// in-game errors, sounds, open dialogs and their texts.
 using System.Collections.Generic;
 using System.Linq;
 using Vintagestory.API.Client;
@@ -14,6 +15,9 @@ namespace Vintagestory.Host
     {
         public readonly List<IngameError> IngameErrors = new List<IngameError>();
         public readonly List<SoundRecord> Sounds = new List<SoundRecord>();
+        // The last tesselation of each client block (block-local coordinates, 0..1 for a full block).
+        public readonly Dictionary<BlockPos, HostMeshPool> BlockMeshes = new Dictionary<BlockPos, HostMeshPool>();
+        readonly HashSet<BlockPos> redrawsQueued = new HashSet<BlockPos>();
 
         public List<GuiDialog> OpenDialogs => Client.Gui.OpenedGuis;
         public IEnumerable<string> GuiTexts => OpenDialogs.SelectMany(d => d.Composers.Values).SelectMany(c => c.Texts);
@@ -22,15 +26,32 @@ namespace Vintagestory.Host
         public void RecordSound(EnumAppSide side, AssetLocation location, Vec3d position, float volume, float pitch, float range)
         {
             Sounds.Add(new SoundRecord(side, location, position, volume, pitch, range));
-            ((ICoreAPI)(side == EnumAppSide.Server ? Server : Client)).Logger.Notification("[sound] {0} {1} at {2} volume {3}", side, location, position, volume);
+            (side == EnumAppSide.Server ? Server : (HostApiBase)Client).Logger.Notification("[sound] {0} at {1} volume {2}", location, position, volume);
         }
 
-        // A key goes down: key state, the player's Shift/Ctrl controls (Shift also sneaks), then a matching hotkey's
+        // Redrawn once the current act's updates have landed (as the game's tesselation thread would): the block entity
+        // tesselates into the pool, and unless it says it drew the block, the block's default mesh is added.
+        partial void OnClientBlockDirty(BlockPos pos)
+        {
+            if (!redrawsQueued.Add(pos)) return;
+            Client.Event.EnqueueMainThreadTask(() =>
+            {
+                redrawsQueued.Remove(pos);
+                var pool = new HostMeshPool();
+                var block = ClientWorld.BlockAccessor.GetBlock(pos);
+                bool drawn = ClientWorld.BlockAccessor.GetBlockEntity(pos)?.OnTesselation(pool, Client.Tesselator) == true;
+                if (!drawn && block.Id != 0) pool.AddMeshData(Client.Tesselator.GetDefaultBlockMesh(block));
+                BlockMeshes[pos] = pool;
+            }, "redraw");
+        }
+
+        // A key goes down: key state, the player's Shift/Ctrl controls (left Shift also sneaks), then a matching hotkey's
         // handler. Returns whether a hotkey consumed it.
         public bool KeyDown(GlKeys key)
         {
             bool consumed = Client.Input.KeyDown(key);
             SyncControls();
+            Pump();
             return consumed;
         }
 
@@ -42,25 +63,35 @@ namespace Vintagestory.Host
 
         void SyncControls()
         {
-            var controls = ((ICoreClientAPI)Client).World.Player?.Entity?.Controls;
-            if (controls == null) return;
-            controls.ShiftKey = Client.Input.IsHeld(GlKeys.ShiftLeft, GlKeys.ShiftRight);
-            controls.CtrlKey = Client.Input.IsHeld(GlKeys.ControlLeft, GlKeys.ControlRight);
-            controls.Sneak = Client.Input.IsHeld(GlKeys.ShiftLeft);
+            Controls.ShiftKey = Client.Input.IsHeld(GlKeys.ShiftLeft, GlKeys.ShiftRight);
+            Controls.CtrlKey = Client.Input.IsHeld(GlKeys.ControlLeft, GlKeys.ControlRight);
+            Controls.Sneak = Client.Input.IsHeld(GlKeys.ShiftLeft);
         }
 
         // Calls the handler registered for the hotkey with its current mapping; false when none consumed it.
         public bool PressHotKey(string code)
         {
             var hotKey = Client.Input.GetHotKeyByCode(code);
-            return hotKey?.Handler?.Invoke(hotKey.CurrentMapping) == true;
+            bool consumed = hotKey?.Handler?.Invoke(hotKey.CurrentMapping) == true;
+            Pump();
+            return consumed;
         }
 
-        // One wheel turn (delta notches); returns whether a handler took it.
-        public bool Wheel(int delta) => Client.ClientEvents.TriggerMouseWheel(new MouseWheelEventArgs { delta = delta, deltaPrecise = delta });
+        // One wheel turn of delta notches; returns whether a handler took it.
+        public bool Wheel(int delta)
+        {
+            bool handled = Client.ClientEvents.TriggerMouseWheel(new MouseWheelEventArgs { delta = delta, deltaPrecise = delta });
+            Pump();
+            return handled;
+        }
 
         // A mouse button press; returns whether a handler marked it handled (then the game's own click would not act).
-        public bool MouseDown(EnumMouseButton button, int x = 0, int y = 0) => Client.ClientEvents.TriggerMouseDown(new MouseEvent(x, y, button));
+        public bool MouseDown(EnumMouseButton button, int x = 0, int y = 0)
+        {
+            bool handled = Client.ClientEvents.TriggerMouseDown(new MouseEvent(x, y, button));
+            Pump();
+            return handled;
+        }
 
         // One frame: the previous frame's draw records are cleared, then every renderer runs.
         public void RenderFrame(float dt = 1 / 60f)
@@ -68,6 +99,26 @@ namespace Vintagestory.Host
             Client.Render.Rendered.Clear();
             Client.Render.GuiDraws.Clear();
             Client.ClientEvents.RenderFrame(dt, Client.Render);
+            Pump();
         }
+    }
+
+    // A block's tesselation as the chunk mesher would take it: each mesh added is copied (moved by its matrix if given).
+    public partial class HostMeshPool : ITerrainMeshPool
+    {
+        public readonly List<MeshData> Meshes = new List<MeshData>();
+        public readonly List<ColorMapData> ColorMaps = new List<ColorMapData>();
+
+        public void AddMeshData(MeshData data, int lodlevel = 1) => Meshes.Add(data.Clone());
+
+        public void AddMeshData(MeshData data, ColorMapData colormapdata, int lodlevel = 1)
+        {
+            Meshes.Add(data.Clone());
+            ColorMaps.Add(colormapdata);
+        }
+
+        public void AddMeshData(MeshData data, float[] tfMatrix, int lodLevel = 1) => Meshes.Add(tfMatrix == null ? data.Clone() : data.Clone().MatrixTransform(tfMatrix));
+
+        public int VerticesCount => Meshes.Sum(m => m.VerticesCount);
     }
 }

@@ -28,6 +28,7 @@ namespace Vintagestory.Host
         public readonly List<HostMod> Mods = new();
         public readonly List<string> AssetFolders = new();
         public readonly string ConfigFolder;
+        readonly bool ownConfigFolder;
         public bool LogToConsole;
         public int TickMs = 20;
 
@@ -63,6 +64,7 @@ namespace Vintagestory.Host
 
         public GameHost(string configFolder = null)
         {
+            ownConfigFolder = configFolder == null;
             ConfigFolder = configFolder ?? Path.Combine(Path.GetTempPath(), "vshost-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(ConfigFolder);
             Calendar = new HostCalendar(this);
@@ -95,7 +97,7 @@ namespace Vintagestory.Host
         // Server first (mod systems, assets, blocks and items), then the client, then the player joins.
         public GameHost Start()
         {
-            Assets = new HostAssets(this, AssetFolders);
+            Assets = new HostAssets(AssetFolders);
             Assets.LoadLang();
             Server = new ServerApi(this);
             ServerPlayer = new HostPlayer(this, Server);
@@ -272,17 +274,20 @@ namespace Vintagestory.Host
             Pump();
         }
 
-        // Both sides unload: block entities, the player leaves, mod systems are disposed.
+        // Both sides unload: block entities, the player leaves, mod systems are disposed; a config folder the host made is deleted.
         public void Dispose()
         {
-            if (!Started) return;
-            Started = false;
-            foreach (var be in Client.World.BlockAccessor.Entities.ToList()) be.OnBlockUnloaded();
-            Server.Event.FirePlayerDisconnect(ServerPlayer);
-            ConnectionState = EnumClientState.Offline;
-            foreach (var be in Server.World.BlockAccessor.Entities.ToList()) be.OnBlockUnloaded();
-            Client.ModLoader.DisposeAll();
-            Server.ModLoader.DisposeAll();
+            if (Started)
+            {
+                Started = false;
+                foreach (var be in Client.World.BlockAccessor.Entities.ToList()) be.OnBlockUnloaded();
+                Server.Event.FirePlayerDisconnect(ServerPlayer);
+                ConnectionState = EnumClientState.Offline;
+                foreach (var be in Server.World.BlockAccessor.Entities.ToList()) be.OnBlockUnloaded();
+                Client.ModLoader.DisposeAll();
+                Server.ModLoader.DisposeAll();
+            }
+            if (ownConfigFolder && Directory.Exists(ConfigFolder)) Directory.Delete(ConfigFolder, true);
         }
     }
 }

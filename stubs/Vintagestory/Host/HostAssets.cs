@@ -29,12 +29,10 @@ namespace Vintagestory.Host
 
     public partial class HostAssets : IAssetManager
     {
-        readonly GameHost game;
         public readonly Dictionary<AssetLocation, HostAsset> All = new();
 
-        public HostAssets(GameHost game, IEnumerable<string> folders)
+        public HostAssets(IEnumerable<string> folders)
         {
-            this.game = game;
             foreach (var folder in folders)
             {
                 var root = Directory.Exists(Path.Combine(folder, "assets")) ? Path.Combine(folder, "assets") : folder;

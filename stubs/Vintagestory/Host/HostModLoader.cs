@@ -143,7 +143,7 @@ namespace Vintagestory.Host
 
         public LandClaim[] Get(BlockPos pos) => All.Where(c => c.Contains(pos)).Select(c => c.Claim).ToArray();
 
-        // Use needs the "useblock" privilege, building "build"; inside someone else's claim only "commandplayer"-style admins ("*") pass.
+        // Use needs the "useblock" privilege, building "build"; inside someone else's claim only an admin ("*") passes.
         public EnumWorldAccessResponse TestAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag)
         {
             if (player == null) return EnumWorldAccessResponse.Granted;

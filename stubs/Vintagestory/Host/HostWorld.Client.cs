@@ -6,10 +6,8 @@ namespace Vintagestory.Host
 {
     public partial class HostWorld
     {
-        GameHost HostGame => ((HostApiBase)((IWorldAccessor)this).Api).Game;
+        IClientPlayer IClientWorldAccessor.Player => Game.Player;
 
-        IClientPlayer IClientWorldAccessor.Player => HostGame.Player as IClientPlayer;
-
-        public ILoadedSound LoadSound(SoundParams param) => new HostLoadedSound(HostGame, param);
+        public ILoadedSound LoadSound(SoundParams param) => new HostLoadedSound(Game, param);
     }
 }

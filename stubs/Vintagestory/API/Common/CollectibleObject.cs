@@ -43,6 +43,10 @@ namespace Vintagestory.API.Common
             foreach (var behavior in OwnBehaviors()) behavior.OnBeforeRender(capi, itemstack, target, ref renderinfo);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual bool Equals(ItemStack thisStack, ItemStack otherStack, params string[] ignoreAttributeSubTrees)
+            => thisStack.SameAs(null, otherStack, ignoreAttributeSubTrees);
+
         public virtual int GetMergableQuantity(ItemStack sinkStack, ItemStack sourceStack, EnumMergePriority priority)
             => sinkStack.StackSize < MaxStackSize && sinkStack.Equals(null, sourceStack, GlobalConstants.IgnoredStackAttributes)
                 ? Math.Min(MaxStackSize - sinkStack.StackSize, sourceStack.StackSize) : 0;

@@ -43,6 +43,9 @@ namespace Vintagestory.API.Common
         public string GetName() => collectible?.GetHeldItemName(this);
 
         public bool Equals(IWorldAccessor worldForResolve, ItemStack sourceStack, params string[] ignoreAttributeSubTrees)
+            => collectible != null ? collectible.Equals(this, sourceStack, ignoreAttributeSubTrees) : SameAs(worldForResolve, sourceStack, ignoreAttributeSubTrees);
+
+        internal bool SameAs(IWorldAccessor worldForResolve, ItemStack sourceStack, string[] ignoreAttributeSubTrees)
             => sourceStack != null && Class == sourceStack.Class && Id == sourceStack.Id
                && Attributes.Equals(worldForResolve, sourceStack.Attributes, ignoreAttributeSubTrees);
 

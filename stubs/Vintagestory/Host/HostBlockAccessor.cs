@@ -64,6 +64,7 @@ namespace Vintagestory.Host
             var block = world.GetBlock(blockId);
             if (blockId == 0) solid.Remove(pos);
             else solid[pos] = blockId;
+            if (!Server) Game.ClientBlockDirty(pos);
             if (block?.EntityClass == null) return;
             CreateEntity(block, pos)?.OnBlockPlaced(byItemStack);
             MarkBlockEntityDirty(pos);

@@ -255,7 +255,7 @@ namespace UniversalDisplayLib
             if (targetSlotId == null) return false;
 
             // A refused support edit consumes the click without taking anything.
-            if (RefuseFreeSupportEdit(targetSlotId)) return true;
+            if (FreeStackingEnabled && RefuseFreeSupportEdit(targetSlotId)) return true;
 
             // Whether the slot is a free stack is read before the take, because ForgetFreeStack
             // later removes that record.

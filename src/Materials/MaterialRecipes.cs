@@ -1,6 +1,7 @@
 /*
  * Grid recipes with materials. A recipe names which of its cells take which material type in its
- * attributes, e.g. "attributes": { "udMaterials": { "P": "wood", "G": "glass" } }: every cell of
+ * attributes, e.g. "attributes": { "udHandbookMaterials": { "P": "wood", "G": "glass" } } (the
+ * same letters the handbook patches read): every cell of
  * one type must then hold the same material (MaterialsSystem.SameMaterialsInGrid), and the crafted
  * stack gets those materials as its types (WriteOutput).
  */
@@ -26,7 +27,7 @@ public static class MaterialRecipes
         if (recipe == null) return new();
         return Letters.GetValue(recipe, r =>
         {
-            try { return r.Attributes?["udMaterials"].AsObject<Dictionary<string, string>>(null) ?? new(); }
+            try { return r.Attributes?["udHandbookMaterials"].AsObject<Dictionary<string, string>>(null) ?? new(); }
             catch (Exception) { return new(); }
         });
     }

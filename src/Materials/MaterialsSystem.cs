@@ -20,6 +20,7 @@ using Newtonsoft.Json.Linq;
 using UniversalDisplayLib.Handbook;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
@@ -43,7 +44,9 @@ public class MaterialsSystem : ModSystem
     const string HandbookHarmonyId = "universaldisplaylib.materials.handbook";
 
     ICoreAPI api;
-    Harmony handbookHarmony;
+    static Harmony handbookHarmony;
+    static int handbookUsers;
+    static readonly object gate = new();
     readonly Dictionary<string, List<Material>> byType = new();
     readonly Dictionary<string, List<Material>> byItem = new();
     readonly ConditionalWeakTable<CollectibleObject, object> sectioned = new();
@@ -62,9 +65,17 @@ public class MaterialsSystem : ModSystem
     public override void StartClientSide(ICoreClientAPI capi)
     {
         MaterialTextures.Clear();
-        // The "Can be made with" section goes through the handbook groups' sections.
-        HandbookGroups.Apply(capi, "universaldisplaylib.handbookgroups");
-        handbookHarmony = new Harmony(HandbookHarmonyId);
+        // The patches are global: made by the first client of the process, taken off by the last.
+        lock (gate)
+        {
+            if (handbookUsers++ > 0) return;
+            handbookHarmony = new Harmony(HandbookHarmonyId);
+            PatchHandbook();
+        }
+    }
+
+    static void PatchHandbook()
+    {
         var slideshow = AccessTools.GetDeclaredConstructors(typeof(SlideshowGridRecipeTextComponent))
             .FirstOrDefault(c => c.GetParameters().Any(p => p.ParameterType == typeof(GridRecipe[])));
         handbookHarmony.Patch(slideshow,
@@ -89,9 +100,11 @@ public class MaterialsSystem : ModSystem
     public override void Dispose()
     {
         SameMaterialsPatch.Remove();
-        handbookHarmony?.UnpatchAll(HandbookHarmonyId);
-        handbookHarmony = null;
-        if (api?.Side == EnumAppSide.Client) MaterialTextures.Clear();
+        if (api?.Side == EnumAppSide.Client)
+        {
+            MaterialTextures.Clear();
+            lock (gate) if (handbookUsers > 0 && --handbookUsers == 0) { handbookHarmony?.UnpatchAll(HandbookHarmonyId); handbookHarmony = null; }
+        }
         if (Instance == this) Instance = null;
     }
 
@@ -266,19 +279,18 @@ public class MaterialsSystem : ModSystem
     }
 
     /// <summary>
-    /// Once per block with materials, a "Can be made with" section naming where its materials come
-    /// from, shown only when some come from mods.
+    /// Once per block with materials, a "Can be made with" section in its handbook text naming where
+    /// its materials come from, shown only when some come from mods.
     /// </summary>
     public void AddModsSection(ICoreClientAPI capi, CollectibleBehaviorHandbookTextAndExtraInfo handbook, CollectibleObject collectible)
     {
         var slots = (collectible as Block)?.GetBehavior<BlockBehaviorMaterials>()?.Slots;
-        if (slots == null || slots.Count == 0 || sectioned.TryGetValue(collectible, out _)) return;
+        if (handbook == null || slots == null || slots.Count == 0 || sectioned.TryGetValue(collectible, out _)) return;
         sectioned.Add(collectible, null);
-        var domain = collectible.Code?.Domain;
-        HandbookGroups.AddMadeWith(collectible, _ =>
-        {
-            var sources = slots.Keys.SelectMany(type => MaterialsOf(type, domain)).Select(m => m.Source).Distinct().ToList();
-            return sources.Any(s => s != "game") ? sources : Enumerable.Empty<string>();
-        });
+        var sources = slots.Keys.SelectMany(type => MaterialsOf(type, collectible.Code?.Domain)).Select(m => m.Source).Distinct().ToList();
+        if (!sources.Any(s => s != "game")) return;
+        var title = Lang.HasTranslation("universaldisplaylib:handbook-mods-title") ? Lang.Get("universaldisplaylib:handbook-mods-title") : "Can be made with";
+        handbook.ExtraHandBookSections = (handbook.ExtraHandBookSections ?? Array.Empty<ExtraHandbookSection>())
+            .Append(new ExtraHandbookSection { Title = title, Text = HandbookGroups.SourcesText(capi, sources, "universaldisplaylib") }).ToArray();
     }
 }

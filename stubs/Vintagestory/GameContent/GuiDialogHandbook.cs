@@ -15,6 +15,7 @@ namespace Vintagestory.GameContent
         protected Dictionary<string, int> pageNumberByPageCode = new Dictionary<string, int>();
         readonly Func<List<GuiHandbookPage>> createPages;
         public int PageLoads;
+        public List<object> PageText;
 
         public GuiDialogHandbook(ICoreClientAPI capi, Func<List<GuiHandbookPage>> createPages) : base(capi)
         {
@@ -22,6 +23,9 @@ namespace Vintagestory.GameContent
         }
 
         public override string ToggleKeyCombinationCode => "handbook";
+
+        // Opening the handbook builds its pages (the game has them ready by then).
+        public override void OnGuiOpened() => _ = Pages;
 
         public GuiHandbookPage CurrentPage => browseHistory.Count > 0 ? browseHistory.Peek().Page : null;
 
@@ -50,6 +54,10 @@ namespace Vintagestory.GameContent
             return true;
         }
 
-        public void ReloadPage() => PageLoads++;
+        public void ReloadPage()
+        {
+            PageLoads++;
+            PageText = CurrentPage?.ComposePage(capi);
+        }
     }
 }

@@ -6,7 +6,7 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.GameContent
 {
-    // One handbook page per item stack: its code is "item-..." or "block-..." and its search text the stack's name.
+    // One handbook page per item stack: its code is "item-..." or "block-..." (and an attributes hash) and its search text the stack's name.
     public partial class GuiHandbookItemStackPage : GuiHandbookPage
     {
         public ItemStack Stack;
@@ -23,7 +23,9 @@ namespace Vintagestory.GameContent
             TextCacheAll = TextCacheTitle;
         }
 
-        public static string PageCodeForStack(ItemStack stack) => (stack.Class == EnumItemClass.Block ? "block" : "item") + "-" + stack.Collectible.Code;
+        // Stacks of one collectible with attributes get codes of their own.
+        public static string PageCodeForStack(ItemStack stack) => (stack.Class == EnumItemClass.Block ? "block" : "item") + "-" + stack.Collectible.Code
+            + (stack.Attributes?.Count > 0 ? "-" + (uint)stack.Attributes.ToJsonToken().GetHashCode() : "");
 
         public override string PageCode => PageCodeForStack(Stack);
 
@@ -31,6 +33,13 @@ namespace Vintagestory.GameContent
         {
             dummySlot.Itemstack = Stack;
             capi.Render.RenderItemstackToGui(dummySlot, x + cellHeight / 2, y + cellHeight / 2, 100, (float)cellHeight / 2, -1, true, false, false);
+        }
+
+        // The page's text as the dialog shows it: name, "Created by" recipes, extra sections.
+        public override List<object> ComposePage(ICoreClientAPI capi)
+        {
+            dummySlot.Itemstack = Stack;
+            return Stack.Collectible.GetBehavior<CollectibleBehaviorHandbookTextAndExtraInfo>()?.GetHandbookInfo(dummySlot, capi, Array.Empty<ItemStack>()) ?? new List<object>();
         }
 
         public override void Dispose()

@@ -10,6 +10,7 @@ namespace Vintagestory.GameContent
         public abstract string PageCode { get; }
         public virtual bool IsDuplicate => false;
         public abstract void RenderListEntryTo(ICoreClientAPI capi, float dt, double x, double y, double cellWidth, double cellHeight);
+        public virtual List<object> ComposePage(ICoreClientAPI capi) => new List<object>();
         public virtual void Dispose() { }
     }
 }

@@ -32,7 +32,7 @@ namespace Vintagestory.GameContent
             this.positionProvider = positionProvider;
             if (hooked != null) hooked.OnAcquireTransitionSpeed -= OnAcquireTransitionSpeed;
             hooked = inventorySupplier();
-            hooked.OnAcquireTransitionSpeed += OnAcquireTransitionSpeed;
+            if (hooked != null) hooked.OnAcquireTransitionSpeed += OnAcquireTransitionSpeed;
         }
 
         public void ReloadRoom()

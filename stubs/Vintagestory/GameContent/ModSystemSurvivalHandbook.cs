@@ -22,6 +22,13 @@ namespace Vintagestory.GameContent
             dialog = new GuiDialogHandbook(api, onCreatePagesAsync);
         }
 
+        // Every collectible tells its handbook text through this behaviour.
+        public override void AssetsFinalize(ICoreAPI api)
+        {
+            foreach (var c in capi.World.Collectibles.Where(c => c.GetBehavior<CollectibleBehaviorHandbookTextAndExtraInfo>() == null))
+                c.CollectibleBehaviors = c.CollectibleBehaviors.Append(new CollectibleBehaviorHandbookTextAndExtraInfo(c)).ToArray();
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected List<GuiHandbookPage> onCreatePagesAsync()
         {

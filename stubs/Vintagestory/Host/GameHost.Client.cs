@@ -41,7 +41,8 @@ namespace Vintagestory.Host
                 var block = ClientWorld.BlockAccessor.GetBlock(pos);
                 bool drawn = ClientWorld.BlockAccessor.GetBlockEntity(pos)?.OnTesselation(pool, Client.Tesselator) == true;
                 if (!drawn && block.Id != 0) pool.AddMeshData(Client.Tesselator.GetDefaultBlockMesh(block));
-                BlockMeshes[pos] = pool;
+                if (pool.Meshes.Count > 0) BlockMeshes[pos] = pool;
+                else BlockMeshes.Remove(pos);
             }, "redraw");
         }
 
@@ -77,10 +78,12 @@ namespace Vintagestory.Host
             return consumed;
         }
 
-        // One wheel turn of delta notches; returns whether a handler took it.
+        // One wheel turn of delta notches; returns whether a handler took it. Unhandled, it scrolls the hotbar (slots 0-9,
+        // up goes left) as the game does.
         public bool Wheel(int delta)
         {
             bool handled = Client.ClientEvents.TriggerMouseWheel(new MouseWheelEventArgs { delta = delta, deltaPrecise = delta });
+            if (!handled && delta != 0) SelectHotbarSlot(((ActiveSlot - delta) % 10 + 10) % 10);
             Pump();
             return handled;
         }

@@ -191,8 +191,16 @@ namespace Vintagestory.Host
         // Asset codes without a domain take the file's; sounds are named by "sounds/"-less paths.
         static JsonSerializer Serializer(string domain) => JsonSerializer.Create(new JsonSerializerSettings
         {
-            Converters = { new LocationConverter(domain), new SoundConverter(domain) }
+            Converters = { new LocationConverter(domain), new SoundConverter(domain), new JsonObjectConverter() }
         });
+
+        // Attributes (of recipes and their ingredients) are kept as the JSON they were written as.
+        class JsonObjectConverter : JsonConverter<JsonObject>
+        {
+            public override JsonObject ReadJson(JsonReader reader, Type objectType, JsonObject existingValue, bool hasExistingValue, JsonSerializer serializer)
+                => new JsonObject(JToken.Load(reader));
+            public override void WriteJson(JsonWriter writer, JsonObject value, JsonSerializer serializer) => value?.Token?.WriteTo(writer);
+        }
 
         class LocationConverter : JsonConverter<AssetLocation>
         {

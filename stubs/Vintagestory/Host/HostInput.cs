@@ -33,16 +33,17 @@ namespace Vintagestory.Host
 
         public bool IsHeld(params GlKeys[] keys) => keys.Any(k => KeyboardKeyState[(int)k]);
 
-        // Key down: the state is set, then the first hotkey whose mapping is this key with exactly the held modifiers
-        // (the pressed key itself not counted as one) and whose handler consumes it. Returns whether one did.
+        // Key down: the state is set, then the hotkeys whose mapping is this key and whose modifiers are all held (the
+        // pressed key itself not counted as one; extra held modifiers allowed, exact matches tried first) get it until a
+        // handler consumes it. Returns whether one did.
         public bool KeyDown(GlKeys key)
         {
             bool ctrl = IsHeld(GlKeys.ControlLeft, GlKeys.ControlRight), alt = IsHeld(GlKeys.AltLeft, GlKeys.AltRight), shift = IsHeld(GlKeys.ShiftLeft, GlKeys.ShiftRight);
             KeyboardKeyState[(int)key] = true;
-            foreach (var hotKey in HotKeys.Values.ToList())
+            foreach (var hotKey in HotKeys.Values.OrderBy(h => h.CurrentMapping.Ctrl == ctrl && h.CurrentMapping.Alt == alt && h.CurrentMapping.Shift == shift ? 0 : 1).ToList())
             {
                 var m = hotKey.CurrentMapping;
-                if (m.KeyCode == (int)key && m.Ctrl == ctrl && m.Alt == alt && m.Shift == shift && hotKey.Handler?.Invoke(m) == true) return true;
+                if (m.KeyCode == (int)key && (!m.Ctrl || ctrl) && (!m.Alt || alt) && (!m.Shift || shift) && hotKey.Handler?.Invoke(m) == true) return true;
             }
             return false;
         }

@@ -13,7 +13,7 @@ namespace Vintagestory.Host
 {
     public partial class HostTesselator : ITesselatorAPI, ITesselatorManager
     {
-        // Box corners (x*4 + y*2 + z) of each face (north, east, south west, up, down): top-left, top-right,
+        // Box corners (x*4 + y*2 + z) of each face (north, east, south, west, up, down): top-left, top-right,
         // bottom-right, bottom-left as seen from outside, matching the face's uv corners (u1,v1) (u2,v1) (u2,v2) (u1,v2).
         static readonly int[][] FaceCorners = { new[] { 6, 2, 0, 4 }, new[] { 7, 6, 4, 5 }, new[] { 3, 7, 5, 1 }, new[] { 2, 3, 1, 0 }, new[] { 2, 6, 7, 3 }, new[] { 1, 5, 4, 0 } };
         readonly ClientApi capi;

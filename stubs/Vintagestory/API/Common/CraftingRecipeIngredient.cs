@@ -22,6 +22,7 @@ namespace Vintagestory.API.Common
 
         public bool Resolve(IWorldAccessor resolver, string sourceForErrorLogging)
         {
+            if (Code?.Path.Contains('*') == true) MatchingType = EnumRecipeMatchType.Wildcard;
             if (MatchingType != EnumRecipeMatchType.Exact) return true;
             CollectibleObject collectible = Type == EnumItemClass.Block ? resolver.GetBlock(Code) : resolver.GetItem(Code);
             if (collectible == null)
@@ -30,7 +31,24 @@ namespace Vintagestory.API.Common
                 return false;
             }
             resolvedItemStack = new ItemStack(collectible, Quantity);
+            if (Attributes?.Token is Newtonsoft.Json.Linq.JObject attributes) resolvedItemStack.Attributes = (ITreeAttribute)Attribute(attributes);
             return true;
+        }
+
+        // A JSON value as a stack attribute: objects become trees, strings, whole numbers, numbers and booleans scalars.
+        static IAttribute Attribute(Newtonsoft.Json.Linq.JToken token)
+        {
+            if (token is not Newtonsoft.Json.Linq.JObject obj)
+                return token.Type switch
+                {
+                    Newtonsoft.Json.Linq.JTokenType.Integer => new IntAttribute((int)token),
+                    Newtonsoft.Json.Linq.JTokenType.Float => new FloatAttribute((float)token),
+                    Newtonsoft.Json.Linq.JTokenType.Boolean => new BoolAttribute((bool)token),
+                    _ => new StringAttribute((string)token),
+                };
+            var tree = new TreeAttribute();
+            foreach (var p in obj.Properties()) tree[p.Name] = Attribute(p.Value);
+            return tree;
         }
 
         public bool SatisfiesAsIngredient(ItemStack inputStack, bool checkStacksize = true)

@@ -86,19 +86,18 @@ public class BlockAutoBoxesFiller : Block
         return owner == null || world.BlockAccessor.GetBlock(owner) is BlockAutoBoxesFiller ? null : owner;
     }
 
-    public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+    /// <summary>The aim handed to its owner; null when it stays on this filler or lands on another.</summary>
+    static BlockSelection Forwarded(IBlockAccessor ba, BlockSelection sel)
     {
-        var to = ToOwner(world.BlockAccessor, blockSel);
-        if (to?.Position == null || to.Position.Equals(blockSel.Position) || world.BlockAccessor.GetBlock(to.Position) is BlockAutoBoxesFiller) return false;
-        return world.BlockAccessor.GetBlock(to.Position).OnBlockInteractStart(world, byPlayer, to);
+        var to = ToOwner(ba, sel);
+        return to?.Position == null || to.Position.Equals(sel.Position) || ba.GetBlock(to.Position) is BlockAutoBoxesFiller ? null : to;
     }
 
+    public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        => Forwarded(world.BlockAccessor, blockSel) is { } to && world.BlockAccessor.GetBlock(to.Position).OnBlockInteractStart(world, byPlayer, to);
+
     public override WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer)
-    {
-        var to = ToOwner(world.BlockAccessor, selection);
-        if (to?.Position == null || to.Position.Equals(selection.Position) || world.BlockAccessor.GetBlock(to.Position) is BlockAutoBoxesFiller) return [];
-        return world.BlockAccessor.GetBlock(to.Position).GetPlacedBlockInteractionHelp(world, to, forPlayer);
-    }
+        => Forwarded(world.BlockAccessor, selection) is { } to ? world.BlockAccessor.GetBlock(to.Position).GetPlacedBlockInteractionHelp(world, to, forPlayer) : [];
 
     public override string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
         => OwnerFor(world, pos, forPlayer) is { } owner ? world.BlockAccessor.GetBlock(owner).GetPlacedBlockInfo(world, owner, forPlayer) : "";

@@ -124,7 +124,7 @@ public partial class BlockBehaviorDisplaySurfaces
         return typed.Length > 0 ? code + "|" + typed : code;
     }
 
-    static Size3f SizeOverrideFor(ItemSlot slot) => OverrideFor(SizeOverrides, slot);
+    internal static Size3f SizeOverrideFor(ItemSlot slot) => OverrideFor(SizeOverrides, slot);
 
     /// <summary>The typed key's entry first, then the plain code's.</summary>
     static T OverrideFor<T>(ConcurrentDictionary<string, T> overrides, ItemSlot slot) where T : class

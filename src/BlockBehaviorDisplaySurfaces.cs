@@ -18,9 +18,7 @@
  *       "height": 8,                        replaces the size's height (e.g. for a flat marker element)
  *       "category": "windowdisplay",        this surface's category
  *       "facingDeg": 0,                     the surface's own turn, added to item turns
- *       "rotation": [0, 0, 90], "origin": [8, 8, 8]   rest pose for a surface without an element
- *       "grid": [2, 2],                     fixed cells (columns, rows) instead of the fine grid
- *       "pads": [[0, 0, 8, 8], ...]         explicit pads [x1, z1, x2, z2] in surface voxels
+ *       "rotation": [0, 0, 90],             rest pose for a surface without an element (about the block centre)
  *   } ]
  *   "frameBoxGroups": [ {                   openable parts, group i is pane i (FrameBoxGroup fields):
  *       "closedFrameBox": {"x1":0,"y1":0,"z1":0,"x2":1,"y2":1,"z2":0.125}, "openFrameBox", "staticFrameBoxes",
@@ -97,17 +95,12 @@ public partial class BlockBehaviorDisplaySurfaces : BlockBehavior
                 ElementName = s["element"].AsString(null),
                 DisplayCategory = s["category"].AsString(category),
                 FacingRotationDeg = s["facingDeg"].AsFloat(0),
-                Grid = s["grid"].AsArray<int>(null),
-                Pads = s["pads"].AsArray<float[]>(null),
             };
             if (pos is { Length: 3 }) surface.VoxelPosition = new Vec3f(pos[0], pos[1], pos[2]);
             if (size is { Length: 3 }) surface.Size = new Size3i(size[0], size[1], size[2]);
             if (s["height"].Exists) surface.Size.Height = s["height"].AsInt();
             var rotation = s["rotation"].AsArray<float>(null);
-            if (rotation is { Length: 3 } && rotation.Any(r => r != 0))
-            {
-                surface.RestPose = PoseAbout(s["origin"].AsArray<float>(null) ?? new[] { 8f, 8f, 8f }, rotation);
-            }
+            if (rotation is { Length: 3 } && rotation.Any(r => r != 0)) surface.RestPose = PoseAbout(rotation);
             if (surface.ElementName != null) surface.ParentNames = new[] { surface.ElementName };
             list.Add(surface);
         }
@@ -231,10 +224,9 @@ public partial class BlockBehaviorDisplaySurfaces : BlockBehavior
     }
 
     /// <summary>
-    /// A surface's pads at its floor, zero high. On the fine grid each pad surrounds one grid
-    /// point (step apart, 0 to the size) and is clipped to the surface; its id names that point,
-    /// which is where an item placed there is centred. Fixed cells and explicit pads are named by
-    /// their centres.
+    /// A surface's pads at its floor, zero high. Each pad surrounds one grid point (step apart, 0
+    /// to the size) and is clipped to the surface; its id names that point, which is where an item
+    /// placed there is centred.
     /// </summary>
     static CuboidfWithId[] PadsOf(DisplaySurface s, float step)
     {
@@ -248,28 +240,13 @@ public partial class BlockBehaviorDisplaySurfaces : BlockBehavior
             { Id = DisplaySlotId.Encode(s.Index, x, z, 0) });
         }
         float w = s.Size.Width, l = s.Size.Length;
-        if (s.Pads != null)
-        {
-            foreach (var p in s.Pads)
-                if (p is { Length: 4 }) Add(p[0], p[1], p[2], p[3], (p[0] + p[2]) / 2f, (p[1] + p[3]) / 2f);
-        }
-        else if (s.Grid is { Length: 2 } && s.Grid[0] > 0 && s.Grid[1] > 0)
-        {
-            float cw = w / s.Grid[0], cl = l / s.Grid[1];
-            for (int i = 0; i < s.Grid[0]; i++)
-                for (int j = 0; j < s.Grid[1]; j++)
-                    Add(i * cw, j * cl, (i + 1) * cw, (j + 1) * cl, (i + 0.5f) * cw, (j + 0.5f) * cl);
-        }
-        else
-        {
-            int nx = (int)Math.Floor(w / step), nz = (int)Math.Floor(l / step);
-            for (int i = 0; i <= nx; i++)
-                for (int j = 0; j <= nz; j++)
-                {
-                    float x = i * step, z = j * step;
-                    Add(Math.Max(0, x - step / 2), Math.Max(0, z - step / 2), Math.Min(w, x + step / 2), Math.Min(l, z + step / 2), x, z);
-                }
-        }
+        int nx = (int)Math.Floor(w / step), nz = (int)Math.Floor(l / step);
+        for (int i = 0; i <= nx; i++)
+            for (int j = 0; j <= nz; j++)
+            {
+                float x = i * step, z = j * step;
+                Add(Math.Max(0, x - step / 2), Math.Max(0, z - step / 2), Math.Min(w, x + step / 2), Math.Min(l, z + step / 2), x, z);
+            }
         return list.ToArray();
     }
 
@@ -287,14 +264,14 @@ public partial class BlockBehaviorDisplaySurfaces : BlockBehavior
     }
 
     /// <summary>
-    /// A rest pose turning about an origin (voxels) by X, then Y, then Z degrees, column-major in
+    /// A rest pose turning about the block centre by X, then Y, then Z degrees, column-major in
     /// block units, the order the shape's element rotations use.
     /// </summary>
-    static float[] PoseAbout(float[] origin, float[] deg)
+    static float[] PoseAbout(float[] deg)
     {
-        var m = new Matrixf().Translate(origin[0] / 16f, origin[1] / 16f, origin[2] / 16f)
+        var m = new Matrixf().Translate(0.5f, 0.5f, 0.5f)
             .RotateX(deg[0] * GameMath.DEG2RAD).RotateY(deg[1] * GameMath.DEG2RAD).RotateZ(deg[2] * GameMath.DEG2RAD)
-            .Translate(-origin[0] / 16f, -origin[1] / 16f, -origin[2] / 16f);
+            .Translate(-0.5f, -0.5f, -0.5f);
         return (float[])m.Values.Clone();
     }
 }

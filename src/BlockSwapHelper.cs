@@ -7,7 +7,6 @@
  * block now (stored items would lose their surface) or the player may not build here.
  */
 using Vintagestory.API.Common;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
 namespace UniversalDisplayLib;
@@ -28,17 +27,12 @@ public static class BlockSwapHelper
         // The client only reports the click as handled; the server swaps and sends the result.
         if (world.Side != EnumAppSide.Server) return true;
 
-        ITreeAttribute tree = new TreeAttribute();
-        display.ToTreeAttributes(tree);
-        var ba = world.GetBlockAccessor(false, true, false, false);
-        ba.ExchangeBlock(target.Id, pos);
-        // The exchange keeps the entity; should a new one stand there, it takes the saved state.
-        var now = ba.GetBlockEntity(pos) as BEUniversalDisplay ?? display;
-        if (now != display) now.FromTreeAttributes(tree, world);
-        now.ClampPaneStatesToBlock();
-        now.RefreshAfterSwap();
-        now.AutoBoxesAngleChanged();
-        now.MarkDirty(true);
+        // The exchange keeps the block entity, and with it the stored items and pane states.
+        world.GetBlockAccessor(false, true, false, false).ExchangeBlock(target.Id, pos);
+        display.ClampPaneStatesToBlock();
+        display.RefreshAfterSwap();
+        display.AutoBoxesAngleChanged();
+        display.MarkDirty(true);
         return true;
     }
 }

@@ -33,9 +33,6 @@ public sealed class DisplaySoundHandler : IDisposable
     static readonly Dictionary<string, SharedLoop> shared = new();
     static readonly HashSet<DisplaySoundHandler> live = new();
 
-    /// <summary>The shared loops now loaded and playing, by sound code (for a run to look at).</summary>
-    public static IReadOnlyCollection<string> PlayingLoops => shared.Where(e => e.Value.Sound != null).Select(e => e.Key).ToArray();
-
     public DisplaySoundHandler(BEUniversalDisplay be, ICoreClientAPI capi)
     {
         this.be = be;
@@ -76,10 +73,7 @@ public sealed class DisplaySoundHandler : IDisposable
         if (!disposed) Advance(capi);
     }
 
-    public void FadeSharedSoundsToCurrentTarget()
-    {
-        if (!disposed) Advance(capi);
-    }
+    public void FadeSharedSoundsToCurrentTarget() => Tick();
 
     public void Dispose()
     {

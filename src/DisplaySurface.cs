@@ -35,10 +35,6 @@ public class DisplaySurface
     public float[] OpenRestPose;
     /// <summary>The pane whose animation carries this surface, or -1.</summary>
     public int MovingPane = -1;
-    /// <summary>Fixed cells (columns along X, rows along Z) instead of the fine placement grid; null for the fine grid.</summary>
-    public int[] Grid;
-    /// <summary>Explicit pads as [x1, z1, x2, z2] in surface voxels; null when the grid decides.</summary>
-    public float[][] Pads;
 
     /// <summary>Rides on a pane: its items move with that pane's animation.</summary>
     public bool IsMoving => MovingPane >= 0 && OpenPose != null;

@@ -68,7 +68,8 @@ public sealed class GuiDialogItemTuner : GuiDialog
         // A copy of the stack outside the player's inventory: its size is read without the pending
         // placement scale, and later resets read the same item whatever the hand holds then.
         var copy = new ItemSlot(null) { Itemstack = slot.Itemstack.Clone() };
-        var attributes = Attributes(copy);
+        // The item as a shelf sees it (a "windowdisplay" entry stands in for a missing "shelf" one), unscaled and untilted.
+        var attributes = BlockBehaviorDisplaySurfaces.GetUntiltedDisplayableAttributes(copy, "shelf");
         if (attributes?.Size == null) return;
         Key = BlockBehaviorDisplaySurfaces.OverrideKeyOf(copy);
         itemName = copy.Itemstack.GetName();
@@ -81,10 +82,6 @@ public sealed class GuiDialogItemTuner : GuiDialog
             Origin = t?.Origin?.Clone(), ScaleXYZ = t?.ScaleXYZ?.Clone(),
         }.EnsureDefaultValues();
     }
-
-    /// <summary>The item as a shelf sees it (a "windowdisplay" entry stands in for a missing "shelf" one), unscaled and untilted.</summary>
-    static Vintagestory.GameContent.DisplayableAttributes Attributes(ItemSlot slot)
-        => BlockBehaviorDisplaySurfaces.GetUntiltedDisplayableAttributes(slot, "shelf");
 
     static ElementBounds Row(int x, int y, int w, int h) => ElementBounds.Fixed(x, y, w, h);
 

@@ -23,12 +23,6 @@ public static class TuningFiles
     /// <summary>True while size edits exist that the file does not hold yet.</summary>
     public static bool SizesDirty;
 
-    /// <summary>Transform edits recorded since the session started.</summary>
-    public static int TransformEdits { get; private set; }
-
-    /// <summary>Set once the file has been read (or made) this session, so it is read only once.</summary>
-    static bool ensured;
-
     /// <summary>What the file holds; keys are item override keys, sizes are [width, height, length].</summary>
     public sealed class Tuning
     {
@@ -36,12 +30,7 @@ public static class TuningFiles
         public Dictionary<string, ModelTransform> Transforms = new();
     }
 
-    public static void ResetSession()
-    {
-        SizesDirty = false;
-        TransformEdits = 0;
-        ensured = false;
-    }
+    public static void ResetSession() => SizesDirty = false;
 
     /// <summary>
     /// Reads the file into SizeOverrides and TransformOverrides, or writes an empty file when there is
@@ -49,8 +38,7 @@ public static class TuningFiles
     /// </summary>
     public static void EnsureFile(ICoreAPI api)
     {
-        if (ensured || api == null) return;
-        ensured = true;
+        if (api == null) return;
         Tuning tuning;
         try { tuning = api.LoadModConfig<Tuning>(File); }
         catch (Exception e)
@@ -85,11 +73,7 @@ public static class TuningFiles
     }
 
     /// <summary>A transform edit (tuner or transform editor) is written to the file at once.</summary>
-    public static void RecordTransformEdit(ICoreAPI api)
-    {
-        TransformEdits++;
-        Save(api, false);
-    }
+    public static void RecordTransformEdit(ICoreAPI api) => Save(api, false);
 
     /// <summary>
     /// Writes every size and transform override to the file; with announce, the player is told

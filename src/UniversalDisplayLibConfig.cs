@@ -1,15 +1,15 @@
+/*
+ * The mod's settings, read from (and first written to) universaldisplaylib.json in the mod config
+ * folder. Fields hold what the file says; the *Value properties give the clamped form. The server
+ * rules (height limit, precise placement, overlap, room-safe opening, size range, covered-window
+ * weather) are pushed to players by the server; the rest is each side's own.
+ */
 using System;
 using Newtonsoft.Json;
 using Vintagestory.API.Common;
 
 namespace UniversalDisplayLib;
 
-/// <summary>
-/// The mod's settings, read from (and first written to) universaldisplaylib.json in the mod
-/// config folder. Fields hold what the file says; the *Value properties give the clamped form.
-/// The server rules (height limit, precise placement, overlap, room-safe opening, size range,
-/// covered-window weather) are pushed to players by the server; the rest is each side's own.
-/// </summary>
 public class UniversalDisplayLibConfig
 {
     const string File = "universaldisplaylib.json";

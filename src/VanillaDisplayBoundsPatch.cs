@@ -26,9 +26,6 @@ public static class VanillaDisplayBoundsPatch
     static readonly MethodInfo Copy = AccessTools.Method(typeof(object), "MemberwiseClone");
     static Harmony harmony;
 
-    /// <summary>The game methods hooked by the last Apply; empty when none are.</summary>
-    public static IReadOnlyList<MethodBase> Hooked { get; private set; } = Array.Empty<MethodBase>();
-
     public static void Apply(ICoreClientAPI capi)
     {
         if (harmony != null) return;
@@ -44,15 +41,12 @@ public static class VanillaDisplayBoundsPatch
         if (!SafePatch.Group(patcher, capi.Logger, "tuned item sizes on the game's own displays",
                 "those displays keep the declared item sizes", hooks)) return;
         harmony = patcher;
-        Hooked = targets;
     }
 
     public static void Remove()
     {
-        if (harmony == null) return;
-        try { harmony.UnpatchAll(HarmonyId); } catch (Exception) { }
+        harmony?.UnpatchAll(HarmonyId);
         harmony = null;
-        Hooked = Array.Empty<MethodBase>();
     }
 
     /// <summary>
@@ -77,21 +71,10 @@ public static class VanillaDisplayBoundsPatch
     {
         if (__result == null || BlockBehaviorDisplaySurfaces.SizeOverrides.IsEmpty) return;
         var stack = __args?.Select(a => a as ItemStack ?? (a as ItemSlot)?.Itemstack).FirstOrDefault(s => s != null);
-        var size = TunedSize(stack);
+        var size = stack == null ? null : BlockBehaviorDisplaySurfaces.SizeOverrideFor(new ItemSlot(null) { Itemstack = stack });
         if (size == null) return;
         var copy = (DisplayableAttributes)Copy.Invoke(__result, null);
         copy.Size = new Size3f(size.Width, size.Height, size.Length);
         __result = copy;
-    }
-
-    /// <summary>The tuned size of the stack's typed key, else of its plain code, as our displays look it up.</summary>
-    static Size3f TunedSize(ItemStack stack)
-    {
-        var code = stack?.Collectible?.Code?.ToString();
-        if (code == null) return null;
-        var type = stack.Attributes?.GetString("type") ?? "";
-        var overrides = BlockBehaviorDisplaySurfaces.SizeOverrides;
-        if (type.Length > 0 && overrides.TryGetValue(code + "|" + type, out var typed)) return typed;
-        return overrides.TryGetValue(code, out var plain) ? plain : null;
     }
 }

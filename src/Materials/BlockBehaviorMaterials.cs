@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
@@ -130,25 +129,6 @@ public class BlockBehaviorMaterials : BlockBehavior
     {
         handling = EnumHandling.PreventDefault;
         return new[] { StackAt(world, pos) };
-    }
-
-    public override void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
-    {
-        base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
-        AppendTypes(inSlot?.Itemstack, dsc, world);
-    }
-
-    /// <summary>One line per chosen material: the type, then the name of the material's item.</summary>
-    internal static void AppendTypes(ItemStack stack, StringBuilder dsc, IWorldAccessor world)
-    {
-        var domain = stack?.Collectible?.Code?.Domain;
-        foreach (var (type, code) in TypesOf(stack?.Attributes))
-        {
-            var item = MaterialsSystem.Instance?.Get(type, code, domain)?.Item;
-            var location = item == null ? null : new AssetLocation(item);
-            CollectibleObject named = location == null ? null : (CollectibleObject)world.GetItem(location) ?? world.GetBlock(location);
-            dsc.AppendLine(char.ToUpperInvariant(type[0]) + type[1..] + ": " + (named != null ? new ItemStack(named, 1).GetName() : code));
-        }
     }
 
     /// <summary>

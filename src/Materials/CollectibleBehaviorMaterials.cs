@@ -1,8 +1,7 @@
 /*
  * Marks an item (not a block) whose stacks carry materials: such stacks still match the handbook
- * page of the same product (MaterialsHandbookOutputPatch), and the held info names the materials.
+ * page of the same product (MaterialsHandbookOutputPatch).
  */
-using System.Text;
 using Vintagestory.API.Common;
 
 namespace UniversalDisplayLib.Materials;
@@ -10,10 +9,4 @@ namespace UniversalDisplayLib.Materials;
 public class CollectibleBehaviorMaterials : CollectibleBehavior
 {
     public CollectibleBehaviorMaterials(CollectibleObject collObj) : base(collObj) { }
-
-    public override void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
-    {
-        base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
-        BlockBehaviorMaterials.AppendTypes(inSlot?.Itemstack, dsc, world);
-    }
 }

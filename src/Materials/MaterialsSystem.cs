@@ -20,7 +20,6 @@ using Newtonsoft.Json.Linq;
 using UniversalDisplayLib.Handbook;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
-using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
@@ -65,6 +64,8 @@ public class MaterialsSystem : ModSystem
     public override void StartClientSide(ICoreClientAPI capi)
     {
         MaterialTextures.Clear();
+        // The "Can be made with" section goes through the handbook groups' sections.
+        HandbookGroups.Apply(capi, "universaldisplaylib.handbookgroups");
         // The patches are global: made by the first client of the process, taken off by the last.
         lock (gate)
         {
@@ -285,12 +286,13 @@ public class MaterialsSystem : ModSystem
     public void AddModsSection(ICoreClientAPI capi, CollectibleBehaviorHandbookTextAndExtraInfo handbook, CollectibleObject collectible)
     {
         var slots = (collectible as Block)?.GetBehavior<BlockBehaviorMaterials>()?.Slots;
-        if (handbook == null || slots == null || slots.Count == 0 || sectioned.TryGetValue(collectible, out _)) return;
+        if (slots == null || slots.Count == 0 || sectioned.TryGetValue(collectible, out _)) return;
         sectioned.Add(collectible, null);
-        var sources = slots.Keys.SelectMany(type => MaterialsOf(type, collectible.Code?.Domain)).Select(m => m.Source).Distinct().ToList();
-        if (!sources.Any(s => s != "game")) return;
-        var title = Lang.HasTranslation("universaldisplaylib:handbook-mods-title") ? Lang.Get("universaldisplaylib:handbook-mods-title") : "Can be made with";
-        handbook.ExtraHandBookSections = (handbook.ExtraHandBookSections ?? Array.Empty<ExtraHandbookSection>())
-            .Append(new ExtraHandbookSection { Title = title, Text = HandbookGroups.SourcesText(capi, sources, "universaldisplaylib") }).ToArray();
+        var domain = collectible.Code?.Domain;
+        HandbookGroups.AddMadeWith(collectible, _ =>
+        {
+            var sources = slots.Keys.SelectMany(type => MaterialsOf(type, domain)).Select(m => m.Source).Distinct().ToList();
+            return sources.Any(s => s != "game") ? sources : Enumerable.Empty<string>();
+        });
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -26,14 +25,7 @@ namespace UniversalDisplayLib.Tests
             return game;
         }
 
-        // Aims the client at a box of the shelf by its id.
-        static BlockSelection Aim(GameHost game, string id)
-        {
-            var boxes = game.ClientWorld.BlockAccessor.GetBlock(At).GetSelectionBoxes(game.ClientWorld.BlockAccessor, At);
-            int index = Array.FindIndex(boxes, b => (b as CuboidfWithId)?.Id == id);
-            Assert.True(index >= 0, "no box " + id);
-            return game.Aim = new BlockSelection { Position = At.Copy(), SelectionBoxId = id, SelectionBoxIndex = index, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0.5, 0.5) };
-        }
+        static BlockSelection Aim(GameHost game, string id) => DisplayTests.Sel(game, id, At);
 
         static void Put(GameHost game, string item, string pad)
         {
@@ -145,6 +137,10 @@ namespace UniversalDisplayLib.Tests
             string Turns() => string.Join(",", (be.customRotationDegBySlot ?? new()).OrderBy(e => e.Key).Select(e => e.Key + "=" + e.Value));
             var before = Turns();
 
+            // A turn that would push the corner item off the surface (rotate-noroom); the centre one turns (J8 above).
+            Aim(game, "p-0-2-2");
+            Wheel(game, GlKeys.ControlLeft);
+            Assert.Equal(before, Turns());
             // Farther than 12 blocks.
             game.SetPlayerPos(0.5, 1, 14);
             Aim(game, "p-0-7-7");
@@ -157,15 +153,6 @@ namespace UniversalDisplayLib.Tests
             game.Privileges.Add("useblock");
             Wheel(game, GlKeys.ControlLeft);
             Assert.Equal(before, Turns());
-            // A turn that would push the corner item off the surface (rotate-noroom).
-            game.Claims.All.Clear();
-            Aim(game, "p-0-2-2");
-            Wheel(game, GlKeys.ControlLeft);
-            Assert.Equal(before, Turns());
-            // The same wheel on the centre item is allowed.
-            Aim(game, "p-0-7-7");
-            Wheel(game, GlKeys.ControlLeft);
-            Assert.NotEqual(before, Turns());
         }
 
         [Fact]
@@ -212,6 +199,7 @@ namespace UniversalDisplayLib.Tests
             Assert.True(game.Command("/udedit").Status == EnumCommandStatus.Success);
             var tuner = game.OpenDialogs.OfType<GuiDialogItemTuner>().Single();
             Assert.Equal("udtest:smallbox", tuner.Key);
+            Assert.Contains(Lang.Get("universaldisplaylib:tuner-title"), game.GuiTexts);
             float width = Width();
             tuner.SingleComposer.GetNumberInput("width").SetValue(8f);
             game.Pump();

@@ -24,19 +24,11 @@ namespace UniversalDisplayLib.Tests
         // Another mod enabled by id: the ModSystems of its stand-in's namespace, its assets from the OtherMods output.
         static HostMod Mod(string id, Type system, string folder = null) => new HostMod { Id = id, Assembly = system.Assembly, Namespace = system.Namespace, Folder = folder };
 
-        static BlockSelection Aim(GameHost game, BlockPos pos, string id)
-        {
-            var boxes = game.ClientWorld.BlockAccessor.GetBlock(pos).GetSelectionBoxes(game.ClientWorld.BlockAccessor, pos);
-            int i = Array.FindIndex(boxes, b => (b as CuboidfWithId)?.Id == id);
-            Assert.True(i >= 0, "no box " + id);
-            return game.Aim = new BlockSelection { Position = pos.Copy(), SelectionBoxId = id, SelectionBoxIndex = i, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0.5, 0.5) };
-        }
-
         // A small box put on the shelf's middle pad lifted 8 voxels (32 Shift+wheel notches): its top reaches 4 voxels into the wall's cell.
         static void PutLifted(GameHost game)
         {
             game.GiveItem("udtest:smallbox");
-            Aim(game, Shelf, "0-7-7");
+            DisplayTests.Sel(game, "0-7-7", Shelf);
             game.KeyDown(GlKeys.ShiftLeft);
             for (int n = 0; n < 32; n++) game.Wheel(1);
             game.KeyUp(GlKeys.ShiftLeft);
@@ -56,7 +48,7 @@ namespace UniversalDisplayLib.Tests
             var guest = wall.GetSelectionBoxes(ba, Wall).OfType<CuboidfWithId>().Single(b => b.Id == "guest:0,-1,0:p-0-7-7");
             Assert.Equal((0f, 0.25f), (guest.Y1, guest.Y2));
 
-            var sel = Aim(game, Wall, guest.Id);
+            var sel = DisplayTests.Sel(game, guest.Id, Wall);
             var info = wall.GetPlacedBlockInfo(game.ClientWorld, Wall, game.Player);
             Assert.Contains("Small box", info);
             Assert.Equal(ba.GetBlock(Shelf).GetPlacedBlockInfo(game.ClientWorld, Shelf, game.Player), info);
@@ -65,7 +57,7 @@ namespace UniversalDisplayLib.Tests
             Assert.True(((BEUniversalDisplay)game.BlockEntity(Shelf)).Inventory.Empty);
 
             PutLifted(game);
-            Aim(game, Wall, guest.Id);
+            DisplayTests.Sel(game, guest.Id, Wall);
             game.Break(Wall);
             Assert.Equal("sidingwall", game.ServerWorld.BlockAccessor.GetBlock(Wall).Code.Path);
             Assert.Equal(0, game.ServerWorld.BlockAccessor.GetBlock(Shelf).Id);
@@ -85,15 +77,7 @@ namespace UniversalDisplayLib.Tests
             game.SetPlayerPos(10.5, 6, 12.5);
             game.Block("udtest:chiseled").LightAbsorption = 3; // chiselled from a material that absorbs light
             BlockPos lamp = Shelf, plain = Shelf.AddCopy(4, 0, 0);
-            foreach (var pos in new[] { lamp, plain })
-            {
-                game.PlaceBlock("udtest:chiseled", pos);
-                var be = (BlockEntityChisel)game.BlockEntity(pos);
-                be.BlockIds.Add(game.Block("udtest:cube").Id);
-                for (int x = 0; x < 16; x++) for (int y = 0; y < 8; y++) for (int z = 0; z < 16; z++) be.SetVoxel(x, y, z, 0);
-                be.MarkDirty(true);
-                game.Pump();
-            }
+            foreach (var pos in new[] { lamp, plain }) OptionalDisplayTests.Chiseled(game, pos, 8);
             game.GiveItem("udtest:glowstone");
             game.Aim = new BlockSelection { Position = lamp.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0.5, 0.5) };
             Assert.Equal(EnumCommandStatus.Success, game.Command("/chiseledblockdisplay test", EnumAppSide.Server).Status);

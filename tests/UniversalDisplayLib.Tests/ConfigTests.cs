@@ -11,7 +11,7 @@ namespace UniversalDisplayLib.Tests
     {
         const string SavedEvent = "configlib:universaldisplaylib:config-saved";
 
-        static void WriteConfig(GameHost game, string json) => File.WriteAllText(Path.Combine(game.ConfigFolder, "universaldisplaylib.json"), json);
+        internal static void WriteConfig(GameHost game, string json) => File.WriteAllText(Path.Combine(game.ConfigFolder, "universaldisplaylib.json"), json);
 
         static int Pushes(GameHost game) => game.LogLines.Count(l => l.Contains("Server VerboseDebug] [net] Server sends PlacementLimitsPacket"));
 

@@ -18,7 +18,7 @@ namespace UniversalDisplayLib.Tests
             => game.ClientWorld.BlockAccessor.GetBlock(pos ?? At).GetSelectionBoxes(game.ClientWorld.BlockAccessor, pos ?? At).Select(b => (b as CuboidfWithId)?.Id).ToArray();
 
         // The player's aim on the client's box with this id (pad "0-x-z", item "p-...", a filler's "guest:..."), hitting its top centre.
-        static BlockSelection Sel(GameHost game, string id, BlockPos pos = null)
+        internal static BlockSelection Sel(GameHost game, string id, BlockPos pos = null)
         {
             pos ??= At;
             var boxes = game.ClientWorld.BlockAccessor.GetBlock(pos).GetSelectionBoxes(game.ClientWorld.BlockAccessor, pos);
@@ -49,17 +49,14 @@ namespace UniversalDisplayLib.Tests
         }
 
         [Fact]
-        public void J4_put_stores_one_item_in_the_pad_slot_with_the_pending_turn()
+        public void J4_put_stores_one_item_in_the_pad_slot_with_sound_and_audit_line()
         {
             using var game = TestGame.Start();
             game.PlaceBlock("udtest:shelf", At);
-            game.SetPlayerPos(10.5, 5, 12.5);
             game.GiveItem("udtest:smallbox", 3);
-            Wheel(game, "0-4-4", GlKeys.ControlLeft);
-            Assert.True(game.Interact(Sel(game, "0-4-4")));
+            Assert.True(game.Interact(Sel(game, "0-4-4")));   // the pending turn it carries: AdjustTests.J7
             Assert.Equal("udtest:smallbox", Slot(game, "0-4-4").Itemstack?.Collectible.Code.ToString());
             Assert.Equal((1, 2), (Slot(game, "0-4-4").StackSize, Held(game).StackSize));
-            Assert.Equal(15f, Be(game).customRotationDegBySlot["0-4-4"]);
             Assert.Contains(game.Sounds, s => s.Side == EnumAppSide.Server);
             Assert.Contains(game.LogLines, l => l.Contains("[Server Audit] Player put 1xudtest:smallbox into window storage at 10, 5, 10, slot 0-4-4."));
         }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using UniversalDisplayLib.Handbook;
 using Vintagestory.API.Common;
@@ -8,7 +7,6 @@ using Xunit;
 
 namespace UniversalDisplayLib.Tests
 {
-    [Collection("Patched")]
     public class HandbookTests
     {
         // Another mod groups the gem's stacks (a plain one and two colours) under one page; the game then opens its handbook.

@@ -9,11 +9,6 @@ using Xunit;
 
 namespace UniversalDisplayLib.Tests
 {
-    // Harmony patches and the material texture caches are process-wide: these games run alone.
-    [CollectionDefinition("Patched", DisableParallelization = true)]
-    public class PatchedCollection { }
-
-    [Collection("Patched")]
     public class MaterialsTests
     {
         static ItemStack Bench(GameHost game, EnumAppSide side, params (string type, string code)[] types)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UniversalDisplayLib;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
@@ -169,12 +168,12 @@ namespace UniversalDisplayLib.Tests
             using var game = Shelf();
             Put(game, "udtest:orb", "0-6-6");
             Put(game, "udtest:smallbox", "p-0-6-6");
-            // The box above the orb floats: first at rest plus the orb's levitateRiseVoxels (3), later bobbing and turning.
-            float[] Hover() { game.RenderFrame(0.7f); return Assert.Single(game.Client.Render.Rendered, r => r.Stage == EnumRenderStage.Opaque).ModelMatrix.ToArray(); }
-            Assert.Equal(At.Y - 6.6f + (8 + 4 + 3) / 16f, Hover()[13], 0.001f);
+            // The box above the orb floats: at rest plus the orb's levitateRiseVoxels (3), later bobbing and turning. Checked 2 s in,
+            // a whole bob period, where it sits there whether it eased up (placed over 1.5 s of real time after the display's first tick) or not.
+            float[] Hover(float dt = 0.7f) { game.RenderFrame(dt); return Assert.Single(game.Client.Render.Rendered, r => r.Stage == EnumRenderStage.Opaque).ModelMatrix.ToArray(); }
+            Assert.Equal(At.Y - 6.6f + (8 + 4 + 3) / 16f, Hover(2f)[13], 0.001f);
             for (int i = 0; i < 5; i++) Hover();
-            var later = Hover();
-            Assert.NotEqual(1f, later[0], 3);
+            Assert.NotEqual(1f, Hover()[0], 3);
 
             game.SelectHotbarSlot(2);
             game.KeyDown(GlKeys.ShiftLeft);
@@ -184,7 +183,6 @@ namespace UniversalDisplayLib.Tests
             tuner.SingleComposer.GetNumberInput("rise").SetValue("99");
             game.Pump();
             var tuning = Tree(game).GetTreeAttribute("floatTuning");
-            Assert.NotNull(tuning);
             Assert.Equal(12f, ((ITreeAttribute)((TreeAttribute)tuning).Single().Value).GetFloat("rise"));
 
             tuner.SingleComposer.Buttons[Lang.Get("universaldisplaylib:levitatemenu-reset")]();

@@ -13,8 +13,6 @@ using Xunit;
 
 namespace UniversalDisplayLib.Tests
 {
-    // Harmony patches and the loaded-display lists of the companion mods' systems are per process: tests that enable those mods share this collection.
-    [Collection("CompanionMods")]
     public class OptionalDisplayTests
     {
         static readonly string Others = Path.Combine(AppContext.BaseDirectory, "othermods");
@@ -35,7 +33,7 @@ namespace UniversalDisplayLib.Tests
         }
 
         // A chiselled block at pos filled with stone below height (in voxels), as the chisel leaves it; the client gets its tree.
-        static BlockEntityChisel Chiseled(GameHost game, BlockPos pos, int height)
+        internal static BlockEntityChisel Chiseled(GameHost game, BlockPos pos, int height)
         {
             game.PlaceBlock("udtest:chiseled", pos);
             var be = (BlockEntityChisel)game.BlockEntity(pos);
@@ -67,9 +65,7 @@ namespace UniversalDisplayLib.Tests
             game.GiveItem("udtest:jar", 3);
             game.KeyDown(GlKeys.ShiftLeft);
             Assert.True(game.Interact(Top(Floor)));
-            var pile = Pile(game, Floor.UpCopy());
-            Assert.NotNull(pile);
-            Assert.Equal("jar", pile.Inventory.First(s => !s.Empty).Itemstack.Collectible.Code.Path);
+            Assert.Equal("jar", Pile(game, Floor.UpCopy()).Inventory.First(s => !s.Empty).Itemstack.Collectible.Code.Path);
             Assert.Equal(2, Held(game));
         }
 

@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using UniversalDisplayLib.OptionalDisplays;
-using Vintagestory.API.Common;
 using Vintagestory.API.Config;
-using Vintagestory.GameContent;
 using Vintagestory.Host;
 using Xunit;
 

@@ -1,9 +1,8 @@
 using System;
-using UniversalDisplayLib;
 using Vintagestory.Host;
 using Xunit;
 
-// The mod keeps server rules and settings in statics that both sides of one process share, so hosts run one at a time.
+// The mod keeps server rules, settings, caches and Harmony patches in process-wide statics, so hosts run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace UniversalDisplayLib.Tests

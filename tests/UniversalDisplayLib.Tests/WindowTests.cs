@@ -18,7 +18,7 @@ namespace UniversalDisplayLib.Tests
 
         static GameHost Window(string code = "udtest:window-closed", string config = null)
         {
-            var game = TestGame.Start(g => { if (config != null) WriteConfig(g, config); });
+            var game = TestGame.Start(g => { if (config != null) ConfigTests.WriteConfig(g, config); });
             game.SetPlayerPos(10.5, 5, 8);
             game.PlaceBlock(code, At);
             game.Step(100);
@@ -62,8 +62,7 @@ namespace UniversalDisplayLib.Tests
                 Assert.True(Click(game, "pane0"));
                 game.Step(100);
                 Assert.Equal("10", Panes(game));
-                Assert.Equal("udtest:window-open", game.ServerWorld.BlockAccessor.GetBlock(At).Code.ToString());
-                Assert.Equal("udtest:window-open", game.ClientWorld.BlockAccessor.GetBlock(At).Code.ToString());
+                Assert.Equal(("udtest:window-open", "udtest:window-open"), (game.ServerWorld.BlockAccessor.GetBlock(At).Code.ToString(), game.ClientWorld.BlockAccessor.GetBlock(At).Code.ToString()));
                 Assert.Contains("openleft", Anim(Be(game, EnumAppSide.Client)).activeAnimationsByAnimCode.Keys);
                 Assert.Contains(game.Sounds, s => s.Side == EnumAppSide.Client && s.Location.ToString() == "game:sounds/block/door-open");
                 Assert.Equal(new[] { (0, true) }, changes);
@@ -170,12 +169,10 @@ namespace UniversalDisplayLib.Tests
             }
         }
 
-        static void WriteConfig(GameHost game, string json) => System.IO.File.WriteAllText(System.IO.Path.Combine(game.ConfigFolder, "universaldisplaylib.json"), json);
-
         // The admin saves the config: both sides re-read it.
         static void Config(GameHost game, string json)
         {
-            WriteConfig(game, json);
+            ConfigTests.WriteConfig(game, json);
             game.PushEvent("configlib:universaldisplaylib:config-saved");
             game.PushEvent("configlib:universaldisplaylib:config-saved", null, EnumAppSide.Client);
             game.Step(100);

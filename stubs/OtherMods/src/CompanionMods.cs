@@ -1,11 +1,10 @@
-// Stand-ins for the companion mods Ground Display and Chiseled Block Display: no code of their own, only their mod ids and assets.
+// Stand-ins for the companion mods Ground Display and Chiseled Block Display: no code of their own, only their mod systems and assets.
 using Vintagestory.API.Common;
 
 namespace GroundDisplay
 {
     public partial class GroundDisplayModSystem : ModSystem
     {
-        public const string ModId = "grounddisplay";
     }
 }
 
@@ -13,6 +12,5 @@ namespace ChiseledBlockDisplay
 {
     public partial class ChiseledBlockDisplayModSystem : ModSystem
     {
-        public const string ModId = "chiseledblockdisplay";
     }
 }

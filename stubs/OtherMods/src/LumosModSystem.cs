@@ -6,8 +6,6 @@ namespace Lumos.Core
 {
     public partial class LumosModSystem : ModSystem
     {
-        public const string ModId = "lumos";
-
         public LumosChunkIlluminator Illuminator;
 
         public override void StartServerSide(ICoreServerAPI api) => Illuminator = new LumosChunkIlluminator(api.World.BlockAccessor);

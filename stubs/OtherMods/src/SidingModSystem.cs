@@ -7,8 +7,6 @@ namespace VSSiding
 {
     public partial class SidingModSystem : ModSystem
     {
-        public const string ModId = "vssiding";
-
         static readonly ConcurrentDictionary<BlockPos, (double, double)> shifts = new();
 
         public override void Start(ICoreAPI api)

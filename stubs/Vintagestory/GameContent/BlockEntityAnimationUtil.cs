@@ -19,7 +19,6 @@ namespace Vintagestory.GameContent
         EnumRenderStage renderStage = EnumRenderStage.Opaque;
 
         public double RenderOrder => 1;
-        public int RenderRange => 99;
 
         public BlockEntityAnimationUtil(ICoreAPI api, BlockEntity be)
         {

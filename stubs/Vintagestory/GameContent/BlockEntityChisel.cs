@@ -1,6 +1,5 @@
 // Stand-in for the game's Vintagestory.GameContent.BlockEntityChisel: only what the mod calls.
 using System;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;

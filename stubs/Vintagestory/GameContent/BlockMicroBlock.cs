@@ -1,7 +1,4 @@
 // Stand-in for the game's Vintagestory.GameContent.BlockMicroBlock and BlockChisel: only what the mod calls.
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;

@@ -1,5 +1,4 @@
 // Stand-in for the game's Vintagestory.GameContent.BlockShapeFromAttributes: only what the mod calls.
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Client;

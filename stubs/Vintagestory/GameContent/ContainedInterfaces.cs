@@ -42,7 +42,6 @@ namespace Vintagestory.GameContent
 
     public partial class PlantContainerProps
     {
-        public CompositeShape Shape;
         public System.Collections.Generic.Dictionary<string, CompositeTexture> Textures;
     }
 }

@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
-using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent
 {
@@ -11,16 +10,12 @@ namespace Vintagestory.GameContent
     {
         readonly ITextureAtlasAPI targetAtlas;
         public Dictionary<string, AssetLocation> Textures;
-        public string ForContents;
 
         public ContainedTextureSource(ICoreClientAPI capi, ITextureAtlasAPI targetAtlas, Dictionary<string, AssetLocation> textures, string forContents)
         {
             this.targetAtlas = targetAtlas;
             Textures = textures;
-            ForContents = forContents;
         }
-
-        public Size2i AtlasSize => targetAtlas.Size;
 
         public TextureAtlasPosition this[string textureCode]
         {

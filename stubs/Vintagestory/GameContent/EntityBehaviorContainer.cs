@@ -27,7 +27,6 @@ namespace Vintagestory.GameContent
                 var parent = parentName == null ? null : entityShape.GetElementByName(parentName);
                 if (parent == null) { roots.Add(element); continue; }
                 parent.Children = (parent.Children ?? Array.Empty<ShapeElement>()).Append(element).ToArray();
-                element.ParentElement = parent;
             }
             entityShape.Elements = roots.ToArray();
             if (intoDict != null)

@@ -1,7 +1,4 @@
 // Stand-in for the game's Vintagestory.GameContent.ExtraHandbookSection: only what the mod calls.
-using System;
-using System.Collections.Generic;
-
 namespace Vintagestory.GameContent
 {
     public partial class ExtraHandbookSection

@@ -1,7 +1,6 @@
 // Stand-in for the game's Vintagestory.GameContent.GuiDialogHandbook: only what the mod calls.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Client;
 

@@ -1,5 +1,4 @@
 // Stand-in for the game's Vintagestory.GameContent.GuiHandbookPage: only what the mod calls.
-using System;
 using System.Collections.Generic;
 using Vintagestory.API.Client;
 

@@ -1,5 +1,4 @@
 // Stand-in for the game's Vintagestory.GameContent.ModSystemSurvivalHandbook: only what the mod calls.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;

@@ -1,7 +1,4 @@
 // Stand-in for the game's Vintagestory.GameContent.SystemTemporalStability: only what the mod calls.
-using System;
-using System.Collections.Generic;
-
 namespace Vintagestory.GameContent
 {
     // A run starts a storm by setting StormData (nowStormActive, stormActiveTotalDays = the day it ends, stormGlitchStrength).

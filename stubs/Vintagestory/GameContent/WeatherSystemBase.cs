@@ -49,16 +49,11 @@ namespace Vintagestory.GameContent
 
     public partial class WeatherSimulationRegion
     {
-        public readonly WeatherSystemBase ws;
-        public int regionX, regionZ;
         public WindPattern CurWindPattern;
 
         public WeatherSimulationRegion(WeatherSystemBase ws, int regionX, int regionZ)
         {
-            this.ws = ws;
-            this.regionX = regionX;
-            this.regionZ = regionZ;
-            CurWindPattern = new WindPattern { config = new WindPatternConfig { Code = "set", Strength = NatFloat.createUniform(ws.WindStrength, 0) } };
+            CurWindPattern = new WindPattern { config = new WindPatternConfig { Strength = NatFloat.createUniform(ws.WindStrength, 0) } };
         }
     }
 
@@ -69,7 +64,6 @@ namespace Vintagestory.GameContent
 
     public partial class WindPatternConfig
     {
-        public string Code;
         public NatFloat Strength;
     }
 }

@@ -54,14 +54,8 @@ namespace Vintagestory.Host
     public partial class HostGui : IGuiAPI
     {
         public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();
-        public readonly List<GuiComposer> Composers = new List<GuiComposer>();
 
-        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds)
-        {
-            var composer = new GuiComposer(dialogName, bounds);
-            Composers.Add(composer);
-            return composer;
-        }
+        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(dialogName, bounds);
     }
 
     // The client settings: values by key, a missing key reads as the type's default.

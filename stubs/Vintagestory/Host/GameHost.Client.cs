@@ -82,7 +82,7 @@ namespace Vintagestory.Host
         // up goes left) as the game does.
         public bool Wheel(int delta)
         {
-            bool handled = Client.ClientEvents.TriggerMouseWheel(new MouseWheelEventArgs { delta = delta, deltaPrecise = delta });
+            bool handled = Client.ClientEvents.TriggerMouseWheel(new MouseWheelEventArgs { delta = delta });
             if (!handled && delta != 0) SelectHotbarSlot(((ActiveSlot - delta) % 10 + 10) % 10);
             Pump();
             return handled;
@@ -100,7 +100,6 @@ namespace Vintagestory.Host
         public void RenderFrame(float dt = 1 / 60f)
         {
             Client.Render.Rendered.Clear();
-            Client.Render.GuiDraws.Clear();
             Client.ClientEvents.RenderFrame(dt, Client.Render);
             Pump();
         }
@@ -110,18 +109,11 @@ namespace Vintagestory.Host
     public partial class HostMeshPool : ITerrainMeshPool
     {
         public readonly List<MeshData> Meshes = new List<MeshData>();
-        public readonly List<ColorMapData> ColorMaps = new List<ColorMapData>();
 
         public void AddMeshData(MeshData data, int lodlevel = 1) => Meshes.Add(data.Clone());
 
-        public void AddMeshData(MeshData data, ColorMapData colormapdata, int lodlevel = 1)
-        {
-            Meshes.Add(data.Clone());
-            ColorMaps.Add(colormapdata);
-        }
+        public void AddMeshData(MeshData data, ColorMapData colormapdata, int lodlevel = 1) => Meshes.Add(data.Clone());
 
         public void AddMeshData(MeshData data, float[] tfMatrix, int lodLevel = 1) => Meshes.Add(tfMatrix == null ? data.Clone() : data.Clone().MatrixTransform(tfMatrix));
-
-        public int VerticesCount => Meshes.Sum(m => m.VerticesCount);
     }
 }

@@ -19,10 +19,9 @@ namespace Vintagestory.Host
         public Assembly Assembly;
     }
 
-    public partial record HostChatReply(EnumAppSide Side, string Command, TextCommandResult Result);
     public partial record HostSpawnedItem(EnumAppSide Side, ItemStack Stack, Vec3d Position);
 
-    // Typical use: new GameHost().AddMod(folder, assembly).AddAssets(testdata).Start(); then Interact / Step / Command ...; Dispose.
+    // Typical use: new GameHost().AddMod(folder, assembly).Start(); then Interact / Step / Command ...; Dispose.
     public partial class GameHost : IDisposable
     {
         public readonly List<HostMod> Mods = new();
@@ -33,7 +32,6 @@ namespace Vintagestory.Host
         public int TickMs = 20;
 
         public readonly List<string> LogLines = new();
-        public readonly List<HostChatReply> ChatReplies = new();
         public readonly List<HostSpawnedItem> SpawnedItems = new();
 
         public readonly HostClassRegistry Classes = new();
@@ -85,13 +83,6 @@ namespace Vintagestory.Host
             var info = File.Exists(Path.Combine(folder, "modinfo.json")) ? JObject.Parse(File.ReadAllText(Path.Combine(folder, "modinfo.json"))) : new JObject();
             var id = (string)(info["modid"] ?? info["modID"]) ?? Path.GetFileName(Path.GetFullPath(folder).TrimEnd('/', '\\')).ToLowerInvariant();
             return AddMod(new HostMod { Id = id, Name = (string)info["name"] ?? id, Assembly = assembly, Namespace = ns, Folder = folder });
-        }
-
-        // A folder holding assets/<domain>/... (or the assets folder itself) with no code of its own.
-        public GameHost AddAssets(string folder)
-        {
-            AssetFolders.Add(folder);
-            return this;
         }
 
         // Server first (mod systems, assets, blocks and items), then the client, then the player joins.
@@ -148,7 +139,7 @@ namespace Vintagestory.Host
                 {
                     if (wire.Count > 0) { wire.Dequeue()(); continue; }
                     if (Server.Event.RunMainThreadTasks() | Client.Event.RunMainThreadTasks()) continue;
-                    if (Player.SyncHotbarFrom(ServerPlayer)) continue;
+                    if (Player.SyncHotbarFrom(ServerPlayer) | Player.SyncWatchedFrom(ServerPlayer)) continue;
                     break;
                 }
             }
@@ -256,12 +247,11 @@ namespace Vintagestory.Host
             }
         }
 
-        // Runs a chat command ("/name sub args") on one side as the player; the result is recorded in ChatReplies.
+        // Runs a chat command ("/name sub args") on one side as the player.
         public TextCommandResult Command(string line, EnumAppSide side = EnumAppSide.Client)
         {
             var api = side == EnumAppSide.Server ? (HostApiBase)Server : Client;
             var result = api.ChatCommands.Execute(line, side == EnumAppSide.Server ? ServerPlayer : Player);
-            ChatReplies.Add(new HostChatReply(side, line, result));
             Record("[" + side + " Chat] " + line + " -> " + result.Status + " " + result.StatusMessage);
             Pump();
             return result;

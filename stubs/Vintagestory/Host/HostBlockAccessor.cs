@@ -1,4 +1,4 @@
-// Stand-in for the game: one side's blocks by position (solid and fluid layers), block entities, and light, rain height, wind and climate read off them.
+// Stand-in for the game: one side's blocks by position (solid layer), block entities, and light, rain height, wind and climate read off them.
 // Blocks set on the server reach the client world, and a server block entity's dirty tree reaches the client's entity.
 using System;
 using System.Collections.Generic;
@@ -12,17 +12,14 @@ namespace Vintagestory.Host
 {
     public partial class HostChunk : IWorldChunk
     {
-        public int X, Y, Z;
     }
 
     public partial class HostBlockAccessor : IBlockAccessor
     {
         readonly HostWorld world;
-        readonly Dictionary<BlockPos, int> solid = new(), fluid = new();
+        readonly Dictionary<BlockPos, int> solid = new();
         readonly Dictionary<BlockPos, BlockEntity> entities = new();
         readonly Dictionary<(int, int, int, int), HostChunk> chunks = new();
-        public readonly List<(BlockPos Pos, byte[] Hsv)> RemovedLights = new();
-        public readonly List<BlockPos> Redraws = new();
         public int MapSizeY = 256;
 
         public HostBlockAccessor(HostWorld world)
@@ -33,17 +30,15 @@ namespace Vintagestory.Host
         GameHost Game => world.HostApi.Game;
         bool Server => world.Side == EnumAppSide.Server;
         public IEnumerable<BlockEntity> Entities => entities.Values;
-        public IEnumerable<BlockPos> Positions => solid.Keys;
         public int RegionSize => 512;
 
         public Block GetBlock(BlockPos pos) => GetBlock(pos, BlockLayersAccess.Default);
 
-        // Default: the solid block, or the fluid where the solid layer is empty.
+        // The solid block (the fluid layer is empty).
         public Block GetBlock(BlockPos pos, int layer)
         {
             int id = 0;
             if (layer != BlockLayersAccess.Fluid) solid.TryGetValue(pos, out id);
-            if (id == 0 && layer != BlockLayersAccess.Solid) fluid.TryGetValue(pos, out id);
             return world.GetBlock(id);
         }
 
@@ -68,14 +63,6 @@ namespace Vintagestory.Host
             if (block?.EntityClass == null) return;
             CreateEntity(block, pos)?.OnBlockPlaced(byItemStack);
             MarkBlockEntityDirty(pos);
-        }
-
-        // A fluid (water) in the fluid layer; the host sets it for a run.
-        public void SetFluid(int blockId, BlockPos pos)
-        {
-            if (blockId == 0) fluid.Remove(pos.Copy());
-            else fluid[pos.Copy()] = blockId;
-            if (Server) Game.Send(() => Game.ClientWorld.BlockAccessor.SetFluid(blockId, pos));
         }
 
         BlockEntity CreateEntity(Block block, BlockPos pos)
@@ -116,7 +103,7 @@ namespace Vintagestory.Host
         public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
             => GetBlock(pos).OnBlockBroken(world, pos, byPlayer, dropQuantityMultiplier);
 
-        // Server: the client redraws the block. Client: the block is redrawn (recorded in Redraws, then GameHost.OnClientBlockDirty).
+        // Server: the client redraws the block. Client: the block is redrawn (GameHost.ClientBlockDirty).
         public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null)
         {
             pos = pos.Copy();
@@ -125,7 +112,6 @@ namespace Vintagestory.Host
                 Game.SendOnce(pos, "redraw", () => Game.ClientWorld.BlockAccessor.MarkBlockDirty(pos));
                 return;
             }
-            Redraws.Add(pos);
             Game.ClientBlockDirty(pos);
         }
 
@@ -148,8 +134,8 @@ namespace Vintagestory.Host
             });
         }
 
-        // Light is worked out on demand from the blocks, so a removed source only needs recording.
-        public void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos) => RemovedLights.Add((pos.Copy(), oldLightHsV));
+        // Light is worked out on demand from the blocks, so a removed source needs nothing here.
+        public void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos) { }
 
         public bool IsValidPos(BlockPos pos) => pos.Y >= 0 && pos.Y < MapSizeY;
 
@@ -158,7 +144,7 @@ namespace Vintagestory.Host
         {
             if (!IsValidPos(pos)) return null;
             var key = (pos.X >> 5, pos.Y >> 5, pos.Z >> 5, pos.dimension);
-            if (!chunks.TryGetValue(key, out var chunk)) chunks[key] = chunk = new HostChunk { X = key.Item1, Y = key.Item2, Z = key.Item3 };
+            if (!chunks.TryGetValue(key, out var chunk)) chunks[key] = chunk = new HostChunk();
             return chunk;
         }
 

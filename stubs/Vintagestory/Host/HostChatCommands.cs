@@ -32,7 +32,7 @@ namespace Vintagestory.Host
         public readonly string Name;
         public readonly HostChatCommand Parent;
         public readonly Dictionary<string, HostChatCommand> Subs = new(StringComparer.OrdinalIgnoreCase);
-        public string Description, Privilege;
+        public string Privilege;
         public OnCommandDelegate Handler;
 
         public HostChatCommand(string name, HostChatCommand parent)
@@ -41,7 +41,7 @@ namespace Vintagestory.Host
             Parent = parent;
         }
 
-        public IChatCommand WithDescription(string description) { Description = description; return this; }
+        public IChatCommand WithDescription(string description) => this;
         public IChatCommand RequiresPrivilege(string privilege) { Privilege = privilege; return this; }
         public IChatCommand BeginSubCommand(string name) => Subs[name] = new HostChatCommand(name, this);
         public IChatCommand EndSubCommand() => Parent;

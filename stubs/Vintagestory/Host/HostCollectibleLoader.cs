@@ -84,7 +84,6 @@ namespace Vintagestory.Host
                 var behaviors = (Get(json, "behaviors") as JArray ?? new JArray()).OfType<JObject>().ToList();
                 if (obj is Block block)
                 {
-                    block.Class = className ?? "Block";
                     block.Variant = new RelaxedReadOnlyDictionary<string, string>(variant);
                     block.CollisionBoxes = Boxes(json, "collisionbox", block.CollisionBoxes);
                     block.SelectionBoxes = Boxes(json, "selectionbox", block.SelectionBoxes);

@@ -52,7 +52,6 @@ namespace Vintagestory.Host
 
         public void UnregisterGameTickListener(long listenerId) => timers.Remove(listenerId);
         public void UnregisterCallback(long listenerId) => timers.Remove(listenerId);
-        public bool IsRegistered(long listenerId) => timers.ContainsKey(listenerId);
 
         public void EnqueueMainThreadTask(Action action, string code) => mainThread.Enqueue((action, code));
 

@@ -21,7 +21,7 @@ namespace Vintagestory.Host
             var mapping = new KeyCombination { KeyCode = (int)key, Alt = altPressed, Ctrl = ctrlPressed, Shift = shiftPressed };
             HotKeys[hotkeyCode] = new HotKey
             {
-                Code = hotkeyCode, Name = name, KeyCombinationType = type, CurrentMapping = mapping, DefaultMapping = mapping.Clone(),
+                CurrentMapping = mapping,
                 Handler = HotKeys.TryGetValue(hotkeyCode, out var old) ? old.Handler : null,
             };
         }

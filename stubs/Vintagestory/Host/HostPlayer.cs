@@ -1,5 +1,4 @@
 // Stand-in for the game: the one player, one instance per side (entity, hotbar, controls, privileges); the client's hotbar follows the server's.
-using System;
 using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -12,7 +11,6 @@ namespace Vintagestory.Host
     public partial class HostPlayer : IServerPlayer, IClientPlayer
     {
         readonly GameHost game;
-        public readonly EnumAppSide Side;
         public EntityPlayer Entity { get; }
         public HostInventoryManager InventoryManager { get; }
         public IWorldPlayerData WorldData { get; }
@@ -20,7 +18,6 @@ namespace Vintagestory.Host
         public HostPlayer(GameHost game, HostApiBase api)
         {
             this.game = game;
-            Side = api.Side;
             Entity = new EntityPlayer { World = api.World, PlayerUID = game.PlayerUid, Controls = game.Controls };
             InventoryManager = new HostInventoryManager(game, this, api);
             WorldData = new HostWorldPlayerData(game);
@@ -43,6 +40,16 @@ namespace Vintagestory.Host
         }
 
         // Copies each server hotbar stack that differs into this (client) hotbar, resolved against this side's blocks and items.
+        // The server entity's watched attributes marked dirty reach this (client) entity.
+        internal bool SyncWatchedFrom(HostPlayer server)
+        {
+            var dirty = server.Entity.WatchedAttributes.DirtyPaths;
+            if (dirty.Count == 0) return false;
+            foreach (var path in dirty) Entity.WatchedAttributes[path] = server.Entity.WatchedAttributes[path]?.Clone();
+            dirty.Clear();
+            return true;
+        }
+
         internal bool SyncHotbarFrom(HostPlayer server)
         {
             bool changed = false;

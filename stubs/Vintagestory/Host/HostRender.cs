@@ -8,29 +8,19 @@ using Vintagestory.API.MathTools;
 namespace Vintagestory.Host
 {
     public partial record RenderedMesh(MeshRef Mesh, int TextureId, float[] ModelMatrix, Vec4f Tint, EnumRenderStage Stage);
-    public partial record GuiDraw(ItemStack Stack, int TextureId, double X, double Y, double Width, double Height);
 
     public partial class HostRender : IRenderAPI
     {
         readonly ClientApi capi;
         public float[] CameraMatrixOriginf { get; set; } = Mat4f.Create();
         public float[] CurrentProjectionMatrix { get; set; } = Mat4f.Create();
-        public readonly List<MeshRef> Uploads = new List<MeshRef>();
         public readonly List<RenderedMesh> Rendered = new List<RenderedMesh>();
-        public readonly List<GuiDraw> GuiDraws = new List<GuiDraw>();
-        public readonly Dictionary<int, LoadedTexture> Textures = new Dictionary<int, LoadedTexture>();
         public HostShader CurrentShader;
         public EnumRenderStage Stage;
-        public bool Blend, DepthMask = true, CullFace = true;
 
         public HostRender(ClientApi capi) { this.capi = capi; }
 
-        public MeshRef UploadMesh(MeshData data)
-        {
-            var meshRef = new MeshRef(data.Clone());
-            Uploads.Add(meshRef);
-            return meshRef;
-        }
+        public MeshRef UploadMesh(MeshData data) => new MeshRef(data.Clone());
 
         // One MeshRef per texture id of the mesh, holding the faces drawn with that texture.
         public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data)
@@ -43,7 +33,6 @@ namespace Vintagestory.Host
                 var part = data.EmptyClone();
                 part.AddMeshData(data, f => (data.TextureIndices != null && f < data.TextureIndices.Length ? data.TextureIndices[f] : 0) == slot);
                 refs[i] = new MeshRef(part);
-                Uploads.Add(refs[i]);
             }
             return new MultiTextureMeshRef(refs, ids);
         }
@@ -60,12 +49,12 @@ namespace Vintagestory.Host
             => Rendered.Add(new RenderedMesh(meshRef, textureId, (float[])CurrentShader?.ModelMatrix?.Clone(), CurrentShader?.RgbaTint, Stage));
 
         public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null)
-            => CurrentShader = new HostShader(this) { Origin = new Vec3i(posX, posY, posZ), RgbaTint = colorMul ?? new Vec4f(1, 1, 1, 1) };
+            => CurrentShader = new HostShader(this) { RgbaTint = colorMul ?? new Vec4f(1, 1, 1, 1) };
 
-        public void GlToggleBlend(bool blend) => Blend = blend;
-        public void GLDepthMask(bool on) => DepthMask = on;
-        public void GlDisableCullFace() => CullFace = false;
-        public void GlEnableCullFace() => CullFace = true;
+        public void GlToggleBlend(bool blend) { }
+        public void GLDepthMask(bool on) { }
+        public void GlDisableCullFace() { }
+        public void GlEnableCullFace() { }
 
         public BitmapExternal BitmapCreateFromPng(byte[] pngdata) => new BitmapExternal(pngdata);
 
@@ -76,21 +65,17 @@ namespace Vintagestory.Host
             if (intoTexture.TextureId == 0) intoTexture.TextureId = capi.NewTextureId();
             intoTexture.Width = bmp.Width;
             intoTexture.Height = bmp.Height;
-            Textures[intoTexture.TextureId] = intoTexture;
         }
 
-        public void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true)
-            => GuiDraws.Add(new GuiDraw(inSlot.Itemstack, 0, posX, posY, size, size));
+        public void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true) { }
 
-        public void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null)
-            => GuiDraws.Add(new GuiDraw(null, textureid, posX, posY, width, height));
+        public void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null) { }
     }
 
     // The standard shader: its uniforms are kept so a recorded draw call can read them.
     public partial class HostShader : IStandardShaderProgram
     {
         readonly HostRender render;
-        public Vec3i Origin;
         public float[] ModelMatrix { get; set; }
         public float[] ViewMatrix { get; set; }
         public float[] ProjectionMatrix { get; set; }

@@ -1,5 +1,5 @@
 // Stand-in for the game: a client sound (ILoadedSound). Nothing is heard: starting it records it in the host's Sounds
-// list; its state (playing, volume, position, disposed) is kept for a run to read.
+// list; its state (volume, position, disposed) is kept for a run to read.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -12,7 +12,6 @@ namespace Vintagestory.Host
     {
         readonly GameHost game;
         public readonly SoundParams Params;
-        public bool IsPlaying { get; private set; }
         public bool IsDisposed { get; private set; }
         public float PlaybackPosition { get; set; }
         public float Volume;
@@ -26,24 +25,15 @@ namespace Vintagestory.Host
 
         public void Start()
         {
-            IsPlaying = true;
             var p = Params.Position;
             game.RecordSound(EnumAppSide.Client, Params.Location, p == null ? null : new Vec3d(p.X, p.Y, p.Z), Volume, Params.Pitch, Params.Range);
         }
 
-        public void Stop() => IsPlaying = false;
+        public void Stop() { }
         public void SetVolume(float newVolume) => Volume = newVolume;
 
-        public void FadeOutAndStop(float seconds)
-        {
-            Volume = 0;
-            IsPlaying = false;
-        }
+        public void FadeOutAndStop(float seconds) => Volume = 0;
 
-        public void Dispose()
-        {
-            IsPlaying = false;
-            IsDisposed = true;
-        }
+        public void Dispose() => IsDisposed = true;
     }
 }

@@ -136,7 +136,6 @@ namespace Vintagestory.Host
             this.atlas = atlas; this.textures = textures; this.shapeTextures = shapeTextures; this.nullWhenMissing = nullWhenMissing;
         }
 
-        public Size2i AtlasSize => atlas.Size;
 
         public TextureAtlasPosition this[string textureCode]
         {

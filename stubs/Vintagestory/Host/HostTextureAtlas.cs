@@ -81,7 +81,7 @@ namespace Vintagestory.Host
             float x = cell % Cells * Cell, y = cell / Cells * Cell, size = Size.Width;
             positions.Add(new TextureAtlasPosition
             {
-                atlasTextureId = AtlasTextures[page].TextureId, atlasNumber = (byte)page,
+                atlasTextureId = AtlasTextures[page].TextureId,
                 x1 = (x + 1) / size, y1 = (y + 1) / size, x2 = (x + Cell - 1) / size, y2 = (y + Cell - 1) / size,
             });
             subIds[path.Clone()] = id;

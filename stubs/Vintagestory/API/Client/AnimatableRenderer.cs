@@ -1,5 +1,4 @@
 // Stand-in for the game's Vintagestory.API.Client.AnimatableRenderer: only what the mod calls.
-using System;
 using System.Collections.Generic;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -16,20 +15,13 @@ namespace Vintagestory.API.Client
         public bool ShouldRender = true;
         public int FramesRendered;
         protected Vec3d pos;
-        protected ICoreClientAPI capi;
-        protected AnimatorBase animator;
-        protected Dictionary<string, AnimationMetaData> activeAnimationsByAnimCode;
 
         public double RenderOrder => 0.5;
-        public int RenderRange => 99;
 
         public AnimatableRenderer(ICoreClientAPI capi, Vec3d pos, Vec3f rotationDeg, AnimatorBase animator, Dictionary<string, AnimationMetaData> activeAnimationsByAnimCode, MultiTextureMeshRef meshref, EnumRenderStage renderStage = EnumRenderStage.Opaque)
         {
-            this.capi = capi;
             this.pos = pos;
             this.rotationDeg = rotationDeg ?? new Vec3f();
-            this.animator = animator;
-            this.activeAnimationsByAnimCode = activeAnimationsByAnimCode;
             mtmeshrefOpaque = meshref;
         }
 

@@ -4,33 +4,17 @@ namespace Vintagestory.API.Client
     public partial class CairoFont
     {
         public double UnscaledFontsize;
-        public double[] Color = { 1, 1, 1, 1 };
-        public EnumTextOrientation Orientation;
-        public double[] StrokeColor;
-        public double StrokeWidth;
 
         public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 16 };
         public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = 14 };
 
-        public CairoFont WithOrientation(EnumTextOrientation orientation)
-        {
-            Orientation = orientation;
-            return this;
-        }
-
-        public CairoFont WithStroke(double[] color, double width)
-        {
-            StrokeColor = color;
-            StrokeWidth = width;
-            return this;
-        }
+        public CairoFont WithOrientation(EnumTextOrientation orientation) => this;
+        public CairoFont WithStroke(double[] color, double width) => this;
     }
 
     public enum EnumTextOrientation
     {
         Left,
-        Right,
         Center,
-        Justify,
     }
 }

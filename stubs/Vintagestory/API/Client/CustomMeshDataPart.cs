@@ -46,7 +46,6 @@ namespace Vintagestory.API.Client
     public partial class CustomMeshDataPartFloat : CustomMeshDataPart<float>
     {
         public CustomMeshDataPartFloat() { }
-        public CustomMeshDataPartFloat(int capacity) : base(capacity) { }
         public CustomMeshDataPartFloat Clone() => CopyInto(new CustomMeshDataPartFloat(), true);
         public CustomMeshDataPartFloat EmptyClone() => CopyInto(new CustomMeshDataPartFloat(), false);
     }
@@ -62,7 +61,6 @@ namespace Vintagestory.API.Client
     public partial class CustomMeshDataPartShort : CustomMeshDataPart<short>
     {
         public CustomMeshDataPartShort() { }
-        public CustomMeshDataPartShort(int capacity) : base(capacity) { }
         public CustomMeshDataPartShort Clone() => CopyInto(new CustomMeshDataPartShort(), true);
         public CustomMeshDataPartShort EmptyClone() => CopyInto(new CustomMeshDataPartShort(), false);
     }
@@ -70,7 +68,6 @@ namespace Vintagestory.API.Client
     public partial class CustomMeshDataPartByte : CustomMeshDataPart<byte>
     {
         public CustomMeshDataPartByte() { }
-        public CustomMeshDataPartByte(int capacity) : base(capacity) { }
         public CustomMeshDataPartByte Clone() => CopyInto(new CustomMeshDataPartByte(), true);
         public CustomMeshDataPartByte EmptyClone() => CopyInto(new CustomMeshDataPartByte(), false);
     }

@@ -1,48 +1,22 @@
 // Stand-in for the game's Vintagestory.API.Client.ElementBounds and its layout enums: only what the mod calls.
-// Bounds are recorded, not laid out.
+// Nothing is laid out.
 namespace Vintagestory.API.Client
 {
     public partial class ElementBounds
     {
-        public double fixedX, fixedY, fixedWidth, fixedHeight, fixedPaddingX, fixedPaddingY, fixedOffsetX, fixedOffsetY;
-        public EnumDialogArea Alignment;
         public ElementSizing BothSizing;
 
-        public static ElementBounds Fill => new ElementBounds { BothSizing = ElementSizing.Percentual, fixedWidth = 1, fixedHeight = 1 };
-
-        public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight)
-            => new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
-
-        public static ElementBounds Fixed(EnumDialogArea alignment, double fixedX, double fixedY, double fixedWidth, double fixedHeight)
-        {
-            var b = Fixed(fixedX, fixedY, fixedWidth, fixedHeight);
-            b.Alignment = alignment;
-            return b;
-        }
-
-        public ElementBounds WithFixedPadding(double padding)
-        {
-            fixedPaddingX = fixedPaddingY = padding;
-            return this;
-        }
-
-        public ElementBounds WithAlignment(EnumDialogArea alignment)
-        {
-            Alignment = alignment;
-            return this;
-        }
-
-        public ElementBounds WithFixedAlignmentOffset(double x, double y)
-        {
-            fixedOffsetX = x;
-            fixedOffsetY = y;
-            return this;
-        }
+        public static ElementBounds Fill => new ElementBounds();
+        public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight) => new ElementBounds();
+        public static ElementBounds Fixed(EnumDialogArea alignment, double fixedX, double fixedY, double fixedWidth, double fixedHeight) => new ElementBounds();
+        public ElementBounds WithFixedPadding(double padding) => this;
+        public ElementBounds WithAlignment(EnumDialogArea alignment) => this;
+        public ElementBounds WithFixedAlignmentOffset(double x, double y) => this;
     }
 
     public static partial class ElementStdBounds
     {
-        public static ElementBounds AutosizedMainDialog => new ElementBounds { Alignment = EnumDialogArea.CenterMiddle, BothSizing = ElementSizing.FitToChildren };
+        public static ElementBounds AutosizedMainDialog => new ElementBounds();
     }
 
     public static partial class GuiStyle
@@ -53,7 +27,6 @@ namespace Vintagestory.API.Client
     public enum ElementSizing
     {
         Fixed,
-        Percentual,
         FitToChildren,
     }
 

@@ -5,7 +5,6 @@ namespace Vintagestory.API.Client
     {
         Before = 0,
         Opaque = 1,
-        OIT = 2,
         AfterOIT = 3,
     }
 }

@@ -9,15 +9,11 @@ namespace Vintagestory.API.Client
 {
     public partial class GuiComposer
     {
-        public readonly string DialogName;
-        public ElementBounds Bounds;
         public readonly List<string> Texts = new List<string>();
         public readonly Dictionary<string, GuiElement> Elements = new Dictionary<string, GuiElement>();
         public readonly Dictionary<string, ActionConsumable> Buttons = new Dictionary<string, ActionConsumable>();
-        public Action OnTitleBarClose;
-        public bool Composed;
 
-        public GuiComposer(string dialogName, ElementBounds bounds) { DialogName = dialogName; Bounds = bounds; }
+        public GuiComposer(string dialogName, ElementBounds bounds) { }
 
         GuiComposer Add(string key, GuiElement element)
         {
@@ -32,7 +28,6 @@ namespace Vintagestory.API.Client
         public GuiComposer AddDialogTitleBar(string text, Action onClose = null, CairoFont font = null, ElementBounds bounds = null)
         {
             Texts.Add(text);
-            OnTitleBarClose = onClose;
             return this;
         }
 
@@ -54,11 +49,7 @@ namespace Vintagestory.API.Client
             return this;
         }
 
-        public GuiComposer Compose(bool focusFirstElement = true)
-        {
-            Composed = true;
-            return this;
-        }
+        public GuiComposer Compose(bool focusFirstElement = true) => this;
 
         public GuiElementNumberInput GetNumberInput(string key) => Elements.TryGetValue(key, out var e) ? e as GuiElementNumberInput : null;
         public GuiElementDynamicText GetDynamicText(string key) => Elements.TryGetValue(key, out var e) ? e as GuiElementDynamicText : null;
@@ -67,8 +58,6 @@ namespace Vintagestory.API.Client
     public enum EnumButtonStyle
     {
         None,
-        MainMenu,
         Normal,
-        Small,
     }
 }

@@ -14,9 +14,7 @@ namespace Vintagestory.API.Client
 
     public partial class GuiElementStaticText : GuiElement
     {
-        public string Text;
-
-        public GuiElementStaticText(string text) { Text = text; }
+        public GuiElementStaticText(string text) { }
     }
 
     public partial class GuiElementDynamicText : GuiElement
@@ -33,19 +31,12 @@ namespace Vintagestory.API.Client
     {
         public bool IntMode;
         public float Interval = 1;
-        public string Text = "";
         public Action<string> OnTextChanged;
 
         public GuiElementNumberInput(Action<string> onTextChanged) { OnTextChanged = onTextChanged; }
 
         public void SetValue(float value) => SetValue(IntMode ? ((int)value).ToString(CultureInfo.InvariantCulture) : value.ToString(CultureInfo.InvariantCulture));
 
-        public void SetValue(string text)
-        {
-            Text = text;
-            OnTextChanged?.Invoke(text);
-        }
-
-        public float GetValue() => float.TryParse(Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
+        public void SetValue(string text) => OnTextChanged?.Invoke(text);
     }
 }

@@ -14,9 +14,7 @@ namespace Vintagestory.API.Client
 
     public partial class HotKey
     {
-        public string Code, Name;
-        public HotkeyType KeyCombinationType;
-        public KeyCombination CurrentMapping, DefaultMapping;
+        public KeyCombination CurrentMapping;
         public ActionConsumable<KeyCombination> Handler;
     }
 
@@ -25,14 +23,11 @@ namespace Vintagestory.API.Client
         public int KeyCode;
         public int? SecondKeyCode;
         public bool Ctrl, Alt, Shift;
-
-        public KeyCombination Clone() => (KeyCombination)MemberwiseClone();
     }
 
     public enum HotkeyType
     {
         GUIOrOtherControls,
-        MovementControls,
         CharacterControls,
         HelpAndOverlays,
     }

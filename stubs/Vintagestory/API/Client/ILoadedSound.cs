@@ -1,6 +1,5 @@
 // Stand-in for the game's Vintagestory.API.Client.ILoadedSound: only what the mod calls.
 using System;
-using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {

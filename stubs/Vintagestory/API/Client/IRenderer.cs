@@ -6,7 +6,6 @@ namespace Vintagestory.API.Client
     public partial interface IRenderer : IDisposable
     {
         double RenderOrder { get; }
-        int RenderRange { get; }
         void OnRenderFrame(float deltaTime, EnumRenderStage stage);
     }
 }

@@ -8,14 +8,8 @@ namespace Vintagestory.API.Client
         void AddMeshData(MeshData data, float[] tfMatrix, int lodLevel = 1);
     }
 
-    // Which climate and season colour maps tint a mesh, and at what temperature and rainfall.
+    // Which climate and season colour maps tint a mesh (nothing is tinted here).
     public partial struct ColorMapData
     {
-        public byte ClimateMapIndex, SeasonMapIndex, Temperature, Rainfall;
-
-        public ColorMapData(byte climateMapIndex, byte seasonMapIndex, byte temperature, byte rainfall)
-        {
-            ClimateMapIndex = climateMapIndex; SeasonMapIndex = seasonMapIndex; Temperature = temperature; Rainfall = rainfall;
-        }
     }
 }

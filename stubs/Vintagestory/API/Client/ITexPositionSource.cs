@@ -1,11 +1,8 @@
 // Stand-in for the game's Vintagestory.API.Client.ITexPositionSource: only what the mod calls.
-using Vintagestory.API.MathTools;
-
 namespace Vintagestory.API.Client
 {
     public partial interface ITexPositionSource
     {
         TextureAtlasPosition this[string textureCode] { get; }
-        Size2i AtlasSize { get; }
     }
 }

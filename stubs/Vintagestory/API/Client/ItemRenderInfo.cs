@@ -9,9 +9,5 @@ namespace Vintagestory.API.Client
     public enum EnumItemRenderTarget
     {
         Gui,
-        HandFp,
-        HandTp,
-        HandTpOff,
-        Ground,
     }
 }

@@ -5,15 +5,11 @@ namespace Vintagestory.API.Client
 {
     public partial class LoadedTexture : IDisposable
     {
-        protected ICoreClientAPI capi;
         public int TextureId;
         public int Width, Height;
-        public string Text;
 
-        public LoadedTexture(ICoreClientAPI capi) { this.capi = capi; }
+        public LoadedTexture(ICoreClientAPI capi) { }
         public LoadedTexture(ICoreClientAPI capi, int textureId, int width, int height) : this(capi) { TextureId = textureId; Width = width; Height = height; }
-
-        public bool Disposed => TextureId == 0;
 
         public virtual void Dispose() => TextureId = 0;
     }

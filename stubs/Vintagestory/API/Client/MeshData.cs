@@ -15,7 +15,7 @@ namespace Vintagestory.API.Client
         public byte[] Rgba;
         public int[] Flags;
         public int[] Indices;
-        public int XyzCount, UvCount, RgbaCount, FlagsCount, IndicesCount, VerticesCount;
+        public int FlagsCount, IndicesCount, VerticesCount;
         public int VerticesPerFace = 4, IndicesPerFace = 6;
         public short[] RenderPassesAndExtraBits;
         public int RenderPassCount;
@@ -68,9 +68,6 @@ namespace Vintagestory.API.Client
         void SetVerticesCount(int n)
         {
             VerticesCount = n;
-            XyzCount = n * 3;
-            if (Uv != null) UvCount = n * 2;
-            if (Rgba != null) RgbaCount = n * 4;
             if (Flags != null) FlagsCount = n;
         }
 

@@ -6,10 +6,9 @@ namespace Vintagestory.API.Client
     public partial class MeshRef : IDisposable
     {
         public readonly MeshData Data;
-        public bool Disposed { get; protected set; }
 
         public MeshRef(MeshData data) { Data = data; }
 
-        public virtual void Dispose() => Disposed = true;
+        public virtual void Dispose() { }
     }
 }

@@ -5,10 +5,9 @@ namespace Vintagestory.API.Client
 {
     public partial class MouseEvent
     {
-        public int X, Y;
         public EnumMouseButton Button;
         public bool Handled;
 
-        public MouseEvent(int x, int y, EnumMouseButton button) { X = x; Y = y; Button = button; }
+        public MouseEvent(int x, int y, EnumMouseButton button) { Button = button; }
     }
 }

@@ -4,7 +4,6 @@ namespace Vintagestory.API.Client
     public partial class MouseWheelEventArgs
     {
         public int delta;
-        public float deltaPrecise;
         public bool IsHandled { get; private set; }
 
         public void SetHandled(bool value = true) => IsHandled = value;

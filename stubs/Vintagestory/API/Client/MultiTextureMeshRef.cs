@@ -7,14 +7,12 @@ namespace Vintagestory.API.Client
     {
         public readonly MeshRef[] meshrefs;
         public readonly int[] textureids;
-        public bool Disposed { get; private set; }
 
         public MultiTextureMeshRef(MeshRef[] meshrefs, int[] textureids) { this.meshrefs = meshrefs; this.textureids = textureids; }
 
         public void Dispose()
         {
             foreach (var m in meshrefs) m?.Dispose();
-            Disposed = true;
         }
     }
 }

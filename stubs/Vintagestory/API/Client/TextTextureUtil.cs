@@ -13,7 +13,7 @@ namespace Vintagestory.API.Client
         public LoadedTexture GenTextTexture(string text, CairoFont font)
         {
             double size = GuiElement.scaled(font.UnscaledFontsize);
-            return new LoadedTexture(capi, 0, (int)Math.Ceiling((text?.Length ?? 0) * size * 0.5), (int)Math.Ceiling(size * 1.25)) { Text = text };
+            return new LoadedTexture(capi, 0, (int)Math.Ceiling((text?.Length ?? 0) * size * 0.5), (int)Math.Ceiling(size * 1.25));
         }
     }
 }

@@ -3,13 +3,6 @@ namespace Vintagestory.API.Common
 {
     public partial class ActiveSlotChangeEventArgs
     {
-        public int FromSlot { get; }
-        public int ToSlot { get; }
-
-        public ActiveSlotChangeEventArgs(int fromSlot, int toSlot)
-        {
-            FromSlot = fromSlot;
-            ToSlot = toSlot;
-        }
+        public ActiveSlotChangeEventArgs(int fromSlot, int toSlot) { }
     }
 }

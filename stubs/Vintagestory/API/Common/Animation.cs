@@ -1,13 +1,12 @@
 // Stand-in for the game's Vintagestory.API.Common.Animation (and its key frames, meta data, blend modes): only what the mod calls.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumEntityAnimationEndHandling { Repeat, Hold, Stop, EaseOut }
+    public enum EnumEntityAnimationEndHandling { Repeat, Hold }
 
-    public enum EnumAnimationBlendMode { Add, Average, AddAverage }
+    public enum EnumAnimationBlendMode { Add }
 
     public partial class Animation
     {
@@ -63,8 +62,6 @@ namespace Vintagestory.API.Common
         public float EaseOutSpeed = 10f;
         public float Weight = 1f;
         public EnumAnimationBlendMode BlendMode = EnumAnimationBlendMode.Add;
-
-        public AnimationMetaData Clone() => (AnimationMetaData)MemberwiseClone();
 
         internal static uint Crc32(string text)
         {

@@ -21,7 +21,6 @@ namespace Vintagestory.API.Common
         public ShapeElement ForElement;
         // 9 values: rotation X, Y, Z (degrees), offset X, Y, Z (pixels), stretch X, Y, Z.
         public double[] Values = { 0, 0, 0, 0, 0, 0, 1, 1, 1 };
-        public float[] AnimModelMatrix = new float[16];
         public List<ElementPose> ChildElementPoses = new List<ElementPose>();
     }
 
@@ -33,12 +32,10 @@ namespace Vintagestory.API.Common
         public RunningAnimation[] Animations;
         public float[] Matrices;
         public List<ElementPose> RootPoses = new List<ElementPose>();
-        readonly Shape shape;
         readonly Dictionary<string, ElementPose> posesByName = new Dictionary<string, ElementPose>(StringComparer.Ordinal);
 
         public AnimatorBase(Shape shape)
         {
-            this.shape = shape;
             Animations = (shape.Animations ?? Array.Empty<Animation>()).Where(a => a != null).Select(a => new RunningAnimation { Animation = a }).ToArray();
             int joints = shape.JointsById.Count == 0 ? 0 : shape.JointsById.Keys.Max();
             Matrices = new float[(joints + 1) * 16];
@@ -131,7 +128,6 @@ namespace Vintagestory.API.Common
             var e = pose.ForElement;
             var rest = ShapeElement.Mat.Mul(parentRest, e.LocalMatrix());
             var anim = ShapeElement.Mat.Mul(parentAnim, e.LocalMatrix(pose.Values));
-            for (int i = 0; i < 16; i++) pose.AnimModelMatrix[i] = (float)anim[i];
             if (e.JointId > 0 && (e.JointId + 1) * 16 <= Matrices.Length)
             {
                 var joint = ShapeElement.Mat.Mul(anim, ShapeElement.Mat.InvertAffine(rest));

@@ -14,7 +14,6 @@ namespace Vintagestory.API.Common
     {
         public static readonly Cuboidf DefaultCollisionBox = new Cuboidf(0, 0, 0, 1, 1, 1);
 
-        public string Class;
         public string EntityClass;
         public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
         public BlockEntityBehaviorType[] BlockEntityBehaviors = Array.Empty<BlockEntityBehaviorType>();

@@ -1,6 +1,5 @@
 // Stand-in for the game's Vintagestory.API.Common.BlockBehavior: only what the mod calls.
 using Vintagestory.API.Client;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common

@@ -46,12 +46,6 @@ namespace Vintagestory.API.Common
             return id;
         }
 
-        public virtual void UnregisterDelayedCallback(long listenerId)
-        {
-            Api.Event.UnregisterCallback(listenerId);
-            CallbackHandlers.Remove(listenerId);
-        }
-
         public virtual void UnregisterAllTickListeners()
         {
             if (Api == null) return;

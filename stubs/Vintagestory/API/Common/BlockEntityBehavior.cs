@@ -20,8 +20,6 @@ namespace Vintagestory.API.Common
 
         public BlockPos Pos => Blockentity.Pos;
 
-        public Block Block => Blockentity.Block;
-
         public virtual void Initialize(ICoreAPI api, JsonObject properties)
         {
             Api = api;

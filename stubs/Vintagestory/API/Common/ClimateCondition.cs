@@ -15,14 +15,12 @@ namespace Vintagestory.API.Common
     public enum EnumLightLevelType
     {
         OnlyBlockLight,
-        OnlySunLight,
-        MaxLight
+        OnlySunLight
     }
 
     public static partial class BlockLayersAccess
     {
         public const int Default = 0;
-        public const int Solid = 1;
         public const int Fluid = 2;
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the game's Vintagestory.API.Common.CollectibleBehavior: only what the mod calls.
-using System.Text;
 using Vintagestory.API.Client;
 using Vintagestory.API.Datastructures;
 
@@ -7,18 +6,11 @@ namespace Vintagestory.API.Common
 {
     public abstract partial class CollectibleBehavior
     {
-        public CollectibleObject collObj;
-
-        protected CollectibleBehavior(CollectibleObject collObj)
-        {
-            this.collObj = collObj;
-        }
+        protected CollectibleBehavior(CollectibleObject collObj) { }
 
         public virtual void Initialize(JsonObject properties) { }
 
         public virtual void OnLoaded(ICoreAPI api) { }
-
-        public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
 
         public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
     }

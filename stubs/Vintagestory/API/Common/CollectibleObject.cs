@@ -1,8 +1,6 @@
 // Stand-in for the game's Vintagestory.API.Common.CollectibleObject: only what the mod calls.
 using System;
 using System.Linq;
-using System.Text;
-using Vintagestory.API.Client;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
@@ -31,16 +29,6 @@ namespace Vintagestory.API.Common
         public virtual void OnLoaded(ICoreAPI api)
         {
             foreach (var behavior in OwnBehaviors()) behavior.OnLoaded(api);
-        }
-
-        public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
-        {
-            foreach (var behavior in OwnBehaviors()) behavior.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
-        }
-
-        public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo)
-        {
-            foreach (var behavior in OwnBehaviors()) behavior.OnBeforeRender(capi, itemstack, target, ref renderinfo);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -86,6 +74,5 @@ namespace Vintagestory.API.Common
     {
         public EnumTransitionType Type;
         public float FreshHours;
-        public float TransitionHours;
     }
 }

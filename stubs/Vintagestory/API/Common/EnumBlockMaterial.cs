@@ -5,25 +5,8 @@ namespace Vintagestory.API.Common
     {
         Air,
         Soil,
-        Gravel,
-        Sand,
         Wood,
         Leaves,
-        Stone,
-        Ore,
-        Liquid,
-        Snow,
-        Ice,
-        Metal,
-        Mantle,
-        Plant,
-        Glass,
-        Ceramic,
-        Cloth,
-        Lava,
-        Brick,
-        Fire,
-        Meta,
-        Other
+        Stone
     }
 }

@@ -4,8 +4,6 @@ namespace Vintagestory.API.Common
     public enum EnumClientState
     {
         Offline,
-        Connecting,
-        Connected,
         Playing
     }
 }

@@ -4,9 +4,6 @@ namespace Vintagestory.API.Common
     public enum EnumHandHandling
     {
         NotHandled,
-        Handled,
-        PreventDefault,
-        PreventDefaultAction,
-        PreventDefaultAnimation
+        PreventDefault
     }
 }

@@ -4,7 +4,6 @@ namespace Vintagestory.API.Common
     public enum EnumHandling
     {
         PassThrough,
-        Handled,
         PreventDefault,
         PreventSubsequent
     }

@@ -12,9 +12,6 @@ namespace Vintagestory.API.Common
         Jewellery = 8,
         Alchemy = 16,
         Agriculture = 32,
-        Currency = 64,
-        Outfit = 128,
-        Offhand = 256,
-        Skill = 512
+        Outfit = 128
     }
 }

@@ -3,8 +3,6 @@ namespace Vintagestory.API.Common
 {
     public enum EnumMergePriority
     {
-        AutoMerge,
-        DirectMerge,
-        ConfirmedMerge
+        AutoMerge
     }
 }

@@ -4,7 +4,6 @@ namespace Vintagestory.API.Common
     public enum EnumMouseButton
     {
         Left = 0,
-        Middle = 1,
         Right = 2,
     }
 }

@@ -4,7 +4,6 @@ namespace Vintagestory.API.Common
     public enum EnumRecipeMatchType
     {
         Exact,
-        Wildcard,
-        Tag
+        Wildcard
     }
 }

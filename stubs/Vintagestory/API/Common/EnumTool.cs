@@ -4,24 +4,8 @@ namespace Vintagestory.API.Common
     public enum EnumTool
     {
         Knife,
-        Pickaxe,
-        Axe,
-        Sword,
-        Shovel,
         Hammer,
-        Spear,
-        Bow,
-        Shears,
-        Sickle,
-        Hoe,
-        Saw,
         Chisel,
-        Scythe,
-        Sling,
-        Wrench,
-        Probe,
-        Meter,
-        Drill,
-        Mallet
+        Wrench
     }
 }

@@ -4,12 +4,6 @@ namespace Vintagestory.API.Common
     public enum EnumTransitionType
     {
         Perish,
-        Dry,
-        Burn,
-        Cure,
-        Convert,
-        Ripen,
-        Melt,
-        Harden
+        Ripen
     }
 }

@@ -1,6 +1,4 @@
 // Stand-in for the game's Vintagestory.API.Common.IAttachableToEntity: only what the mod calls.
-using Vintagestory.API.Datastructures;
-
 namespace Vintagestory.API.Common
 {
     public partial interface IAttachableToEntity
@@ -12,13 +10,11 @@ namespace Vintagestory.API.Common
             var viaBehavior = cobj?.GetCollectibleInterface<IAttachableToEntity>();
             if (viaBehavior != null) return viaBehavior;
             var attributes = cobj?.Attributes?["attachableToEntity"];
-            return attributes?.Exists == true ? new AttachableFromAttributes(attributes) : null;
+            return attributes?.Exists == true ? new AttachableFromAttributes() : null;
         }
     }
 
     public class AttachableFromAttributes : IAttachableToEntity
     {
-        public readonly JsonObject Attributes;
-        public AttachableFromAttributes(JsonObject attributes) { Attributes = attributes; }
     }
 }

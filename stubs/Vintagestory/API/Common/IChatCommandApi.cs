@@ -37,14 +37,12 @@ namespace Vintagestory.API.Common
     {
         public EnumCommandStatus Status;
         public string StatusMessage;
-        public string ErrorCode;
-        public object Data;
 
         public static TextCommandResult Success(string message = "", object data = null)
-            => new TextCommandResult { Status = EnumCommandStatus.Success, StatusMessage = message, Data = data };
+            => new TextCommandResult { Status = EnumCommandStatus.Success, StatusMessage = message };
 
         public static TextCommandResult Error(string message, string errorCode = "")
-            => new TextCommandResult { Status = EnumCommandStatus.Error, StatusMessage = message, ErrorCode = errorCode };
+            => new TextCommandResult { Status = EnumCommandStatus.Error, StatusMessage = message };
     }
 
     public static partial class Privilege

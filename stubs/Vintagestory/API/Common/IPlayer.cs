@@ -29,7 +29,6 @@ namespace Vintagestory.API.Common
     {
         Guest,
         Survival,
-        Creative,
-        Spectator
+        Creative
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the game's Vintagestory.API.Common.ItemSlot: only what the mod calls.
 using System;
-using Vintagestory.API.Config;
 
 namespace Vintagestory.API.Common
 {

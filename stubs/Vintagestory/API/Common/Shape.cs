@@ -77,7 +77,7 @@ namespace Vintagestory.API.Common
                         var el = GetElementByName(code);
                         if (el == null || el.JointId > 0) continue;
                         el.JointId = JointsById.Count + 1;
-                        JointsById[el.JointId] = new AnimationJoint { JointId = el.JointId, Element = el };
+                        JointsById[el.JointId] = new AnimationJoint();
                     }
                 }
             }
@@ -86,7 +86,5 @@ namespace Vintagestory.API.Common
 
     public partial class AnimationJoint
     {
-        public int JointId;
-        public ShapeElement Element;
     }
 }

@@ -21,18 +21,16 @@ namespace Vintagestory.API.Common
         public double ScaleX = 1;
         public double ScaleY = 1;
         public double ScaleZ = 1;
-        public bool Shade = true;
         public string StepParentName;
         public Dictionary<string, ShapeElementFace> Faces;
         public ShapeElement[] Children;
         [JsonIgnore] public ShapeElementFace[] FacesResolved;
-        [JsonIgnore] public ShapeElement ParentElement;
         [JsonIgnore] public int JointId;
 
         [OnDeserialized]
         void OnDeserialized(StreamingContext context) => ResolveFaces();
 
-        // Faces by BlockFacing index (north, east, south, west, up, down); children learn their parent.
+        // Faces by BlockFacing index (north, east, south, west, up, down).
         public void ResolveFaces()
         {
             FacesResolved = new ShapeElementFace[6];
@@ -42,7 +40,6 @@ namespace Vintagestory.API.Common
                     int i = Array.FindIndex(FaceNames, n => n.StartsWith(key, StringComparison.OrdinalIgnoreCase));
                     if (i >= 0) FacesResolved[i] = face;
                 }
-            if (Children != null) foreach (var c in Children) if (c != null) c.ParentElement = this;
         }
 
         public ShapeElement Clone()
@@ -54,7 +51,6 @@ namespace Vintagestory.API.Common
             copy.Faces = Faces?.ToDictionary(f => f.Key, f => f.Value?.Clone());
             copy.FacesResolved = FacesResolved?.Select(f => f?.Clone()).ToArray();
             copy.Children = Children?.Select(c => c?.Clone()).ToArray();
-            if (copy.Children != null) foreach (var c in copy.Children) if (c != null) c.ParentElement = copy;
             return copy;
         }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Vintagestory.API.Datastructures
 {
-    // A tree that remembers which paths changed, for the host to send to the other side.
+    // A tree that remembers which paths changed; the host copies them to the client player's entity.
     public partial class SyncedTreeAttribute : TreeAttribute
     {
         public readonly HashSet<string> DirtyPaths = new HashSet<string>();

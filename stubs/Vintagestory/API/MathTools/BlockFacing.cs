@@ -1,6 +1,4 @@
 // Stand-in for the game's Vintagestory.API.MathTools.BlockFacing: only what the mod calls.
-using System;
-
 namespace Vintagestory.API.MathTools
 {
     public partial class BlockFacing
@@ -23,8 +21,6 @@ namespace Vintagestory.API.MathTools
 
         public bool IsHorizontal => Index < 4;
         public BlockFacing Opposite => ALLFACES[Index < 4 ? (Index + 2) % 4 : 9 - Index];
-
-        public static BlockFacing FromCode(string code) => Array.Find(ALLFACES, f => f.Code == code?.ToLowerInvariant());
 
         public override string ToString() => Code;
     }

@@ -1,6 +1,4 @@
 // Stand-in for the game's VSSurvivalMod.Systems.ChiselModes.ChiselMode (and the game's chisel modes): only what the mod calls.
-using System;
-using System.Collections.Generic;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;

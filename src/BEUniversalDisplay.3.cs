@@ -486,7 +486,7 @@ namespace UniversalDisplayLib
             bool multiStack = FreeStackingEnabled || wouldPlace.Behavior == EnumDisplayableBehavior.Stacked;
             // For example, a stacking item aimed where an existing item's rect overlaps its
             // footprint finds a colliding slot, so the full boxes stay in use.
-            if (multiStack && GetCollidingSlotId(at, new Cuboidf(wouldPlace.Size)) != null)
+            if (multiStack && GetCollidingSlotId(at, new Cuboidf(wouldPlace.Size).Translate(-wouldPlace.Size.Width / 2, 0f, -wouldPlace.Size.Length / 2)) != null)
             {
                 return false;
             }
@@ -629,8 +629,8 @@ namespace UniversalDisplayLib
         }
 
         // The slot id already standing where a placement at `at` occupying
-        // `placeBox` would go, or null for free space.
-        public string GetCollidingSlotId(DisplaySlotId at, Cuboidf placeBox)
+        // `placeBox` would go, or null for free space. `ignoredSlotId` never counts.
+        public string GetCollidingSlotId(DisplaySlotId at, Cuboidf placeBox, string ignoredSlotId = null)
         {
             if (at == null)
             {
@@ -645,7 +645,7 @@ namespace UniversalDisplayLib
             {
                 // placeBox is tested at the aimed point's X, Y and Z. The first overlapping slot
                 // in dictionary order is returned.
-                if (cube.Key.Intersects(placeBox, at.X, at.Y, at.Z))
+                if (cube.Value != ignoredSlotId && cube.Key.Intersects(placeBox, at.X, at.Y, at.Z))
                 {
                     return cube.Value;
                 }

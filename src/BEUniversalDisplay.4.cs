@@ -128,7 +128,7 @@ namespace UniversalDisplayLib
 
             // Returns the first occupied slot whose item overlaps the new footprint at the aimed
             // pad, or null when the area is free.
-            string collidingSlotId = GetCollidingSlotId(chosen, new Cuboidf(usedFootprint));
+            string collidingSlotId = GetCollidingSlotId(chosen, new Cuboidf(usedFootprint).Translate(centeroffset.X, 0f, centeroffset.Z));
 
             if (collidingSlotId != null)
             {
@@ -578,8 +578,8 @@ namespace UniversalDisplayLib
 
             // The test cuboid covers just the footprint with a unit height. A collision with the
             // item's own slot does not count, and none counts when the server allows overlap.
-            string colliding = GetCollidingSlotId(chosen, new Cuboidf(0f, 0f, 0f, footprint.Width, 1f, footprint.Length));
-            return colliding == null || colliding == slotId || ServerRules.ItemOverlapAllowed;
+            string colliding = GetCollidingSlotId(chosen, new Cuboidf(0f, 0f, 0f, footprint.Width, 1f, footprint.Length).Translate(centeroffset.X, 0f, centeroffset.Z), slotId);
+            return colliding == null || ServerRules.ItemOverlapAllowed;
         }
 
         /// <summary>Rotates a placed item one step; reverse turns counter-clockwise.</summary>
@@ -773,7 +773,7 @@ namespace UniversalDisplayLib
                 : IsEmbedded ? !EmbeddedEditFits(slotId, newRot, null, byPlayer)
                 : !RotationFits(slotId, newRot))
             {
-                (Api as ICoreClientAPI)?.TriggerIngameError(this, "norotateroom", Lang.Get("universaldisplaylib:rotate-noroom"));
+                (byPlayer as IServerPlayer)?.SendIngameError("norotateroom", Lang.Get("universaldisplaylib:rotate-noroom"));
                 return true;
             }
 

@@ -47,7 +47,10 @@ public partial class BlockBehaviorDisplaySurfaces : ICustomSelectionBoxRender
         float turn = PlacementRotation.ForSurface(host.Api, player, host, surface);
         target = aimed;
         var footprint = RotatedFootprint(dattr.Size, turn + facing);
-        var colliding = host.GetCollidingSlotId(aimed, new Cuboidf(0f, 0f, 0f, footprint.Width, 1f, footprint.Length));
+        // The same test box as TryPut: the fitted footprint centred on the aimed point.
+        var fitted = BEUniversalDisplay.FitSize(footprint);
+        var centre = GetCentreOffset(fitted);
+        var colliding = host.GetCollidingSlotId(aimed, new Cuboidf(fitted).Translate(centre.X, 0f, centre.Z));
         if (colliding != null && dattr.Behavior == EnumDisplayableBehavior.NoFallingStackable && DisplaySlotId.Decode(colliding) is { } column)
         {
             // A stackable item on an occupied pad goes on top of that column.

@@ -141,6 +141,14 @@ namespace UniversalDisplayLib.Tests
             Aim(game, "p-0-2-2");
             Wheel(game, GlKeys.ControlLeft);
             Assert.Equal(before, Turns());
+            Assert.Equal(Lang.Get("universaldisplaylib:rotate-noroom"), game.IngameErrors.Single(e => e.Code == "norotateroom").Text);
+            // A size that would overlap the flush neighbour at 0-11-7 stays at the last size that fits.
+            Put(game, "udtest:smallbox", "0-11-7");
+            Aim(game, "p-0-7-7");
+            Wheel(game, GlKeys.AltLeft);
+            Assert.Equal(1f, ItemScale.Of(Stored(be, "0-7-7")));
+            Assert.True(game.Interact(Aim(game, "p-0-11-7")));
+            game.SelectHotbarSlot(1);
             // Farther than 12 blocks.
             game.SetPlayerPos(0.5, 1, 14);
             Aim(game, "p-0-7-7");

@@ -75,6 +75,15 @@ namespace UniversalDisplayLib.Tests
             Assert.Equal(1, Held(game).StackSize);
             Assert.Equal(new[] { "0-4-4" }, ((InventoryInfinite)Be(game).Inventory).SlotsByslotId.Where(p => !p.Value.Empty).Select(p => p.Key));
             Assert.Equal(new[] { "toolarge", "outofbounds", "shelffull" }, game.IngameErrors.Select(e => e.Code));
+
+            // Beside a box at 0-8-12 (6 to 10): overlaps on either side are refused, a flush neighbour fits, and the ghost agrees.
+            game.GiveItem("udtest:smallbox", 4);
+            game.Interact(Sel(game, "0-8-12"));
+            bool GhostAllows(string pad) { Sel(game, pad); game.RenderFrame(); return PlacementGhostRenderer.Active.Allowed; }
+            Assert.Equal((false, false, true), (GhostAllows("0-11-12"), GhostAllows("0-5-12"), GhostAllows("0-4-12")));
+            foreach (var pad in new[] { "0-11-12", "0-5-12", "0-4-12" }) game.Interact(Sel(game, pad));
+            Assert.Equal(new[] { "0-4-12", "0-8-12" }, ((InventoryInfinite)Be(game).Inventory).SlotsByslotId.Where(p => p.Key.EndsWith("-12") && !p.Value.Empty).Select(p => p.Key).Order());
+            Assert.Equal(new[] { "shelffull", "shelffull" }, game.IngameErrors.Skip(3).Select(e => e.Code));
         }
 
         [Fact]

@@ -115,6 +115,17 @@ namespace UniversalDisplayLib.Tests
             Put(game, "udtest:hat", "0-7-7");
             Assert.Contains(game.LogLines, l => l.Contains("worn shape for udtest:hat") && l.Contains("vertices"));
             Assert.Equal(2, game.BlockMeshes[At].Meshes.Count);
+
+            float PickHeight(string code)
+            {
+                game.Break(At);
+                game.PlaceBlock("udtest:shelf", At);
+                Put(game, code, "0-4-4");
+                var pick = game.ClientWorld.BlockAccessor.GetBlock(At).GetSelectionBoxes(game.ClientWorld.BlockAccessor, At).OfType<CuboidfWithId>().Single(c => c.Id == "p-0-4-4");
+                return pick.Y2 - pick.Y1;
+            }
+            Assert.Equal(0.25f, PickHeight("udtest:halfclear"), 3); // the visible lower half of its 8-voxel plate (VisibleExtent)
+            Assert.Equal(0.25f, PickHeight("udtest:scarf"), 3); // posed on the wearer's Head (ClothingExtent), not its 16-voxel mesh
         }
 
         sealed class Particles : IAsyncParticleManager

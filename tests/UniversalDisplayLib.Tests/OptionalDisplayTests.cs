@@ -125,6 +125,7 @@ namespace UniversalDisplayLib.Tests
             Assert.Null(Pile(game, Floor.UpCopy()));
             Assert.Null(Pile(game, Floor.AddCopy(1, 1, 0)));
             Assert.Equal(2, game.SpawnedItems.Count(i => i.Side == EnumAppSide.Server && i.Stack.Collectible.Code.Path == "jar"));
+            Assert.All(game.SpawnedItems, i => Assert.Equal("jar", i.Stack.Collectible.Code.Path)); // only what the piles held
 
             using var bare = Start(pileAssets: false);
             result = bare.Command("/grounddisplay revert", EnumAppSide.Server);

@@ -130,7 +130,7 @@ namespace UniversalDisplayLib.Tests
             Assert.Equal(game.PlayerUid, tree.GetString("latchedBy"));
             Assert.Contains(game.Sounds, s => s.Side == EnumAppSide.Server && s.Location.ToString() == BEUniversalDisplay.LatchSound && s.Pitch == 1f);
             Click(game, "pane0");
-            Assert.Contains(game.IngameErrors, e => e.Code == "latched" && e.Text == "This is latched shut");
+            Assert.Single(game.IngameErrors, e => e.Code == "latched" && e.Text == "This is latched shut"); // the server's, not the client's too
             Assert.Equal("00", Panes(game));
 
             game.PlayerUid = "someone-else";

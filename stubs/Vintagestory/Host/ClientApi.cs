@@ -1,6 +1,7 @@
 // Stand-in for the game: the client side's api (ICoreClientAPI) of the in-process host, with its renderer, tesselator,
 // input, gui, texture atlases and settings.
 using System.Collections.Generic;
+using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 
@@ -49,6 +50,19 @@ namespace Vintagestory.Host
         }
 
         internal int NewTextureId() => ++lastTextureId;
+
+        // As the game does while it loads assets: every block's textures (its inventory ones too) and item's textures go
+        // into the atlases; into both, since items shown in a block are drawn from the block atlas (last, so that a
+        // texture's sub-id is its block atlas one).
+        internal void InsertTextures()
+        {
+            foreach (var c in World.Collectibles)
+                foreach (var ct in c is Block b ? b.Textures.Values.Concat(b.TexturesInventory.Values) : ((Item)c).Textures.Values)
+                {
+                    ItemTextureAtlas.GetOrInsertTexture(ct, out _, out _);
+                    BlockTextureAtlas.GetOrInsertTexture(ct, out _, out _);
+                }
+        }
     }
 
     public partial class HostGui : IGuiAPI

@@ -42,7 +42,7 @@ namespace Vintagestory.Host
         public ClientApi Client { get; private set; }
         public HostWorld ServerWorld => Server?.World;
         public HostWorld ClientWorld => Client?.World;
-        public HostPlayer ServerPlayer { get; private set; }
+        public HostServerPlayer ServerPlayer { get; private set; }
         public HostPlayer Player { get; private set; }
         public long ElapsedMilliseconds { get; private set; }
         public bool Started { get; private set; }
@@ -91,7 +91,7 @@ namespace Vintagestory.Host
             Assets = new HostAssets(AssetFolders);
             Assets.LoadLang();
             Server = new ServerApi(this);
-            ServerPlayer = new HostPlayer(this, Server);
+            ServerPlayer = new HostServerPlayer(this, Server);
             Server.StartSide();
             Server.Event.FireSaveGameLoaded();
             Client = new ClientApi(this);

@@ -79,6 +79,7 @@ namespace Vintagestory.Host
                 s.AssetsLoaded(this);
             }
             if (!loaded) new HostCollectibleLoader(this).Load();
+            (this as ClientApi)?.InsertTextures();
             foreach (var s in systems) s.AssetsFinalize(this);
             foreach (var c in World.Collectibles) c.OnLoaded(this);
         }

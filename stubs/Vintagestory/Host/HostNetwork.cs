@@ -63,7 +63,7 @@ namespace Vintagestory.Host
 
         public IServerNetworkChannel SetMessageHandler<T>(NetworkClientMessageHandler<T> handler)
         {
-            handlers[Checked(typeof(T))] = (player, packet) => handler(player, (T)packet);
+            handlers[Checked(typeof(T))] = (player, packet) => handler((IServerPlayer)player, (T)packet);
             return this;
         }
 

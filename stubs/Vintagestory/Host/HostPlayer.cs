@@ -8,7 +8,7 @@ using Vintagestory.API.Server;
 
 namespace Vintagestory.Host
 {
-    public partial class HostPlayer : IServerPlayer, IClientPlayer
+    public partial class HostPlayer : IClientPlayer
     {
         readonly GameHost game;
         public EntityPlayer Entity { get; }
@@ -92,6 +92,12 @@ namespace Vintagestory.Host
                 }
             }
         }
+    }
+
+    // The server side's player; the client's is no server player, as in the game.
+    public partial class HostServerPlayer : HostPlayer, IServerPlayer
+    {
+        public HostServerPlayer(GameHost game, HostApiBase api) : base(game, api) { }
     }
 
     public partial class HostWorldPlayerData : IWorldPlayerData

@@ -31,6 +31,8 @@ namespace Vintagestory.API.Common
         public float snowLevel;
         public BlockSounds Sounds;
         public AdvancedParticleProperties[] ParticleProperties;
+        // The block type's "drops"; without any the block drops itself, as the game's loader makes it.
+        public BlockDropItemStack[] Drops;
 
         public override EnumItemClass ItemClass => EnumItemClass.Block;
 
@@ -171,7 +173,7 @@ namespace Vintagestory.API.Common
                 if (handled == EnumHandling.PreventSubsequent) return stacks;
                 if (handled == EnumHandling.PreventDefault) preventDefault = true;
             }
-            if (!preventDefault) drops.Add(new ItemStack(this));
+            if (!preventDefault) drops.AddRange(Drops?.Select(d => d.GetNextItemStack(world)).Where(s => s != null) ?? new[] { new ItemStack(this) });
             return drops.ToArray();
         }
 

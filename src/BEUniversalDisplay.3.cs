@@ -486,7 +486,8 @@ namespace UniversalDisplayLib
             bool multiStack = FreeStackingEnabled || wouldPlace.Behavior == EnumDisplayableBehavior.Stacked;
             // For example, a stacking item aimed where an existing item's rect overlaps its
             // footprint finds a colliding slot, so the full boxes stay in use.
-            if (multiStack && GetCollidingSlotId(at, new Cuboidf(wouldPlace.Size).Translate(-wouldPlace.Size.Width / 2, 0f, -wouldPlace.Size.Length / 2)) != null)
+            Vec3f centreOffset = BlockBehaviorDisplaySurfaces.GetCentreOffset(wouldPlace.Size);
+            if (multiStack && GetCollidingSlotId(at, new Cuboidf(wouldPlace.Size).Translate(centreOffset.X, 0f, centreOffset.Z)) != null)
             {
                 return false;
             }

@@ -110,10 +110,11 @@ public class BEAutoBoxesFiller : BlockEntity
                 : Carried != null && AutoBoxes.Valid(ba, Owner));
 
         // Sharers in unloaded chunks are kept; only those whose chunk is loaded and that no longer
-        // claim this cell are dropped.
+        // claim this cell, by boxes, collision or a part check, are dropped.
         if (Sharers.RemoveAll(s =>
             ba.GetChunkAtBlockPos(s) is { } && AutoBoxes.OwnerAt(ba, s) is var owner &&
-                (owner == null || (owner.AutoBoxesAt(Pos).Length == 0 && owner.AutoCollisionAt(Pos).Length == 0))) > 0)
+                (owner == null || (owner.AutoBoxesAt(Pos).Length == 0 && owner.AutoCollisionAt(Pos).Length == 0
+                    && !(owner is IAutoBoxesPartOfOwner sharerPart && sharerPart.IsPartOfOwner(Pos))))) > 0)
             MarkDirty(true);
 
         if (!hasOwner && Sharers.Count > 0)

@@ -261,13 +261,14 @@ namespace UniversalDisplayLib
                     if (FollowSupport)
                     {
                         // The pad's centre in voxels is (X1 + X2) / 2 × 16, written as (X1 + X2) ×
-                        // 8. For X 0.25 to 0.5 that gives 6. The support height comes back in
-                        // voxels and is divided by 16 to get blocks.
+                        // 8, and its half extent (X2 - X1) × 8. For X 0.25 to 0.5 that gives 6 and
+                        // 2. The support height comes back in voxels and is divided by 16 to get
+                        // blocks.
                         renderBox.Y1 += SupportVoxels(
                             (renderBox.X1 + renderBox.X2) * 8f,
                             (renderBox.Z1 + renderBox.Z2) * 8f,
-                            FrostCreepPerSecond,
-                            FrostCreepPerSecond) / 16f;
+                            (renderBox.X2 - renderBox.X1) * 8f,
+                            (renderBox.Z2 - renderBox.Z1) * 8f) / 16f;
                     }
                     // Each pad is made exactly one voxel thick from its lifted bottom. For
                     // example, Y1 = 0.5 is lowered to 0.4375; a lift of 2 voxels raises it to

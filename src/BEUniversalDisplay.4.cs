@@ -612,6 +612,11 @@ namespace UniversalDisplayLib
             }
 
             if (IsSlotLocked(slotId)) return false;
+            if (IsEmbedded && player != null
+                && !Api.World.Claims.TryAccess(player, Pos, EnumBlockAccessFlags.Use))
+            {
+                return false;
+            }
 
             customHeightBySlot = customHeightBySlot ?? new Dictionary<string, float>();
             customHeightBySlot.TryGetValue(slotId, out float currentHeight);

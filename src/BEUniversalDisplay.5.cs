@@ -644,6 +644,7 @@ namespace UniversalDisplayLib
             // false, so the next tesselation tries again.
             if (blockMaterials != null && entityMaterials != null && !blockMaterials.TexturesReady(capi, entityMaterials.Types, Pos)) return;
 
+            bool blockMeshFailed = false;
             try
             {
                 // A failed block-mesh build leaves blockMesh null, and the item matrices are still
@@ -654,6 +655,7 @@ namespace UniversalDisplayLib
             {
                 Api?.Logger.Warning("[UniversalDisplayLib] Block mesh build failed at {0}, retrying next frame: {1}", Pos, e.Message);
                 blockMesh = null;
+                blockMeshFailed = true;
             }
 
             // Rebuild the fully-resolved slot -> world matrix map from the current slot contents.
@@ -670,8 +672,9 @@ namespace UniversalDisplayLib
                 TfMatrices[entry.Key] = matrix;
             }
             // Set even when some slots produced no matrix. OnTesselation tries those slots again
-            // and skips them if building still fails.
-            meshesGenerated = true;
+            // and skips them if building still fails. A failed block-mesh build leaves it false,
+            // so the next tesselation builds again.
+            meshesGenerated = !blockMeshFailed;
         }
     }
 }

@@ -71,9 +71,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             return matMesh.Clone();
         }
 
-        // Without both material behaviors the block is tesselated from Block.Shape with the
+        // Without both material behaviors the block is tesselated from the same shape with the
         // default block texture source, and the result is not cached here.
-        var shape0 = capi.TesselatorManager.GetCachedShape(Block.Shape.Base);
+        var shape0 = capi.TesselatorManager.GetCachedShape(shape.Base);
         if (shape0 == null) return null;
         var texSource = capi.Tesselator.GetTextureSource(Block, 0);
         capi.Tesselator.TesselateShape(new TesselationMetaData { TexSource = texSource, IgnoreElements = ignore }, shape0, out var mesh);

@@ -59,7 +59,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 
         // a levitating base item: its float spot sits one above
         return aimed.Y <= 0 && FreeData(aimed.Encoded) == null && IsLevitatingDisplay(StackAt(slots, aimed.Encoded)?.Collectible)
-            ? aimed.WithY(1).Encoded
+            ? aimed.WithY(aimed.Y + 1).Encoded
             : null;
     }
 
@@ -467,6 +467,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         // Each change gets a new version, and the first retry is allowed one second later.
         _leftOutVersion++;
         _leftOutRetryAt = Environment.TickCount64 + 1000;
+        // The animated model leaves floating slots out too, so it is rebuilt for the new set.
+        QueueDrawerModel();
     }
 
     // did the redraw actually go through since this version

@@ -85,11 +85,12 @@ public static class MaterialTextures
             Insert(capi, key, texture, overlays);
             return Positions.TryGetValue(key, out position);
         }
-        var blocks = Waiting.GetOrAdd(key, _ => new ConcurrentBag<BlockPos>());
+        var fresh = new ConcurrentBag<BlockPos>();
+        var blocks = Waiting.GetOrAdd(key, fresh);
         if (redrawAt != null) blocks.Add(redrawAt.Copy());
-        // Only the first caller for a key queues the insert; later ones just add their block and
-        // are redrawn by that same task.
-        if (blocks.Count <= 1)
+        // Only the caller whose bag was stored queues the insert; later ones just add their block
+        // and are redrawn by that same task.
+        if (ReferenceEquals(blocks, fresh))
         {
             capi.Event.EnqueueMainThreadTask(() =>
             {

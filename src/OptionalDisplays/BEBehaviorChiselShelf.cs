@@ -504,8 +504,9 @@ namespace UniversalDisplayLib.OptionalDisplays
             // twice.
             if (ended) return;
             ended = true;
-            // The shelf is unregistered even when no display was ever built.
-            LoadedOnServer.Remove(this);
+            // The shelf is unregistered even when no display was ever built. Only server instances
+            // are in the set, so only the server thread touches it.
+            if (Api?.Side == EnumAppSide.Server) LoadedOnServer.Remove(this);
             if (Display == null) return;
             // clear the light this shelf published when the host goes away
             if (drop && (publishedLight?[2] ?? 0) > 0) Api.World.BlockAccessor.RemoveBlockLight(publishedLight, Pos);

@@ -62,10 +62,9 @@ public static class GroundGhost
         var controls = capi.World.Player?.Entity?.Controls;
         if (controls == null) return false;
         // In Toggle mode any displayable item qualifies and the client toggle gates placement. In
-        // Shift or Ctrl mode, holding either Shift or Ctrl is enough here, whichever key the world
-        // names.
+        // Shift or Ctrl mode, the key the world names must be held, as placement asks.
         bool anyDisplayable = GroundSettings.Mode(capi.World) == "Toggle";
-        if (anyDisplayable ? !GroundToggle.ClientOn : !controls.ShiftKey && !controls.CtrlKey)
+        if (anyDisplayable ? !GroundToggle.ClientOn : !GroundSettings.PlaceActive(capi.World, capi.World.Player, controls))
             return false;
         return TargetThisFrame(capi, held, aimed, anyDisplayable, out target, out onTarget);
     }

@@ -187,7 +187,8 @@ namespace UniversalDisplayLib.OptionalDisplays
             if (combined != null)
             {
                 int slotting = combined.SurfaceLookingOut(sel.Face);
-                return slotting >= 0 && combined.TryPutAt(player, InFront(sel.HitPosition, sel.Face), slotting);
+                return slotting >= 0 && GroundStorageHook.TakesOver(slot, anyDisplayable)
+                    && combined.TryPutAt(player, InFront(sel.HitPosition, sel.Face), slotting);
             }
 
             // only an item that supports the auto boxes starts a display

@@ -264,14 +264,13 @@ public sealed class PaneBoxes
         return moved;
     }
 
-    /// <summary>The pose an animation's last key frame gives each element.</summary>
+    /// <summary>The pose each element holds at the animation's end: that of its own last key frame.</summary>
     private static Dictionary<string, double[]> PoseAtEnd(Animation? anim)
     {
         Dictionary<string, double[]> pose = new();
-        // Only elements listed in the last key frame by frame number get an entry; elements keyed
-        // only earlier are posed at rest.
-        var key = anim?.KeyFrames?.Where(k => k != null).OrderBy(k => k.Frame).LastOrDefault();
-        if (key?.Elements == null) return pose;
+        // Key frames are walked by frame number, so a later key overwrites an earlier one and an
+        // element keyed only before the last key frame keeps its last pose.
+        foreach (var key in anim?.KeyFrames?.Where(k => k?.Elements != null).OrderBy(k => k.Frame) ?? Enumerable.Empty<AnimationKeyFrame>())
         foreach (var (elem, p) in key.Elements)
         {
             if (p == null) continue;

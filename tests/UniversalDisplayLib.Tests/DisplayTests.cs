@@ -211,7 +211,16 @@ namespace UniversalDisplayLib.Tests
         [Fact]
         public void J13_losing_the_block_below_breaks_a_needsSupport_display_and_empties_a_supportPerSurface_one()
         {
-            using var game = TestGame.Start();
+            using var game = TestGame.Start(g => ConfigTests.WriteConfig(g, "{ \"PrecisePlacement\": false }"));
+            // Pads follow the highest box under their whole width: the step's top reaches 5.6 voxels, under pad 6 (5.5 to 6.5) but not its middle.
+            var step = At.AddCopy(4, 0, 0);
+            game.PlaceBlock("udtest:step", step.DownCopy());
+            game.PlaceBlock("udtest:supportshelf", step);
+            game.Step(100);
+            var pads = game.ClientWorld.BlockAccessor.GetBlock(step).GetSelectionBoxes(game.ClientWorld.BlockAccessor, step).OfType<CuboidfWithId>().ToDictionary(b => b.Id);
+            Assert.Equal(pads["0-5-0"].Y1, pads["0-6-0"].Y1);
+            Assert.True(pads["0-6-0"].Y1 > pads["0-7-0"].Y1);
+
             var other = At.AddCopy(2, 0, 0);
             game.PlaceBlock("udtest:candle", At.DownCopy());
             game.PlaceBlock("udtest:candle", other.DownCopy());

@@ -106,6 +106,13 @@ namespace UniversalDisplayLib.Tests
         public void J11_custom_display_shape_and_worn_shape_are_used()
         {
             using var game = Shelf();
+            // A block whose shape is given in its attributes alone draws that shape as the shelf draws its own.
+            game.Step(100);
+            int body = game.BlockMeshes[At].Meshes.Single().VerticesCount;
+            game.PlaceBlock("udtest:attrshelf", At.AddCopy(2, 0, 0));
+            game.Step(100);
+            Assert.Equal(body, game.BlockMeshes[At.AddCopy(2, 0, 0)].Meshes.Single().VerticesCount);
+
             Put(game, "udtest:figurine", "0-4-4");
             var b = ItemBounds(game);
             Assert.Equal(1 / 16f, b[4] - b[1], 3); // the plate shape, not the item's 4-voxel cube

@@ -163,6 +163,17 @@ namespace UniversalDisplayLib.Tests
             client.UpdateVoxel(game.Player, game.Player.InventoryManager.ActiveHotbarSlot, new Vec3i(0, 7, 0), BlockFacing.UP, true);
             Assert.Equal(0, client.Voxels[0, 7, 0]);
 
+            // In someone else's claim, a height edit on the embedded item is refused, as a turn is.
+            var display = server.GetBehavior<BEBehaviorChiselShelf>().Display;
+            string stored = ((InventoryInfinite)display.Inventory).SlotsByslotId.Single(e => !e.Value.Empty).Key;
+            game.Claims.Add(Floor.AddCopy(-2, -2, -2), Floor.AddCopy(2, 2, 2), "someone-else");
+            game.Privileges.Remove("*");
+            game.Privileges.Add("useblock");
+            Assert.False(display.AdjustStoredItemHeight(stored, false, 0f, game.ServerPlayer));
+            Assert.Equal(0f, display.ChosenHeightVoxels(stored));
+            game.Claims.All.Clear();
+            game.Privileges.Add("*");
+
             game.Aim = null;
             game.Break(Floor);
             Assert.Equal(1, game.SpawnedItems.Count(i => i.Side == EnumAppSide.Server && i.Stack.Collectible.Code.Path == "jar"));

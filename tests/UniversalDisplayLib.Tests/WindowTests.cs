@@ -62,6 +62,8 @@ namespace UniversalDisplayLib.Tests
                 Assert.True(Click(game, "pane0"));
                 game.Step(100);
                 Assert.Equal("10", Panes(game));
+                // The open box is the pane's held end pose, though its last key comes before the animation's last key frame.
+                Assert.Equal(1.0625f, Be(game).GetSelectionBoxes().OfType<CuboidfWithId>().Single(b => b.Id == "pane0").Z2, 3);
                 Assert.Equal(("udtest:window-open", "udtest:window-open"), (game.ServerWorld.BlockAccessor.GetBlock(At).Code.ToString(), game.ClientWorld.BlockAccessor.GetBlock(At).Code.ToString()));
                 Assert.Contains("openleft", Anim(Be(game, EnumAppSide.Client)).activeAnimationsByAnimCode.Keys);
                 Assert.Contains(game.Sounds, s => s.Side == EnumAppSide.Client && s.Location.ToString() == "game:sounds/block/door-open");

@@ -206,6 +206,24 @@ namespace UniversalDisplayLib.Tests
             tuner.SingleComposer.Buttons[Lang.Get("universaldisplaylib:levitatemenu-reset")]();
             game.Pump();
             Assert.Null(Tree(game).GetTreeAttribute("floatTuning"));
+
+            // On an open drawer, a box that stops floating when the player walks away is drawn in the drawer's animated model.
+            var drawer = At.AddCopy(2, 0, 0);
+            game.PlaceBlock("udtest:drawer", drawer);
+            BlockSelection OnDrawer(string id) => new BlockSelection { Position = drawer, HitPosition = new Vec3d(0.5, 0.5, 0.5), Face = BlockFacing.UP, SelectionBoxId = id };
+            Assert.True(game.Interact(OnDrawer("pane0")));
+            game.Step(1500);
+            foreach (var (code, id) in new[] { ("udtest:orb", "0-6-6"), ("udtest:smallbox", "p-0-6-6") })
+            {
+                game.GiveItem(code);
+                Assert.True(game.Interact(OnDrawer(id)));
+                game.Step(100);
+            }
+            var animated = WindowTests.Anim((BEUniversalDisplay)game.BlockEntity(drawer, EnumAppSide.Client)).renderer;
+            int floating = animated.mtmeshrefOpaque.meshrefs.Sum(m => m.Data.VerticesCount);
+            game.SetPlayerPos(10.5, 5, 40);
+            game.Step(500);
+            Assert.Equal(floating + 24, animated.mtmeshrefOpaque.meshrefs.Sum(m => m.Data.VerticesCount)); // the box's six faces
         }
 
         [Fact]

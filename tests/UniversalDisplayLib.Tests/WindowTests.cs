@@ -46,7 +46,7 @@ namespace UniversalDisplayLib.Tests
             return (T)(field != null ? field.GetValue(be) : typeof(BEUniversalDisplay).GetProperty(name, all).GetValue(be));
         }
 
-        static BlockEntityAnimationUtil Anim(BEUniversalDisplay be) => Get<BlockEntityAnimationUtil>(be, "animUtil");
+        internal static BlockEntityAnimationUtil Anim(BEUniversalDisplay be) => Get<BlockEntityAnimationUtil>(be, "animUtil");
 
         [Fact]
         public void J20_clicking_a_pane_opens_and_shuts_it_with_animation_variant_event_and_sound()

@@ -36,55 +36,54 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	{
 		// One entry per frame box group, each holding that pane's current open animation.
 		FrameBoxGroup[] frameBoxGroups = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
-		string[] array = Enumerable.ToArray(Enumerable.Select(Enumerable.Range(0, frameBoxGroups.Length), (int i) => OpenAnimFor(i)));
+		string[] anims = Enumerable.Range(0, frameBoxGroups.Length).Select(OpenAnimFor).ToArray();
 		// A pane index with no frame box group has nothing to measure, so the door is allowed.
-		if (pane < 0 || pane >= array.Length)
+		if (pane < 0 || pane >= anims.Length)
 		{
 			return true;
 		}
 		// Only the asked-for pane takes the new animation; the other panes keep their current
 		// state for the measurement. A null animation becomes an empty string.
-		array[pane] = animOpen ?? "";
-		UniversalDisplayLib.Reach.PaneBoxes paneBoxes = UniversalDisplayLib.Reach.PaneBoxes.For(Api, MeasuredBlock()?.Shape, array, paneStates);
+		anims[pane] = animOpen ?? "";
+		UniversalDisplayLib.Reach.PaneBoxes paneBoxes = UniversalDisplayLib.Reach.PaneBoxes.For(Api, MeasuredBlock()?.Shape, anims, paneStates);
 		// With no open box for this pane there is nothing to sweep, so the answer is yes.
-		Cuboidf source = paneBoxes?.Open[pane];
-		if (source == null)
+		Cuboidf openBox = paneBoxes?.Open[pane];
+		if (openBox == null)
 		{
 			return true;
 		}
 		// The recorded sweep is used when it has boxes; otherwise the fully open box stands in for
 		// the whole swing.
-		Cuboidf[] array2 = ((pane < paneBoxes.Sweep.Length && paneBoxes.Sweep[pane].Length != 0) ? paneBoxes.Sweep[pane] : new Cuboidf[1] { source });
+		Cuboidf[] sweep = ((pane < paneBoxes.Sweep.Length && paneBoxes.Sweep[pane].Length != 0) ? paneBoxes.Sweep[pane] : new[] { openBox });
 		IBlockAccessor blockAccessor = Api.World.BlockAccessor;
-		foreach (Cuboidf source2 in array2)
+		foreach (Cuboidf box in sweep)
 		{
 			// AutoBoxes.Cut splits the turned box into pieces keyed by cell offset from Pos, so
 			// each piece is checked against the block in its own cell.
-			foreach (KeyValuePair<(int x, int y, int z), Cuboidf> item in AutoBoxes.Cut(Turned(source2)))
+			foreach ((var offset, var piece) in AutoBoxes.Cut(Turned(box)))
 			{
-				item.Deconstruct(out var key, out var value);
 				// Offset (0,0,0) is the display's own cell and is never checked.
-				if (key.Item1 != 0 || key.Item2 != 0 || key.Item3 != 0)
+				if (offset.x != 0 || offset.y != 0 || offset.z != 0)
 				{
-					BlockPos blockPos = Pos.AddCopy(key.Item1, key.Item2, key.Item3);
+					BlockPos cell = Pos.AddCopy(offset.x, offset.y, offset.z);
 					// Claims are tested only when a player is given; with a null player this check
 					// is skipped.
-					if (byPlayer != null && Api.World.Claims.TestAccess(byPlayer, blockPos, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted)
+					if (byPlayer != null && Api.World.Claims.TestAccess(byPlayer, cell, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted)
 					{
 						return false;
 					}
 					// Cells without a filler are judged by their blocks: any non-zero block on
 					// layer 2 refuses at once.
-					if (!(blockAccessor.GetBlockEntity(blockPos) is BEAutoBoxesFiller bEAutoBoxesFiller))
+					if (!(blockAccessor.GetBlockEntity(cell) is BEAutoBoxesFiller filler))
 					{
-						if (blockAccessor.GetBlock(blockPos, 2).Id != 0)
+						if (blockAccessor.GetBlock(cell, 2).Id != 0)
 						{
 							return false;
 						}
-						Block block = blockAccessor.GetBlock(blockPos, 1);
+						Block block = blockAccessor.GetBlock(cell, 1);
 						// Air, blocks with Replaceable at 6000 or above, and blocks whose occupied
 						// boxes miss this piece all let the door pass.
-						if (block.Id == 0 || block.Replaceable >= 6000 || !OccupiedIn(blockAccessor, blockPos, block, Pos).Any((Cuboidf occupied) => Overlaps(value, occupied)))
+						if (block.Id == 0 || block.Replaceable >= 6000 || !OccupiedIn(blockAccessor, cell, block, Pos).Any(occupied => Overlaps(piece, occupied)))
 						{
 							continue;
 						}
@@ -92,29 +91,29 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 					}
 					// A filler that this display owns or shares already belongs to it and never
 					// blocks.
-					if (!(bEAutoBoxesFiller.Owner?.Equals(Pos) ?? false) && !bEAutoBoxesFiller.HasSharer(Pos))
+					if (!(filler.Owner?.Equals(Pos) ?? false) && !filler.HasSharer(Pos))
 					{
 						// Every owner of a foreign filler must be a display, and none of their
 						// collision boxes or open parts in this cell may overlap the piece. A
 						// non-display owner refuses, and so does a filler with no owners at all
-						// (flag stays false).
-						bool flag = false;
-						foreach (BlockPos item2 in bEAutoBoxesFiller.AllOwners())
+						// (anyOwner stays false).
+						bool anyOwner = false;
+						foreach (BlockPos ownerPos in filler.AllOwners())
 						{
-							if (!(blockAccessor.GetBlockEntity(item2) is BEUniversalDisplay bEUniversalDisplay))
+							if (!(blockAccessor.GetBlockEntity(ownerPos) is BEUniversalDisplay owner))
 							{
 								return false;
 							}
-							flag = true;
-							foreach (Cuboidf item3 in bEUniversalDisplay.AutoCollisionAt(blockPos).Concat(bEUniversalDisplay.OpenPartsIn(blockPos)))
+							anyOwner = true;
+							foreach (Cuboidf part in owner.AutoCollisionAt(cell).Concat(owner.OpenPartsIn(cell)))
 							{
-								if (Overlaps(value, item3))
+								if (Overlaps(piece, part))
 								{
 									return false;
 								}
 							}
 						}
-						if (!flag)
+						if (!anyOwner)
 						{
 							return false;
 						}
@@ -146,16 +145,16 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	/// </summary>
 	private static Cuboidf[] OccupiedIn(IBlockAccessor accessor, BlockPos at, Block block, BlockPos asker)
 	{
-		BEUniversalDisplay bEUniversalDisplay = accessor.GetBlockEntity(at) as BEUniversalDisplay;
+		BEUniversalDisplay display = accessor.GetBlockEntity(at) as BEUniversalDisplay;
 		// A display answers with its collision boxes minus those it keeps for asker; any other
 		// block answers with its selection boxes.
-		Cuboidf[] array = ((bEUniversalDisplay != null) ? bEUniversalDisplay.CollisionExcept(asker) : block.GetSelectionBoxes(accessor, at));
+		Cuboidf[] boxes = ((display != null) ? display.CollisionExcept(asker) : block.GetSelectionBoxes(accessor, at));
 		// A null box list is treated as empty, so the caller's Any() never sees null.
-		if (array == null)
+		if (boxes == null)
 		{
-			array = Array.Empty<Cuboidf>();
+			boxes = Array.Empty<Cuboidf>();
 		}
-		return array;
+		return boxes;
 	}
 
 	/// <summary>
@@ -167,51 +166,50 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	{
 		FrameBoxGroup[] frameBoxGroups = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
 		// Panes keep their current animations here; nothing is swapped in, unlike the open check.
-		string[] array = Enumerable.ToArray(Enumerable.Select(Enumerable.Range(0, frameBoxGroups.Length), (int i) => OpenAnimFor(i)));
+		string[] anims = Enumerable.Range(0, frameBoxGroups.Length).Select(OpenAnimFor).ToArray();
 		// When the pane index is out of range, paneBoxes is null, the shut box is null and the
 		// method returns false.
-		UniversalDisplayLib.Reach.PaneBoxes paneBoxes = ((pane >= 0 && pane < array.Length) ? UniversalDisplayLib.Reach.PaneBoxes.For(Api, MeasuredBlock()?.Shape, array, paneStates) : null);
-		Cuboidf cuboidf = paneBoxes?.Shut[pane];
-		if (cuboidf == null)
+		UniversalDisplayLib.Reach.PaneBoxes paneBoxes = ((pane >= 0 && pane < anims.Length) ? UniversalDisplayLib.Reach.PaneBoxes.For(Api, MeasuredBlock()?.Shape, anims, paneStates) : null);
+		Cuboidf shutBox = paneBoxes?.Shut[pane];
+		if (shutBox == null)
 		{
 			return false;
 		}
 		// The shut box is always added to the sweep, so a pane with an empty sweep is still tested
 		// where its door sits.
-		Cuboidf[] array2 = ((pane < paneBoxes.Sweep.Length) ? Enumerable.ToArray(paneBoxes.Sweep[pane].Append(cuboidf)) : new Cuboidf[1] { cuboidf });
+		Cuboidf[] sweep = ((pane < paneBoxes.Sweep.Length) ? paneBoxes.Sweep[pane].Append(shutBox).ToArray() : new[] { shutBox });
 		IBlockAccessor blockAccessor = Api.World.BlockAccessor;
-		foreach (Cuboidf source in array2)
+		foreach (Cuboidf box in sweep)
 		{
-			foreach (KeyValuePair<(int x, int y, int z), Cuboidf> item in AutoBoxes.Cut(Turned(source)))
+			foreach ((var offset, var piece) in AutoBoxes.Cut(Turned(box)))
 			{
-				item.Deconstruct(out var key, out var value);
-				BlockPos pos = Pos.AddCopy(key.Item1, key.Item2, key.Item3);
+				BlockPos cell = Pos.AddCopy(offset.x, offset.y, offset.z);
 				// The set is created anew for each piece, so a display is tested at most once per
 				// piece.
-				HashSet<BlockPos> hashSet = new HashSet<BlockPos>();
+				HashSet<BlockPos> tested = new HashSet<BlockPos>();
 				// The 3×3×3 block around the piece's cell is searched, which finds displays whose
 				// own position lies next to that cell.
-				for (int k = -1; k <= 1; k++)
+				for (int dx = -1; dx <= 1; dx++)
 				{
-					for (int l = -1; l <= 1; l++)
+					for (int dy = -1; dy <= 1; dy++)
 					{
-						for (int m = -1; m <= 1; m++)
+						for (int dz = -1; dz <= 1; dz++)
 						{
-							BlockPos pos2 = pos.AddCopy(k, l, m);
-							BlockEntity blockEntity = blockAccessor.GetBlockEntity(pos2);
+							BlockPos near = cell.AddCopy(dx, dy, dz);
+							BlockEntity blockEntity = blockAccessor.GetBlockEntity(near);
 							// A filler stands for all of its owners; any other entity, including
 							// null, is taken as it is, and the cast below drops whatever is not a
 							// display.
-							IEnumerable<BlockEntity> enumerable = ((!(blockEntity is BEAutoBoxesFiller bEAutoBoxesFiller)) ? new BlockEntity[1] { blockEntity } : Enumerable.Select<BlockPos, BlockEntity>(bEAutoBoxesFiller.AllOwners(), blockAccessor.GetBlockEntity));
-							foreach (BlockEntity owner in enumerable)
+							IEnumerable<BlockEntity> candidates = ((!(blockEntity is BEAutoBoxesFiller filler)) ? new[] { blockEntity } : filler.AllOwners().Select<BlockPos, BlockEntity>(blockAccessor.GetBlockEntity));
+							foreach (BlockEntity owner in candidates)
 							{
-								BEUniversalDisplay bEUniversalDisplay = owner as BEUniversalDisplay;
+								BEUniversalDisplay display = owner as BEUniversalDisplay;
 								// The display itself is skipped.
-								if (bEUniversalDisplay != null && !bEUniversalDisplay.Pos.Equals(Pos) && hashSet.Add(bEUniversalDisplay.Pos))
+								if (display != null && !display.Pos.Equals(Pos) && tested.Add(display.Pos))
 								{
-									foreach (Cuboidf item3 in bEUniversalDisplay.AutoCollisionAt(pos).Concat(bEUniversalDisplay.OpenPartsIn(pos)))
+									foreach (Cuboidf part in display.AutoCollisionAt(cell).Concat(display.OpenPartsIn(cell)))
 									{
-										if (Overlaps(value, item3))
+										if (Overlaps(piece, part))
 										{
 											return true;
 										}
@@ -230,11 +228,11 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	private void UpdateBorrowedLight()
 	{
 		// Runs only on the client, once the block and position are known.
-		if (!(capi == null) && !(base.Block == null) && !(Pos == null))
+		if (!(capi == null) && !(Block == null) && !(Pos == null))
 		{
 			// A block that absorbs no light lights itself, so the cell is reset to its own
 			// (0,0,0).
-			if (!(base.Block.LightAbsorption > 0))
+			if (!(Block.LightAbsorption > 0))
 			{
 				LightCell.Set(0, 0, 0);
 				return;
@@ -242,18 +240,17 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 			IBlockAccessor blockAccessor = capi.World.BlockAccessor;
 			// Starting below zero means the first face always wins; on a tie the face that comes
 			// first in lightSides is kept.
-			float num = -1f;
+			float brightestLight = -1f;
 			Vec3i brightest = new Vec3i();
-			BlockFacing[] array = lightSides;
-			foreach (BlockFacing blockFacing2 in array)
+			foreach (BlockFacing face in lightSides)
 			{
-				Vec4f lightRGBs = blockAccessor.GetLightRGBs(Pos.X + blockFacing2.Normali.X, Pos.Y + blockFacing2.Normali.Y, Pos.Z + blockFacing2.Normali.Z);
+				Vec4f lightRGBs = blockAccessor.GetLightRGBs(Pos.X + face.Normali.X, Pos.Y + face.Normali.Y, Pos.Z + face.Normali.Z);
 				// A face's brightness is the largest of its R, G, B and A channels.
-				float num2 = Math.Max(Math.Max(lightRGBs.R, lightRGBs.G), Math.Max(lightRGBs.B, lightRGBs.A));
-				if (num2 > num)
+				float light = Math.Max(Math.Max(lightRGBs.R, lightRGBs.G), Math.Max(lightRGBs.B, lightRGBs.A));
+				if (light > brightestLight)
 				{
-					num = num2;
-					brightest = blockFacing2.Normali;
+					brightestLight = light;
+					brightest = face.Normali;
 				}
 			}
 			LightCell.Set(brightest.X, brightest.Y, brightest.Z);
@@ -273,32 +270,31 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 		{
 			return;
 		}
-		float num;
 		// For a new renderer, its position vector is swapped for this display's own copy
 		// (_litPos), so later Set calls move the renderer directly. Clearing _litFor forces the
 		// transform to be rebuilt.
 		if (animatableRenderer != _litRenderer)
 		{
-			if (!(rendererPosField.GetValue(animatableRenderer) is Vec3d vec3d))
+			if (!(rendererPosField.GetValue(animatableRenderer) is Vec3d rendererPos))
 			{
 				return;
 			}
 			_litRenderer = animatableRenderer;
-			_litBase = vec3d.Clone();
-			_litPos = vec3d.Clone();
+			_litBase = rendererPos.Clone();
+			_litPos = rendererPos.Clone();
 			rendererPosField.SetValue(animatableRenderer, _litPos);
 			_litFor = null;
 		}
-		num = animatableRenderer.rotationDeg?.Y ?? 0f;
+		float rotY = animatableRenderer.rotationDeg?.Y ?? 0f;
 		// The transform is rebuilt only when LightCell or the renderer's Y rotation has changed
 		// since the last pass.
-		if (!(_litFor != null) || !_litFor.Equals(LightCell) || num != _litRotY)
+		if (!(_litFor != null) || !_litFor.Equals(LightCell) || rotY != _litRotY)
 		{
 			_litFor = LightCell.Clone();
-			_litRotY = num;
+			_litRotY = rotY;
 			// For example, with base (10, 64, 20) and LightCell (1, 0, 0), light is read at (11,
 			// 64, 20).
-			_litPos.Set(_litBase.X + (double)LightCell.X, _litBase.Y + (double)LightCell.Y, _litBase.Z + (double)LightCell.Z);
+			_litPos.Set(_litBase.X + LightCell.X, _litBase.Y + LightCell.Y, _litBase.Z + LightCell.Z);
 			// With no offset the mesh needs no correction, so any custom transform is removed.
 			if (LightCell.X == 0 && LightCell.Y == 0 && LightCell.Z == 0)
 			{
@@ -308,13 +304,13 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 			// The mesh is first shifted back by -LightCell so it draws at its real cell. It is
 			// then scaled and turned about the block's centre (0.5, 0, 0.5) by the renderer's
 			// scale and Y rotation, given in degrees and converted to radians.
-			float[] array = Mat4f.Create();
-			Mat4f.Translate(array, array, -LightCell.X, -LightCell.Y, -LightCell.Z);
-			Mat4f.Translate(array, array, 0.5f, 0f, 0.5f);
-			Mat4f.Scale(array, array, animatableRenderer.ScaleX, animatableRenderer.ScaleY, animatableRenderer.ScaleZ);
-			Mat4f.RotateY(array, array, num * ((float)Math.PI / 180f));
-			Mat4f.Translate(array, array, -0.5f, 0f, -0.5f);
-			animatableRenderer.CustomTransform = array;
+			float[] transform = Mat4f.Create();
+			Mat4f.Translate(transform, transform, -LightCell.X, -LightCell.Y, -LightCell.Z);
+			Mat4f.Translate(transform, transform, 0.5f, 0f, 0.5f);
+			Mat4f.Scale(transform, transform, animatableRenderer.ScaleX, animatableRenderer.ScaleY, animatableRenderer.ScaleZ);
+			Mat4f.RotateY(transform, transform, rotY * GameMath.DEG2RAD);
+			Mat4f.Translate(transform, transform, -0.5f, 0f, -0.5f);
+			animatableRenderer.CustomTransform = transform;
 		}
 	}
 
@@ -322,8 +318,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	{
 		// The turn is removed from the stored mesh angle and wrapped into one full turn. For
 		// example, an angle of 0 turned by 90° becomes −π/2, which wraps to 3π/2.
-		float f = tree.GetFloat("meshAngleRad") - (float)degreeRotation * ((float)Math.PI / 180f);
-		tree.SetFloat("meshAngleRad", GameMath.Mod(f, (float)Math.PI * 2f));
+		float angle = tree.GetFloat("meshAngleRad") - degreeRotation * GameMath.DEG2RAD;
+		tree.SetFloat("meshAngleRad", GameMath.Mod(angle, (float)Math.PI * 2f));
 	}
 
 	/// <summary>
@@ -369,10 +365,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 		// Resolvers are tried in list order, and the first non-null result wins.
 		foreach (Func<IBlockAccessor, BlockPos, BEUniversalDisplay> displayResolver in DisplayResolvers)
 		{
-			BEUniversalDisplay bEUniversalDisplay = displayResolver(accessor, pos);
-			if (bEUniversalDisplay != null)
+			BEUniversalDisplay resolved = displayResolver(accessor, pos);
+			if (resolved != null)
 			{
-				return bEUniversalDisplay;
+				return resolved;
 			}
 		}
 		return null;
@@ -385,18 +381,18 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	/// </summary>
 	public static BEUniversalDisplay Embedded(BlockEntity host, Block displayBlock, ITreeAttribute saved = null)
 	{
-		BEUniversalDisplay bEUniversalDisplay = new BEUniversalDisplay();
+		BEUniversalDisplay display = new BEUniversalDisplay();
 		// The host, block and position are set before loading and Initialize, so both run against
 		// the host's cell.
-		bEUniversalDisplay.EmbeddedHost = host;
-		bEUniversalDisplay.Block = displayBlock;
-		bEUniversalDisplay.Pos = host.Pos.Copy();
+		display.EmbeddedHost = host;
+		display.Block = displayBlock;
+		display.Pos = host.Pos.Copy();
 		if (saved != null)
 		{
-			bEUniversalDisplay.LoadEmbedded(saved, host.Api.World);
+			display.LoadEmbedded(saved, host.Api.World);
 		}
-		bEUniversalDisplay.Initialize(host.Api);
-		return bEUniversalDisplay;
+		display.Initialize(host.Api);
+		return display;
 	}
 
 	/// <summary>
@@ -419,10 +415,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	/// </summary>
 	public static BEUniversalDisplay EmbeddedPhantom(ICoreClientAPI api, BlockEntity host, Block displayBlock)
 	{
-		BEUniversalDisplay bEUniversalDisplay = Phantom(api, displayBlock, host.Pos);
+		BEUniversalDisplay phantom = Phantom(api, displayBlock, host.Pos);
 		// Setting the host after Phantom makes IsEmbedded true for the phantom.
-		bEUniversalDisplay.EmbeddedHost = host;
-		return bEUniversalDisplay;
+		phantom.EmbeddedHost = host;
+		return phantom;
 	}
 
 	/// <summary>
@@ -439,18 +435,18 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 		}
 		// For example, 3.0 maps to surface 4, while 3.3 (not whole) and 16 (out of range) both
 		// give -1.
-		int num = (int)Math.Round(floorVoxels);
-		if (num < 0 || num > 15 || Math.Abs((double)floorVoxels - (double)num) > 0.01)
+		int floor = (int)Math.Round(floorVoxels);
+		if (floor < 0 || floor > 15 || Math.Abs((double)floorVoxels - (double)floor) > 0.01)
 		{
 			return -1;
 		}
 		// The top surface 0 is kept only when the floor is unchanged (within 0.01) and at least
 		// one non-empty slot decodes to surface 0.
-		if (Math.Abs((double)EmbeddedFloorVoxels - (double)floorVoxels) < 0.01 && Enumerable.Any(SlotsSnapshot(), (KeyValuePair<string, ItemSlot> kv) => kv.Value != null && !kv.Value.Empty && UniversalDisplayLib.DisplaySlotId.Decode(kv.Key)?.SurfaceIndex == 0))
+		if (Math.Abs((double)EmbeddedFloorVoxels - (double)floorVoxels) < 0.01 && SlotsSnapshot().Any(kv => kv.Value != null && !kv.Value.Empty && DisplaySlotId.Decode(kv.Key)?.SurfaceIndex == 0))
 		{
 			return 0;
 		}
-		return num + 1;
+		return floor + 1;
 	}
 
 	/// <summary>
@@ -471,18 +467,18 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 		}
 		// Side faces take any whole depth; there is no 0–15 range check here. The mapped surface
 		// is accepted only if it exists and is posed.
-		int num = (int)Math.Round(depthVoxels);
-		if (Math.Abs((double)depthVoxels - (double)num) > 0.01)
+		int depth = (int)Math.Round(depthVoxels);
+		if (Math.Abs((double)depthVoxels - (double)depth) > 0.01)
 		{
 			return -1;
 		}
-		int num2 = OptionalDisplays.ChiselFaces.SurfaceFor(face, num);
-		if (num2 >= 0)
+		int surfaceIndex = OptionalDisplays.ChiselFaces.SurfaceFor(face, depth);
+		if (surfaceIndex >= 0)
 		{
-			DisplaySurface displaySurface = SurfaceBehavior?.GetSurface(num2);
+			DisplaySurface displaySurface = SurfaceBehavior?.GetSurface(surfaceIndex);
 			if (displaySurface != null && displaySurface.IsPosed)
 			{
-				return num2;
+				return surfaceIndex;
 			}
 		}
 		return -1;
@@ -530,31 +526,31 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 		{
 			return false;
 		}
-		KeyValuePair<string, ItemSlot>[] array = SlotsSnapshot();
-		if (NeighbourItemsInTheWay(loc, displaySurface, attr, rotation + SurfaceFacingDeg(displaySurface), array, nudgeOverride ?? PlacementHeight.For(Api, player ?? (Api as ICoreClientAPI)?.World.Player)))
+		KeyValuePair<string, ItemSlot>[] slots = SlotsSnapshot();
+		if (NeighbourItemsInTheWay(loc, displaySurface, attr, rotation + SurfaceFacingDeg(displaySurface), slots, nudgeOverride ?? PlacementHeight.For(Api, player ?? (Api as ICoreClientAPI)?.World.Player)))
 		{
 			return false;
 		}
-		Cuboidf cuboidf = EmbeddedBounds(loc, displaySurface, attr, rotation + SurfaceFacingDeg(displaySurface), array, nudgeOverride ?? PlacementHeight.For(Api, player ?? (Api as ICoreClientAPI)?.World.Player));
+		Cuboidf bounds = EmbeddedBounds(loc, displaySurface, attr, rotation + SurfaceFacingDeg(displaySurface), slots, nudgeOverride ?? PlacementHeight.For(Api, player ?? (Api as ICoreClientAPI)?.World.Player));
 		// The floor height in blocks is the surface's voxel Y plus the support beneath, plus the
 		// embedded floor on surface 0. For example, Y 2 with support 3 gives 5/16, and an embedded
 		// floor of 4 raises it to 9/16.
-		float num = (float)(displaySurface.VoxelPosition.Y + SupportUnder(loc, displaySurface, attr, array)) / 16f + ((IsEmbedded && loc.SurfaceIndex == 0) ? EmbeddedFloorVoxels / 16f : 0f);
-		Cuboidf cuboidf2 = ItemTilt.AboveFloor(cuboidf, attr, num);
-		// cuboidf3 is the item's box in block frame and is used for claims and overlap tests.
-		// cuboidf4 is its floor-adjusted counterpart and is handed to the room checks.
-		Cuboidf cuboidf3 = BlockFrameBox(cuboidf, displaySurface);
-		Cuboidf cuboidf4 = BlockFrameBox(cuboidf2, displaySurface);
+		float floor = (float)(displaySurface.VoxelPosition.Y + SupportUnder(loc, displaySurface, attr, slots)) / 16f + ((IsEmbedded && loc.SurfaceIndex == 0) ? EmbeddedFloorVoxels / 16f : 0f);
+		Cuboidf lifted = ItemTilt.AboveFloor(bounds, attr, floor);
+		// frame is the item's box in block frame and is used for claims and overlap tests.
+		// liftedFrame is its floor-adjusted counterpart and is handed to the room checks.
+		Cuboidf frame = BlockFrameBox(bounds, displaySurface);
+		Cuboidf liftedFrame = BlockFrameBox(lifted, displaySurface);
 		// Every registered room check must accept the floor-adjusted box; the first refusal ends
 		// the test.
 		foreach (Func<BEUniversalDisplay, Cuboidf, bool> placementRoomCheck in PlacementRoomChecks)
 		{
-			if (!placementRoomCheck(this, cuboidf4))
+			if (!placementRoomCheck(this, liftedFrame))
 			{
 				return false;
 			}
 		}
-		if (player != null && !ClaimsAllow(player, cuboidf3, displaySurface))
+		if (player != null && !ClaimsAllow(player, frame, displaySurface))
 		{
 			return false;
 		}
@@ -564,44 +560,42 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 		{
 			if (SupportPerSurface)
 			{
-				return !OtherSurfaceItemsHit(cuboidf3, loc.SurfaceIndex, array, excludeSlot);
+				return !OtherSurfaceItemsHit(frame, loc.SurfaceIndex, slots, excludeSlot);
 			}
 			return true;
 		}
 		// An embedded item must not sink more than FitSlack below the floor, must stay inside the
 		// block apart from its outward side, and must pass EmbeddedRoomCheck, which must be set.
-		if (!(cuboidf2.Y1 < num - FitSlack) && InBlockBesidesOutward(cuboidf3, displaySurface, FitSlack) && EmbeddedRoomCheck != null && EmbeddedRoomCheck(cuboidf4))
+		if (!(lifted.Y1 < floor - FitSlack) && InBlockBesidesOutward(frame, displaySurface, FitSlack) && EmbeddedRoomCheck != null && EmbeddedRoomCheck(liftedFrame))
 		{
 			if (!ServerRules.ItemOverlapAllowed)
 			{
-				KeyValuePair<string, ItemSlot>[] array2 = array;
-				for (int i = 0; i < array2.Length; i++)
+				foreach (KeyValuePair<string, ItemSlot> other in slots)
 				{
-					KeyValuePair<string, ItemSlot> keyValuePair = array2[i];
-					if (keyValuePair.Value == null || keyValuePair.Value.Empty || keyValuePair.Key == excludeSlot)
+					if (other.Value == null || other.Value.Empty || other.Key == excludeSlot)
 					{
 						continue;
 					}
-					DisplaySlotId displaySlotId = DisplaySlotId.Decode(keyValuePair.Key);
+					DisplaySlotId otherLoc = DisplaySlotId.Decode(other.Key);
 					// Items are skipped when their slot cannot be decoded, when this free
 					// placement descends from them, or when they sit lower in the same column,
 					// which is the stack being placed on.
-					if (displaySlotId == null || (FreeData(loc.Encoded) != null && FreeDescendsFrom(loc.Encoded, keyValuePair.Key)) || (FreeData(loc.Encoded) == null && displaySlotId.Y < loc.Y && SameEmbeddedColumn(loc, displaySlotId)))
+					if (otherLoc == null || (FreeData(loc.Encoded) != null && FreeDescendsFrom(loc.Encoded, other.Key)) || (FreeData(loc.Encoded) == null && otherLoc.Y < loc.Y && SameEmbeddedColumn(loc, otherLoc)))
 					{
 						continue;
 					}
-					DisplaySurface displaySurface2 = SurfaceBehavior.GetSurface(displaySlotId.SurfaceIndex);
-					if (displaySurface2 == null)
+					DisplaySurface otherSurface = SurfaceBehavior.GetSurface(otherLoc.SurfaceIndex);
+					if (otherSurface == null)
 					{
 						continue;
 					}
-					DisplayableAttributes displayableAttributes = BlockBehaviorDisplaySurfaces.GetDisplayableAttributes(keyValuePair.Value, displaySurface2.DisplayCategory);
-					if (displayableAttributes?.Size != null)
+					DisplayableAttributes otherAttr = BlockBehaviorDisplaySurfaces.GetDisplayableAttributes(other.Value, otherSurface.DisplayCategory);
+					if (otherAttr?.Size != null)
 					{
 						// The other item's bounds are computed with no nudge, from its own stored
 						// rotation.
-						Cuboidf cuboidf5 = BlockFrameBox(EmbeddedBounds(displaySlotId, displaySurface2, displayableAttributes, ItemRotationDeg(keyValuePair.Key, displayableAttributes, displaySurface2), array, null), displaySurface2);
-						if (EmbeddedItemsOverlap(cuboidf3, cuboidf5))
+						Cuboidf otherBox = BlockFrameBox(EmbeddedBounds(otherLoc, otherSurface, otherAttr, ItemRotationDeg(other.Key, otherAttr, otherSurface), slots, null), otherSurface);
+						if (EmbeddedItemsOverlap(frame, otherBox))
 						{
 							return false;
 						}
@@ -617,14 +611,14 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	/// Opted into by the block's <c>unboundedStacking</c> attribute: items may be
 	/// stacked on one surface without the usual footprint limit.
 	/// </summary>
-	public bool UnboundedStacking => ((CollectibleObject)base.Block)?.Attributes?["unboundedStacking"].AsBool() ?? false;
+	public bool UnboundedStacking => Block?.Attributes?["unboundedStacking"].AsBool() ?? false;
 
 	public bool StackTargetFits(DisplaySlotId loc, DisplaySurface surface, DisplayableAttributes attr, float rotation, IPlayer player = null)
 	{
-		Size3f size3f = BlockBehaviorDisplaySurfaces.RotatedFootprint(attr.Size, rotation + SurfaceFacingDeg(surface));
+		Size3f footprint = BlockBehaviorDisplaySurfaces.RotatedFootprint(attr.Size, rotation + SurfaceFacingDeg(surface));
 		// The rotated footprint, centred on loc, must lie within the surface. For example, a width
 		// of 4 needs X ≥ 2 and X + 2 ≤ the surface width, and the same holds for length on Z.
-		if ((double)loc.X < (double)size3f.Width / 2.0 || (double)loc.Z < (double)size3f.Length / 2.0 || (double)loc.X + (double)size3f.Width / 2.0 > (double)surface.Size.Width || (double)loc.Z + (double)size3f.Length / 2.0 > (double)surface.Size.Length)
+		if ((double)loc.X < (double)footprint.Width / 2.0 || (double)loc.Z < (double)footprint.Length / 2.0 || (double)loc.X + (double)footprint.Width / 2.0 > (double)surface.Size.Width || (double)loc.Z + (double)footprint.Length / 2.0 > (double)surface.Size.Length)
 		{
 			return false;
 		}
@@ -636,19 +630,19 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 				{
 					continue;
 				}
-				DisplaySlotId displaySlotId = DisplaySlotId.Decode(item.Key);
+				DisplaySlotId otherLoc = DisplaySlotId.Decode(item.Key);
 				// Only items on the same surface and the same Y layer are compared.
-				if (displaySlotId == null || displaySlotId.SurfaceIndex != loc.SurfaceIndex || displaySlotId.Y != loc.Y)
+				if (otherLoc == null || otherLoc.SurfaceIndex != loc.SurfaceIndex || otherLoc.Y != loc.Y)
 				{
 					continue;
 				}
-				DisplayableAttributes displayableAttributes = BlockBehaviorDisplaySurfaces.GetDisplayableAttributes(item.Value, surface.DisplayCategory);
-				if (displayableAttributes?.Size != null)
+				DisplayableAttributes otherAttr = BlockBehaviorDisplaySurfaces.GetDisplayableAttributes(item.Value, surface.DisplayCategory);
+				if (otherAttr?.Size != null)
 				{
-					Size3f size3f2 = BlockBehaviorDisplaySurfaces.RotatedFootprint(displayableAttributes.Size, ItemRotationDeg(item.Key, displayableAttributes, surface));
+					Size3f otherFootprint = BlockBehaviorDisplaySurfaces.RotatedFootprint(otherAttr.Size, ItemRotationDeg(item.Key, otherAttr, surface));
 					// The inequalities are strict, so footprints whose edges only touch are
 					// allowed.
-					if ((double)loc.X + (double)size3f.Width / 2.0 > (double)displaySlotId.X - (double)size3f2.Width / 2.0 && (double)loc.X - (double)size3f.Width / 2.0 < (double)displaySlotId.X + (double)size3f2.Width / 2.0 && (double)loc.Z + (double)size3f.Length / 2.0 > (double)displaySlotId.Z - (double)size3f2.Length / 2.0 && (double)loc.Z - (double)size3f.Length / 2.0 < (double)displaySlotId.Z + (double)size3f2.Length / 2.0)
+					if ((double)loc.X + (double)footprint.Width / 2.0 > (double)otherLoc.X - (double)otherFootprint.Width / 2.0 && (double)loc.X - (double)footprint.Width / 2.0 < (double)otherLoc.X + (double)otherFootprint.Width / 2.0 && (double)loc.Z + (double)footprint.Length / 2.0 > (double)otherLoc.Z - (double)otherFootprint.Length / 2.0 && (double)loc.Z - (double)footprint.Length / 2.0 < (double)otherLoc.Z + (double)otherFootprint.Length / 2.0)
 					{
 						return false;
 					}
@@ -666,11 +660,11 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	public static bool IsChisellingPair(ItemSlot main, ItemSlot off)
 	{
 		// The chisel and hammer may be held in either hand.
-		EnumTool? enumTool = main?.Itemstack?.Collectible?.GetTool(main);
-		EnumTool? enumTool2 = off?.Itemstack?.Collectible?.GetTool(off);
-		if (enumTool != EnumTool.Chisel || enumTool2 != EnumTool.Hammer)
+		EnumTool? mainTool = main?.Itemstack?.Collectible?.GetTool(main);
+		EnumTool? offTool = off?.Itemstack?.Collectible?.GetTool(off);
+		if (mainTool != EnumTool.Chisel || offTool != EnumTool.Hammer)
 		{
-			return enumTool == EnumTool.Hammer && enumTool2 == EnumTool.Chisel;
+			return mainTool == EnumTool.Hammer && offTool == EnumTool.Chisel;
 		}
 		return true;
 	}

@@ -98,15 +98,15 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// normal (pose[4..6]). Ties favour X, then Y. Unposed surfaces face +Y. For example, the
     /// normal (0.2, -0.9, 0.1) gives (1, -1).
     /// </summary>
-    internal ValueTuple<int, int> OutwardOf(DisplaySurface surface)
+    internal (int, int) OutwardOf(DisplaySurface surface)
     {
         var pose = surface?.IsPosed == true ? StillPose(surface) : null;
-        if (pose == null) return new ValueTuple<int, int>(1, 1);
+        if (pose == null) return (1, 1);
         float nx = pose[4], ny = pose[5], nz = pose[6];
-        if (Math.Abs(nx) >= Math.Abs(ny) && Math.Abs(nx) >= Math.Abs(nz)) return new ValueTuple<int, int>(0, nx > 0 ? 1 : -1);
+        if (Math.Abs(nx) >= Math.Abs(ny) && Math.Abs(nx) >= Math.Abs(nz)) return (0, nx > 0 ? 1 : -1);
         return Math.Abs(ny) >= Math.Abs(nz)
-            ? new ValueTuple<int, int>(1, ny > 0 ? 1 : -1)
-            : new ValueTuple<int, int>(2, nz > 0 ? 1 : -1);
+            ? (1, ny > 0 ? 1 : -1)
+            : (2, nz > 0 ? 1 : -1);
     }
 
     /// <summary>
@@ -116,7 +116,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     private bool InBlockBesidesOutward(Cuboidf box, DisplaySurface surface, float slack = FitSlack)
     {
         var d = OutwardOf(surface);
-        var tan0 = d.Item1;
+        var axis = d.Item1;
         var outward = d.Item2;
         for (int a = 0; a < 3; a++)
         {
@@ -124,7 +124,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             float hi = a == 0 ? box.X2 : a == 1 ? box.Y2 : box.Z2;
             bool inside = lo >= -slack && hi <= 1f + slack;
             bool sideOk = outward > 0 ? lo >= -slack : hi <= 1f + slack;
-            if (a == tan0 ? !sideOk : !inside) return false;
+            if (a == axis ? !sideOk : !inside) return false;
         }
 
         return true;
@@ -133,7 +133,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     private bool ClaimsAllow(IPlayer player, Cuboidf box, DisplaySurface surface)
     {
         var dir = OutwardOf(surface);
-        var t0 = dir.Item1;
+        var axis = dir.Item1;
         var sign = dir.Item2;
         // The 0.0001 nudges keep a box edge lying exactly on a cell boundary from pulling in the
         // next cell. For example, X 0..1.0 gives cells 0..0 only.
@@ -147,7 +147,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             if (px == 0 && py == 0 && pz == 0) continue; // the display's own cell, no claim asked
             // Cells behind the surface, where the outward coordinate times its sign is negative,
             // are skipped. Coordinate 0 on that axis is still checked.
-            if ((t0 == 0 ? px : t0 == 1 ? py : pz) * sign < 0) continue;
+            if ((axis == 0 ? px : axis == 1 ? py : pz) * sign < 0) continue;
             var wp = Pos.AddCopy(px, py, pz);
             if (!Api.World.Claims.TryAccess(player, wp, EnumBlockAccessFlags.Use)) return false;
         }
@@ -163,20 +163,19 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// </summary>
     internal bool FramePartsIn(BlockPos cell)
     {
-        var d = new ValueTuple<int, int, int>(
+        var offset = (
             cell.X - this.Pos.X, cell.Y - this.Pos.Y, cell.Z - this.Pos.Z);
-        Cuboidf[] parts;
-        return autoLayout.Collision.TryGetValue(d, out parts) && parts.Length > 0;
+        return autoLayout.Collision.TryGetValue(offset, out Cuboidf[] parts) && parts.Length > 0;
     }
 
     private bool NeighbourItemsInTheWay(
         DisplaySlotId loc, DisplaySurface surface, DisplayableAttributes attr, float rotationDeg,
         KeyValuePair<string, ItemSlot>[] slots, float? nudge)
     {
-        var overlap = this.Api?.World?.BlockAccessor;
+        var accessor = this.Api?.World?.BlockAccessor;
         // Returns false, meaning nothing is in the way, whenever overlap is allowed by server
         // rules or the world accessor is not available.
-        if (ServerRules.ItemOverlapAllowed || overlap == null || this.Pos == null || loc == null) return false;
+        if (ServerRules.ItemOverlapAllowed || accessor == null || this.Pos == null || loc == null) return false;
         var bounds = EmbeddedBounds(loc, surface, attr, rotationDeg, slots, nudge);
         var mineAt = Rotated(surface.IsPosed ? PosedBox(bounds, surface) : bounds, null);
         // Shrinking by FitSlack before flooring keeps a face that only touches a boundary out of
@@ -192,7 +191,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         for (int cz = z1; cz <= z2; cz++)
         {
             at.Set(this.Pos.X + cx, this.Pos.Y + cy, this.Pos.Z + cz);
-            if (OtherItemsIn(overlap, at, mineAt)) return true;
+            if (OtherItemsIn(accessor, at, mineAt)) return true;
         }
 
         return false;
@@ -200,8 +199,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 
     private bool OtherItemsNearby()
     {
-        var overlap = this.Api?.World?.BlockAccessor;
-        if (ServerRules.ItemOverlapAllowed || overlap == null || this.Pos == null) return false;
+        var accessor = this.Api?.World?.BlockAccessor;
+        if (ServerRules.ItemOverlapAllowed || accessor == null || this.Pos == null) return false;
         var at = this.Pos.Copy();
         // Scans a 3×3 column from one block below to three above. With a null box, any display
         // holding footprints counts.
@@ -210,7 +209,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         for (int dz = -1; dz <= 1; dz++)
         {
             at.Set(this.Pos.X + dx, this.Pos.Y + dy, this.Pos.Z + dz);
-            if (OtherItemsIn(overlap, at, null)) return true;
+            if (OtherItemsIn(accessor, at, null)) return true;
         }
 
         return false;
@@ -219,9 +218,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// <summary>
     /// Checks one cell's coinhabitant(s) against the mine boxes; null with items present = counts as a hit.
     /// </summary>
-    private bool OtherItemsIn(IBlockAccessor overlap, BlockPos at, Cuboidf mine)
+    private bool OtherItemsIn(IBlockAccessor accessor, BlockPos at, Cuboidf mine)
     {
-        var be = overlap.GetBlockEntity(at);
+        var be = accessor.GetBlockEntity(at);
         if (be is BEUniversalDisplay other)
         {
             if (OtherItemsHit(other, mine)) return true;
@@ -232,14 +231,14 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         {
             // A filler cell stands for its owner and any sharers. Each of them is resolved through
             // At and tested in turn.
-            if (filler.Owner != null && OtherItemsHit(At(overlap, filler.Owner), mine)) return true;
+            if (filler.Owner != null && OtherItemsHit(At(accessor, filler.Owner), mine)) return true;
             foreach (var sharer in filler.Sharers)
-                if (OtherItemsHit(At(overlap, sharer), mine)) return true;
+                if (OtherItemsHit(At(accessor, sharer), mine)) return true;
         }
 
         // Displays whose storage reach covers this cell are tested even when no block entity of
         // theirs sits there.
-        foreach (var guest in StorageGuestsAt(overlap, at))
+        foreach (var guest in StorageGuestsAt(accessor, at))
             if (OtherItemsHit(guest, mine)) return true;
         return false;
     }
@@ -321,7 +320,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             ? owners.Read()
             : Array.Empty<BEUniversalDisplay>();
 
-    private void PublishStorageReach(IEnumerable<ValueTuple<int, int, int>> before, IEnumerable<ValueTuple<int, int, int>> after)
+    private void PublishStorageReach(IEnumerable<(int, int, int)> before, IEnumerable<(int, int, int)> after)
     {
         // Only embedded or unbounded-stacking displays publish storage reach.
         if (!(IsEmbedded || UnboundedStacking)) return;
@@ -358,7 +357,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         }
     }
 
-    private Vintagestory.API.MathTools.Cuboidf EmbeddedBounds(
+    private Cuboidf EmbeddedBounds(
         DisplaySlotId loc, DisplaySurface surface, DisplayableAttributes attr, float rotation,
         KeyValuePair<string, ItemSlot>[] slots, float? nudge)
     {
@@ -370,7 +369,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         // Height comes from SlotRestY, which takes the other slots and the optional nudge into
         // account.
         float y0 = (surface.VoxelPosition.Y + SlotRestY(loc, surface, attr, slots, nudge)) / 16f;
-        return new Vintagestory.API.MathTools.Cuboidf(x0, y0, z0, x0 + sz.Width / 16f, y0 + sz.Height / 16f, z0 + sz.Length / 16f);
+        return new Cuboidf(x0, y0, z0, x0 + sz.Width / 16f, y0 + sz.Height / 16f, z0 + sz.Length / 16f);
     }
 
     /// <summary>Same column: same surface, same packed x and z.</summary>
@@ -395,9 +394,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         a.Y2 > b.Y1 + FitSlack && a.Y1 < b.Y2 - FitSlack &&
         a.Z2 > b.Z1 + FitSlack && a.Z1 < b.Z2 - FitSlack;
 
-    internal List<ValueTuple<Cuboidf, Cuboidf>> EmbeddedItemFootprints()
+    internal List<(Cuboidf, Cuboidf)> EmbeddedItemFootprints()
     {
-        var result = new List<ValueTuple<Cuboidf, Cuboidf>>();
+        var result = new List<(Cuboidf, Cuboidf)>();
         var slots = SlotsSnapshot();
         foreach (var kv in slots)
         {
@@ -414,7 +413,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 ? BlockFrameBox(new Cuboidf(bounds.X1 + FitSlack, bounds.Y1 - 0.0625f, bounds.Z1 + FitSlack,
                     bounds.X2 - FitSlack, bounds.Y1, bounds.Z2 - FitSlack), surface)
                 : null;
-            result.Add(new ValueTuple<Cuboidf, Cuboidf>(BlockFrameBox(bounds, surface), support));
+            result.Add((BlockFrameBox(bounds, surface), support));
         }
 
         return result;

@@ -238,7 +238,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             .ToArray();
         if (shut.Length == 0) return false;
         int pane = shut[rnd.Next(shut.Length)];
-        (string, string)? fallback = (Block as Block)?.GetBehavior<BlockBehaviorUDAutoBoxes>()?.FallbackFor(pane);
+        (string, string)? fallback = Block?.GetBehavior<BlockBehaviorUDAutoBoxes>()?.FallbackFor(pane);
         // The pane's own animation is tried first and the fallback second. SetFallback records the
         // choice so that OpenAnimFor and CloseAnimFor use the same pair later.
         if (HasRoomToOpen(pane, groups[pane].AnimOpen, null))
@@ -308,7 +308,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             .ToArray();
         if (shut.Length == 0) return false;
         int pane = shut[rnd.Next(shut.Length)];
-        (string, string)? fallback = (Block as Block)?.GetBehavior<BlockBehaviorUDAutoBoxes>()?.FallbackFor(pane);
+        (string, string)? fallback = Block?.GetBehavior<BlockBehaviorUDAutoBoxes>()?.FallbackFor(pane);
         if (HasRoomToOpen(pane, groups[pane].AnimOpen, null)) SetFallback(pane, false);
         else if (fallback != null && HasRoomToOpen(pane, fallback.Value.Item1, null))
             SetFallback(pane, true);

@@ -47,7 +47,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 		Dictionary<(int, int, int, int), (float Inset, float W1, float W2, float Y1, float Y2, Vec3f[] Corners)>
 			cells = [];
 		// Inner faces only get their own layer in snow mode for a jointed piece.
-		bool lit = SnowOnly && joint >= 0;
+		bool backs = SnowOnly && joint >= 0;
 		Dictionary<(int, int, int, int), (float Inset, float W1, float W2, float Y1, float Y2, Vec3f[] Corners)>
 			boards = [];
 		Vec3f[] c = new Vec3f[4];
@@ -98,7 +98,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 			if (!cells.TryGetValue(cell, out (float Inset, float W1, float W2, float Y1, float Y2, Vec3f[] Corners) of) ||
 			    inset > of.Inset)
 				cells[cell] = (inset, w1, w2, y1, y2, corners);
-			if (lit && (!boards.TryGetValue(cell, out (float Inset, float W1, float W2, float Y1, float Y2, Vec3f[] Corners) ob) ||
+			if (backs && (!boards.TryGetValue(cell, out (float Inset, float W1, float W2, float Y1, float Y2, Vec3f[] Corners) ob) ||
 			    inset < ob.Inset))
 				boards[cell] = (inset, w1, w2, y1, y2, corners);
 		}
@@ -111,7 +111,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 			piece.BackFacing = Unturned(unturn, -n.X, -n.Z);
 		}
 
-		bool wood = AddDampWood(piece, source, turn, unturn, n, lit);
+		bool wood = AddDampWood(piece, source, turn, unturn, n, backs);
 		// Without glass faces the piece is kept only when damp wood was laid.
 		if (cells.Count == 0)
 		{
@@ -165,10 +165,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 			// Panes and Facing grow in step, one entry per pane, so an index pairs a pane with its
 			// facing.
 			piece.Panes.Add((capi.Render.UploadMesh(mesh), pw, ph, y1, false));
-			piece.Facing.Add(lit ? Unturned(unturn, n.X, n.Z) : null);
+			piece.Facing.Add(backs ? Unturned(unturn, n.X, n.Z) : null);
 		}
 
-		if (lit)
+		if (backs)
 			foreach (((int, int, int, int) cell, (float inset, float w1, float w2, float y1, float y2, Vec3f[] corners)) in boards)
 			{
 				// Skips rectangles whose innermost quad lies within RoomOverlap of the outermost,
@@ -210,7 +210,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	{
 		bool depthX = n.X != 0;
 		float side = depthX ? n.X : n.Z;
-		MeshData[] softs = new MeshData[3], fines = new MeshData[3];
+		MeshData[] fronts = new MeshData[3], backMeshes = new MeshData[3];
 		Vec3f[] c = new Vec3f[4];
 		for (int i = 0; i + 3 < source.VerticesCount; i += 4)
 		{
@@ -236,12 +236,12 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 			float nl = nor.Length();
 			if (nl < 1e-6f) continue;
 			float f = (nor.X * n.X + nor.Z * n.Z) / nl;
-			// soffit marks a face whose normal points mostly upward; back marks any other face
+			// top marks a face whose normal points mostly upward; back marks any other face
 			// turned against n.
-			bool soffit = nor.Y / nl > .7f, back = !soffit && f < 0;
+			bool top = nor.Y / nl > .7f, back = !top && f < 0;
 			// Outward faces need f of at least .7; inward ones need backs and f below -.7; top
 			// faces always pass.
-			if (!soffit && f < .7f && !(backs && f < -.7f)) continue;
+			if (!top && f < .7f && !(backs && f < -.7f)) continue;
 			float wall = (depthX ? c[0].X + c[1].X + c[2].X + c[3].X : c[0].Z + c[1].Z + c[2].Z + c[3].Z) / 4;
 			// For n = +X, an outward face at X = .4 gives (.4 - .5) * 1 = -.1, so it is skipped as
 			// lying inside the block's middle.
@@ -249,17 +249,17 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 			(int, int, int, int, int, int) cell = (
 				(int)Math.Round((c[0].X + c[2].X) * FrostRange), (int)Math.Round((c[0].Y + c[2].Y) * FrostRange),
 				(int)Math.Round((c[0].Z + c[2].Z) * FrostRange), (int)Math.Round((c[1].X + c[3].X) * FrostRange),
-				(int)Math.Round((c[1].Y + c[3].Y) * FrostRange), back ? 1 : soffit ? 2 : 0);
+				(int)Math.Round((c[1].Y + c[3].Y) * FrostRange), back ? 1 : top ? 2 : 0);
 			// Keyed by both diagonal sums scaled by FrostRange plus the kind (0 out, 1 in, 2 top).
 			// Top faces pass for every side, so the field-held set lays each face once across
 			// calls.
 			if (!_dampSeen.Add(cell)) continue;
 			float lift = back ? -BoardLift : BoardLift;
 			Vec3f[] corners = [c[0].Clone(), c[1].Clone(), c[2].Clone(), c[3].Clone()];
-			MeshData[] into = back ? fines : softs;
+			MeshData[] into = back ? backMeshes : fronts;
 			// A different salt per kind keeps outward, inward and top tiles from repeating the
 			// same pattern.
-			int salt = back ? 53 : soffit ? 97 : 29;
+			int salt = back ? 53 : top ? 97 : 29;
 			Func<int, int, (MeshData Mesh, bool Flip)> cellOf = (w, d) =>
 			{
 				// Keeps the top three bits of the mixed hash, 0 to 7; the mesh is v % 3 and v of 3
@@ -268,15 +268,15 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 				return (into[v % 3] ??= new MeshData(64, 96, false, true, true, true), v >= 3);
 			};
 			// Top faces are tiled over the horizontal plane and lifted upward instead of along n.
-			if (soffit) AddFaceCells(corners, depthX, true, unturn, 0, BoardLift, 0, cellOf);
+			if (top) AddFaceCells(corners, depthX, true, unturn, 0, BoardLift, 0, cellOf);
 			else AddFaceCells(corners, depthX, false, unturn, n.X * lift, 0, n.Z * lift, cellOf);
 		}
 
 		bool got = false;
 		for (int i = 0; i < 3; i++)
 		{
-			if (softs[i]?.VerticesCount > 0) { piece.DampFront[i] = capi.Render.UploadMesh(softs[i]); got = true; }
-			if (fines[i]?.VerticesCount > 0) { piece.DampBack[i] = capi.Render.UploadMesh(fines[i]); got = true; }
+			if (fronts[i]?.VerticesCount > 0) { piece.DampFront[i] = capi.Render.UploadMesh(fronts[i]); got = true; }
+			if (backMeshes[i]?.VerticesCount > 0) { piece.DampBack[i] = capi.Render.UploadMesh(backMeshes[i]); got = true; }
 		}
 
 		return got;
@@ -527,9 +527,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	/// Reads motion from item attributes, clamping rise to 0-16, bob to 0-8, bob period to at least
 	/// .1 s and ease to at least 0, and wrapping tilts. A null collectible gives all defaults.
 	/// </summary>
-	internal static FloatMotion MotionOf(CollectibleObject LevitatingDisplay)
+	internal static FloatMotion MotionOf(CollectibleObject collectible)
 	{
-		JsonObject attrs = LevitatingDisplay?.Attributes;
+		JsonObject attrs = collectible?.Attributes;
 		return new FloatMotion(
 			Math.Clamp(Number(attrs, "levitateRiseVoxels", 2.5f), 0f, 16f),
 			Math.Clamp(Number(attrs, "levitateBobVoxels", .5f), 0f, 8f),
@@ -544,9 +544,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	}
 
 	/// <summary>A spot's stored tuning, overriding whatever the item JSON declared.</summary>
-	internal FloatMotion MotionAt(string spotId, CollectibleObject LevitatingDisplay)
+	internal FloatMotion MotionAt(string spotId, CollectibleObject collectible)
 	{
-		FloatMotion json = MotionOf(LevitatingDisplay);
+		FloatMotion json = MotionOf(collectible);
 		if (spotId == null || !floatTunings.TryGetValue(spotId, out FloatTuning t)) return json;
 		// Stored spin is per minute: 6 gives a 10 s turn, 0 gives no turn. The ease time always
 		// comes from JSON.
@@ -609,9 +609,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 	private float FloatRiseVoxels(DisplaySlotId loc,
 		KeyValuePair<string, ItemSlot>[] slots)
 	{
-		CollectibleObject LevitatingDisplay = FloatSourceOf(loc, slots);
+		CollectibleObject source = FloatSourceOf(loc, slots);
 		// A spot with nothing levitating beneath it rises 0 voxels.
-		return LevitatingDisplay == null ? 0f : MotionAt(loc.Encoded, LevitatingDisplay).RiseVoxels;
+		return source == null ? 0f : MotionAt(loc.Encoded, source).RiseVoxels;
 	}
 
 }

@@ -45,8 +45,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         }
         // With no earlier cache, the light in effect was the block's own LightHsv, so that is what
         // may need removing; the same fallback gives the light that now applies.
-        byte[] held = before ?? (Block?.LightHsv is { } heldHsv ? (byte[])heldHsv : null);
-        byte[] current = _cachedLightHsv ?? (Block?.LightHsv is { } currentHsv ? (byte[])currentHsv : null);
+        byte[] held = before ?? Block?.LightHsv;
+        byte[] current = _cachedLightHsv ?? Block?.LightHsv;
         // Old light is removed only when it would otherwise linger; a same-colour light that is
         // equal or brighter is left for the reapply to cover.
         if (LightMustBeCleared(held, current))
@@ -455,9 +455,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     {
         var access = Api.World.BlockAccessor;
         var below = Pos.DownCopy(1);
-        if (access.GetBlockEntity(below) is BEUniversalDisplay mine && !mine.IsEmbedded)
+        if (access.GetBlockEntity(below) is BEUniversalDisplay displayBelow && !displayBelow.IsEmbedded)
         {
-            return mine.CollisionExcept(Pos) ?? [];
+            return displayBelow.CollisionExcept(Pos) ?? [];
         }
         if (access.GetBlockEntity(below) is BEAutoBoxesFiller filler
             && filler.AllOwners().Any(o => o.Equals(Pos)))

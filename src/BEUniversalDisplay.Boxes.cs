@@ -189,20 +189,20 @@ namespace UniversalDisplayLib
             {
                 // Embedded blocks and blocks placed by block faces iterate an empty array, so they
                 // get no grid pads. The steps after this loop still run for them.
-                foreach (CuboidfWithId box2 in IsEmbedded || PlacedByBlockFaces ? Array.Empty<CuboidfWithId>() : behavior.GridBoxes)
+                foreach (CuboidfWithId gridBox in IsEmbedded || PlacedByBlockFaces ? Array.Empty<CuboidfWithId>() : behavior.GridBoxes)
                 {
-                    if (stacked && DisplaySlotId.Decode(box2.Id) is DisplaySlotId concealed && IsSurfaceHiddenWhenStacked(concealed.SurfaceIndex, stackedShown))
+                    if (stacked && DisplaySlotId.Decode(gridBox.Id) is DisplaySlotId concealed && IsSurfaceHiddenWhenStacked(concealed.SurfaceIndex, stackedShown))
                     {
                         continue;
                     }
-                    Cuboidf shape = box2;
+                    Cuboidf shape = gridBox;
                     bool moving = false;
                     bool turned = false;
                     bool turnedSideways = false;
                     bool posed = false;
                     // The surface is looked up only when the behavior has posed surfaces and the
                     // pad id decodes.
-                    if (behavior.HasPosedSurfaces && DisplaySlotId.Decode(box2.Id) is DisplaySlotId padId)
+                    if (behavior.HasPosedSurfaces && DisplaySlotId.Decode(gridBox.Id) is DisplaySlotId padId)
                     {
                         surface = behavior.GetSurface(padId.SurfaceIndex);
                         posed = surface != null && surface.IsPosed;
@@ -212,19 +212,19 @@ namespace UniversalDisplayLib
                         // A shut posed surface keeps its pad id, but only as a hidden box.
                         if (SurfaceShut(surface))
                         {
-                            all.Add(HiddenBox(box2.Id));
+                            all.Add(HiddenBox(gridBox.Id));
                             continue;
                         }
                         turned = SurfaceTurnedNow(surface);
                         // A turned pad is first extended one voxel (0.0625) downward, the same
                         // lowering an unturned pad gets later. The box is then posed.
-                        shape = PosedBox(turned ? new Cuboidf(box2.X1, box2.Y1 - 0.0625f, box2.Z1, box2.X2, box2.Y2, box2.Z2) : box2, surface);
+                        shape = PosedBox(turned ? new Cuboidf(gridBox.X1, gridBox.Y1 - 0.0625f, gridBox.Z1, gridBox.X2, gridBox.Y2, gridBox.Z2) : gridBox, surface);
                         moving = surface.IsMoving;
                         // Sideways means the first item of OutwardOf(surface) is anything but 1.
                         // Sideways turned pads are left out of the cut list below.
                         turnedSideways = turned && OutwardOf(surface).Item1 != 1;
                     }
-                    CuboidfWithId renderBox = Rotated(shape, box2.Id);
+                    CuboidfWithId renderBox = Rotated(shape, gridBox.Id);
                     // A turned pad keeps its posed shape, with no support lift and no one-voxel
                     // height. Non-sideways turned pads are recorded so that CutUnderTurnedPads
                     // trims this block's own auto boxes beneath them.
@@ -233,7 +233,7 @@ namespace UniversalDisplayLib
                         if (!turnedSideways)
                         {
                             (turnedBits ?? (turnedBits = new List<Cuboidf>())).Add(renderBox);
-                            (turnedPads ?? (turnedPads = new HashSet<string>())).Add(box2.Id);
+                            (turnedPads ?? (turnedPads = new HashSet<string>())).Add(gridBox.Id);
                         }
                         if (moving)
                         {
@@ -278,7 +278,7 @@ namespace UniversalDisplayLib
                     // box is the one that gets picked.
                     if (guestItems != null && OverGuestItem(renderBox, guestItems))
                     {
-                        all.Add(HiddenBox(box2.Id));
+                        all.Add(HiddenBox(gridBox.Id));
                     }
                     else
                     all.Add(renderBox);
@@ -359,7 +359,7 @@ namespace UniversalDisplayLib
                     // the surface's voxel origin plus the slot's X or Z and the centre offset, at
                     // the rest height. For example, with width 4, VoxelPosition.X 2, slot X 3 and
                     // offset −2, X runs from 3/16 to 7/16.
-                    Cuboidf box = new CuboidfWithId(0f, 0f, 0f, rotated.Width / 16f, rotated.Height / 16f, rotated.Length / 16f).Translate((surface.VoxelPosition.X + (float)parsed.X + centreOffset.X) / 16f, (surface.VoxelPosition.Y + restY) / 16f, (surface.VoxelPosition.Z + parsed.Z + centreOffset.Z) / 16f);
+                    Cuboidf box = new CuboidfWithId(0f, 0f, 0f, rotated.Width / 16f, rotated.Height / 16f, rotated.Length / 16f).Translate((surface.VoxelPosition.X + parsed.X + centreOffset.X) / 16f, (surface.VoxelPosition.Y + restY) / 16f, (surface.VoxelPosition.Z + parsed.Z + centreOffset.Z) / 16f);
                     bool openOutline = BlockBehaviorDisplaySurfaces.OutlineFromSize(slot, surface.DisplayCategory);
                     bool hiddenItem = SurfaceShut(surface);
                     // A drawn outline is computed only on the client, and only for items that use
@@ -547,10 +547,10 @@ namespace UniversalDisplayLib
                 return own;
             }
             // Reused until a regeneration with item collision clears it.
-            Cuboidf[] ownBased = _collisionBoxes;
-            if (ownBased != null)
+            Cuboidf[] cachedOwn = _collisionBoxes;
+            if (cachedOwn != null)
             {
-                return ownBased;
+                return cachedOwn;
             }
             List<Cuboidf> blockBoxes = new List<Cuboidf>();
             CollisionBoxGroup[] groups = SurfaceBehavior?.CollisionBoxGroups;
@@ -579,16 +579,16 @@ namespace UniversalDisplayLib
             {
                 // Without collision box groups the block's own collision
                 // boxes stand in.
-                foreach (Cuboidf block in Block.CollisionBoxes)
+                foreach (Cuboidf blockBox in Block.CollisionBoxes)
                 {
-                    blockBoxes.Add(Rotated(block, null));
+                    blockBoxes.Add(Rotated(blockBox, null));
                 }
             }
             // Item collision boxes are appended after the block boxes.
             blockBoxes.AddRange(ItemCollisionAt(Pos));
-            ownBased = blockBoxes.ToArray();
-            _collisionBoxes = ownBased;
-            return ownBased;
+            cachedOwn = blockBoxes.ToArray();
+            _collisionBoxes = cachedOwn;
+            return cachedOwn;
         }
 
         // Every non-empty slot on a surface with the rect its item covers

@@ -74,7 +74,7 @@ namespace UniversalDisplayLib
             // Aiming at a placed item with free stacking on.
             if (FreeStackingEnabled && chosen.IsPlacedItem) return TryPutFreeStack(byPlayer, blockSel, chosen, dattr);
 
-            Size3i siz = surface.Size;
+            Size3i surfaceSize = surface.Size;
 
             // This is the default turn for the new item. The branch below can override it when the
             // player aims at an existing item.
@@ -102,7 +102,7 @@ namespace UniversalDisplayLib
             Size3f usedFootprint = FitSize(itemFootprint);
 
             // Item must be small enough
-            if (siz.Width < usedFootprint.Width || (!UnboundedStacking && siz.Height < usedFootprint.Height) || siz.Length < usedFootprint.Length)
+            if (surfaceSize.Width < usedFootprint.Width || (!UnboundedStacking && surfaceSize.Height < usedFootprint.Height) || surfaceSize.Length < usedFootprint.Length)
             {
                 (Api as ICoreClientAPI)?.TriggerIngameError(this, "toolarge", Lang.Get("shelfhelp-toolarge-error"));
                 // Returning true consumes the click, so no other handler acts on a refused
@@ -118,8 +118,8 @@ namespace UniversalDisplayLib
             // Out of bounds check
             if (chosen.X + centeroffset.X < 0
                 || chosen.Z + centeroffset.Z < 0
-                || chosen.X + centeroffset.X > siz.Width - usedFootprint.Width
-                || chosen.Z + centeroffset.Z > siz.Length - usedFootprint.Length
+                || chosen.X + centeroffset.X > surfaceSize.Width - usedFootprint.Width
+                || chosen.Z + centeroffset.Z > surfaceSize.Length - usedFootprint.Length
             )
             {
                 (Api as ICoreClientAPI)?.TriggerIngameError(this, "outofbounds", Lang.Get("shelfhelp-outofbounds-error"));
@@ -210,19 +210,19 @@ namespace UniversalDisplayLib
             }
 
             // Carry the vertical stand-off the same way.
-            float pH = PlacementHeight.For(Api, byPlayer);
-            if (pH != 0f)
+            float chosenHeight = PlacementHeight.For(Api, byPlayer);
+            if (chosenHeight != 0f)
             {
                 customHeightBySlot = customHeightBySlot ?? new Dictionary<string, float>();
-                customHeightBySlot[targetSlotId] = pH;
+                customHeightBySlot[targetSlotId] = chosenHeight;
             }
 
             // Chosen size, worn on the item
-            float? pScale = PlacementScale.Pending(Api, byPlayer);
+            float? pendingScale = PlacementScale.Pending(Api, byPlayer);
             // The scale is written onto the stored stack itself, so it leaves with the item.
             // TryTake strips it again when the item can stack.
             ItemScale.Set(targetSlot.Itemstack, ItemScale.ForPlacing(Api, byPlayer, targetSlot.Itemstack));
-            if (pScale.HasValue) ItemScale.Remember(Api, byPlayer, targetSlot.Itemstack, pScale.Value);
+            if (pendingScale.HasValue) ItemScale.Remember(Api, byPlayer, targetSlot.Itemstack, pendingScale.Value);
 
             // Carried lean, with the item.
             ItemTilt.Set(targetSlot.Itemstack, PlacementTilt.For(Api, byPlayer));
@@ -241,7 +241,7 @@ namespace UniversalDisplayLib
             // The false argument selects the placing sound. TryTake passes true for the taking
             // sound.
             DisplayItemSounds.Play(Api.World, DisplayItemSounds.Resolve(targetSlot.Itemstack, false), byPlayer.Entity);
-            Api.World.Logger.Audit("{0} put 1x{1} into window storage at {2}, slot {3}.", byPlayer.PlayerName, (object)targetSlot.Itemstack?.Collectible.Code, Pos, (object)targetSlotId);
+            Api.World.Logger.Audit("{0} put 1x{1} into window storage at {2}, slot {3}.", byPlayer.PlayerName, targetSlot.Itemstack?.Collectible.Code, Pos, targetSlotId);
             return true;
         }
 

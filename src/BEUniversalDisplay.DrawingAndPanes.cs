@@ -61,13 +61,13 @@ namespace UniversalDisplayLib
         /// </summary>
         public void TogglePane(int index, IPlayer? byPlayer = null)
         {
-            FrameBoxGroup[]? g = SurfaceBehavior?.FrameBoxGroups;
+            FrameBoxGroup[]? groups = SurfaceBehavior?.FrameBoxGroups;
             // Negative or too-large indices, and a block without groups, are ignored without any
             // message.
-            if (g == null || index < 0 || index >= g.Length) return;
-            FrameBoxGroup fb = g[index];
+            if (groups == null || index < 0 || index >= groups.Length) return;
+            FrameBoxGroup group = groups[index];
             // A group with no open box, no closed box and no open animation has nothing to toggle.
-            if (fb.OpenFrameBox == null && fb.ClosedFrameBox == null && string.IsNullOrEmpty(fb.AnimOpen)) return;
+            if (group.OpenFrameBox == null && group.ClosedFrameBox == null && string.IsNullOrEmpty(group.AnimOpen)) return;
             // The state array is clamped first, and if the index still falls outside it the call
             // returns.
             if (index >= paneStates.Length) ClampPaneStatesToBlock();
@@ -86,7 +86,7 @@ namespace UniversalDisplayLib
                 // cleared. Only otherwise is the fallback's first animation tried and the flag
                 // set. If neither fits, the player gets a localised error and the state is
                 // unchanged.
-                if (HasRoomToOpen(index, g[index].AnimOpen, byPlayer)) SetFallback(index, false);
+                if (HasRoomToOpen(index, groups[index].AnimOpen, byPlayer)) SetFallback(index, false);
                 else if (fallback.HasValue && HasRoomToOpen(index, fallback.Value.Item1, byPlayer)) SetFallback(index, true);
                 else { (byPlayer as IServerPlayer)?.SendIngameError("reach-blocked", Lang.Get("universaldisplaylib:reach-blocked")); return; }
             }
@@ -169,7 +169,7 @@ namespace UniversalDisplayLib
                 if (mats == null) return true;
                 if (mats.Types.Count > 0) return true;
                 // With no types yet, readiness is reached only once _variantWaitTicks exceeds 8.
-                return _variantWaitTicks > 8;
+                return _variantWaitTicks > MaxVariantWaitTicks;
             }
         }
 
@@ -224,10 +224,10 @@ namespace UniversalDisplayLib
                 // variant swap changes Block.
                 if (_animatesBlockId != Block.Id)
                 {
-                    FrameBoxGroup[]? g = SurfaceBehavior?.FrameBoxGroups;
+                    FrameBoxGroup[]? groups = SurfaceBehavior?.FrameBoxGroups;
                     // A group needs both an open and a close animation, so one with only AnimOpen
                     // doesn't make the block animate.
-                    _animates = g != null && g.Any(fb => !string.IsNullOrEmpty(fb.AnimOpen) && !string.IsNullOrEmpty(fb.AnimClose));
+                    _animates = groups != null && groups.Any(group => !string.IsNullOrEmpty(group.AnimOpen) && !string.IsNullOrEmpty(group.AnimClose));
                     _animatesBlockId = Block.Id;
                 }
                 return _animates;
@@ -309,8 +309,8 @@ namespace UniversalDisplayLib
         private void UpdateAnimationState()
         {
             if (animUtil == null) return;
-            FrameBoxGroup[]? g = SurfaceBehavior?.FrameBoxGroups;
-            if (g == null) return;
+            FrameBoxGroup[]? groups = SurfaceBehavior?.FrameBoxGroups;
+            if (groups == null) return;
             // The snap flag is read and cleared here, so it affects this one update only.
             bool snap = _snapNextAnimationUpdate;
             _snapNextAnimationUpdate = false;
@@ -318,33 +318,33 @@ namespace UniversalDisplayLib
             // >= 1000 is effectively instantaneous.
             float animSpeed = snap ? 1000f : (UniversalDisplayLibConfig.Current?.AnimationSpeedValue ?? 1f);
             // Only groups that also have an entry in paneStates are processed.
-            for (int i = 0; i < g.Length && i < paneStates.Length; i++)
+            for (int i = 0; i < groups.Length && i < paneStates.Length; i++)
             {
-                FrameBoxGroup fb = g[i];
-                if (string.IsNullOrEmpty(fb.AnimOpen) || string.IsNullOrEmpty(fb.AnimClose)) continue; // not an aperture
+                FrameBoxGroup group = groups[i];
+                if (string.IsNullOrEmpty(group.AnimOpen) || string.IsNullOrEmpty(group.AnimClose)) continue; // not an aperture
                 if (WobbleHolds(i)) continue; // mid-slam, mid-flip, or mid-settle — see WobbleHolds
                 // The wanted animation follows the pane's state, and the opposite animation is
                 // stopped if it is running.
                 string openAnim = OpenAnimFor(i), closeAnim = CloseAnimFor(i);
                 string wantedAnim = paneStates[i] ? openAnim : closeAnim;
-                string otherAnims = paneStates[i] ? closeAnim : openAnim;
-                if (animUtil!.activeAnimationsByAnimCode.ContainsKey(otherAnims)) animUtil!.StopAnimation(otherAnims);
+                string otherAnim = paneStates[i] ? closeAnim : openAnim;
+                if (animUtil!.activeAnimationsByAnimCode.ContainsKey(otherAnim)) animUtil!.StopAnimation(otherAnim);
                 // Any other animation of this pane that is still running is stopped, so only the
                 // wanted one remains.
                 foreach (string stale in AllAnimsFor(i))
-                    if (stale != wantedAnim && stale != otherAnims
+                    if (stale != wantedAnim && stale != otherAnim
                         && animUtil!.activeAnimationsByAnimCode.ContainsKey(stale)) animUtil!.StopAnimation(stale);
                 // An animation that is already playing is not restarted.
                 if (animUtil!.activeAnimationsByAnimCode.ContainsKey(wantedAnim)) continue;
                 // A rattle, or a fast slam while closing, plays five times as fast; a haunted open plays slowly.
-                float speedMult = (!snap && !_rattle && _hauntOpenSeen == i && paneStates[i]) ? 0.35f
-                                : (!snap && (_rattle || (_slamFast && !paneStates[i]))) ? 5f
+                float speedMult = (!snap && !_rattle && _hauntOpenSeen == i && paneStates[i]) ? HauntOpenSpeedFactor
+                                : (!snap && (_rattle || (_slamFast && !paneStates[i]))) ? SlamSpeedFactor
                                 : 1f;
                 // E.g. with a config speed of 2, a fast slam while closing gives 2 × 5 = 10, and a
                 // group AnimSpeed of 0.5 brings it to 5. A snap stays at 1000, since the group
                 // speed is skipped.
                 float speed = animSpeed * speedMult;
-                if (!snap && g[i].AnimSpeed > 0f && g[i].AnimSpeed != 1f) speed *= g[i].AnimSpeed;
+                if (!snap && groups[i].AnimSpeed > 0f && groups[i].AnimSpeed != 1f) speed *= groups[i].AnimSpeed;
                 // Ease-in and ease-out scale inversely with speed: they are 10000 at speed 1 and
                 // 10 at speed 1000. The animation blends additively at full weight.
                 animUtil!.StartAnimation(new AnimationMetaData() {
@@ -604,8 +604,8 @@ namespace UniversalDisplayLib
             float rotDeg = rotationOverrideDeg ?? ItemRotationDeg(slotId, dattr, surface);
             // The third floating value is added to the yaw, and the pitch, roll and offsets are
             // applied further down.
-            var (fpitch, fyaw, ftilt, fxoff, fzoff) = FloatPose(id, slots);
-            rotDeg += ftilt;
+            var (floatTiltX, floatTiltZ, floatSpinDeg, floatNudgeX, floatNudgeZ) = FloatPose(id, slots);
+            rotDeg += floatSpinDeg;
             var (tiltAngles, tiltRaise, tiltSink) = TiltPose(slot, surface, dattr);
             float totalYaw = rotDeg;
             float scale = ItemScale.For(slot);
@@ -620,9 +620,9 @@ namespace UniversalDisplayLib
                            (surfaceOrigin.Z + id.Z + centreOffset.Z) / 16)
                 .Translate(-0.5f + (dattr.Size.Width) / 2f / 16f, 0f, -0.5f + (dattr.Size.Length) / 2f / 16f) // Centre the item's footprint above that slot's origin
                 .RotateY(GameMath.DEG2RAD * totalYaw)               // then yaw around its centre
-                .Translate(fxoff / 16f, 0f, fzoff / 16f)        // floating offset, after the yaw
+                .Translate(floatNudgeX / 16f, 0f, floatNudgeZ / 16f)        // floating offset, after the yaw
                 .Translate(0f, tiltRaise, 0f)
-                .RotateX(GameMath.DEG2RAD * fpitch).RotateZ(GameMath.DEG2RAD * fyaw) // floating pitch and roll
+                .RotateX(GameMath.DEG2RAD * floatTiltX).RotateZ(GameMath.DEG2RAD * floatTiltZ) // floating pitch and roll
                 .RotateX(GameMath.DEG2RAD * tiltAngles.Item1).RotateZ(GameMath.DEG2RAD * tiltAngles.Item2) // tilt pose
                 .Translate(0f, -tiltSink, 0f)
                 .Scale(scale, scale, scale) // Shrink it down to its size in the cell.

@@ -73,10 +73,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 
         // Without both material behaviors the block is tesselated from the same shape with the
         // default block texture source, and the result is not cached here.
-        var shape0 = capi.TesselatorManager.GetCachedShape(shape.Base);
-        if (shape0 == null) return null;
+        var cachedShape = capi.TesselatorManager.GetCachedShape(shape.Base);
+        if (cachedShape == null) return null;
         var texSource = capi.Tesselator.GetTextureSource(Block, 0);
-        capi.Tesselator.TesselateShape(new TesselationMetaData { TexSource = texSource, IgnoreElements = ignore }, shape0, out var mesh);
+        capi.Tesselator.TesselateShape(new TesselationMetaData { TexSource = texSource, IgnoreElements = ignore }, cachedShape, out var mesh);
         return mesh;
     }
 
@@ -115,10 +115,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// </summary>
     void MeasuredNew(ItemSlot slot, string category, MeshData mesh)
     {
-        if (Api is not ICoreClientAPI capi2 || !MeasuredItemSizes.Measure(capi2, slot, category, mesh, IsStandInMesh(slot))) return;
+        if (Api is not ICoreClientAPI clientApi || !MeasuredItemSizes.Measure(clientApi, slot, category, mesh, IsStandInMesh(slot))) return;
         // Invalidating boxes, marking meshes dirty and marking the block dirty run together as one
         // main-thread task, so the new size is applied in a single redraw.
-        capi2.Event.EnqueueMainThreadTask(() => { InvalidateBoxes(); MarkMeshesDirty(); Api?.World.BlockAccessor.MarkBlockDirty(Pos); }, "universaldisplaylib-measuredredraw");
+        clientApi.Event.EnqueueMainThreadTask(() => { InvalidateBoxes(); MarkMeshesDirty(); Api?.World.BlockAccessor.MarkBlockDirty(Pos); }, "universaldisplaylib-measuredredraw");
     }
 
     string DisplayCategoryFor(string slotId)
@@ -273,13 +273,13 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     {
         get
         {
-            var mosaicTextures = (_nowTesselatingObj as Item)?.Textures ?? (_nowTesselatingObj as Block)?.Textures;
+            var objectTextures = (_nowTesselatingObj as Item)?.Textures ?? (_nowTesselatingObj as Block)?.Textures;
             AssetLocation texturePath = null;
-            if (mosaicTextures != null)
+            if (objectTextures != null)
             {
                 // Unnamed parts fall back to "all".
-                if (mosaicTextures.TryGetValue(textureCode, out var ct)) texturePath = ct.Baked.BakedName;
-                else if (mosaicTextures.TryGetValue("all", out var all)) texturePath = all.Baked.BakedName;
+                if (objectTextures.TryGetValue(textureCode, out var texture)) texturePath = texture.Baked.BakedName;
+                else if (objectTextures.TryGetValue("all", out var all)) texturePath = all.Baked.BakedName;
             }
             // Else inherit the shape's own default.
             if (texturePath == null) _nowTesselatingShape?.Textures.TryGetValue(textureCode, out texturePath);

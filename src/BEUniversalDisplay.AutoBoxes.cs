@@ -53,7 +53,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             {
                 // Fixed boxes take ids made of PartBoxPrefix plus their index, so the third
                 // becomes PartBoxPrefix + "2".
-                for (var z = 0; z < panes.Fixed.Length; z++) fixedBoxes.Add((panes.Fixed[z], PartBoxPrefix + z));
+                for (var i = 0; i < panes.Fixed.Length; i++) fixedBoxes.Add((panes.Fixed[i], PartBoxPrefix + i));
 
                 for (var i = 0; i < surfaceGroups.Length; i++)
                 {
@@ -124,35 +124,35 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             // Each box is turned and then cut into the cells it reaches. Per cell, the selection
             // list gets AutoBoxes.Whole of the turned box tagged with the id, and the collision
             // list gets the piece that Cut returns.
-            foreach (var (shape, id) in fixedBoxes)
+            foreach (var (unturned, id) in fixedBoxes)
             {
-                var box = Turned(shape);
-                foreach (var (cell, whole) in AutoBoxes.Cut(box))
+                var box = Turned(unturned);
+                foreach (var (cell, piece) in AutoBoxes.Cut(box))
                 {
-                    if (!selection.TryGetValue(cell, out var side))
-                        selection[cell] = side = [];
+                    if (!selection.TryGetValue(cell, out var selected))
+                        selection[cell] = selected = [];
                     if (!collision.TryGetValue(cell, out var physical))
                         collision[cell] = physical = [];
-                    side.Add(new CuboidfWithId(AutoBoxes.Whole(box, cell)) { Id = id });
-                    physical.Add(whole);
+                    selected.Add(new CuboidfWithId(AutoBoxes.Whole(box, cell)) { Id = id });
+                    physical.Add(piece);
                 }
             }
 
             var hiddenIndex = 0;
             // Solid boxes come first and hidden ones after, sharing one counter, so the ids run
             // HiddenPartBoxPrefix + 0, + 1 and so on across both lists.
-            foreach (var shape in (panes?.Solid ?? []).Concat(hiddenBoxes))
+            foreach (var unturned in (panes?.Solid ?? []).Concat(hiddenBoxes))
             {
-                var box = Turned(shape);
+                var box = Turned(unturned);
                 var id = HiddenPartBoxPrefix + hiddenIndex++;
-                foreach (var (cell, whole) in AutoBoxes.Cut(box))
+                foreach (var (cell, piece) in AutoBoxes.Cut(box))
                 {
-                    if (!selection.TryGetValue(cell, out var side))
-                        selection[cell] = side = [];
+                    if (!selection.TryGetValue(cell, out var selected))
+                        selection[cell] = selected = [];
                     if (!collision.TryGetValue(cell, out var physical))
                         collision[cell] = physical = [];
-                    side.Add(new CuboidfWithId(AutoBoxes.Whole(box, cell)) { Id = id });
-                    physical.Add(whole);
+                    selected.Add(new CuboidfWithId(AutoBoxes.Whole(box, cell)) { Id = id });
+                    physical.Add(piece);
                 }
             }
 
@@ -340,7 +340,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             var items = ItemBoxesIn(key);
 
             // the pad boxes lying in this cell
-            var pads = _padCells.TryGetValue(key, out var padcells) ? padcells : [];
+            var pads = _padCells.TryGetValue(key, out var cellPads) ? cellPads : [];
 
             boxes = CutUnderTurnedPadsCached(key, boxes, pads);
 
@@ -390,7 +390,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 result[i] = part;
                 // Boxes whose id starts with "pane", such as the "pane" + i boxes from
                 // AutoBoxesMeasureTurned, keep their height.
-                if (part is CuboidfWithId { Id: { } id } && id.StartsWith("pane", System.StringComparison.Ordinal)) continue;
+                if (part is CuboidfWithId { Id: { } id } && id.StartsWith("pane", StringComparison.Ordinal)) continue;
                 var partMinX = Math.Min(part.X1, part.X2);
                 var partMaxX = Math.Max(part.X1, part.X2);
                 var partMinY = Math.Min(part.Y1, part.Y2);
@@ -417,7 +417,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 // never cut to zero height
                 var at = Math.Max(partMinY + 0.001f, cutAt);
                 // The result is ordered min to max and keeps its id when it had one.
-                result[i] = part is CuboidfWithId pre ? new CuboidfWithId(partMinX, partMinY, partMinZ, partMaxX, at, partMaxZ) { Id = pre.Id } : new Cuboidf(partMinX, partMinY, partMinZ, partMaxX, at, partMaxZ);
+                result[i] = part is CuboidfWithId withId ? new CuboidfWithId(partMinX, partMinY, partMinZ, partMaxX, at, partMaxZ) { Id = withId.Id } : new Cuboidf(partMinX, partMinY, partMinZ, partMaxX, at, partMaxZ);
             }
 
             return result;
@@ -458,7 +458,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         /// run on the main thread.
         /// </summary>
         private bool CanRebuildBoxesHere() => Api != null
-            && ((InventoryBase)inv)?.Api != null
+            && inv?.Api != null
             && (capi == null || Environment.CurrentManagedThreadId == RuntimeEnv.MainThreadId);
 
         /// <summary>

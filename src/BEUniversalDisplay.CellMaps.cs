@@ -67,14 +67,14 @@ namespace UniversalDisplayLib
             if (changed && Api?.Side == EnumAppSide.Server) ScheduleItemFillerCheck();
         }
 
-        void SetItemCells(List<(Cuboidf whole, Cuboidf pieceCuboid)> items) => SetItemCellsWith(items, null);
+        void SetItemCells(List<(Cuboidf whole, Cuboidf piece)> items) => SetItemCellsWith(items, null);
 
         /// <summary>
         /// Items whose id is listed in drawerItems get extra selection boxes in every drawer cell
         /// their whole does not already cover. All items get one collision part and one selection
         /// box per cell they cut into.
         /// </summary>
-        void SetItemCellsWith(List<(Cuboidf whole, Cuboidf pieceCuboid)> items, HashSet<string> drawerItems)
+        void SetItemCellsWith(List<(Cuboidf whole, Cuboidf piece)> items, HashSet<string> drawerItems)
         {
             var selection = new Dictionary<(int, int, int), List<Cuboidf>>();
             var collision = new Dictionary<(int, int, int), List<Cuboidf>>();
@@ -432,8 +432,7 @@ namespace UniversalDisplayLib
         void FreeGuests()
         {
             if (Api?.Side != EnumAppSide.Server) return;
-            var gs = Guests();
-            foreach (var g in gs)
+            foreach (var g in Guests())
             {
                 // The local copy gives each callback its own reference to its guest.
                 var target = g;

@@ -46,25 +46,25 @@ namespace UniversalDisplayLib
                 var slots = SlotsSnapshot();
                 byte[] light = null;
                 var stale = false;
-                var emitters = new System.Collections.Generic.List<EmbeddedEmitter>();
+                var emitters = new List<EmbeddedEmitter>();
                 foreach (var entry in slots)
                 {
-                    var item = entry.Value?.Itemstack;
-                    if (item == null) continue;
-                    if (item.Collectible == null) { stale = true; continue; }
-                    var source = StoredGlowIgnored(item) ? null : item.Collectible.GetLightHsv(Api.World.BlockAccessor, null, item);
+                    var stack = entry.Value?.Itemstack;
+                    if (stack == null) continue;
+                    if (stack.Collectible == null) { stale = true; continue; }
+                    var source = StoredGlowIgnored(stack) ? null : stack.Collectible.GetLightHsv(Api.World.BlockAccessor, null, stack);
                     // Copies the first three entries into a new array, so the snapshot never holds
                     // the array the collectible returned.
                     if (source != null && source.Length >= 3 && source[2] > (light?[2] ?? 0)) light = new[] { source[0], source[1], source[2] };
                     if (capi == null) continue;
                     var particles = ParticlesFor(entry.Value, CategoryForSlot(entry.Key), out var mount);
                     if (particles == null) continue;
-                    var data = SlotEmitPosition(entry.Key, entry.Value, mount, slots);
-                    if (data == null) continue;
+                    var position = SlotEmitPosition(entry.Key, entry.Value, mount, slots);
+                    if (position == null) continue;
                     // Each property is cloned and its basePos zeroed, because
                     // SpawnEmbeddedParticles overwrites basePos and wind on these objects at every
                     // spawn.
-                    emitters.Add(new EmbeddedEmitter(entry.Key, data, particles.Where(p => p != null).Select(p =>
+                    emitters.Add(new EmbeddedEmitter(entry.Key, position, particles.Where(p => p != null).Select(p =>
                     {
                         var reference = p.Clone();
                         reference.basePos = new Vec3d();
@@ -210,9 +210,9 @@ namespace UniversalDisplayLib
             var top = FreeStackPoint(selection.HitPosition, surface);
             // Precise placement snaps to half voxels: 3.3 becomes Round(6.6)/2 = 3.5, and without
             // it Round(3.3) = 3.
-            float q = ServerRules.PrecisePlacementOn ? 2f : 1f;
-            var x = (float)Math.Round(top.X * q) / q;
-            var z = (float)Math.Round(top.Z * q) / q;
+            float stepsPerVoxel = ServerRules.PrecisePlacementOn ? 2f : 1f;
+            var x = (float)Math.Round(top.X * stepsPerVoxel) / stepsPerVoxel;
+            var z = (float)Math.Round(top.Z * stepsPerVoxel) / stepsPerVoxel;
             // With snapping on, climbs the chain of items resting on the aimed slot at its own
             // X/Z, up to 64 levels, and takes the top one as the support and its X/Z.
             if (StackSnap.IsOn(Api?.World, player))
@@ -375,7 +375,7 @@ namespace UniversalDisplayLib
             if (tree.GetTreeAttribute("freeStacking") is { } rows)
                 foreach (var entry in rows)
                 {
-                    if ((entry.Value as ITreeAttribute) is not ITreeAttribute row) continue;
+                    if (entry.Value is not ITreeAttribute row) continue;
                     var support = row.GetString("support");
                     var restY = row.GetFloat("restY", float.NaN);
                     // Malformed support edges would enter the descent walk on every footprint scan.
@@ -389,7 +389,7 @@ namespace UniversalDisplayLib
         /// <summary>
         /// Which of the three substrate-frost textures a stack wears, fixed the first time it is asked for.
         /// </summary>
-        int FrostVariant => _frostVariant >= 0 ? _frostVariant : (_frostVariant = (int)(PosSeed(11) % 3));
+        int FrostVariant => _frostVariant >= 0 ? _frostVariant : (_frostVariant = (int)(PosSeed(11) % FrostVariants));
 
         /// <summary>
         /// The glass texture codes of the carried block, limited to the codes its mesh draws.

@@ -70,13 +70,13 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         var now = capi.World.ElapsedMilliseconds;
         if (now < _frostCheckAt) return;
         // The random extra delay of up to 2 seconds spreads out displays that loaded together.
-        _frostCheckAt = now + 10000 + capi.World.Rand.Next(2000);
+        _frostCheckAt = now + FrostCheckMs + capi.World.Rand.Next(2000);
 
         var player = capi.World.Player;
         var nearby = player?.Entity?.Pos.SquareDistanceTo(Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5);
         // With no player entity the distance is null, the comparison is false, and the update
         // still runs.
-        if (nearby > 64f * 64) return;
+        if (nearby > FrostRange * FrostRange) return;
 
         var shutterAhead = ShutterInFront();
         // A shutter counts as shut only when none of its panes are open.
@@ -84,18 +84,18 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         int level = 0;
         var snowAt = SnowTarget;
         BlockPos beyond;
-        bool voided = true;
+        bool exposed = true;
         // With a shutter in front, its exposure test only supplies the outside position, and
-        // voided stays true.
+        // exposed stays true.
         if (shutterAhead != null) shutterAhead.ExposedToWeather(out beyond, false, false);
-        else voided = ExposedToWeather(out beyond, false, false);
+        else exposed = ExposedToWeather(out beyond, false, false);
         int coverSnow = 0;
         // Settled snow needs sky above the outside position, except behind a shutter, where sky is
         // assumed.
         bool beyondSky = shutterAhead != null || ExposedToWeather(out _, true, true);
         bool onWindow = UniversalDisplayLibConfig.Current?.FrostOnWindows ?? true;
         bool snowOnFrame = UniversalDisplayLibConfig.Current?.SnowOnWindows ?? true;
-        if ((onWindow || snowOnFrame) && voided)
+        if ((onWindow || snowOnFrame) && exposed)
         {
             // Without climate data the temperature defaults to 10, which grows no frost and melts
             // snow.
@@ -104,34 +104,34 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             // the first pass.
             if (snowOnFrame && beyondSky && !_glassSettled && temp < 0 && !shut)
                 coverSnow = SnowOnGroundNear(beyond);
-            if (onWindow && !SnowOnly && temp < -1)
+            if (onWindow && !SnowOnly && temp < FrostStartsBelow)
             {
                 level = SnowSteps;
                 // Thickness rises linearly from -1 to -25 degrees: at -13 it is (-1 + 13) / 24 =
                 // 0.5, then scaled by BehindShutterThick when the shutter is shut.
-                FrostThickTarget = Math.Clamp((-1 - temp) / 24f, 0, 1) * (shut ? BehindShutterThick : 1);
+                FrostThickTarget = Math.Clamp((FrostStartsBelow - temp) / (FrostStartsBelow - FullFrostAt), 0, 1) * (shut ? BehindShutterThick : 1);
             }
             // At -10 degrees the grow rate is 0.2 + 0.04 * 10 = 0.6.
             FrostGrowRate = 0.2f + 0.04f * Math.Max(0, -temp);
-            FrostMeltRate = temp > 0 ? GrimeClearPerSecond + RainDryPerSecond * temp : RainBuildPerSecond;
+            FrostMeltRate = temp > 0 ? 0.3f + 0.15f * temp : 0.08f;
             // Frost melting above 0 keeps the glass wet for 90 seconds, and UpdateGlassLayer shows
             // light drops during that time.
-            if (temp > 0 && FrostShown > 0.5f) WetUntilMs = now + 90 * 1000;
+            if (temp > 0 && FrostShown > 0.5f) WetUntilMs = now + WetAfterThawMs;
             // Snow steps drop by up to 3 per check above 2 degrees, build by 1 to 3 per check
             // below 0 under precipitation, and hold from 0 to 2 degrees.
             if (!snowOnFrame) snowAt = 0;
-            else if (temp > 2) snowAt = Math.Max(0, snowAt - 3);
+            else if (temp > SnowMeltAbove) snowAt = Math.Max(0, snowAt - SnowMeltSteps);
             else if (temp < 0 && !shut && beyondSky)
             {
                 var depth = WindWeather.PrecipitationAt(capi, Pos);
                 // Precipitation above 0.05 adds 1, 2 or 3 steps by its depth, capped at SnowSteps.
-                if (depth > 0.05f) snowAt = Math.Min(SnowSteps, snowAt + (depth < GrimeClearPerSecond ? 1 : depth < BehindShutterThick ? 2 : 3));
+                if (depth > 0.05f) snowAt = Math.Min(SnowSteps, snowAt + (depth < 0.3f ? 1 : depth < 0.6f ? 2 : 3));
             }
         }
         else
         {
             // Unexposed glass loses up to 3 snow steps per check, and its frost melts at rate 1.
-            snowAt = Math.Max(0, snowAt - 3);
+            snowAt = Math.Max(0, snowAt - SnowMeltSteps);
             FrostMeltRate = 1;
         }
         _frostLevel = level;
@@ -258,14 +258,14 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     {
         var blocks = capi.World.BlockAccessor;
         var column = DepthIsX();
-        var ahead = ShutterInFront();
-        var open = PlacedOutside();
+        var shutter = ShutterInFront();
+        var placedOutside = PlacedOutside();
         BlockFacing passable = null;
         foreach (var face in BlockFacing.HORIZONTALS)
         {
             if (column != null && (face.Normali.X != 0) != column.Value) continue;
             var next = Pos.AddCopy(face);
-            if (ahead != null)
+            if (shutter != null)
             {
                 // Behind a shutter, the first side holding another display or a filler is the
                 // outside.
@@ -276,7 +276,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             // Otherwise a side needs a passable neighbour with sky either above it or straight out
             // from it.
             if (!OpenToSky(blocks, next, false) && !SkyStraightOut(blocks, next, face, false)) continue;
-            if (face == open) return face;
+            if (face == placedOutside) return face;
             passable ??= face;
         }
         // The side from PlacedOutside wins when it qualifies, then the first qualifying side in
@@ -322,10 +322,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             if (column != null && (face.Normali.X != 0) != column.Value) continue;
             var next = Pos.AddCopy(face);
             var be = blocks.GetBlockEntity(next);
-            var left = be is BEAutoBoxesFiller filler
+            var candidates = be is BEAutoBoxesFiller filler
                 ? filler.AllOwners().Select(blocks.GetBlockEntity)
                 : new[] { be };
-            foreach (var found in left)
+            foreach (var found in candidates)
                 if (found is BEUniversalDisplay beyond && beyond != this && !beyond.Pos.Equals(Pos) &&
                     beyond.CanOpen && beyond.paneStates != null && beyond.ExposedToWeather(out _, false, false))
                     return beyond;
@@ -336,7 +336,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// <summary>
     /// A phase from 0 to 31 taken from the position seed.
     /// </summary>
-    internal int DropPhase => (int)(PosSeed(23) % 32);
+    internal int DropPhase => (int)(PosSeed(23) % DropFrames);
     internal int FrostPattern => FrostVariant;
 
     private string LayerShapeKey => base.Block?.Shape?.Base?.ToString() ?? "";
@@ -347,10 +347,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         // Returns null for a negative joint or when the layer animator is not the live one.
         if (joint < 0 || LayerAnimator == null || LayerAnimator != animUtil?.animator) return null;
         float[] all = LayerAnimator.Matrices;
-        // Each joint takes SnowSteps floats, so joint 2 copies from index 2 * SnowSteps, and the
+        // Each joint's matrix takes 16 floats, so joint 2 copies from index 32, and the
         // shared jointBuffer is overwritten on the next call.
-        if (all == null || (joint + 1) * SnowSteps > all.Length) return null;
-        Array.Copy(all, joint * SnowSteps, jointBuffer, 0, SnowSteps);
+        if (all == null || (joint + 1) * 16 > all.Length) return null;
+        Array.Copy(all, joint * 16, jointBuffer, 0, 16);
         return jointBuffer;
     }
 
@@ -382,22 +382,22 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         if (capi == null || IsEmbedded || base.Block == null || LayerCodes.Count == 0) return;
         var now = capi.World.ElapsedMilliseconds;
         if (now < _layerCheckAt) return;
-        _layerCheckAt = now + 1000 + capi.World.Rand.Next(FloatStaggerMs);
+        _layerCheckAt = now + LayerCheckMs + capi.World.Rand.Next(250);
 
         // No player entity counts as infinitely far.
         double nearby = capi.World.Player?.Entity?.Pos.SquareDistanceTo(Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5) ?? double.MaxValue;
         DropLevel = 0;
         DampTarget = 0;
-        if (nearby <= 32 * 32 && RainReaches())
+        if (nearby <= DropRange * DropRange && RainReaches())
         {
             float depth = WindWeather.PrecipitationAt(capi, Pos);
             // Drop levels use the same depth thresholds that build snow in UpdateFrost.
-            DropLevel = depth < GrimeClearPerSecond ? 1 : depth < BehindShutterThick ? 2 : 3;
+            DropLevel = depth < 0.3f ? 1 : depth < 0.6f ? 2 : 3;
             // Damp is a quarter of SnowSteps per drop level plus one, up to four quarters: level 1
             // gives SnowSteps * 2 / 4.
             if (SnowOnly || WoodCodes.Count > 0) DampTarget = SnowSteps * Math.Min(4, DropLevel + 1) / 4;
         }
-        else if (GlassCodes.Count > 0 && nearby <= 32 * 32 && now < WetUntilMs &&
+        else if (GlassCodes.Count > 0 && nearby <= DropRange * DropRange && now < WetUntilMs &&
                  (UniversalDisplayLibConfig.Current?.RainOnWindows ?? true) && GlassOpenToWeather(false, false))
             DropLevel = 1;
         if (!_rainSettled)
@@ -478,26 +478,26 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         string[] surface = SurfaceBehavior?.SurfaceElementNames ?? Array.Empty<string>();
         var movable = base.Block.Attributes?["animatedElements"].AsArray<string>(null, "game") ?? Array.Empty<string>();
         var shape = base.Block.Attributes?["shape"].AsObject<CompositeShape>() ?? base.Block.Shape;
-        Shape meter = shape?.Base == null ? null : capi.TesselatorManager.GetCachedShape(shape.Base) ??
+        Shape blockShape = shape?.Base == null ? null : capi.TesselatorManager.GetCachedShape(shape.Base) ??
                       Shape.TryGet(capi, shape.Base.Clone().WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json"));
-        if (meter != null)
+        if (blockShape != null)
         {
             capi.Tesselator.TesselateShape(new TesselationMetaData
             {
                 TexSource = marker,
                 IgnoreElements = surface.Concat(movable).Concat(base.Block.Shape?.IgnoreElements ?? Array.Empty<string>()).ToArray()
-            }, meter, out var mesh);
+            }, blockShape, out var mesh);
             AddLayerPiece(mesh, side, -1);
         }
 
         if (movable.Length > 0 && Animates && LayerAnimator != null)
         {
-            var tilt = PaneShapeCopy();
-            foreach (string disc in movable)
+            var paneShape = PaneShapeCopy();
+            foreach (string entry in movable)
             {
-                var name = disc.EndsWith("/*", StringComparison.Ordinal) ? disc[..^2] : disc;
+                var name = entry.EndsWith("/*", StringComparison.Ordinal) ? entry[..^2] : entry;
                 if (name == "*" || name.Length == 0) continue;
-                var element = FindElement(tilt?.Elements, name, "", out string path); if (element != null) AddMovingPieces(element, path, marker, surface, side);
+                var element = FindElement(paneShape?.Elements, name, "", out string path); if (element != null) AddMovingPieces(element, path, marker, surface, side);
             }
         }
         MarkUpperPanes();
@@ -583,16 +583,16 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     private void MarkUpperPanes()
     {
         if (SnowOnly) return;
-        float beginning = float.MaxValue;
+        float lowest = float.MaxValue;
         foreach (var piece in LayerPieces)
-            foreach (var pane in piece.Panes) beginning = Math.Min(beginning, pane.Item4);
+            foreach (var pane in piece.Panes) lowest = Math.Min(lowest, pane.Item4);
         for (int p = 0; p < LayerPieces.Count; p++)
         {
             var piece = LayerPieces[p];
             for (int i = 0; i < piece.Panes.Count; i++)
             {
                 var pane = piece.Panes[i];
-                piece.Panes[i] = (pane.Item1, pane.Item2, pane.Item3, pane.Item4, pane.Item4 > beginning + 0.25f);
+                piece.Panes[i] = (pane.Item1, pane.Item2, pane.Item3, pane.Item4, pane.Item4 > lowest + 0.25f);
             }
         }
     }

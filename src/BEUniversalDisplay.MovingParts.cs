@@ -22,7 +22,7 @@ using Vintagestory.GameContent;
 
 namespace UniversalDisplayLib
 {
-    public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSource, IAutoBoxesOwner, IAutoBoxesPartOfOwner, Vintagestory.API.Common.IRotatable
+    public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSource, IAutoBoxesOwner, IAutoBoxesPartOfOwner, IRotatable
     {
         #region Pane state
 
@@ -33,17 +33,17 @@ namespace UniversalDisplayLib
         /// </summary>
         int CloseInOrder(int pane, IPlayer byPlayer, int depth = 0)
         {
-            FrameBoxGroup[] setOff = SurfaceBehavior?.FrameBoxGroups;
+            FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups;
             // The depth check stops a cycle of NeedsOpen links from recursing forever, because no
             // chain without a cycle can be deeper than the number of groups.
-            if (setOff == null || depth > setOff.Length) return 0;
+            if (groups == null || depth > groups.Length) return 0;
             int waitForDependents = 0;
-            for (int other = 0; other < setOff.Length; other++)
+            for (int other = 0; other < groups.Length; other++)
             {
                 // A dependent is any other open group whose NeedsOpen points at this pane. Each
                 // one is closed first, and the longest of their close times is how long this pane
                 // must wait.
-                if (other == pane || setOff[other].NeedsOpen != pane || !PaneOpen(other)) continue;
+                if (other == pane || groups[other].NeedsOpen != pane || !PaneOpen(other)) continue;
                 waitForDependents = Math.Max(waitForDependents, CloseInOrder(other, byPlayer, depth + 1));
             }
             // With no open dependents the pane can shut at once. ShutPaneNow still refuses if a
@@ -182,10 +182,10 @@ namespace UniversalDisplayLib
                 // OneTexturePerFace below never changes the saved base mesh.
                 if (shape == baseMesh) shape = baseMesh.Clone();
                 OneTexturePerFace(shape);
-                MeshData empty = shape.EmptyClone();
-                empty.AddMeshData(shape, opaqueFace);
+                MeshData combined = shape.EmptyClone();
+                combined.AddMeshData(shape, opaqueFace);
                 // Extras collects per-vertex data in the same order that vertices are added to
-                // empty. The copies below must follow exactly the order of the AddMeshData calls,
+                // combined. The copies below must follow exactly the order of the AddMeshData calls,
                 // or a vertex's joint data would land on a different vertex.
                 var extras = new Extras(baseMesh);
 
@@ -211,8 +211,8 @@ namespace UniversalDisplayLib
                     }
                     // The item is bound to a vertex that already sits on the surface's joint. If
                     // no such vertex exists, the item has nothing to follow.
-                    int element = extras.VertexOfJoint(SurfaceJoint(surface));
-                    if (element < 0)
+                    int jointVertex = extras.VertexOfJoint(SurfaceJoint(surface));
+                    if (jointVertex < 0)
                     {
                         // No vertex on the surface's joint: the items stay drawn the ordinary way.
                         if (!_drawerMeshWarned) Api.Logger.Warning("[UniversalDisplayLib] {0}: no joint found for the moving part around '{1}'; its items are drawn still.",
@@ -235,15 +235,15 @@ namespace UniversalDisplayLib
                     if (animItem == itemMesh) animItem = itemMesh.Clone();
                     animItem.MatrixTransform(matrix);
                     OneTexturePerFace(animItem);
-                    empty.AddMeshData(animItem);
+                    combined.AddMeshData(animItem);
                     for (int vertex = 0; vertex < animItem.VerticesCount; vertex++)
-                        extras.CopyVertex(element);
+                        extras.CopyVertex(jointVertex);
                     touched = true;
                 }
 
-                extras.PutOn(empty);
+                extras.PutOn(combined);
 
-                MultiTextureMeshRef uploaded = capi.Render.UploadMultiTextureMesh(empty);
+                MultiTextureMeshRef uploaded = capi.Render.UploadMultiTextureMesh(combined);
                 MultiTextureMeshRef obsolete = renderer.mtmeshrefOpaque;
                 // The new mesh is put in place before the old one is disposed, so the renderer
                 // never holds a disposed reference.
@@ -333,10 +333,10 @@ namespace UniversalDisplayLib
         /// </summary>
         internal bool GlassOpenToWeather(bool leavesCover = false, bool precipitation = false)
         {
-            BEUniversalDisplay frame = ShutterInFront();
+            BEUniversalDisplay shutter = ShutterInFront();
             // A shutter in front decides alone: one open pane is enough to let weather through,
             // and the flags for leaves and precipitation are not used then.
-            if (frame != null) return frame.paneStates.Any(open => open);
+            if (shutter != null) return shutter.paneStates.Any(open => open);
             return ExposedToWeather(out _, leavesCover, precipitation);
         }
 
@@ -506,11 +506,11 @@ namespace UniversalDisplayLib
                 if (otherSurface == null) continue;
                 var other = BlockBehaviorDisplaySurfaces.GetDisplayableAttributes(item.Value, otherSurface.DisplayCategory);
                 if (other?.Size == null) continue;
-                var floats = EmbeddedBounds(otherId, otherSurface, other,
+                var otherBounds = EmbeddedBounds(otherId, otherSurface, other,
                     ItemRotationDeg(item.Key, other, otherSurface), slots, null);
                 // Each other item's box is built from its surface, its displayable size and its
                 // rotation, and the search returns at the first overlap.
-                if (EmbeddedItemsOverlap(placed, BlockFrameBox(floats, otherSurface))) return true;
+                if (EmbeddedItemsOverlap(placed, BlockFrameBox(otherBounds, otherSurface))) return true;
             }
             return false;
         }
@@ -531,14 +531,14 @@ namespace UniversalDisplayLib
         public bool LatchLocks(string boxId)
         {
             if (!_latched) return false;
-            FrameBoxGroup[] setOff = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
+            FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
             int pane = PaneOfBox(boxId);
             // An index past the frame groups counts as held, as does any pane that seals the room.
-            if (pane >= 0) return pane >= setOff.Length || setOff[pane].SealsRoom;
+            if (pane >= 0) return pane >= groups.Length || groups[pane].SealsRoom;
             // A box with no pane of its own is held only when no openable group leaves the room
             // unsealed. Example: a block with a sealing door and an openable non-sealing hatch
             // does not hold such a box.
-            return !setOff.Any(g => !g.SealsRoom && !string.IsNullOrEmpty(g.AnimOpen));
+            return !groups.Any(g => !g.SealsRoom && !string.IsNullOrEmpty(g.AnimOpen));
         }
 
         /// <summary>
@@ -547,9 +547,9 @@ namespace UniversalDisplayLib
         public bool PaneLatched(int pane)
         {
             if (!_latched) return false;
-            FrameBoxGroup[] setOff = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
+            FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
             // Negative or out-of-range panes count as held, like sealing ones.
-            return pane < 0 || pane >= setOff.Length || setOff[pane].SealsRoom;
+            return pane < 0 || pane >= groups.Length || groups[pane].SealsRoom;
         }
 
         /// <summary>

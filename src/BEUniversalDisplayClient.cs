@@ -385,7 +385,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             bool stackChanged = !_hoverKnown.TryGetValue(entry.Key, out string prev) || prev != sig;
             _hoverKnown[entry.Key] = sig;
 
-            float[] matrix = BuildSlotMatrix(entry.Key, slot, out DisplayableAttributes desc);
+            float[] matrix = BuildSlotMatrix(entry.Key, slot, out DisplayableAttributes attributes);
             bool alive = _hovers.TryGetValue(entry.Key, out FloatingItemRenderer current) && !current.Finished;
             // A running renderer is kept up to HoverFarBlocks away while a new one needs to be
             // within HoverNearBlocks, and nothing hovers with the animation setting off or no slot
@@ -408,7 +408,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             // The cached mesh is preferred; a new one is built only when display attributes are
             // known.
             MeshData mesh = GetCachedItemMesh(slot) ??
-                            (desc == null ? null : GetOrCreateItemMesh(slot, desc));
+                            (attributes == null ? null : GetOrCreateItemMesh(slot, attributes));
             if (mesh == null) continue;
 
             FloatingItemRenderer fresh = FloatingItemRenderer.TryStartHover(
@@ -510,18 +510,18 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     private static float[] MulColumnMajor(float[] a, float[] b)
     {
         // Elements are stored column by column, so entry (row, col) lives at col * 4 + row.
-        float[] r = new float[SnowSteps];
+        float[] product = new float[16];
         for (int col = 0; col < 4; col++)
         {
             for (int row = 0; row < 4; row++)
             {
                 float sum = 0;
                 for (int k = 0; k < 4; k++) sum += a[k * 4 + row] * b[col * 4 + k];
-                r[col * 4 + row] = sum;
+                product[col * 4 + row] = sum;
             }
         }
 
-        return r;
+        return product;
     }
 
     // any rotation shows in the off-diagonal terms
@@ -594,7 +594,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 
         double dx = x - pose[12], dy = y - pose[13], dz = z - pose[14];
         return (pose[0] * dx + pose[1] * dy + pose[2] * dz, pose[4] * dx + pose[5] * dy + pose[6] * dz,
-            pose[8] * dx + pose[9] * dy + pose[EmbeddedEffectsSafetyTicks] * dz);
+            pose[8] * dx + pose[9] * dy + pose[10] * dz);
     }
 
     // The same transform applied to this box's corners, bounding-boxed
@@ -613,7 +613,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         {
             float wx = pose[0] * x + pose[4] * y + pose[8] * z + pose[12];
             float wy = pose[1] * x + pose[5] * y + pose[9] * z + pose[13];
-            float wz = pose[2] * x + pose[6] * y + pose[EmbeddedEffectsSafetyTicks] * z + pose[14];
+            float wz = pose[2] * x + pose[6] * y + pose[10] * z + pose[14];
             minX = Math.Min(minX, wx); minY = Math.Min(minY, wy); minZ = Math.Min(minZ, wz);
             maxX = Math.Max(maxX, wx); maxY = Math.Max(maxY, wy); maxZ = Math.Max(maxZ, wz);
         }
@@ -627,11 +627,11 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 
     #region drawer alignment
     // Alignment for aisles
-    private List<(int Y, int X, int Z)> DrawerCells() =>
+    private List<(int X, int Y, int Z)> DrawerCells() =>
         autoLayout.Selection.Keys
             .Where(c => c.Y != 0 || c.X != 0 || c.Z != 0)
-            .OrderBy(c => c.Y)
-            .ThenBy(c => c.X)
+            .OrderBy(c => c.X)
+            .ThenBy(c => c.Y)
             .ThenBy(c => c.Z)
             .ToList();
     #endregion drawer alignment
@@ -652,7 +652,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         if (pane >= trees.Length || trees[pane].Length == 0) return false;
 
         // one bounding box per outline part
-        Cuboidf[] acc = new Cuboidf[parts.Length];
+        Cuboidf[] merged = new Cuboidf[parts.Length];
         foreach ((string[] chain, Cuboidf box) in trees[pane])
         {
             int match = -1;
@@ -663,16 +663,16 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                     p => string.Equals(p, chain[n], StringComparison.OrdinalIgnoreCase));
             if (match < 0) { unoutlined.Add(box); continue; }
 
-            Cuboidf c = acc[match];
+            Cuboidf c = merged[match];
             // Pieces claimed by the same part are merged into one bounding box by taking the min
             // and max of their corners.
-            acc[match] = c == null ? box : new Cuboidf(
+            merged[match] = c == null ? box : new Cuboidf(
                 Math.Min(c.X1, box.X1), Math.Min(c.Y1, box.Y1), Math.Min(c.Z1, box.Z1),
                 Math.Max(c.X2, box.X2), Math.Max(c.Y2, box.Y2), Math.Max(c.Z2, box.Z2));
         }
 
         // Parts that claimed no piece add nothing, so outlined can have fewer entries than parts.
-        foreach (Cuboidf a in acc) if (a != null) outlined.Add(a);
+        foreach (Cuboidf a in merged) if (a != null) outlined.Add(a);
         return true;
     }
 
@@ -682,10 +682,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups;
         // Without groups or for an out-of-range pane there is no restriction.
         if (groups is not { } || pane < 0 || pane >= groups.Length) return true;
-        int dep = groups[pane].NeedsOpen;
+        int needed = groups[pane].NeedsOpen;
         // A negative NeedsOpen means no dependency, and a pane that names itself is not blocked by
         // itself.
-        return dep < 0 || dep == pane || PaneOpen(dep);
+        return needed < 0 || needed == pane || PaneOpen(needed);
     }
 
     // whether another pane that needs this one open is open

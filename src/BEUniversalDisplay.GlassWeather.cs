@@ -257,13 +257,13 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     BlockFacing OutsideFacing()
     {
         var blocks = capi.World.BlockAccessor;
-        var column = DepthIsX();
+        var depthIsX = DepthIsX();
         var shutter = ShutterInFront();
         var placedOutside = PlacedOutside();
         BlockFacing passable = null;
         foreach (var face in BlockFacing.HORIZONTALS)
         {
-            if (column != null && (face.Normali.X != 0) != column.Value) continue;
+            if (depthIsX != null && (face.Normali.X != 0) != depthIsX.Value) continue;
             var next = Pos.AddCopy(face);
             if (shutter != null)
             {
@@ -316,10 +316,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     BEUniversalDisplay ShutterInFront()
     {
         var blocks = capi.World.BlockAccessor;
-        var column = DepthIsX();
+        var depthIsX = DepthIsX();
         foreach (var face in BlockFacing.HORIZONTALS)
         {
-            if (column != null && (face.Normali.X != 0) != column.Value) continue;
+            if (depthIsX != null && (face.Normali.X != 0) != depthIsX.Value) continue;
             var next = Pos.AddCopy(face);
             var be = blocks.GetBlockEntity(next);
             var candidates = be is BEAutoBoxesFiller filler

@@ -57,7 +57,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             bool[] foldsFlat = new bool[groups.Length];
             // If PaneBoxes.For returns null the loop body never runs and every pane is cached as
             // not wind-blown.
-            for (int i = 0; i < groups.Length && paneBoxes != null; i = checked(i + 1))
+            for (int i = 0; i < groups.Length && paneBoxes != null; i++)
             {
                 Cuboidf shut = ((i >= paneBoxes.Shut.Length) ? null : paneBoxes.Shut[i]);
                 Cuboidf open = ((i >= paneBoxes.Open.Length) ? null : paneBoxes.Open[i]);
@@ -152,7 +152,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     internal static bool SkyStraightOut(IBlockAccessor ba, BlockPos at, BlockFacing outward, bool leavesCover = false)
     {
         BlockPos blockPos = at.Copy();
-        for (int i = 1; i <= 3; i = checked(i + 1))
+        for (int i = 1; i <= 3; i++)
         {
             blockPos.Add(outward);
             if (!Passable(ba, blockPos))
@@ -183,7 +183,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             return false;
         }
         BlockPos pos = at.Copy();
-        for (int i = at.Y + 1; i <= rainMapHeightAt; i = checked(i + 1))
+        for (int i = at.Y + 1; i <= rainMapHeightAt; i++)
         {
             // Cap at 48 cells: with at.Y 60 and rain height 120 the scan stops after Y 108.
             if (i > at.Y + 48)
@@ -415,7 +415,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         {
             return;
         }
-        for (int i = 0; i < Math.Min(frameBoxGroups.Length, paneStates.Length); i = checked(i + 1))
+        for (int i = 0; i < Math.Min(frameBoxGroups.Length, paneStates.Length); i++)
         {
             // A pane gets one wobble at a time and must be wind-blown, have a close clip and not
             // be covered. Open panes sway from the open pose and shut ones from the shut pose;
@@ -752,13 +752,13 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         {
             return 1f;
         }
-        for (int i = 0; i < animations.Length; i = checked(i + 1))
+        for (int i = 0; i < animations.Length; i++)
         {
             if (animations[i]?.Animation?.Code != code)
             {
                 continue;
             }
-            int lastFrame = Math.Max(1, checked(animations[i].Animation.QuantityFrames - 1));
+            int lastFrame = Math.Max(1, animations[i].Animation.QuantityFrames - 1);
             return animations[i].CurrentFrame / (float)lastFrame;
         }
         return 1f;
@@ -781,7 +781,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     {
         uint hash = 2166136261u;
         string key = Pos.X + "," + Pos.Y + "," + Pos.Z + "|" + salt;
-        for (int i = 0; i < key.Length; i = checked(i + 1))
+        for (int i = 0; i < key.Length; i++)
         {
             char c = key[i];
             hash = (uint)((hash ^ c) * 16777619L);
@@ -795,7 +795,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         // Results are cached per Animation instance in movingRanges.
         Tuple<float, float> tuple = movingRanges.GetValue(anim, delegate(Animation a)
         {
-            float lastFrame = Math.Max(1, checked(a.QuantityFrames - 1));
+            float lastFrame = Math.Max(1, a.QuantityFrames - 1);
             AnimationKeyFrame[]? keyFrames = a.KeyFrames;
             AnimationKeyFrame[] keys = ((keyFrames != null) ? Enumerable.ToArray(Enumerable.OrderBy(keyFrames, (AnimationKeyFrame k) => k.Frame)) : null);
             if (keys == null || keys.Length < 2)
@@ -877,7 +877,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         {
             return;
         }
-        for (int i = 0; i < animations.Length; i = checked(i + 1))
+        for (int i = 0; i < animations.Length; i++)
         {
             if (animations[i]?.Animation?.Code != code)
             {
@@ -900,13 +900,13 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         {
             return;
         }
-        for (int i = 0; i < animations.Length; i = checked(i + 1))
+        for (int i = 0; i < animations.Length; i++)
         {
             if (animations[i]?.Animation?.Code != code)
             {
                 continue;
             }
-            int lastFrame = Math.Max(1, checked(animations[i].Animation.QuantityFrames - 1));
+            int lastFrame = Math.Max(1, animations[i].Animation.QuantityFrames - 1);
             RunningAnimation running = animations[i];
             running.CurrentFrame = GameMath.Clamp(fraction, 0f, 1f) * (float)lastFrame;
             break;

@@ -151,15 +151,15 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// </summary>
     internal static bool SkyStraightOut(IBlockAccessor ba, BlockPos at, BlockFacing outward, bool leavesCover = false)
     {
-        BlockPos blockPos = at.Copy();
+        BlockPos cell = at.Copy();
         for (int i = 1; i <= 3; i++)
         {
-            blockPos.Add(outward);
-            if (!Passable(ba, blockPos))
+            cell.Add(outward);
+            if (!Passable(ba, cell))
             {
                 break;
             }
-            if (OpenToSky(ba, blockPos, leavesCover))
+            if (OpenToSky(ba, cell, leavesCover))
             {
                 return true;
             }
@@ -173,8 +173,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// </summary>
     internal static bool OpenToSky(IBlockAccessor ba, BlockPos at, bool leavesCover = false)
     {
-        int rainMapHeightAt = ba.GetRainMapHeightAt(at);
-        if (rainMapHeightAt <= at.Y)
+        int rainHeight = ba.GetRainMapHeightAt(at);
+        if (rainHeight <= at.Y)
         {
             return true;
         }
@@ -183,7 +183,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             return false;
         }
         BlockPos pos = at.Copy();
-        for (int i = at.Y + 1; i <= rainMapHeightAt; i++)
+        for (int i = at.Y + 1; i <= rainHeight; i++)
         {
             // Cap at 48 cells: with at.Y 60 and rain height 120 the scan stops after Y 108.
             if (i > at.Y + 48)
@@ -199,7 +199,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         }
         // A column scanned all the way to the rain height counts as open; in the capped example
         // 120 <= 108 fails and the cell is treated as covered.
-        return rainMapHeightAt <= at.Y + 48;
+        return rainHeight <= at.Y + 48;
     }
     /// <summary>
     /// Level and strength are -1 whenever the last check found no wind reaching the display.
@@ -250,7 +250,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         {
             return null;
         }
-        HashSet<int> hashSet = new HashSet<int>();
+        HashSet<int> covered = new HashSet<int>();
         checked
         {
             for (int i = 0; i < own.Length; i++)
@@ -272,13 +272,13 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                     // is 0.05 and it is not.
                     if (Math.Min(hi, shutHi) - Math.Max(lo, shutLo) > 0.0625)
                     {
-                        hashSet.Add(i);
+                        covered.Add(i);
                         // One covering leaf is enough.
                         break;
                     }
                 }
             }
-            return hashSet;
+            return covered;
         }
     }
     /// <summary>
@@ -341,14 +341,14 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 UpdateAnimationState();
             }
         }
-        long elapsedMilliseconds = capi.World.ElapsedMilliseconds;
+        long nowMs = capi.World.ElapsedMilliseconds;
         // Everything below runs at most once per 1000 to 1249 ms; the random part spreads the
         // checks of many displays over time.
-        if (elapsedMilliseconds < _wobbleCheckAt)
+        if (nowMs < _wobbleCheckAt)
         {
             return;
         }
-        _wobbleCheckAt = elapsedMilliseconds + 1000 + capi.World.Rand.Next(250);
+        _wobbleCheckAt = nowMs + 1000 + capi.World.Rand.Next(250);
         BlockPos outside = null;
         BEUniversalDisplay shutter = null;
         // Reached needs CanOpen, the player within 32 blocks of the block centre (squared distance
@@ -383,8 +383,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         // config is loaded.
         if (!_latched)
         {
-            UniversalDisplayLibConfig universalDisplayLibConfig = UniversalDisplayLibConfig.Current;
-            rocking = universalDisplayLibConfig == null || universalDisplayLibConfig.WindRocking;
+            UniversalDisplayLibConfig config = UniversalDisplayLibConfig.Current;
+            rocking = config == null || config.WindRocking;
         }
         rocking = rocking && reached && windStrength >= 0f;
         if (rocking)
@@ -394,12 +394,12 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             _wobbleLee = LeeFactor(outside);
             _wobbleStrength = windStrength;
         }
-        HashSet<int> hashSet = (rocking ? PanesBehindShutLeaves(shutter) : null);
+        HashSet<int> covered = (rocking ? PanesBehindShutLeaves(shutter) : null);
         // Every wobble settles when rocking stops; while rocking, panes covered by the shutter's
         // shut leaves settle too.
-        foreach (PaneWobble value in _wobbles.Values)
+        foreach (PaneWobble wobble in _wobbles.Values)
         {
-            value.Settling = !rocking || (hashSet != null && hashSet.Contains(value.Pane));
+            wobble.Settling = !rocking || (covered != null && covered.Contains(wobble.Pane));
         }
         if (!rocking)
         {
@@ -420,19 +420,19 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             // A pane gets one wobble at a time and must be wind-blown, have a close clip and not
             // be covered. Open panes sway from the open pose and shut ones from the shut pose;
             // either start returns null while its clip is not at its end.
-            if (!_wobbles.ContainsKey(i) && WindPane(i) && !string.IsNullOrEmpty(frameBoxGroups[i].AnimClose) && (hashSet == null || !hashSet.Contains(i)))
+            if (!_wobbles.ContainsKey(i) && WindPane(i) && !string.IsNullOrEmpty(frameBoxGroups[i].AnimClose) && (covered == null || !covered.Contains(i)))
             {
-                PaneWobble paneWobble2 = (paneStates[i] ? StartOpenWobble(i) : StartShutWobble(i));
-                if (paneWobble2 != null)
+                PaneWobble wobble = (paneStates[i] ? StartOpenWobble(i) : StartShutWobble(i));
+                if (wobble != null)
                 {
                     // Phases and tempo come from block position and pane index, so a display sways
                     // the same way on every start while neighbours differ. PosSeed / 4294967295
                     // gives 0 to 1, scaled to 0 to 2π; tempo spans 0.85 to 1.15.
-                    paneWobble2.P1 = (double)PosSeed(1 + i * 10) / 4294967295.0 * Math.PI * 2.0;
-                    paneWobble2.P2 = (double)PosSeed(2 + i * 10) / 4294967295.0 * Math.PI * 2.0;
-                    paneWobble2.P3 = (double)PosSeed(3 + i * 10) / 4294967295.0 * Math.PI * 2.0;
-                    paneWobble2.Tempo = 0.85 + (double)PosSeed(4 + i * 10) / 4294967295.0 * 0.3;
-                    _wobbles[i] = paneWobble2;
+                    wobble.P1 = (double)PosSeed(1 + i * 10) / 4294967295.0 * Math.PI * 2.0;
+                    wobble.P2 = (double)PosSeed(2 + i * 10) / 4294967295.0 * Math.PI * 2.0;
+                    wobble.P3 = (double)PosSeed(3 + i * 10) / 4294967295.0 * Math.PI * 2.0;
+                    wobble.Tempo = 0.85 + (double)PosSeed(4 + i * 10) / 4294967295.0 * 0.3;
+                    _wobbles[i] = wobble;
                     Wobbling.Add(this);
                 }
             }
@@ -446,15 +446,15 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// </summary>
     private float LeeFactor(BlockPos outside)
     {
-        Vec3d windSpeedAt = capi.World.BlockAccessor.GetWindSpeedAt(outside);
-        double speed = Math.Sqrt(windSpeedAt.X * windSpeedAt.X + windSpeedAt.Z * windSpeedAt.Z);
+        Vec3d wind = capi.World.BlockAccessor.GetWindSpeedAt(outside);
+        double speed = Math.Sqrt(wind.X * wind.X + wind.Z * wind.Z);
         if (speed < 0.01)
         {
             return 1f;
         }
         double dx = (double)outside.X - Pos.X;
         double dz = (double)outside.Z - Pos.Z;
-        double along = (windSpeedAt.X * dx + windSpeedAt.Z * dz) / speed;
+        double along = (wind.X * dx + wind.Z * dz) / speed;
         return 0.4f + 0.6f * (float)((along + 1.0) / 2.0);
     }
     /// <summary>
@@ -626,9 +626,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     private void EndAllWobbles()
     {
         // Keys are copied because EndWobble removes entries.
-        foreach (int item in _wobbles.Keys.ToArray())
+        foreach (int pane in _wobbles.Keys.ToArray())
         {
-            EndWobble(item);
+            EndWobble(pane);
         }
     }
     /// <summary>
@@ -659,15 +659,15 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         _wobbleFrameList.Clear();
         // Works on a copy because EndWobble inside the loop removes from _wobbles.
         _wobbleFrameList.AddRange(_wobbles.Values);
-        foreach (PaneWobble item in _wobbleFrameList)
+        foreach (PaneWobble wobble in _wobbleFrameList)
         {
             float target = 0f;
-            if (!item.Settling)
+            if (!wobble.Settling)
             {
-                double phase = seconds * item.Tempo * (0.35 + 0.65 * (double)windStrength) * Math.PI * 2.0;
+                double phase = seconds * wobble.Tempo * (0.35 + 0.65 * (double)windStrength) * Math.PI * 2.0;
                 // Three sines at unrelated ratios with seeded phases; the weights sum to 1, so
                 // wave stays within -1 to 1.
-                double wave = 0.45 * Math.Sin(phase * 0.61 + item.P1) + 0.35 * Math.Sin(phase * 1.13 + item.P2) + 0.2 * Math.Sin(phase * 2.37 + item.P3);
+                double wave = 0.45 * Math.Sin(phase * 0.61 + wobble.P1) + 0.35 * Math.Sin(phase * 1.13 + wobble.P2) + 0.2 * Math.Sin(phase * 2.37 + wobble.P3);
                 // Wave at or below -0.15 maps to 0 and wave 1 to 1; a gust then lifts the floor to
                 // gust × 0.9.
                 float swing = (float)Math.Clamp((wave + 0.15) / 1.15, 0.0, 1.0);
@@ -675,21 +675,21 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 // Open panes scale by 1.4 minus lee and shut panes by lee itself, so they react
                 // oppositely to wind direction. Example: shut, strength 0.5, lee 1, swing 1, no
                 // gust gives (0.16 + 0.09) × 1 = 0.25.
-                target = (item.Open ? ((FoldsFlat(item.Pane) ? 0.06f + 0.16f * windStrength : 0.05f + 0.07f * windStrength) * (1.4f - _wobbleLee) * swing) : ((0.16f + 0.18f * windStrength) * _wobbleLee * swing));
+                target = (wobble.Open ? ((FoldsFlat(wobble.Pane) ? 0.06f + 0.16f * windStrength : 0.05f + 0.07f * windStrength) * (1.4f - _wobbleLee) * swing) : ((0.16f + 0.18f * windStrength) * _wobbleLee * swing));
                 target *= 1f + 0.6f * gust;
             }
             // Closes a fraction min(1, k·dt) of the gap, with k 10 while rocking and 3 while
             // settling; at dt 0.05 that is half the gap or 0.15 of it.
-            item.At += (target - item.At) * Math.Min(1f, (item.Settling ? 3f : 10f) * dt);
+            wobble.At += (target - wobble.At) * Math.Min(1f, (wobble.Settling ? 3f : 10f) * dt);
             // Creak hysteresis: at most one creak per rise above 0.03, rearmed only after At falls
             // below 0.01; half are skipped at random and WindSounds.MayPlay can veto the rest.
-            if (item.At < 0.01f)
+            if (wobble.At < 0.01f)
             {
-                item.Creaked = false;
+                wobble.Creaked = false;
             }
-            else if (!item.Creaked && item.At > 0.03f)
+            else if (!wobble.Creaked && wobble.At > 0.03f)
             {
-                item.Creaked = true;
+                wobble.Creaked = true;
                 if (capi.World.Rand.NextDouble() < 0.5 && WindSounds.MayPlay(capi, (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5, 10f))
                 {
                     string[] creaks = new string[4] { "woodcreak_1", "woodcreak_2", "woodcreak_3", "woodcreak_4" };
@@ -699,30 +699,30 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             // Shut panes tap as they fall back under 0.012, rearmed after rising above 0.05.
             // Folded-flat open panes do the same in wind of 0.5 or more, rearmed above 0.08, with
             // lower pitch and louder volume.
-            if (!item.Open)
+            if (!wobble.Open)
             {
-                if (item.At > 0.05f)
+                if (wobble.At > 0.05f)
                 {
-                    item.Tapped = false;
+                    wobble.Tapped = false;
                 }
-                else if (!item.Tapped && item.At < 0.012f)
+                else if (!wobble.Tapped && wobble.At < 0.012f)
                 {
-                    item.Tapped = true;
+                    wobble.Tapped = true;
                     if (WindSounds.MayPlay(capi, (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5, 12f))
                     {
                         capi.World.PlaySoundAt(new AssetLocation("game:sounds/block/barrelclose"), (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5, null, 1.25f + (float)capi.World.Rand.NextDouble() * 0.2f, 12f, 0.18f * loudness * WindSounds.NearBoost(capi, (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5));
                     }
                 }
             }
-            else if (windStrength >= 0.5f && FoldsFlat(item.Pane))
+            else if (windStrength >= 0.5f && FoldsFlat(wobble.Pane))
             {
-                if (item.At > 0.08f)
+                if (wobble.At > 0.08f)
                 {
-                    item.Tapped = false;
+                    wobble.Tapped = false;
                 }
-                else if (!item.Tapped && item.At < 0.012f)
+                else if (!wobble.Tapped && wobble.At < 0.012f)
                 {
-                    item.Tapped = true;
+                    wobble.Tapped = true;
                     if (WindSounds.MayPlay(capi, (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5, 16f))
                     {
                         capi.World.PlaySoundAt(new AssetLocation("game:sounds/block/barrelclose"), (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5, null, 0.85f + (float)capi.World.Rand.NextDouble() * 0.1f, 16f, 0.45f * loudness * WindSounds.NearBoost(capi, (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5));
@@ -731,13 +731,13 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             }
             // A settling wobble ends once At falls below 0.004; otherwise shut panes show At as a
             // fraction of the moving range and open panes 1 - At, swinging back from fully open.
-            if (item.Settling && item.At < 0.004f)
+            if (wobble.Settling && wobble.At < 0.004f)
             {
-                EndWobble(item.Pane);
+                EndWobble(wobble.Pane);
             }
             else
             {
-                SetMovingFrame(OpenAnimFor(item.Pane), item.Open ? (1f - item.At) : item.At);
+                SetMovingFrame(OpenAnimFor(wobble.Pane), wobble.Open ? (1f - wobble.At) : wobble.At);
             }
         }
     }
@@ -793,7 +793,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     private static (float Start, float End) MovingRange(Animation anim)
     {
         // Results are cached per Animation instance in movingRanges.
-        Tuple<float, float> tuple = movingRanges.GetValue(anim, delegate(Animation a)
+        Tuple<float, float> range = movingRanges.GetValue(anim, delegate(Animation a)
         {
             float lastFrame = Math.Max(1, a.QuantityFrames - 1);
             AnimationKeyFrame[]? keyFrames = a.KeyFrames;
@@ -825,7 +825,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                     : Tuple.Create(start, end);
             }
         });
-        return (tuple.Item1, tuple.Item2);
+        return (range.Item1, range.Item2);
     }
     /// <summary>
     /// Builds comparable text for a keyframe: elements in ordinal key order, values rounded to
@@ -838,33 +838,33 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         {
             return "";
         }
-        StringBuilder stringBuilder = new StringBuilder();
-        foreach (KeyValuePair<string, AnimationKeyFrameElement> item in key.Elements.OrderBy((KeyValuePair<string, AnimationKeyFrameElement> e) => e.Key, StringComparer.Ordinal))
+        StringBuilder text = new StringBuilder();
+        foreach (KeyValuePair<string, AnimationKeyFrameElement> entry in key.Elements.OrderBy((KeyValuePair<string, AnimationKeyFrameElement> e) => e.Key, StringComparer.Ordinal))
         {
-            AnimationKeyFrameElement value = item.Value;
-            if (value != null)
+            AnimationKeyFrameElement element = entry.Value;
+            if (element != null)
             {
-                stringBuilder.Append(item.Key).Append(':').Append(Math.Round(value.OffsetX ?? 0.0, 3))
+                text.Append(entry.Key).Append(':').Append(Math.Round(element.OffsetX ?? 0.0, 3))
                     .Append(',')
-                    .Append(Math.Round(value.OffsetY ?? 0.0, 3))
+                    .Append(Math.Round(element.OffsetY ?? 0.0, 3))
                     .Append(',')
-                    .Append(Math.Round(value.OffsetZ ?? 0.0, 3))
+                    .Append(Math.Round(element.OffsetZ ?? 0.0, 3))
                     .Append(',')
-                    .Append(Math.Round(value.RotationX ?? 0.0, 3))
+                    .Append(Math.Round(element.RotationX ?? 0.0, 3))
                     .Append(',')
-                    .Append(Math.Round(value.RotationY ?? 0.0, 3))
+                    .Append(Math.Round(element.RotationY ?? 0.0, 3))
                     .Append(',')
-                    .Append(Math.Round(value.RotationZ ?? 0.0, 3))
+                    .Append(Math.Round(element.RotationZ ?? 0.0, 3))
                     .Append(',')
-                    .Append(Math.Round(value.StretchX ?? 1.0, 3))
+                    .Append(Math.Round(element.StretchX ?? 1.0, 3))
                     .Append(',')
-                    .Append(Math.Round(value.StretchY ?? 1.0, 3))
+                    .Append(Math.Round(element.StretchY ?? 1.0, 3))
                     .Append(',')
-                    .Append(Math.Round(value.StretchZ ?? 1.0, 3))
+                    .Append(Math.Round(element.StretchZ ?? 1.0, 3))
                     .Append(';');
             }
         }
-        return stringBuilder.ToString();
+        return text.ToString();
     }
     /// <summary>
     /// Sets a running clip's frame inside its moving range with fraction clamped to 0 to 1, so

@@ -72,7 +72,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 float reach = 0f;
                 Cuboidf[][] swept = new Cuboidf[2][]
                 {
-                    new Cuboidf[1] { open },
+                    new[] { open },
                     i < paneBoxes.Sweep.Length ? paneBoxes.Sweep[i] : Array.Empty<Cuboidf>()
                 };
                 // reach is the widest combined span of the shut box with the open pose or any
@@ -294,12 +294,12 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         }
         string[] poses = Enumerable.Range(0, frameBoxGroups.Length).Select(OpenAnimFor).ToArray();
         PaneBoxes? paneBoxes = PaneBoxes.For(Api, MeasuredBlock()?.Shape, poses);
-        Cuboidf[] shut = (paneBoxes != null) ? paneBoxes.Shut : null;
+        Cuboidf[] shut = paneBoxes?.Shut;
         if (shut == null)
         {
             return null;
         }
-        return Enumerable.ToArray(Enumerable.Select(shut, (Cuboidf b) => (b != null) ? Turned(b) : null));
+        return shut.Select((Cuboidf b) => (b != null) ? Turned(b) : null).ToArray();
     }
     /// <summary>
     /// Shifts the box's extent on the chosen axis by the block position so spans of two displays
@@ -307,8 +307,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// </summary>
     private static (double Lo, double Hi) WidthSpan(Cuboidf box, BlockPos at, bool widthIsX)
     {
-        (float, float) span = widthIsX ? (at.X + box.X1, at.X + box.X2) : (at.Z + box.Z1, at.Z + box.Z2);
-        return (span.Item1, span.Item2);
+        return widthIsX ? (at.X + box.X1, at.X + box.X2) : (at.Z + box.Z1, at.Z + box.Z2);
     }
     /// <summary>
     /// Periodic client check that starts, settles and releases wobbles. Without a client API,
@@ -428,10 +427,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                     // Phases and tempo come from block position and pane index, so a display sways
                     // the same way on every start while neighbours differ. PosSeed / 4294967295
                     // gives 0 to 1, scaled to 0 to 2π; tempo spans 0.85 to 1.15.
-                    wobble.P1 = (double)PosSeed(1 + i * 10) / 4294967295.0 * Math.PI * 2.0;
-                    wobble.P2 = (double)PosSeed(2 + i * 10) / 4294967295.0 * Math.PI * 2.0;
-                    wobble.P3 = (double)PosSeed(3 + i * 10) / 4294967295.0 * Math.PI * 2.0;
-                    wobble.Tempo = 0.85 + (double)PosSeed(4 + i * 10) / 4294967295.0 * 0.3;
+                    wobble.P1 = PosSeed(1 + i * 10) / 4294967295.0 * Math.PI * 2.0;
+                    wobble.P2 = PosSeed(2 + i * 10) / 4294967295.0 * Math.PI * 2.0;
+                    wobble.P3 = PosSeed(3 + i * 10) / 4294967295.0 * Math.PI * 2.0;
+                    wobble.Tempo = 0.85 + PosSeed(4 + i * 10) / 4294967295.0 * 0.3;
                     _wobbles[i] = wobble;
                     Wobbling.Add(this);
                 }
@@ -664,7 +663,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             float target = 0f;
             if (!wobble.Settling)
             {
-                double phase = seconds * wobble.Tempo * (0.35 + 0.65 * (double)windStrength) * Math.PI * 2.0;
+                double phase = seconds * wobble.Tempo * (0.35 + 0.65 * windStrength) * Math.PI * 2.0;
                 // Three sines at unrelated ratios with seeded phases; the weights sum to 1, so
                 // wave stays within -1 to 1.
                 double wave = 0.45 * Math.Sin(phase * 0.61 + wobble.P1) + 0.35 * Math.Sin(phase * 1.13 + wobble.P2) + 0.2 * Math.Sin(phase * 2.37 + wobble.P3);
@@ -690,10 +689,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             else if (!wobble.Creaked && wobble.At > 0.03f)
             {
                 wobble.Creaked = true;
-                if (capi.World.Rand.NextDouble() < 0.5 && WindSounds.MayPlay(capi, (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5, 10f))
+                if (capi.World.Rand.NextDouble() < 0.5 && WindSounds.MayPlay(capi, Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5, 10f))
                 {
-                    string[] creaks = new string[4] { "woodcreak_1", "woodcreak_2", "woodcreak_3", "woodcreak_4" };
-                    WindSounds.PlayAtWindow(capi, new AssetLocation("game:sounds/block/creak/" + creaks[capi.World.Rand.Next(creaks.Length)]), (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5, 1.05f + (float)capi.World.Rand.NextDouble() * 0.2f, 10f, 0.2f * loudness);
+                    string[] creaks = new[] { "woodcreak_1", "woodcreak_2", "woodcreak_3", "woodcreak_4" };
+                    WindSounds.PlayAtWindow(capi, new AssetLocation("game:sounds/block/creak/" + creaks[capi.World.Rand.Next(creaks.Length)]), Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5, 1.05f + (float)capi.World.Rand.NextDouble() * 0.2f, 10f, 0.2f * loudness);
                 }
             }
             // Shut panes tap as they fall back under 0.012, rearmed after rising above 0.05.
@@ -708,9 +707,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 else if (!wobble.Tapped && wobble.At < 0.012f)
                 {
                     wobble.Tapped = true;
-                    if (WindSounds.MayPlay(capi, (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5, 12f))
+                    if (WindSounds.MayPlay(capi, Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5, 12f))
                     {
-                        capi.World.PlaySoundAt(new AssetLocation("game:sounds/block/barrelclose"), (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5, null, 1.25f + (float)capi.World.Rand.NextDouble() * 0.2f, 12f, 0.18f * loudness * WindSounds.NearBoost(capi, (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5));
+                        capi.World.PlaySoundAt(new AssetLocation("game:sounds/block/barrelclose"), Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5, null, 1.25f + (float)capi.World.Rand.NextDouble() * 0.2f, 12f, 0.18f * loudness * WindSounds.NearBoost(capi, Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5));
                     }
                 }
             }
@@ -723,9 +722,9 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 else if (!wobble.Tapped && wobble.At < 0.012f)
                 {
                     wobble.Tapped = true;
-                    if (WindSounds.MayPlay(capi, (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5, 16f))
+                    if (WindSounds.MayPlay(capi, Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5, 16f))
                     {
-                        capi.World.PlaySoundAt(new AssetLocation("game:sounds/block/barrelclose"), (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5, null, 0.85f + (float)capi.World.Rand.NextDouble() * 0.1f, 16f, 0.45f * loudness * WindSounds.NearBoost(capi, (double)Pos.X + 0.5, (double)Pos.Y + 0.5, (double)Pos.Z + 0.5));
+                        capi.World.PlaySoundAt(new AssetLocation("game:sounds/block/barrelclose"), Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5, null, 0.85f + (float)capi.World.Rand.NextDouble() * 0.1f, 16f, 0.45f * loudness * WindSounds.NearBoost(capi, Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5));
                     }
                 }
             }
@@ -796,8 +795,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         Tuple<float, float> range = movingRanges.GetValue(anim, delegate(Animation a)
         {
             float lastFrame = Math.Max(1, a.QuantityFrames - 1);
-            AnimationKeyFrame[]? keyFrames = a.KeyFrames;
-            AnimationKeyFrame[] keys = ((keyFrames != null) ? Enumerable.ToArray(Enumerable.OrderBy(keyFrames, (AnimationKeyFrame k) => k.Frame)) : null);
+            AnimationKeyFrame[] keys = a.KeyFrames?.OrderBy((AnimationKeyFrame k) => k.Frame).ToArray();
             if (keys == null || keys.Length < 2)
             {
                 return Tuple.Create(0f, lastFrame);
@@ -884,9 +882,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 continue;
             }
             var (start, end) = MovingRange(animations[i].Animation);
-            RunningAnimation running = animations[i];
             float clamped = GameMath.Clamp(fraction, 0f, 1f);
-            running.CurrentFrame = start + clamped * (end - start);
+            animations[i].CurrentFrame = start + clamped * (end - start);
             break;
         }
     }
@@ -907,8 +904,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 continue;
             }
             int lastFrame = Math.Max(1, animations[i].Animation.QuantityFrames - 1);
-            RunningAnimation running = animations[i];
-            running.CurrentFrame = GameMath.Clamp(fraction, 0f, 1f) * (float)lastFrame;
+            animations[i].CurrentFrame = GameMath.Clamp(fraction, 0f, 1f) * lastFrame;
             break;
         }
     }

@@ -48,7 +48,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         }
         // The cache is rebuilt when the block id changes, so a block swapped under this entity is
         // measured again.
-        if (_windPanes == null || _windPanesFor != base.Block.Id)
+        if (_windPanes == null || _windPanesFor != Block.Id)
         {
             // Missing open clips become empty strings so the array keeps one slot per pane index.
             string[] anims = Enumerable.Range(0, groups.Length).Select((int i) => groups[i].AnimOpen ?? "").ToArray();
@@ -94,7 +94,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
             }
             _windPanes = windPanes;
             _foldsFlat = foldsFlat;
-            _windPanesFor = base.Block.Id;
+            _windPanesFor = Block.Id;
         }
         // Guards against an index past the cached array.
         return pane < _windPanes.Length && _windPanes[pane];
@@ -758,7 +758,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 continue;
             }
             int lastFrame = Math.Max(1, animations[i].Animation.QuantityFrames - 1);
-            return animations[i].CurrentFrame / (float)lastFrame;
+            return animations[i].CurrentFrame / lastFrame;
         }
         return 1f;
     }

@@ -113,10 +113,10 @@ namespace UniversalDisplayLib.OptionalDisplays
                                                                Vintagestory.API.MathTools.BlockPos at)
         {
             // it must be a display helper
-            var displays = ba.GetBlockEntity(at) as BEAutoBoxesFiller;
+            var filler = ba.GetBlockEntity(at) as BEAutoBoxesFiller;
             // any block entity other than BEAutoBoxesFiller means this place is not a helper, so
             // there is nothing to share
-            if (displays == null) return null;
+            if (filler == null) return null;
 
             // with no liquid there
             if (ba.GetBlock(at, BlockLayersAccess.Fluid).Id != 0)
@@ -126,7 +126,7 @@ namespace UniversalDisplayLib.OptionalDisplays
 
             // every owner must pass; one failing owner makes the whole answer null rather than
             // being left out
-            foreach (var pos in displays.AllOwners())
+            foreach (var pos in filler.AllOwners())
             {
                 BEUniversalDisplay owner = BEUniversalDisplay.At(ba, pos);
                 // a missing owner is treated the same as an embedded one

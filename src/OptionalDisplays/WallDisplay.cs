@@ -48,13 +48,13 @@ namespace UniversalDisplayLib.OptionalDisplays
 
         // a combined pile in front of the wall, one that keeps a slot per surface
         private static BEUniversalDisplay CombinedPileOn(IBlockAccessor ba,
-                                                         Vintagestory.API.MathTools.BlockPos wall,
-                                                         Vintagestory.API.MathTools.BlockFacing face)
+                                                         BlockPos wall,
+                                                         BlockFacing face)
         {
             // AddCopy moves one block along the face's normal, to the block the clicked face looks
             // into
-            Vintagestory.API.MathTools.BlockPos at = wall.AddCopy(face);
-            Vintagestory.API.Common.Block block = ba.GetBlock(at);
+            BlockPos at = wall.AddCopy(face);
+            Block block = ba.GetBlock(at);
             if (!DisplayPlacementSystem.IsPile(block.Code)) return null;
 
             BEUniversalDisplay entity = ba.GetBlockEntity(at) as BEUniversalDisplay;
@@ -68,11 +68,11 @@ namespace UniversalDisplayLib.OptionalDisplays
         /// point relative to the block in front, e.g. hit (0.5, 0.3, 0) on a face with normal (0,
         /// 0, -1) becomes (0.5, 0.3, 1)
         /// </summary>
-        private static Vintagestory.API.MathTools.Vec3d InFront(
-            Vintagestory.API.MathTools.Vec3d hit,
-            Vintagestory.API.MathTools.BlockFacing face)
+        private static Vec3d InFront(
+            Vec3d hit,
+            BlockFacing face)
         {
-            return new Vintagestory.API.MathTools.Vec3d(
+            return new Vec3d(
                 hit.X - face.Normali.X,
                 hit.Y - face.Normali.Y,
                 hit.Z - face.Normali.Z);
@@ -110,7 +110,7 @@ namespace UniversalDisplayLib.OptionalDisplays
         // the displays the bounding-boxes-only pieces at this place belong to, none of
         // them embedded (an embedded display keeps its own space)
         internal static BEUniversalDisplay[] DisplayHelpersOnly(IBlockAccessor ba,
-                                                               Vintagestory.API.MathTools.BlockPos at)
+                                                               BlockPos at)
         {
             // it must be a display helper
             var filler = ba.GetBlockEntity(at) as BEAutoBoxesFiller;
@@ -136,9 +136,9 @@ namespace UniversalDisplayLib.OptionalDisplays
                 if (owner.FramePartsIn(at)) return null;
 
                 // only boxes of its slots
-                foreach (Vintagestory.API.MathTools.Cuboidf box in owner.AutoBoxesAt(at))
+                foreach (Cuboidf box in owner.AutoBoxesAt(at))
                     if (DisplaySlotId.Decode(
-                            (box as Vintagestory.API.MathTools.CuboidfWithId)?.Id) == null)
+                            (box as CuboidfWithId)?.Id) == null)
                         return null;
 
                 owners.Add(owner);
@@ -164,8 +164,8 @@ namespace UniversalDisplayLib.OptionalDisplays
         /// when the new pile had to be taken away again; false means the wall path does not apply
         /// </summary>
         public static bool Place(IWorldAccessor world, IPlayer player,
-                                 Vintagestory.API.Common.ItemSlot slot,
-                                 Vintagestory.API.Common.BlockSelection sel,
+                                 ItemSlot slot,
+                                 BlockSelection sel,
                                  bool anyDisplayable)
         {
             if (sel?.Face == null ||
@@ -247,11 +247,11 @@ namespace UniversalDisplayLib.OptionalDisplays
 
         // the pad the held item would go onto, for its highlight
         public static bool Target(ICoreClientAPI capi,
-                                  Vintagestory.API.Common.ItemSlot held,
-                                  Vintagestory.API.Common.BlockSelection aimed,
+                                  ItemSlot held,
+                                  BlockSelection aimed,
                                   bool anyDisplayable,
                                   out BEUniversalDisplay target,
-                                  out Vintagestory.API.Common.BlockSelection onTarget)
+                                  out BlockSelection onTarget)
         {
             // cleared first so that every false return leaves both outs null
             target = null;
@@ -269,7 +269,7 @@ namespace UniversalDisplayLib.OptionalDisplays
             IBlockAccessor ba = capi.World.BlockAccessor;
 
             // same spot where the item would go if you put it on the wall
-            Vintagestory.API.MathTools.Vec3d hit = InFront(aimed.HitPosition, aimed.Face);
+            Vec3d hit = InFront(aimed.HitPosition, aimed.Face);
 
             // a pile that already has this surface: aim at its own pad for it
             BEUniversalDisplay combined = CombinedPileOn(ba, aimed.Position, aimed.Face);

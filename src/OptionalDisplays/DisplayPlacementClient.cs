@@ -59,7 +59,7 @@ namespace UniversalDisplayLib.OptionalDisplays
             harmony = new HarmonyLib.Harmony(HarmonyId);
             var hooks = new[]
             {
-                SafePatch.On((System.Reflection.MethodBase)target, "CollectibleBehaviorGroundStorable.Interact")
+                SafePatch.On(target, "CollectibleBehaviorGroundStorable.Interact")
                     .Before(typeof(GroundStorageHook), nameof(Prefix))
             };
             // Group logs a warning and returns false instead of throwing, so a missing or rejected
@@ -492,9 +492,9 @@ namespace UniversalDisplayLib.OptionalDisplays
 
         // All of a patch's methods, or none of them: one that cannot resolve first, then one rejected mid-way
         // — the hooks placed before it are removed too.
-        internal static bool Group(HarmonyLib.Harmony harmony, Vintagestory.API.Common.ILogger logger, string what, string withoutIt, params Hook[] hooks)
+        internal static bool Group(HarmonyLib.Harmony harmony, ILogger logger, string what, string withoutIt, params Hook[] hooks)
         {
-            var applied = new System.Collections.Generic.List<System.Reflection.MethodBase>();
+            var applied = new List<System.Reflection.MethodBase>();
             try
             {
                 // Every target is checked before any patch, so one missing method means nothing is

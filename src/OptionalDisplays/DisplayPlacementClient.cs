@@ -243,7 +243,7 @@ namespace UniversalDisplayLib.OptionalDisplays
             ba.SetBlock(pile.Id, above);
             WallDisplay.Remeasure(helpers);
             // The new pile is kept only when the put succeeds and it then holds the item.
-            if(ba.GetBlockEntity(above) is BEUniversalDisplay bed && bed.TryPutAt(player, new Vec3d(blockSel.HitPosition.X, 0, blockSel.HitPosition.Z), 0) && !bed.Inventory.Empty)
+            if(ba.GetBlockEntity(above) is BEUniversalDisplay placed && placed.TryPutAt(player, new Vec3d(blockSel.HitPosition.X, 0, blockSel.HitPosition.Z), 0) && !placed.Inventory.Empty)
             {
                 return true;
             }

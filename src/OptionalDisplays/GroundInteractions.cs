@@ -87,10 +87,10 @@ public static class GroundGhost
         // Chiselled faces are tried only in Toggle mode and only when the hook takes over the held
         // item. The shelf then builds the preview itself.
         if (anyDisplayable && ChiselFaces.Handles(aimed.Face)
-            && BEBehaviorChiselShelf.TryFace(capi.World, aimed, out var fb,
-                                             out var fs, out var ff)
+            && BEBehaviorChiselShelf.TryFace(capi.World, aimed, out var faceShelf,
+                                             out var face, out var depth)
             && GroundStorageHook.TakesOver(held, anyDisplayable))
-            return fb.PreviewFace(capi, aimed, fs, ff, out target, out onTarget);
+            return faceShelf.PreviewFace(capi, aimed, face, depth, out target, out onTarget);
 
         if (WallDisplay.Handles(aimed.Face))
         {
@@ -111,9 +111,9 @@ public static class GroundGhost
         if (aimed.Face != BlockFacing.UP) return false;
 
         // Unlike the face case, the chiselled floor is tried in either mode.
-        if (BEBehaviorChiselShelf.TryFloor(capi.World, aimed, out var fsb, out var fsf)
+        if (BEBehaviorChiselShelf.TryFloor(capi.World, aimed, out var floorShelf, out var floor)
             && GroundStorageHook.TakesOver(held, anyDisplayable))
-            return fsb.PreviewFloor(capi, aimed, fsf, out target, out onTarget);
+            return floorShelf.PreviewFloor(capi, aimed, floor, out target, out onTarget);
 
         var accessor = capi.World.BlockAccessor;
         // A shelf display whose embedded aim is taken answers for itself.

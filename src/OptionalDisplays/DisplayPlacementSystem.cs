@@ -66,21 +66,21 @@ public class DisplayPlacementSystem : ModSystem
                 .WithDescription(Lang.Get("universaldisplaylib:cmd-grounddisplay-revert"))
                 .HandleWith(_ =>
                 {
-                    var asset = api.World.GetBlock(PileCode);
-                    if (asset == null)
+                    var pileBlock = api.World.GetBlock(PileCode);
+                    if (pileBlock == null)
                         return TextCommandResult.Error(
                             Lang.Get("universaldisplaylib:cmd-grounddisplay-nopile"), "");
                     // Snapshot the positions first, then break: a BE found during
                     // enumeration must not be mutated while it is being walked.
-                    List<BlockPos> pile = (from be in BEUniversalDisplay.LoadedOnServer
+                    List<BlockPos> pilePositions = (from be in BEUniversalDisplay.LoadedOnServer
                                            where IsPile(be.Block?.Code)
                                            select be.Pos.Copy()).ToList();
                     // Each position is broken with no player as the breaker, and the reported
                     // count is the size of the snapshot rather than a count of confirmed breaks.
-                    foreach (var pos in pile)
+                    foreach (var pos in pilePositions)
                         api.World.BlockAccessor.BreakBlock(pos, null);
                     return TextCommandResult.Success(
-                        Lang.Get("universaldisplaylib:cmd-grounddisplay-reverted", pile.Count));
+                        Lang.Get("universaldisplaylib:cmd-grounddisplay-reverted", pilePositions.Count));
                 }).EndSubCommand();
         if (DisplayFeatures.Chiseled(api)) ChiselShelfSystem.RegisterCommands(api);
     }

@@ -96,11 +96,11 @@ namespace UniversalDisplayLib.OptionalDisplays
                 // The window selection must resolve back to the aimed cell; otherwise another
                 // display owns this point.
                 if (embedded == null || embedded.Position?.Equals(aim.Position) != true) return false;
-                var leftCube = world.BlockAccessor.GetBlock(aim.Position)?.GetCollisionBoxes(
+                var aimedBoxes = world.BlockAccessor.GetBlock(aim.Position)?.GetCollisionBoxes(
                     world.BlockAccessor, aim.Position);
                 // The aimed cell needs a collision box reaching full height under the hit, so a
                 // gap in its top cannot serve as the upper block's floor.
-                if (leftCube == null || !leftCube.Any(box => box != null &&
+                if (aimedBoxes == null || !aimedBoxes.Any(box => box != null &&
                     hit.X >= box.X1 && hit.X <= box.X2 && hit.Z >= box.Z1 &&
                     hit.Z <= box.Z2 && Math.Abs(box.Y2 - 1) < 1e-4)) return false;
                 shelf = host.GetBehavior<BEBehaviorChiselShelf>();
@@ -225,9 +225,9 @@ namespace UniversalDisplayLib.OptionalDisplays
             if (Display != null) target = Display;
             else
             {
-                var code = Api.World.GetBlock(DisplayCode);
-                if (code == null) return false;
-                if (preview == null) preview = BEUniversalDisplay.EmbeddedPhantom(client, Blockentity, code);
+                var displayBlock = Api.World.GetBlock(DisplayCode);
+                if (displayBlock == null) return false;
+                if (preview == null) preview = BEUniversalDisplay.EmbeddedPhantom(client, Blockentity, displayBlock);
                 preview.EmbeddedRoomCheck = Fits;
                 target = preview;
             }
@@ -254,12 +254,12 @@ namespace UniversalDisplayLib.OptionalDisplays
             // placed.
             if (!Api.World.Claims.TryAccess(player, Pos, EnumBlockAccessFlags.Use)) return true;
             // Placing is the point where an empty shelf first gets a real display.
-            var land = Ensure();
-            if (land == null) return true;
-            int surface = land.EmbeddedSurfaceFor(face, depth);
+            var built = Ensure();
+            if (built == null) return true;
+            int surface = built.EmbeddedSurfaceFor(face, depth);
             if (surface < 0) return true;
-            // land.TryPutAt does the taking itself and settles its own feedback
-            return land.TryPutAt(player, HitInHost(aim), surface);
+            // built.TryPutAt does the taking itself and settles its own feedback
+            return built.TryPutAt(player, HitInHost(aim), surface);
         }
 
         /// <summary>The hit position re-expressed relative to the host block.</summary>
@@ -279,10 +279,10 @@ namespace UniversalDisplayLib.OptionalDisplays
             // Returns the existing display, or null once the shelf has ended or before
             // initialisation, so a display is never rebuilt after Finish.
             if (Display != null || ended || Api == null) return Display;
-            var code = Api.World.GetBlock(DisplayCode);
-            if (code == null) return null;
+            var displayBlock = Api.World.GetBlock(DisplayCode);
+            if (displayBlock == null) return null;
             // A null pending tree gives an empty display.
-            Display = BEUniversalDisplay.Embedded(Blockentity, code, pending);
+            Display = BEUniversalDisplay.Embedded(Blockentity, displayBlock, pending);
             Display.EmbeddedRoomCheck = Fits;
             // The display calls back here whenever its light or particle effects change.
             Display.EmbeddedEffectsChanged = RefreshHostEffects;
@@ -388,8 +388,8 @@ namespace UniversalDisplayLib.OptionalDisplays
                         // and finally the block's ordinary boxes.
                         if (ground && cx == 0 && cy == 0 && cz == 0) boxes = Array.Empty<Cuboidf>();
                         else if (hostEntity is BlockEntityMicroBlock micro) boxes = micro.GetCollisionBoxes(accessor, at);
-                        else if (hostEntity is BEAutoBoxesFiller filled)
-                            boxes = filled.AllOwners().Where(pos => !pos.Equals(owner)).SelectMany(pos =>
+                        else if (hostEntity is BEAutoBoxesFiller filler)
+                            boxes = filler.AllOwners().Where(pos => !pos.Equals(owner)).SelectMany(pos =>
                                 BEUniversalDisplay.At(accessor, pos)?.AutoCollisionAt(at) ??
                                 Array.Empty<Cuboidf>()).ToArray();
                         else if (hostEntity is BEUniversalDisplay stacked) boxes = stacked.CollisionExcept(owner);
@@ -473,10 +473,10 @@ namespace UniversalDisplayLib.OptionalDisplays
         public override void GetBlockInfo(IPlayer player, StringBuilder text)
         {
             var claimed = BEUniversalDisplay.WindowSelection(Api.World.BlockAccessor, player?.CurrentBlockSelection);
-            BEUniversalDisplay block = claimed?.Position == null ? null : BEUniversalDisplay.At(Api.World.BlockAccessor, claimed.Position);
+            BEUniversalDisplay aimed = claimed?.Position == null ? null : BEUniversalDisplay.At(Api.World.BlockAccessor, claimed.Position);
             // Info comes from an embedded display under the player's aim, which may belong to
             // another cell, or else from this shelf's display; with neither, nothing is added.
-            BlockEntity speak = block != null && block.IsEmbedded ? block : Display;
+            BlockEntity speak = aimed != null && aimed.IsEmbedded ? aimed : Display;
             if (speak == null) return;
             speak.GetBlockInfo(player, text);
         }

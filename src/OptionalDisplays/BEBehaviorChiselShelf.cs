@@ -440,7 +440,7 @@ namespace UniversalDisplayLib.OptionalDisplays
                 Display.ToTreeAttributes(attr);
                 tree["chiseledBlockDisplay"] = attr;
             }
-            else if (pending != null) tree["chiseledBlockDisplay"] = (ITreeAttribute)pending.Clone();
+            else if (pending != null) tree["chiseledBlockDisplay"] = pending.Clone();
             // the older "ugsShelf" node is read on load but never written again
             tree.RemoveAttribute("ugsShelf");
         }

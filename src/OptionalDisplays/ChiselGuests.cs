@@ -191,11 +191,11 @@ namespace UniversalDisplayLib.OptionalDisplays
             }
             // Returns null unless GuestSelection accepts the box id and yields the adjusted
             // selection.
-            if (!BEUniversalDisplay.GuestSelection(sel, boxId, out var below)) return null;
-            var top = world.BlockAccessor.GetBlock(below.Position);
+            if (!BEUniversalDisplay.GuestSelection(sel, boxId, out var forwarded)) return null;
+            var top = world.BlockAccessor.GetBlock(forwarded.Position);
             // The adjusted position must still hold a pile, or the chiselled block keeps the
             // selection.
-            return DisplayPlacementSystem.IsPile(top?.Code) ? below : null;
+            return DisplayPlacementSystem.IsPile(top?.Code) ? forwarded : null;
         }
 
         private static bool InteractPrefix(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref bool __result)

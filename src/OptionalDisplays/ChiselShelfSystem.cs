@@ -83,7 +83,7 @@ public sealed class ChiselShelfSystem : ModSystem
         // The boolean results of the first three groups are kept because storage depends on all of
         // them; each group is given a name and a sentence describing what is lost if it cannot be
         // applied.
-        bool emitter = SafePatch.Group(harmony, api.Logger,
+        bool boxes = SafePatch.Group(harmony, api.Logger,
             "items stored in chiselled blocks",
             "stored items there cannot be aimed at or bumped into",
             SafePatch.After(SafePatch.On(typeof(BlockMicroBlock), nameof(BlockMicroBlock.GetCollisionBoxes)), system, nameof(Collision)),
@@ -95,7 +95,7 @@ public sealed class ChiselShelfSystem : ModSystem
         // StorageBlocked stays false.
         if (!chiseled) return;
         // Interaction, breaking, partial selection, picking and soil removal of chiselled blocks
-        var staticity = SafePatch.Group(harmony, api.Logger,
+        var storage = SafePatch.Group(harmony, api.Logger,
             "storage inside chiselled blocks", "new items cannot be put into chiselled blocks (items already there drop when the block is broken)",
             SafePatch.Before(SafePatch.On(typeof(BlockChisel), nameof(BlockChisel.OnBlockInteractStart)), system, nameof(Interact)),
             SafePatch.Before(SafePatch.On(typeof(BlockMicroBlock), nameof(BlockMicroBlock.OnBlockBroken)), system, nameof(Break)),
@@ -105,7 +105,7 @@ public sealed class ChiselShelfSystem : ModSystem
         // Placing is switched off when any of the box, chisel-guard or interaction groups failed;
         // the light, particle and paste groups below are treated as optional and their results are
         // ignored.
-        StorageBlocked = !(emitter && chisel && staticity);
+        StorageBlocked = !(boxes && chisel && storage);
         if (StorageBlocked) api.Logger.Warning("[UniversalDisplayLib] Chiseled Block Display: placing items into chiselled blocks is switched off.");
         SafePatch.Group(harmony, api.Logger, "light from items in chiselled blocks",
             "lamps stored in chiselled blocks give no light",
@@ -154,13 +154,13 @@ public sealed class ChiselShelfSystem : ModSystem
         // Copies that never became active add nothing to the blocks.
         if (!active) return;
         // Diagnostic: which mods' blocks have stored-item collision
-        var have = new SortedDictionary<string, int>();
+        var perDomain = new SortedDictionary<string, int>();
         // Counts blocks per mod domain whose attributes set itemCollision to true; the count is
         // only written to the log at the end.
         foreach (var block in api.World.Blocks)
         {
             if (block.Attributes?["itemCollision"].AsBool(false) == true && block.Code != null)
-                have[block.Code.Domain] = have.GetValueOrDefault(block.Code.Domain) + 1;
+                perDomain[block.Code.Domain] = perDomain.GetValueOrDefault(block.Code.Domain) + 1;
             // Behaviour and outline are only attached when chiselled storage is on, and only to
             // BlockMicroBlock types.
             if (!chiseled || block is not BlockMicroBlock) continue;
@@ -180,7 +180,7 @@ public sealed class ChiselShelfSystem : ModSystem
         }
         // Example: three blocks from one domain and one from another log as two entries,
         // "domainA=3, domainB=1", in sorted domain order.
-        if (have.Count > 0) api.Logger.Notification("[Display collision] Blocks with stored-item collision: {0}", string.Join(", ", have.Select(kv => kv.Key + "=" + kv.Value)));
+        if (perDomain.Count > 0) api.Logger.Notification("[Display collision] Blocks with stored-item collision: {0}", string.Join(", ", perDomain.Select(kv => kv.Key + "=" + kv.Value)));
     }
 
     /// <summary>
@@ -215,8 +215,8 @@ public sealed class ChiselShelfSystem : ModSystem
                     var display = shelf.Ensure();
                     if (display == null) return TextCommandResult.Error(Lang.Get("universaldisplaylib:cmd-chiseledblockdisplay-test-nodisplay"));
                     // The floor the aimed point says it is on
-                    var interior = (float)sel.HitPosition.Y * 16f;
-                    var surface = display.EmbeddedSurfaceForFloor(interior);
+                    var floor = (float)sel.HitPosition.Y * 16f;
+                    var surface = display.EmbeddedSurfaceForFloor(floor);
                     if (surface < 0) return TextCommandResult.Error(Lang.Get("universaldisplaylib:cmd-chiseledblockdisplay-test-nofloor"));
                     var stack = player.InventoryManager.ActiveHotbarSlot;
                     var attrs = BlockBehaviorDisplaySurfaces.GetDisplayableAttributes(stack, "windowdisplay");
@@ -225,9 +225,9 @@ public sealed class ChiselShelfSystem : ModSystem
                     var chosen = display.PadSelectionAt(sel.HitPosition, surface);
                     if (attrs == null || chosen == null) return TextCommandResult.Error(Lang.Get("universaldisplaylib:cmd-chiseledblockdisplay-test-noitem"));
                     // The pad's selection box id is decoded into the slot the fit check works on.
-                    var snap = DisplaySlotId.Decode(chosen.SelectionBoxId);
+                    var slot = DisplaySlotId.Decode(chosen.SelectionBoxId);
                     // Turned by the player's own rotation, as a live place would be
-                    if (!display.EmbeddedPlacementFits(snap, attrs, PlacementRotation.For(api, player), player)) return TextCommandResult.Error(Lang.Get("universaldisplaylib:cmd-chiseledblockdisplay-test-nofit"));
+                    if (!display.EmbeddedPlacementFits(slot, attrs, PlacementRotation.For(api, player), player)) return TextCommandResult.Error(Lang.Get("universaldisplaylib:cmd-chiseledblockdisplay-test-nofit"));
                     // Success is judged only by whether the held stack shrank, because TryPutAt's
                     // own result is not used.
                     var before = stack.StackSize;
@@ -375,10 +375,10 @@ public sealed class ChiselShelfSystem : ModSystem
             cache.Embedded = embedded;
             // True only when the reach is zero, which is the case that gets no guest part in the
             // prefix.
-            var far = reach.X == 0 && reach.Y == 0 && reach.Z == 0;
+            var ownCell = reach.X == 0 && reach.Y == 0 && reach.Z == 0;
             // Reach and embedding are keyed into the ids, so a box of a display reaching in from
             // another block is never taken for one of this block's own display
-            string prefix = (far ? "" : "guest:" + reach.X + "," + reach.Y + "," + reach.Z + ":") + (embedded ? "embedded:" : "");
+            string prefix = (ownCell ? "" : "guest:" + reach.X + "," + reach.Y + "," + reach.Z + ":") + (embedded ? "embedded:" : "");
             // Only placed items are added, each as a copy carrying the prefixed id
             cache.Result = own.Concat(items.OfType<CuboidfWithId>().Where(b => { var d = DisplaySlotId.Decode(b.Id); return d != null && d.IsPlacedItem; })
                                                            .Select(b => new CuboidfWithId(b) { Id = prefix + b.Id })).ToArray();
@@ -717,12 +717,12 @@ public sealed class ChiselShelfSystem : ModSystem
             // target this frame whose display is embedded; any of these failing falls through to
             // the block's own boxes.
             if (GroundSettings.IsEnabled(client.World) && GroundSettings.PlaceActive(client.World, client.World.Player, client.World.Player?.Entity?.Controls)
-                && held != null && !held.Empty && GroundGhost.TargetThisFrame(client, held, selection, GroundSettings.Mode(client.World) == "Toggle", out var display, out var near)
+                && held != null && !held.Empty && GroundGhost.TargetThisFrame(client, held, selection, GroundSettings.Mode(client.World) == "Toggle", out var display, out var onTarget)
                 && display.IsEmbedded)
             {
                 // Draws the boxes of the chosen placement target, shifted from the display's
                 // position to the selected block's.
-                display.SurfaceBehavior.RenderSelectionBoxesOn(display, near,
+                display.SurfaceBehavior.RenderSelectionBoxesOn(display, onTarget,
                     (box, width, colour) => draw(box.OffsetCopy(display.Pos.X - selection.Position.X, display.Pos.Y - selection.Position.Y, display.Pos.Z - selection.Position.Z), width, colour));
                 return;
             }

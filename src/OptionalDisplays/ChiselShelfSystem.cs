@@ -37,7 +37,7 @@ public sealed class ChiselShelfSystem : ModSystem
     private const string PatchId = "chiseledblockdisplay.embedded";
     // One patch set is shared by every copy of this system: the first copy to start installs it
     // and the last copy to dispose removes it
-    private static HarmonyLib.Harmony harmony;
+    private static Harmony harmony;
     /// <summary>
     /// Number of active copies of this system, raised in Start and lowered in Dispose; the patches
     /// and the registered resolver exist while it is above zero.
@@ -691,7 +691,7 @@ public sealed class ChiselShelfSystem : ModSystem
         /// <summary>
         /// Looked up by name at load; when it is null, no box is excluded as a decor box.
         /// </summary>
-        static readonly System.Type decorBoxType = HarmonyLib.AccessTools.TypeByName("Vintagestory.API.Common.DecorSelectionBox");
+        static readonly Type decorBoxType = AccessTools.TypeByName("Vintagestory.API.Common.DecorSelectionBox");
         readonly ICoreClientAPI client;
         public ChiselOutline(Block block, ICoreClientAPI api) : base(block) => client = api;
 

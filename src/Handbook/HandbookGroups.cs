@@ -145,23 +145,23 @@ namespace UniversalDisplayLib.Handbook
             // a collectible with no Code has a null domain and is only read when "*" is listed
             if (!domains.Contains(collectible.Code?.Domain) && !domains.Contains("*")) return null;
 
-            JsonObject g = collectible.Attributes?["handbookGroup"];
-            if (g == null || !g.Exists) return null;
+            JsonObject group = collectible.Attributes?["handbookGroup"];
+            if (group == null || !group.Exists) return null;
 
             // one path or a list of them
             string[] paths;
             // "by" may be a list or a single string; a missing or empty string gives no paths and
             // so no key
-            if (g["by"].IsArray())
-                paths = g["by"].AsArray<string>(null, "game") ?? Array.Empty<string>();
+            if (group["by"].IsArray())
+                paths = group["by"].AsArray<string>(null, "game") ?? Array.Empty<string>();
             else
             {
-                string by = g["by"].AsString(null);
+                string by = group["by"].AsString(null);
                 paths = !string.IsNullOrEmpty(by) ? new[] { by } : Array.Empty<string>();
             }
 
-            string title = g["title"].AsString(null);
-            string names = g["names"].AsString(null);
+            string title = group["title"].AsString(null);
+            string names = group["names"].AsString(null);
 
             // e.g. by ["type", "color"] on a stack with type "oak" and no color gives the key
             // "oak|"; with names "mymod:wood-{0}" the first title parameter is the translation of

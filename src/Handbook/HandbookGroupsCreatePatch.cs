@@ -95,45 +95,45 @@ public static class HandbookGroupsCreatePatch
 
         var index = new HandbookGroupsCreatePatch.GroupIndex();
         var replaced = new Dictionary<GuiHandbookItemStackPage, HandbookGroupPage>();
-        foreach (var g in groups)
+        foreach (var entry in groups)
         {
-            string display = g.Key.key;
-            HandbookGroups.Rule rule = g.Value.rule;
-            List<GuiHandbookItemStackPage> internals = g.Value.pages;
-            List<ItemStack> stacks = internals.Select(p => p.Stack).ToList();
-            HandbookGroupPage links;
+            string key = entry.Key.key;
+            HandbookGroups.Rule rule = entry.Value.rule;
+            List<GuiHandbookItemStackPage> pages = entry.Value.pages;
+            List<ItemStack> stacks = pages.Select(p => p.Stack).ToList();
+            HandbookGroupPage groupPage;
             // The title comes from the group's first stack. If building the page fails, those
             // pages stay ungrouped and get no aliases.
-            try { links = new HandbookGroupPage(___capi, stacks, display, HandbookGroups.TitleOf(stacks[0], rule)); }
+            try { groupPage = new HandbookGroupPage(___capi, stacks, key, HandbookGroups.TitleOf(stacks[0], rule)); }
             catch (Exception ex) { ___capi?.Logger?.Warning("[HandbookGroups] {0}: pages left ungrouped: {1}", stacks[0]?.Collectible?.Code, ex.Message); continue; }
-            foreach (GuiHandbookItemStackPage page in internals)
+            foreach (GuiHandbookItemStackPage page in pages)
             {
-                replaced[page] = links;
-                index.Aliases[page.PageCode] = (links, page.Stack);
+                replaced[page] = groupPage;
+                index.Aliases[page.PageCode] = (groupPage, page.Stack);
             }
         }
 
-        var self = new List<GuiHandbookPage>();
+        var grouped = new List<GuiHandbookPage>();
         var attached = new HashSet<HandbookGroupPage>();
         // Keeps the original order: the group page takes the slot of the first page it replaces,
         // and its later members are only disposed.
         foreach (GuiHandbookPage page in __result)
         {
-            if (page is GuiHandbookItemStackPage sp && replaced.TryGetValue(sp, out var targetPage))
+            if (page is GuiHandbookItemStackPage stackPage && replaced.TryGetValue(stackPage, out var targetPage))
             {
-                if (attached.Add(targetPage)) self.Add(targetPage);
+                if (attached.Add(targetPage)) grouped.Add(targetPage);
                 page.Dispose();
             }
             else
             {
-                self.Add(page);
+                grouped.Add(page);
             }
         }
 
         // ConditionalWeakTable.Add throws on an existing key, so the old index is removed first.
         indexes.Remove(___capi);
         indexes.Add(___capi, index);
-        __result = self;
+        __result = grouped;
     }
 
     // Rewrite the code of a grouped page to the group page that lists it, preselected on that

@@ -93,7 +93,7 @@ public static class HandbookGroupsCreatePatch
         // With no groups the previous index is left in place.
         if (groups.Count == 0) return;
 
-        var index = new HandbookGroupsCreatePatch.GroupIndex();
+        var index = new GroupIndex();
         var replaced = new Dictionary<GuiHandbookItemStackPage, HandbookGroupPage>();
         foreach (var entry in groups)
         {

@@ -144,15 +144,15 @@ public static class MaterialsHandbookPatch
     // the cells the attributes are copied from all take the materials of the first of them that has any
     static void SpreadCopiedMaterials(GridRecipe recipe)
     {
-        var resulting = recipe?.CopyAttributesFrom;
+        var copiedFrom = recipe?.CopyAttributesFrom;
         var cells = recipe?.ResolvedIngredients;
-        if (resulting == null || cells == null) return;
+        if (copiedFrom == null || cells == null) return;
         // Only when the product has the materials behaviour, inherited behaviours included.
         if (recipe.Output?.ResolvedItemStack?.Collectible?.GetCollectibleBehavior<BlockBehaviorMaterials>(true) == null) return;
 
         // Only cells filling the CopyAttributesFrom id with a resolved stack take part; if none
         // has material types, the recipe is left alone.
-        var copied = cells.Where(c => c?.Id == resulting && c.ResolvedItemStack != null).ToList();
+        var copied = cells.Where(c => c?.Id == copiedFrom && c.ResolvedItemStack != null).ToList();
         var shared = copied.FirstOrDefault(c => BlockBehaviorMaterials.TypesOf(c.ResolvedItemStack.Attributes).Count > 0);
         if (shared == null) return;
 
@@ -180,11 +180,11 @@ public static class MaterialsHandbookPatch
         var copies = new List<GridRecipe>();
         if (MaterialsSystem.Instance == null || recipe.ResolvedIngredients == null) return copies;
 
-        var output = recipe.Output?.ResolvedItemStack?.Collectible?.Code?.Domain;
+        var domain = recipe.Output?.ResolvedItemStack?.Collectible?.Code?.Domain;
         var distinct = letters.Values.Distinct().ToList();
         // The page's own types go to CycleCombos, or null when no page is being built.
         var first = CreatedByPagePatch.Page == null ? null : BlockBehaviorMaterials.TypesOf(CreatedByPagePatch.Page.Attributes);
-        foreach (var types in MaterialsSystem.Instance.CycleCombos(api.World, distinct, output, first, MaxCopies))
+        foreach (var types in MaterialsSystem.Instance.CycleCombos(api.World, distinct, domain, first, MaxCopies))
         {
             var copy = recipe.Clone();
             copy.Attributes = recipe.Attributes;
@@ -193,7 +193,7 @@ public static class MaterialsHandbookPatch
             foreach (var cell in copy.ResolvedIngredients)
             {
                 if (cell == null || cell.Id == null || !letters.TryGetValue(cell.Id, out var letter)) continue;
-                var material = MaterialsSystem.Instance.Get(letter, types[letter], output);
+                var material = MaterialsSystem.Instance.Get(letter, types[letter], domain);
                 var item = new AssetLocation(material.Item);
                 if (!WildcardUtil.Match(cell.Code, item, cell.AllowedVariants) || !Narrow(api, cell, item)) { ok = false; break; }
             }
@@ -215,11 +215,11 @@ public static class MaterialsHandbookPatch
     /// </summary>
     static bool OnlyTheBlocksMaterials(ICoreClientAPI api, GridRecipe recipe)
     {
-        var uses = recipe?.CopyAttributesFrom;
+        var copiedFrom = recipe?.CopyAttributesFrom;
         var cells = recipe?.ResolvedIngredients;
         var system = MaterialsSystem.Instance;
-        if (uses == null || cells == null || system == null || !UsesMaterials(recipe)) return true;
-        var shared = cells.FirstOrDefault(cell => cell?.Id == uses && cell.ResolvedItemStack != null && BlockBehaviorMaterials.TypesOf(cell.ResolvedItemStack.Attributes).Count > 0);
+        if (copiedFrom == null || cells == null || system == null || !UsesMaterials(recipe)) return true;
+        var shared = cells.FirstOrDefault(cell => cell?.Id == copiedFrom && cell.ResolvedItemStack != null && BlockBehaviorMaterials.TypesOf(cell.ResolvedItemStack.Attributes).Count > 0);
         if (shared == null) return true;
         var chosen = BlockBehaviorMaterials.TypesOf(shared.ResolvedItemStack.Attributes);
         var domain = recipe.Output?.ResolvedItemStack?.Collectible?.Code?.Domain;
@@ -235,8 +235,8 @@ public static class MaterialsHandbookPatch
                 && hints.TryGetValue(cell.Id, out var hintedType) && chosen.TryGetValue(hintedType, out var material))
             {
                 // the recipe's hint names the type this cell takes
-                var fixed_ = FillWildcard(cell.Code, material);
-                if (fixed_ != null && WildcardUtil.Match(cell.Code, fixed_, cell.AllowedVariants)) Narrow(api, cell, fixed_);
+                var narrowed = FillWildcard(cell.Code, material);
+                if (narrowed != null && WildcardUtil.Match(cell.Code, narrowed, cell.AllowedVariants)) Narrow(api, cell, narrowed);
                 continue;
             }
             if (cell.Code.Path == "*") continue; // accepts anything

@@ -192,16 +192,16 @@ public sealed class PaneBoxes
             int pane = i;
 
             /* At rest: the pane's own parts, with the other open panes in place. */
-            var place = Parts(model, PoseAllShut(pane, null), skip).Where(p => MovesWithPane(pane, p.Path)).ToList();
-            shut[pane] = Bounds(place);
+            var atRest = Parts(model, PoseAllShut(pane, null), skip).Where(p => MovesWithPane(pane, p.Path)).ToList();
+            shut[pane] = Bounds(atRest);
 
             /* Open: the pane's own parts at the end of its animation. */
-            var after = Parts(model, PoseAllShut(pane, ends[pane]), skip).Where(p => MovesWithPane(pane, p.Path)).ToList();
-            open[pane] = Bounds(after);
+            var opened = Parts(model, PoseAllShut(pane, ends[pane]), skip).Where(p => MovesWithPane(pane, p.Path)).ToList();
+            open[pane] = Bounds(opened);
             // Each part gets its own box, unlike open[pane], which bounds all of them together.
-            parts[i] = after.Select(p => Bounds(new[] { p })).Where(b => b != null).ToArray()!;
-            shutNamed[i] = place.Select(p => (p.Path, Bounds(new[] { p }))).Where(p => p.Item2 != null).ToArray()!;
-            openNamed[i] = after.Select(p => (p.Path, Bounds(new[] { p }))).Where(p => p.Item2 != null).ToArray()!;
+            parts[i] = opened.Select(p => Bounds(new[] { p })).Where(b => b != null).ToArray()!;
+            shutNamed[i] = atRest.Select(p => (p.Path, Bounds(new[] { p }))).Where(p => p.Item2 != null).ToArray()!;
+            openNamed[i] = opened.Select(p => (p.Path, Bounds(new[] { p }))).Where(p => p.Item2 != null).ToArray()!;
 
             /* The sweep: the pane's own parts at each step of its open animation. */
             double last = anim.KeyFrames.Where(k => k != null).Select(k => (double)k.Frame).DefaultIfEmpty(0).Max();
@@ -218,11 +218,11 @@ public sealed class PaneBoxes
         List<(string[] Path, double[] Box)> rigid = closed.Where(p => !p.Path.Any(allMoving.Contains)).ToList();
 
         /* The static groups among the parts no animation moves. */
-        Cuboidf[]? shutBoxes = StaticGroups(rigid);
+        Cuboidf[]? fixedBoxes = StaticGroups(rigid);
 
         return new PaneBoxes
         {
-            Fixed = shutBoxes ?? Array.Empty<Cuboidf>(),
+            Fixed = fixedBoxes ?? Array.Empty<Cuboidf>(),
             /* The unmoved parts outside the static groups, with nested boxes dropped and touching
                boxes joined. */
             Solid = Joined(Distinct(rigid.Where(p => !p.Path.Any(IsStatic)).Select(p => Bounds(new[] { p })!))),
@@ -502,7 +502,7 @@ public sealed class PaneBoxes
         pane = -1;
         Dictionary<string, double[]> none = new();
         // The rest matrix keeps the elements' own rotations; the turn below is measured from it.
-        var at = ChainMatrix(path, none, turns: true);
+        var rest = ChainMatrix(path, none, turns: true);
         SurfacePlace(path, out restFrom, out restTo, out restPose);
 
         // The chain is matched by element name, so any animation that moves a same-named element
@@ -518,7 +518,7 @@ public sealed class PaneBoxes
             pane = i;
             var open = ChainMatrix(path, PoseAtEnd(anim), turns: true);
             /* The change from the chain at rest to the chain at the animation's end. */
-            var turn = Mul(open, Invert(at));
+            var turn = Mul(open, Invert(rest));
             openPose = new float[16];
             for (int r = 0; r < 4; r++)
                 for (int c = 0; c < 4; c++) openPose[c * 4 + r] = (float)turn[r, c];
@@ -536,9 +536,9 @@ public sealed class PaneBoxes
     {
         Dictionary<string, double[]> none = new();
         /* The chain's matrix without turns, and with them, in blocks. */
-        var at = ChainMatrix(path, none, turns: false);
+        var unturned = ChainMatrix(path, none, turns: false);
         // path must have at least one element, since its last entry is read as the surface.
-        var base0 = ChainMatrix(path, none, turns: true);
+        var turned = ChainMatrix(path, none, turns: true);
         var last = path[^1];
         // Size of the surface element in blocks, used as its local corner span.
         double eX = ((last.To?[0] ?? 0) - (last.From?[0] ?? 0)) / 16.0;
@@ -551,9 +551,9 @@ public sealed class PaneBoxes
             foreach (double y in new[] { 0d, eY })
                 foreach (double z in new[] { 0d, eZ })
                 {
-                    double wx = at[0,0]*x + at[0,1]*y + at[0,2]*z + at[0,3];
-                    double wy = at[1,0]*x + at[1,1]*y + at[1,2]*z + at[1,3];
-                    double wz = at[2,0]*x + at[2,1]*y + at[2,2]*z + at[2,3];
+                    double wx = unturned[0,0]*x + unturned[0,1]*y + unturned[0,2]*z + unturned[0,3];
+                    double wy = unturned[1,0]*x + unturned[1,1]*y + unturned[1,2]*z + unturned[1,3];
+                    double wz = unturned[2,0]*x + unturned[2,1]*y + unturned[2,2]*z + unturned[2,3];
                     lo[0] = Math.Min(lo[0], wx); lo[1] = Math.Min(lo[1], wy); lo[2] = Math.Min(lo[2], wz);
                     hi[0] = Math.Max(hi[0], wx); hi[1] = Math.Max(hi[1], wy); hi[2] = Math.Max(hi[2], wz);
                 }
@@ -566,7 +566,7 @@ public sealed class PaneBoxes
         if (!path.Any(e => e.RotationX != 0 || e.RotationY != 0 || e.RotationZ != 0)) return;
         // turned × inverse(unturned) carries the unturned box to where the chain's rotations place
         // it.
-        var rig = Mul(base0, Invert(at));
+        var rig = Mul(turned, Invert(unturned));
         restPose = new float[16];
         for (int r = 0; r < 4; r++)
             for (int c = 0; c < 4; c++) restPose[c * 4 + r] = (float)rig[r, c];

@@ -25,7 +25,7 @@ namespace UniversalDisplayLib
         /// </summary>
         private static bool looked;
         private static System.Reflection.MethodInfo gapShiftAt;
-        private static Func<BlockPos, Block, System.ValueTuple<double,double>> direct;
+        private static Func<BlockPos, Block, ValueTuple<double,double>> direct;
         private static bool failed;
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace UniversalDisplayLib
             if (failed || pos == null || block == null) return null;
             if (!looked) {
                 looked = true;
-                System.Type t = null;
+                Type t = null;
                 foreach (System.Reflection.Assembly a in AppDomain.CurrentDomain.GetAssemblies()) {
                     t = a.GetType("VSSiding.SidingModSystem", false);
                     if (t != null) break;
@@ -48,19 +48,19 @@ namespace UniversalDisplayLib
                 // A delegate is built only when the return type is exactly a pair of doubles;
                 // otherwise, or when binding throws, calls use Invoke, and any result that is not
                 // that pair gives null.
-                if (gapShiftAt?.ReturnType == typeof(System.ValueTuple<double,double>)) {
-                    try { direct = (Func<BlockPos, Block, System.ValueTuple<double,double>>)
-                        gapShiftAt.CreateDelegate(typeof(Func<BlockPos, Block, System.ValueTuple<double,double>>)); }
+                if (gapShiftAt?.ReturnType == typeof(ValueTuple<double,double>)) {
+                    try { direct = (Func<BlockPos, Block, ValueTuple<double,double>>)
+                        gapShiftAt.CreateDelegate(typeof(Func<BlockPos, Block, ValueTuple<double,double>>)); }
                     catch (Exception) { direct = null; }
                 }
             }
             if (gapShiftAt == null) return null;
             try {
-                System.ValueTuple<double,double> t;
+                ValueTuple<double,double> t;
                 if (direct != null) t = direct(pos, block);
                 else {
                     object o = gapShiftAt.Invoke(null, new object[] { pos, block });
-                    if (!(o is System.ValueTuple<double,double> v)) return null;
+                    if (!(o is ValueTuple<double,double> v)) return null;
                     t = v;
                 }
                 // A zero shift counts as no shift; otherwise the pair maps to X and Z with Y zero,

@@ -59,7 +59,7 @@ namespace UniversalDisplayLib
             clientChannel = capi.Network.GetChannel(Channel);
             // Default key U, with the three modifier flags all false.
             capi.Input.RegisterHotKey(HotKeyCode, Lang.Get("universaldisplaylib:hotkey-stacksnap"),
-                Vintagestory.API.Client.GlKeys.U, Vintagestory.API.Client.HotkeyType.GUIOrOtherControls, false, false, false);
+                GlKeys.U, HotkeyType.GUIOrOtherControls, false, false, false);
             capi.Input.SetHotKeyHandler(HotKeyCode, _ =>
             {
                 ClientOn = !ClientOn;
@@ -78,7 +78,7 @@ namespace UniversalDisplayLib
             if (world == null || player == null) return false;
             // On the client the player argument is not used: the result is always the local
             // player's own setting.
-            return world.Side == Vintagestory.API.Common.EnumAppSide.Server
+            return world.Side == EnumAppSide.Server
                 ? serverOn.ContainsKey(player.PlayerUID)
                 : ClientOn;
         }

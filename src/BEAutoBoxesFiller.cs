@@ -180,7 +180,7 @@ public class BEAutoBoxesFiller : BlockEntity
         // Reports each restored carried cuboid to any listener hooked on AutoBoxes.CarriedSeen.
         if (Owner != null && Carried != null) AutoBoxes.CarriedSeen?.Invoke(Owner, Carried, Solid);
         // On the client the cell is marked dirty so it is redrawn with the restored state.
-        if ((Api as ICoreAPI)?.Side == EnumAppSide.Client)
+        if (Api?.Side == EnumAppSide.Client)
             Api.World.BlockAccessor.MarkBlockDirty(Pos);
     }
 }

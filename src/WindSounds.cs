@@ -133,14 +133,14 @@ namespace UniversalDisplayLib
         static void PlayRattle(ICoreClientAPI capi, Random rnd, double x, double y, double z, float strength, float setting)
         {
             // At strength 1 and setting 1 this base is 0.3 × 1.5 = 0.45.
-            float louder = RattleVolume * (1f + RattleLouderInStorm * strength) * setting;
+            float baseVolume = RattleVolume * (1f + RattleLouderInStorm * strength) * setting;
             int pieces = 2 + rnd.Next(2);
             int offset = 0;
             for (int i = 0; i < pieces; i++)
             {
                 // The first strike plays at the full base volume, and later ones at 0.4..0.7 of
                 // it.
-                float vol = louder * (i == 0 ? 1f : StormLouder + (float)rnd.NextDouble() * RattleVolume);
+                float vol = baseVolume * (i == 0 ? 1f : 0.4f + (float)rnd.NextDouble() * 0.3f);
                 ChainStrikes(capi, rnd, x, y, z, offset, vol);
                 // Offsets add up, so three strikes land at 0, 300..649 and 600..1298 ms.
                 offset += 300 + rnd.Next(350);

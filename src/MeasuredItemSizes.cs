@@ -228,7 +228,7 @@ public static class MeasuredItemSizes
             var now = Environment.TickCount64;
             // Elapsed milliseconds are divided by 1000 and multiplied by 50: 200 ms idle adds 10
             // tokens, and the total is capped at 1000.
-            budget.Tokens = Math.Min(ReportBurst, budget.Tokens + (now - budget.LastMs) / ReportBurst * ReportsPerSecond);
+            budget.Tokens = Math.Min(ReportBurst, budget.Tokens + (now - budget.LastMs) / 1000f * ReportsPerSecond);
             budget.LastMs = now;
             if (budget.Tokens < 1f) return false;
             budget.Tokens--;

@@ -57,7 +57,7 @@ public static class WindGusts {
             if (g > best) best = g;
         }
         // A stronger wind puffs harder.
-        return best * (0.6f + From * s);
+        return best * (0.6f + 0.4f * s);
     }
 
     public static float At(IWorldAccessor? world, float s) => world is null ? 0 : At(WorldSeconds(world), s);

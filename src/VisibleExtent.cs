@@ -21,8 +21,7 @@ namespace UniversalDisplayLib
     public static class VisibleExtent
     {
         /// <summary>
-        /// Used both as the right shift that brings a pixel's top byte down and as the minimum that
-        /// byte needs for the pixel to count as visible.
+        /// The minimum a pixel's top (alpha) byte needs for the pixel to count as visible.
         /// </summary>
         const int AlphaCutoff = 24;
         /// <summary>
@@ -487,7 +486,7 @@ namespace UniversalDisplayLib
                     int row = 0;
                     for (int x = 0; x < W; x++)
                     {
-                        if (((px[y * W + x] >> AlphaCutoff) & 0xFF) >= AlphaCutoff) row++;
+                        if (((px[y * W + x] >> 24) & 0xFF) >= AlphaCutoff) row++;
                         // Each entry is the one above plus this row's running count, so it holds
                         // the visible pixels above and to the left of it.
                         sat[(y + 1) * (W + 1) + x + 1] = sat[y * (W + 1) + x + 1] + row;

@@ -26,7 +26,7 @@ namespace UniversalDisplayLib;
 public sealed class GlassLayerRenderer : IRenderer
 {
     /// <summary>
-    /// Alpha of a full rain layer. It is also the per-second rate at which shown grime falls back.
+    /// Alpha of a full rain layer.
     /// </summary>
     private const float RainOpacity = 0.3f;
 
@@ -245,8 +245,8 @@ public sealed class GlassLayerRenderer : IRenderer
             be.SnowShown = Math.Abs(dir) <= snowRate ? be.SnowTarget : be.SnowShown + Math.Sign(dir) * snowRate;
 
             dir = be.GrimeTarget - be.GrimeShown;
-            // Grime gathers at 0.5 a second and falls back at RainOpacity's 0.3 a second.
-            maxRate = (dir > 0 ? 0.5f : RainOpacity) * deltaTime;
+            // Grime gathers at 0.5 a second and falls back at 0.3 a second.
+            maxRate = (dir > 0 ? 0.5f : 0.3f) * deltaTime;
             be.GrimeShown = Math.Abs(dir) <= maxRate ? be.GrimeTarget : be.GrimeShown + Math.Sign(dir) * maxRate;
 
             if (be.GrimeThick < 0) be.GrimeThick = be.GrimeThickTarget;

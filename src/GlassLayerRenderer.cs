@@ -295,10 +295,10 @@ public sealed class GlassLayerRenderer : IRenderer
             var stormOn = cfg?.StormGrimeOnWindows ?? true;
             // With rain off, rain and damp already shown are cleared
             if (!rainOn)
-                foreach (var held in frameList)
+                foreach (var be in frameList)
                 {
-                    held.RainShown = 0;
-                    held.DampShown = 0;
+                    be.RainShown = 0;
+                    be.DampShown = 0;
                 }
 
             // One shader is started for every display this frame and stopped only in the finally

@@ -165,11 +165,11 @@ public class WindWeather : ModSystem {
                                            Nearest(BEUniversalDisplay.ShutInWind, be => !be.Latched && be.LoopStrength < 0));
         // Each loop eases toward its own goal, so a nearer source taking over
         // fades in rather than cutting.
-        breeze.Tick(capi, cfgVol > 0 ? LoopGoal(shut, 0.13f, 0.35f) * cfgVol : 0, dt);
-        float raking = cfgVol > 0 ? LoopGoal(latch, 0.10f, 0.35f) * cfgVol : 0;
+        breeze.Tick(capi, cfgVol > 0 ? LoopGoal(shut, BreezeVolume, BreezeGustSwell) * cfgVol : 0, dt);
+        float raking = cfgVol > 0 ? LoopGoal(latch, RumbleVolume, RumbleGustSwell) * cfgVol : 0;
         // The rumble and the whoosh fade together.
-        rumble.Tick(capi, raking * 0.8f, dt);
-        whoosh.Tick(capi, raking * 2.04f, dt);
+        rumble.Tick(capi, raking * RumbleShare, dt);
+        whoosh.Tick(capi, raking * WhooshShare, dt);
     }
 
     // The wanted display closest to him, within ten blocks. Nearest by square

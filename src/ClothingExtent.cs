@@ -84,20 +84,20 @@ public static class ClothingExtent
     /// True when <paramref name="drawn"/> lies within <paramref name="own"/> (allowing Slack)
     /// on every axis, and differs from it by more than Extra on at least one side.
     /// </summary>
-    private static bool IsSeraphMesh(float[] drawn, float[] own)
+    private static bool IsSeraphMesh(float[] own, float[] drawn)
     {
         // Per axis, the first array's min may exceed the second's min by at most Slack, and its
         // max may fall short of the second's max by at most Slack. So the first must enclose the
-        // second to within 0.125 blocks. gets turns true once the first sticks out past the second
+        // second to within 0.125 blocks. sticksOut turns true once the first sticks out past the second
         // by more than Extra at either end. Example on x: second 0..1 and first -0.3..1.05 pass
-        // both tests and set gets, because 0 - (-0.3) = 0.3 > 0.25.
-        bool gets = false;
+        // both tests and set sticksOut, because 0 - (-0.3) = 0.3 > 0.25.
+        bool sticksOut = false;
         for (int i = 0; i < 3; i++)
         {
-            if (drawn[i] > own[i] + Slack || drawn[i + 3] < own[i + 3] - Slack) return false;
-            if (own[i] - drawn[i] > Extra || drawn[i + 3] - own[i + 3] > Extra) gets = true;
+            if (own[i] > drawn[i] + Slack || own[i + 3] < drawn[i + 3] - Slack) return false;
+            if (drawn[i] - own[i] > Extra || own[i + 3] - drawn[i + 3] > Extra) sticksOut = true;
         }
-        return gets;
+        return sticksOut;
     }
 
     /// <summary>{minX,minY,minZ,maxX,maxY,maxZ}; null when the mesh has no vertex xyz.</summary>

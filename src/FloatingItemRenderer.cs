@@ -166,12 +166,12 @@ internal sealed class FloatingItemRenderer : IRenderer, IDisposable
         // Example: 24 vertices at 4 per face give 6 faces; Max guards against a VerticesPerFace of
         // 0.
         int faces = mesh == null ? 0 : mesh.VerticesCount / Math.Max(1, mesh.VerticesPerFace);
-        bool attributesOffer = false;
+        bool anySeeThrough = false;
         // The split runs only when every face has a pass entry and the mesh has per-face texture
         // indices; otherwise the whole mesh uploads as one solid ref.
         if (passes != null && mesh.TextureIndices != null && passes.Length >= faces)
-            for (int i = 0; i < faces && !attributesOffer; i++) attributesOffer = SeeThrough(passes[i]);
-        if (!attributesOffer) return (Upload(capi, mesh), null);
+            for (int i = 0; i < faces && !anySeeThrough; i++) anySeeThrough = SeeThrough(passes[i]);
+        if (!anySeeThrough) return (Upload(capi, mesh), null);
 
         try
         {

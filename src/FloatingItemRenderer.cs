@@ -271,8 +271,8 @@ internal sealed class FloatingItemRenderer : IRenderer, IDisposable
         if (!still) { Finish(); return; }
 
         float rise;
-        float easeUp = elapsed - RiseSeconds;   // bob from the rise's own end
-        float easeDown = total - DropSeconds;
+        float sinceRise = elapsed - RiseSeconds;   // bob from the rise's own end
+        float dropStart = total - DropSeconds;
         if (elapsed < RiseSeconds)
         {
             float t = elapsed / RiseSeconds;
@@ -280,14 +280,14 @@ internal sealed class FloatingItemRenderer : IRenderer, IDisposable
             // top.
             rise = Height * (1f - (1f - t) * (1f - t));
         }
-        else if (elapsed < easeDown)
-            rise = Height + Bob * (float)Math.Sin(easeUp / BobSeconds * Math.PI * 2);
+        else if (elapsed < dropStart)
+            rise = Height + Bob * (float)Math.Sin(sinceRise / BobSeconds * Math.PI * 2);
         else
         {
             // Drop from where the bob stands when the drop begins, so it never
             // snaps to another height first.
-            float peak = Height + Bob * (float)Math.Sin((easeDown - RiseSeconds) / BobSeconds * Math.PI * 2);
-            float t = (elapsed - easeDown) / DropSeconds;
+            float peak = Height + Bob * (float)Math.Sin((dropStart - RiseSeconds) / BobSeconds * Math.PI * 2);
+            float t = (elapsed - dropStart) / DropSeconds;
             // t runs from 0 to 1 over the drop, and at t 1 the lift reaches 0.
             rise = peak * (1f - t * t);
         }

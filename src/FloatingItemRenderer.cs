@@ -330,7 +330,7 @@ internal sealed class FloatingItemRenderer : IRenderer, IDisposable
         float lift = -rise * (1f - eased) + eased * bob * (float)Math.Sin(bobPhase * Math.PI * 2);
         // Kept for Follow and LiftNow.
         liftNow = lift;
-        turnNow = turnPhase * (float)(System.Math.PI * 2);
+        turnNow = turnPhase * (float)(Math.PI * 2);
         Move(lift, turnNow);
     }
 

@@ -228,8 +228,7 @@ namespace UniversalDisplayLib
             if (!gear) return null;
 
             var textures = new Textures(capi, codes);
-            MeshData data = null;
-            capi.Tesselator.TesselateShape("universaldisplaylib worn shape", torso, out data, textures);
+            capi.Tesselator.TesselateShape("universaldisplaylib worn shape", torso, out MeshData data, textures);
             if (data == null || data.VerticesCount == 0) return null;
             // Missing codes were drawn with the atlas's unknown texture and are logged at debug
             // level.

@@ -202,7 +202,7 @@ namespace UniversalDisplayLib
             // An attached gear puts its own elements into the shape it is given and mutates the
             // ones that were there, so the shape is copied down to fresh elements first. What goes
             // in here is then known by element identity.
-            Shape torso = new Shape
+            Shape wearerShape = new Shape
             {
                 Elements = loaded.CloneElements(), Animations = loaded.CloneAnimations(),
                 AnimationsByCrc32 = loaded.AnimationsByCrc32, JointsById = loaded.JointsById,
@@ -212,23 +212,23 @@ namespace UniversalDisplayLib
             // Every element of the copied shape, nested children included, compared by reference,
             // so anything not in this set after attaching came from the item.
             var own = new HashSet<ShapeElement>(ReferenceEqualityComparer.Instance);
-            Collect(torso.Elements, own);
+            Collect(wearerShape.Elements, own);
 
             var dummy = new string[0];
             // Filled during attaching and read afterwards by Textures to map the item's texture
             // codes to atlas positions.
             var codes = new Dictionary<string, CompositeTexture>();
-            EntityBehaviorContainer.addGearToShape(capi, capi.World.Player?.Entity, capi.BlockTextureAtlas, torso, stack,
+            EntityBehaviorContainer.addGearToShape(capi, capi.World.Player?.Entity, capi.BlockTextureAtlas, wearerShape, stack,
                 behavior, "default", "universaldisplaylib worn " + stack.Collectible.Code, ref dummy, codes, null);
 
             // Nothing of the item's own shape came back.
             bool gear = false;
-            Strip(torso.Elements, own, ref gear);
+            Strip(wearerShape.Elements, own, ref gear);
             // Only the wearer's elements remain, so there is nothing worth a mesh.
             if (!gear) return null;
 
             var textures = new Textures(capi, codes);
-            capi.Tesselator.TesselateShape("universaldisplaylib worn shape", torso, out MeshData data, textures);
+            capi.Tesselator.TesselateShape("universaldisplaylib worn shape", wearerShape, out MeshData data, textures);
             if (data == null || data.VerticesCount == 0) return null;
             // Missing codes were drawn with the atlas's unknown texture and are logged at debug
             // level.

@@ -127,7 +127,7 @@ namespace UniversalDisplayLib
         {
             string look = LookKey(stack);
             if (look == null) return null;
-            string key = (string)stack.Collectible.Code + "|" + look;
+            string key = stack.Collectible.Code + "|" + look;
             // Uses the same code|look key as TryGet; the "|wait" suffix vanishes once any result,
             // even null, is stored, so a mesh cached while pending gets a different key from the
             // finished one.
@@ -143,7 +143,7 @@ namespace UniversalDisplayLib
             if (capi == null || look == null) return null;
 
             // One shape per item code and look.
-            string key = (string)stack.Collectible.Code + "|" + look;
+            string key = stack.Collectible.Code + "|" + look;
             // A stored null means the build finished with nothing extra, so this returns null with
             // pending false; a real mesh is cloned so callers can transform it without touching
             // the cached one.

@@ -118,15 +118,15 @@ public static class ItemTilt
         var c2 = Math.Cos(sz); var s2 = Math.Sin(sz);
         // Halved because the formulas yield half-extents from the centre; the results are doubled
         // back at the end.
-        var width = size.Width / 2.0;
-        var height = size.Height / 2.0;
-        var length = size.Length / 2.0;
+        var halfWidth = size.Width / 2.0;
+        var halfHeight = size.Height / 2.0;
+        var halfLength = size.Length / 2.0;
         // Example: 16 wide, 8 high, 4 long at 90° forward and 0° sideways gives cos a 0, sin a 1,
         // cos b 1, sin b 0, so halves 8, 2 and 4 and a result of 16 × 4 × 8: height and length
         // trade places.
-        var halfX = Math.Abs(c2) * width + Math.Abs(s2) * height;
-        var halfY = Math.Abs(c1 * s2) * width + Math.Abs(c1 * c2) * height + Math.Abs(s1) * length;
-        var halfZ = Math.Abs(s1 * s2) * width + Math.Abs(s1 * c2) * height + Math.Abs(c1) * length;
+        var halfX = Math.Abs(c2) * halfWidth + Math.Abs(s2) * halfHeight;
+        var halfY = Math.Abs(c1 * s2) * halfWidth + Math.Abs(c1 * c2) * halfHeight + Math.Abs(s1) * halfLength;
+        var halfZ = Math.Abs(s1 * s2) * halfWidth + Math.Abs(s1 * c2) * halfHeight + Math.Abs(c1) * halfLength;
         return new ((float) (halfX * 2), (float) (halfY * 2), (float) (halfZ * 2));
     }
 }

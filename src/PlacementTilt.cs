@@ -97,8 +97,8 @@ public static class PlacementTilt
             ByPlayer.Remove(player.PlayerUID);
             // The packet goes out with both fields at their default zero; a null ServerChannel
             // sends nothing.
-            if (player is IServerPlayer received)
-                UniversalDisplayLibMod.ServerChannel?.SendPacket(new PlacementTiltPacket(), received);
+            if (player is IServerPlayer serverPlayer)
+                UniversalDisplayLibMod.ServerChannel?.SendPacket(new PlacementTiltPacket(), serverPlayer);
         }
     }
 

@@ -38,8 +38,8 @@ public static class ItemScale
         var stack = slot?.Itemstack;
         if (stack == null) return 1;
         // In a player's own inventory the stack shows the size it would be placed at.
-        if (slot!.Inventory is InventoryBasePlayer invp && invp.Api != null)
-            return ForPlacing(invp.Api, invp.Player, stack);
+        if (slot!.Inventory is InventoryBasePlayer playerInventory && playerInventory.Api != null)
+            return ForPlacing(playerInventory.Api, playerInventory.Player, stack);
         // In any other inventory only the stack's own attribute counts, and a missing attribute
         // means 1.
         return (stack.Attributes?.HasAttribute(AttributeKey) ?? false) ? Of(stack) : 1;

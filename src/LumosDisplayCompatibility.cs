@@ -84,7 +84,7 @@ public sealed class LumosDisplayCompatibility : ModSystem
         // ProcessRay must take exactly one parameter, the ray; Single throws otherwise, and
         // AssetsFinalize catches that.
         var rayType = original.GetParameters().Single().ParameterType;
-        var origin = new[] { "OriginX", "OriginY", "OriginZ", "BounceCount" }
+        var rayFields = new[] { "OriginX", "OriginY", "OriginZ", "BounceCount" }
             .Select(n => AccessTools.Field(rayType, n) ?? throw new MissingFieldException(rayType.FullName, n)).ToArray();
         var accessor = AccessTools.Field(original.DeclaringType!, "readBlockAccess")
             ?? throw new MissingFieldException(original.DeclaringType!.FullName, "readBlockAccess");
@@ -102,7 +102,7 @@ public sealed class LumosDisplayCompatibility : ModSystem
             count++;
             // Ldarg_1 is the ray in the instance method and Ldarg_0 the illuminator; the pushes
             // follow SourceAbsorption's parameter order.
-            foreach (var field in origin) { yield return new(System.Reflection.Emit.OpCodes.Ldarg_1); yield return new(System.Reflection.Emit.OpCodes.Ldfld, field); }
+            foreach (var field in rayFields) { yield return new(System.Reflection.Emit.OpCodes.Ldarg_1); yield return new(System.Reflection.Emit.OpCodes.Ldfld, field); }
             yield return new(System.Reflection.Emit.OpCodes.Ldarg_0);
             yield return new(System.Reflection.Emit.OpCodes.Ldfld, accessor);
             yield return new(System.Reflection.Emit.OpCodes.Ldarg_0);

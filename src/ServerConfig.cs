@@ -281,9 +281,9 @@ public static class PlacementHeight
         // The server drops the stored height and then tells that player's client to go to 0; if
         // ServerChannel is null, nothing is sent.
         ByPlayer.Remove(player.PlayerUID);
-        if (player is IServerPlayer caller)
+        if (player is IServerPlayer serverPlayer)
             UniversalDisplayLibMod.ServerChannel
-                ?.SendPacket(new PlacementHeightPacket { Voxels = 0f }, caller);
+                ?.SendPacket(new PlacementHeightPacket { Voxels = 0f }, serverPlayer);
     }
 
     /// <summary>
@@ -363,7 +363,7 @@ public static class PlacementRotation
         // and in which slot the item landed.
         if (player == null) return;
         ByPlayer.Remove(player.PlayerUID);
-        if (player is IServerPlayer caller)
+        if (player is IServerPlayer serverPlayer)
             UniversalDisplayLibMod.ServerChannel?.SendPacket(new PlacementRotationPacket
             {
                 Deg = 0,
@@ -372,7 +372,7 @@ public static class PlacementRotation
                 Z = placedAt?.Z ?? 0,
                 Dimension = placedAt?.dimension ?? 0,
                 PlacedSlot = placedSlot
-            }, caller);
+            }, serverPlayer);
     }
 
     /// <summary>Whether this player has an un-placed turn to remember.</summary>

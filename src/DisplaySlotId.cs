@@ -54,15 +54,15 @@ namespace UniversalDisplayLib
             if (!float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)) return null;
             if (!float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z)) return null;
 
-            float yLegacy = 0f;
+            float y = 0f;
             // A missing or unparsable height leaves y at 0, because a failed TryParse writes 0.
-            if (parts.Length > 3) float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out yLegacy);
+            if (parts.Length > 3) float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out y);
 
             return new DisplaySlotId
             {
                 SurfaceIndex = surfaceIndex,
                 X = x,
-                Y = yLegacy,
+                Y = y,
                 Z = z,
                 IsPlacedItem = isPlaced,
             };

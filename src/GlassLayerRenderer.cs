@@ -223,7 +223,7 @@ public sealed class GlassLayerRenderer : IRenderer
         sortCam = cam;
         frameList.Sort(FarthestFirst);
         // At 0.35 a second, snow moves one step in about 2.9 seconds.
-        var snowRate = .35f * deltaTime; // ~3s per step; frost and damp have their own clocks
+        var snowRate = BEUniversalDisplay.SnowCreepPerSecond * deltaTime; // ~3s per step; frost and damp have their own clocks
         foreach (var be in frameList)
         {
             be.CatchUpGlassLayer();
@@ -246,7 +246,7 @@ public sealed class GlassLayerRenderer : IRenderer
 
             dir = be.GrimeTarget - be.GrimeShown;
             // Grime gathers at 0.5 a second and falls back at 0.3 a second.
-            maxRate = (dir > 0 ? 0.5f : 0.3f) * deltaTime;
+            maxRate = (dir > 0 ? BEUniversalDisplay.GrimeGrowPerSecond : BEUniversalDisplay.GrimeClearPerSecond) * deltaTime;
             be.GrimeShown = Math.Abs(dir) <= maxRate ? be.GrimeTarget : be.GrimeShown + Math.Sign(dir) * maxRate;
 
             if (be.GrimeThick < 0) be.GrimeThick = be.GrimeThickTarget;
@@ -255,21 +255,21 @@ public sealed class GlassLayerRenderer : IRenderer
             be.GrimeThick = Math.Abs(dir) <= maxRate ? be.GrimeThickTarget : be.GrimeThick + Math.Sign(dir) * maxRate;
 
             dir = be.DropLevel - be.RainShown;
-            maxRate = (dir > 0 ? .08f : .15f) * deltaTime; // falls back quicker than it gathers
+            maxRate = (dir > 0 ? BEUniversalDisplay.RainBuildPerSecond : BEUniversalDisplay.RainDryPerSecond) * deltaTime; // falls back quicker than it gathers
             be.RainShown = Math.Abs(dir) <= maxRate ? be.DropLevel : be.RainShown + Math.Sign(dir) * maxRate;
 
             // Condensation builds quicker than it dries back
             dir = be.DampTarget - be.DampShown;
             // Damp grows at 0.18 a second. It dries at 0.5 a second when DampSheltered, otherwise
             // at 0.053.
-            maxRate = (dir > 0 ? 0.18f : be.DampSheltered ? 0.5f : 0.053f) * deltaTime;
+            maxRate = (dir > 0 ? BEUniversalDisplay.DampSoakPerSecond : be.DampSheltered ? BEUniversalDisplay.DampShelteredDryPerSecond : BEUniversalDisplay.DampDryPerSecond) * deltaTime;
             be.DampShown = Math.Abs(dir) <= maxRate ? be.DampTarget : be.DampShown + Math.Sign(dir) * maxRate;
 
             // Heavier rain runs faster
-            var pace = 0.5f + 0.75f * Math.Clamp(be.RainShown / 3, 0, 1);
+            var pace = BEUniversalDisplay.RainSlowest + (BEUniversalDisplay.RainFastest - BEUniversalDisplay.RainSlowest) * Math.Clamp(be.RainShown / BEUniversalDisplay.DropLevels, 0, 1);
             // At pace 1 the clock advances about 11.1 frames a second and wraps at the 32 rain
             // frames.
-            be.RainClock = (be.RainClock + deltaTime * (1000f / 90f) * pace) % 32;
+            be.RainClock = (be.RainClock + deltaTime * (1000f / BEUniversalDisplay.DropFrameMs) * pace) % BEUniversalDisplay.DropFrames;
         }
 
         // Declared outside the try, so the finally block can stop a shader that was started.
@@ -367,9 +367,9 @@ public sealed class GlassLayerRenderer : IRenderer
 
                     for (var index = 0; index < piece.Panes.Count; index++)
                     {
-                        // The fourth tuple field is not used here. The fifth marks an inset pane,
+                        // The fourth tuple field is not used here. The fifth marks an upper pane,
                         // which takes half the snow.
-                        var (mesh, w, h, _, inset) = piece.Panes[index];
+                        var (mesh, w, h, _, upper) = piece.Panes[index];
                         // Each pane takes its own pattern, counted across the display's pieces
                         var colPattern = be.BoardSnow ? pattern : (pattern * 2 + pane++) % PanePatterns;
                         // A pane facing away from the weather side fades out
@@ -384,7 +384,7 @@ public sealed class GlassLayerRenderer : IRenderer
                         // Frost and grime each use 16 amount steps and 8 thickness levels.
                         DrawThick(prog, rpi, mesh, w, h, PaneKind.Frost, showFrost, 16, be.FrostThick, 8, colPattern);
                         DrawThick(prog, rpi, mesh, w, h, PaneKind.Grime, showGrime, 16, be.GrimeThick, 8, colPattern);
-                        DrawCreeping(prog, rpi, mesh, w, h, PaneKind.Snow, inset ? showSnow * 0.5f : showSnow, 16,
+                        DrawCreeping(prog, rpi, mesh, w, h, PaneKind.Snow, upper ? showSnow * BEUniversalDisplay.UpperSnowShare : showSnow, 16,
                             colPattern, 1f, be.BoardSnow);
                         fade = 1;
                     }
@@ -400,7 +400,7 @@ public sealed class GlassLayerRenderer : IRenderer
                         {
                             // The three layers start 11 frames apart. For example, clock 30.4,
                             // DropPhase 5 and layer 2 give (30 + 5 + 22) % 32 = 25.
-                            var startAt = ((int)be.RainClock + be.DropPhase + i * 11) % 32;
+                            var startAt = ((int)be.RainClock + be.DropPhase + i * 11) % BEUniversalDisplay.DropFrames;
                             fade = frontW;
                             if (fade > 0.01f && piece.Rain[i] != null)
                                 DrawRain(prog, rpi, piece.Rain[i]!, be.RainShown, i, startAt);

@@ -147,7 +147,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 					int v = RainVariant((int)w, (int)y, joint);
 					// Meshes are created lazily, one per variant modulo 3, and sized from the
 					// number of cells.
-					MeshData m = rains[v % 3] ??= new MeshData(cells.Count * SnowSteps, cells.Count * 24, false,
+					MeshData m = rains[v % 3] ??= new MeshData(cells.Count * 16, cells.Count * 24, false,
 						true, true, true);
 					float u1 = a - w, u2 = b - w;
 					// Variants 3 to 5 mirror u, and v runs 1 minus the fraction so the texture top
@@ -247,10 +247,10 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
 			// lying inside the block's middle.
 			if (!SnowOnly && !back && (wall - .5f) * side < -.05f) continue;
 			(int, int, int, int, int, int) cell = (
-				(int)Math.Round((c[0].X + c[2].X) * FrostRange), (int)Math.Round((c[0].Y + c[2].Y) * FrostRange),
-				(int)Math.Round((c[0].Z + c[2].Z) * FrostRange), (int)Math.Round((c[1].X + c[3].X) * FrostRange),
-				(int)Math.Round((c[1].Y + c[3].Y) * FrostRange), back ? 1 : top ? 2 : 0);
-			// Keyed by both diagonal sums scaled by FrostRange plus the kind (0 out, 1 in, 2 top).
+				(int)Math.Round((c[0].X + c[2].X) * 64f), (int)Math.Round((c[0].Y + c[2].Y) * 64f),
+				(int)Math.Round((c[0].Z + c[2].Z) * 64f), (int)Math.Round((c[1].X + c[3].X) * 64f),
+				(int)Math.Round((c[1].Y + c[3].Y) * 64f), back ? 1 : top ? 2 : 0);
+			// Keyed by both diagonal sums scaled by 64 plus the kind (0 out, 1 in, 2 top).
 			// Top faces pass for every side, so the field-held set lays each face once across
 			// calls.
 			if (!_dampSeen.Add(cell)) continue;

@@ -418,7 +418,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         StopHauntCreak();
         sound.Start();
         // Playback skips 0.2 s in, and any error from setting the position is swallowed.
-        try { sound.PlaybackPosition = 0.2f; } catch { }
+        try { sound.PlaybackPosition = SqueakLeadInSeconds; } catch { }
         _creak = sound;
         _creakPane = pane;
         // Fade the creak as the opening animation ends, but never before 250ms.
@@ -426,8 +426,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         {
             // The config speed is scaled by 0.35. At speed 1, a 30-frame animation gives 2857 + 60
             // = 2917 ms.
-            float speed = (UniversalDisplayLibConfig.Current?.AnimationSpeedValue ?? 1f) * 0.35f;
-            int fadeMs = (int)(AnimSeconds(OpenAnimFor(pane), speed) * 1000f) + 60;   // 60ms grace past the animation's end
+            float speed = (UniversalDisplayLibConfig.Current?.AnimationSpeedValue ?? 1f) * HauntOpenSpeedFactor;
+            int fadeMs = (int)(AnimSeconds(OpenAnimFor(pane), speed) * 1000f) + SqueakGraceMs;   // 60ms grace past the animation's end
             capi.Event.RegisterCallback(__ =>
             {
                 // The stop only happens if this sound is still the current creak, so a newer creak

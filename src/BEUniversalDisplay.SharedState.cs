@@ -83,7 +83,7 @@ public partial class BEUniversalDisplay
     static readonly Dictionary<string, HashSet<string>> shapeCodes = new();
 
     /// <summary>One joint matrix, overwritten by every LayerJointMatrix call.</summary>
-    static readonly float[] jointBuffer = new float[SnowSteps];
+    static readonly float[] jointBuffer = new float[16];
 
     /// <summary>The frame range a clip really moves in, per Animation instance.</summary>
     static readonly ConditionalWeakTable<Animation, Tuple<float, float>> movingRanges = new();

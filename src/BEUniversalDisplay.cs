@@ -244,7 +244,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     const float FrostStartsBelow = -1f;
     const float FullFrostAt = -25f;
 
-    internal float FrostThick = FrostStartsBelow;
+    internal float FrostThick = -1f;
 
     const float BehindShutterThick = 0.6f;
 

@@ -481,7 +481,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         long now = Environment.TickCount64;
         if (now < _leftOutRetryAt) return;
         // Re-marks the block dirty at most once per second until the redraw is confirmed.
-        _leftOutRetryAt = now + 1000;
+        _leftOutRetryAt = now + LeftOutRedrawRetryMs;
         capi.World.BlockAccessor.MarkBlockDirty(Pos);
     }
     #endregion levitation tracking

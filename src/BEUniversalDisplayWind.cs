@@ -152,7 +152,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     internal static bool SkyStraightOut(IBlockAccessor ba, BlockPos at, BlockFacing outward, bool leavesCover = false)
     {
         BlockPos cell = at.Copy();
-        for (int i = 1; i <= 3; i++)
+        for (int i = 1; i <= CoverReach; i++)
         {
             cell.Add(outward);
             if (!Passable(ba, cell))
@@ -186,7 +186,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         for (int i = at.Y + 1; i <= rainHeight; i++)
         {
             // Cap at 48 cells: with at.Y 60 and rain height 120 the scan stops after Y 108.
-            if (i > at.Y + 48)
+            if (i > at.Y + MaxCanopyScan)
             {
                 break;
             }
@@ -199,7 +199,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         }
         // A column scanned all the way to the rain height counts as open; in the capped example
         // 120 <= 108 fails and the cell is treated as covered.
-        return rainHeight <= at.Y + 48;
+        return rainHeight <= at.Y + MaxCanopyScan;
     }
     /// <summary>
     /// Level and strength are -1 whenever the last check found no wind reaching the display.
@@ -353,7 +353,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         // Reached needs CanOpen, the player within 32 blocks of the block centre (squared distance
         // 1024), and wind reaching the display. A missing player makes the lifted comparison
         // false, so WindReaches is not called and outside and shutter stay null.
-        bool reached = CanOpen && capi.World.Player?.Entity?.Pos.SquareDistanceTo(Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5) <= 1024f && WindReaches(out outside, out shutter);
+        bool reached = CanOpen && capi.World.Player?.Entity?.Pos.SquareDistanceTo(Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5) <= WobbleRange * WobbleRange && WindReaches(out outside, out shutter);
         float windStrength = (reached ? WindWeather.StrengthAt(capi, Pos) : (-1f));
         _loopLevel = (reached ? WindWeather.LevelAt(capi, Pos) : (-1f));
         _loopStrength = windStrength;

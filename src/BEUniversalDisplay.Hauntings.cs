@@ -34,8 +34,8 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     {
         // A missing surface behaviour gives an empty group list, so nothing below indexes a null
         // array.
-        FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? System.Array.Empty<FrameBoxGroup>();
-        bool[] open = paneStates ?? System.Array.Empty<bool>();
+        FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
+        bool[] open = paneStates ?? Array.Empty<bool>();
         // The method stops before any shape measuring when no pane is open or the entity has no
         // API yet.
         if (Api == null || !open.Contains(true)) yield break;
@@ -65,7 +65,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// <summary>The open animation a pane uses, the fallback one when it opens with that.</summary>
     private string OpenAnimFor(int pane)
     {
-        FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? System.Array.Empty<FrameBoxGroup>();
+        FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
         // An out-of-range pane gets an empty code, which AnimSeconds treats as unknown and answers
         // with 0.5 s.
         if (pane < 0 || pane >= groups.Length) return "";
@@ -78,7 +78,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// <summary>The close animation a pane uses, the fallback one when it opened with that.</summary>
     private string CloseAnimFor(int pane)
     {
-        FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? System.Array.Empty<FrameBoxGroup>();
+        FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
         if (pane < 0 || pane >= groups.Length) return "";
         // A fallback with no close animation of its own closes with the group's normal close
         // animation.
@@ -90,7 +90,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// <summary>Every animation code a pane may play, fallback ones included.</summary>
     private IEnumerable<string> AllAnimsFor(int pane)
     {
-        FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? System.Array.Empty<FrameBoxGroup>();
+        FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
         if (pane < 0 || pane >= groups.Length) yield break;
         // The group's codes are yielded even when they are null.
         yield return groups[pane].AnimOpen;
@@ -125,7 +125,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         if (candidates.Count == 0) return false;
         // A single prop by default; several picks two to four at once.
         var picked = candidates.OrderBy(_ => rnd.Next())
-            .Take(several ? System.Math.Min(candidates.Count, 2 + rnd.Next(3)) : 1)
+            .Take(several ? Math.Min(candidates.Count, 2 + rnd.Next(3)) : 1)
             .ToList();
         // One '|'-joined string carries the whole batch to clients. Bumping _floatSeq makes a
         // repeat of the same slots count as a fresh float, and MarkDirty(true) sends both.
@@ -233,7 +233,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         // The Min below still bounds every index by both lengths.
         if (paneStates.Length < groups.Length) ClampPaneStatesToBlock();
         // Candidates are shut panes that have an open animation to play.
-        var shut = Enumerable.Range(0, System.Math.Min(groups.Length, paneStates.Length))
+        var shut = Enumerable.Range(0, Math.Min(groups.Length, paneStates.Length))
             .Where(i => !string.IsNullOrEmpty(groups[i].AnimOpen) && !paneStates[i])
             .ToArray();
         if (shut.Length == 0) return false;
@@ -303,7 +303,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         FrameBoxGroup[]? groups = SurfaceBehavior?.FrameBoxGroups;
         if (groups == null) return false;
         if (paneStates.Length < groups.Length) ClampPaneStatesToBlock();
-        var shut = Enumerable.Range(0, System.Math.Min(groups.Length, paneStates.Length))
+        var shut = Enumerable.Range(0, Math.Min(groups.Length, paneStates.Length))
             .Where(i => !string.IsNullOrEmpty(groups[i].AnimOpen) && !paneStates[i])
             .ToArray();
         if (shut.Length == 0) return false;
@@ -369,7 +369,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         double x = Pos.X + 0.5, y = Pos.Y + 0.5, z = Pos.Z + 0.5;
         // At speed 5 a 60-frame close lasts 0.4 s, so the slam sound lands after 400 ms. The clamp
         // keeps the delay at most 1000 ms.
-        int closeMs = (int)System.Math.Clamp(AnimSeconds(CloseAnimFor(pane), 5f) * 1000f, 0f, 1000f);
+        int closeMs = (int)Math.Clamp(AnimSeconds(CloseAnimFor(pane), 5f) * 1000f, 0f, 1000f);
         RegisterDelayedCallback(_ => PlaySlam(Api.World, x, y, z,
             SlamSound, SlamSnap, SlamBodyPitch, 4, 2), closeMs);
         if (Block?.Variant["state"] == "open" && !IsAnySealingPaneOpen)
@@ -433,7 +433,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
                 // The stop only happens if this sound is still the current creak, so a newer creak
                 // is never cut short.
                 if (_creak == sound) StopHauntCreak();
-            }, System.Math.Max(250, fadeMs));
+            }, Math.Max(250, fadeMs));
         }, 0);
     }
     /// <summary>Snap swoosh that arrives as a haunted close settles.</summary>
@@ -451,7 +451,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         float speed = (UniversalDisplayLibConfig.Current?.AnimationSpeedValue ?? 1f) * 5f;
         // The delay is clamped to 60–1000 ms. For example, at config speed 1 a 15-frame close
         // gives 15 / 30 / 5 = 0.1 s, which is 100 ms.
-        int snapMs = (int)System.Math.Clamp(AnimSeconds(CloseAnimFor(pane), speed) * 1000f, 60f, 1000f);
+        int snapMs = (int)Math.Clamp(AnimSeconds(CloseAnimFor(pane), speed) * 1000f, 60f, 1000f);
         capi.Event.RegisterCallback(_ =>
         {
             // The swoosh fades over 0.03 s and is disposed 150 ms later if it has not been
@@ -547,7 +547,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     {
         // The close thud is played before the pane or slide sound is chosen.
         PlayCloseThud(before);
-        FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? System.Array.Empty<FrameBoxGroup>();
+        FrameBoxGroup[] groups = SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>();
         for (int i = 0; i < paneStates.Length && i < groups.Length; i++)
         {
             bool was = before != null && i < before.Length && before[i];
@@ -572,7 +572,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     /// </summary>
     private string StateLine()
     {
-        FrameBoxGroup group = (SurfaceBehavior?.FrameBoxGroups ?? System.Array.Empty<FrameBoxGroup>())
+        FrameBoxGroup group = (SurfaceBehavior?.FrameBoxGroups ?? Array.Empty<FrameBoxGroup>())
             .FirstOrDefault(g => !string.IsNullOrWhiteSpace(g.OpenState) || !string.IsNullOrWhiteSpace(g.ClosedState));
         // Without named states only sealing panes count, while with them any open pane counts.
         if (group == null) return Lang.Get(IsAnySealingPaneOpen ? "Open" : "Closed");
@@ -595,11 +595,11 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
         // Each open bumps the pane's sequence. For example, opening gives seq 1; if the pane is
         // then closed and reopened it gets seq 2, and the first callback finds 2 ≠ 1 and does
         // nothing.
-        if (_openSeq.Length <= pane) System.Array.Resize(ref _openSeq, pane + 1);
+        if (_openSeq.Length <= pane) Array.Resize(ref _openSeq, pane + 1);
         int seq = ++_openSeq[pane];
         // The delay is never under 100 ms. For example, 0.05 s becomes 100 ms, and 2.5 s becomes
         // 2500 ms.
-        RegisterDelayedCallback(_ => AutoClose(pane, seq, 0), System.Math.Max(100, (int)(auto * 1000f)));
+        RegisterDelayedCallback(_ => AutoClose(pane, seq, 0), Math.Max(100, (int)(auto * 1000f)));
     }
     private void AutoClose(int pane, int seq, int tries)
     {
@@ -621,7 +621,7 @@ public partial class BEUniversalDisplay : BlockEntityContainer, ITexPositionSour
     private void SetFallback(int pane, bool on)
     {
         // The array grows to fit the pane, and new entries start false.
-        if (paneFallback.Length <= pane) System.Array.Resize(ref paneFallback, pane + 1);
+        if (paneFallback.Length <= pane) Array.Resize(ref paneFallback, pane + 1);
         paneFallback[pane] = on;
     }
 }
